@@ -1,0 +1,263 @@
+// Stand-in for the host game's teams (TeamIndex, TeamComponent, TeamFilter, TeamManager, FriendlyFireManager) and hurt boxes.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using UnityEngine;
+
+namespace RoR2
+{
+    public enum TeamIndex : sbyte
+    {
+        None = -1,
+        Neutral = 0,
+        Player = 1,
+        Monster = 2,
+        Lunar = 3,
+        Void = 4,
+        Count = 5
+    }
+
+    public class TeamComponent : MonoBehaviour
+    {
+        static readonly List<TeamComponent>[] members = NewMemberLists();
+        static readonly ReadOnlyCollection<TeamComponent>[] readOnlyMembers = NewReadOnly();
+        static readonly ReadOnlyCollection<TeamComponent> empty = new ReadOnlyCollection<TeamComponent>(new List<TeamComponent>());
+
+        public bool hideAllyCardDisplay;
+        [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
+        TeamIndex registeredTeam = TeamIndex.None;
+        bool registered;
+        [NonSerialized] public CharacterBody body;
+
+        public static event Action<TeamComponent> onJoinTeamGlobal;
+        public static event Action<TeamComponent, TeamIndex> onLeaveTeamGlobal;
+
+        static List<TeamComponent>[] NewMemberLists()
+        {
+            var a = new List<TeamComponent>[(int)TeamIndex.Count];
+            for (int i = 0; i < a.Length; i++) a[i] = new List<TeamComponent>();
+            return a;
+        }
+
+        static ReadOnlyCollection<TeamComponent>[] NewReadOnly()
+        {
+            var a = new ReadOnlyCollection<TeamComponent>[(int)TeamIndex.Count];
+            for (int i = 0; i < a.Length; i++) a[i] = new ReadOnlyCollection<TeamComponent>(members[i]);
+            return a;
+        }
+
+        public TeamIndex teamIndex
+        {
+            get => _teamIndex;
+            set
+            {
+                if (_teamIndex == value) return;
+                _teamIndex = value;
+                if (registered) Register();
+            }
+        }
+
+        void Awake() => body = GetComponent<CharacterBody>();
+
+        void OnEnable()
+        {
+            registered = true;
+            Register();
+        }
+
+        void OnDisable()
+        {
+            registered = false;
+            Unregister();
+        }
+
+        void Register()
+        {
+            Unregister();
+            if (_teamIndex >= 0 && _teamIndex < TeamIndex.Count)
+            {
+                members[(int)_teamIndex].Add(this);
+                registeredTeam = _teamIndex;
+                onJoinTeamGlobal?.Invoke(this);
+            }
+        }
+
+        void Unregister()
+        {
+            if (registeredTeam >= 0 && registeredTeam < TeamIndex.Count)
+            {
+                members[(int)registeredTeam].Remove(this);
+                var old = registeredTeam;
+                registeredTeam = TeamIndex.None;
+                onLeaveTeamGlobal?.Invoke(this, old);
+            }
+            registeredTeam = TeamIndex.None;
+        }
+
+        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) =>
+            teamIndex >= 0 && teamIndex < TeamIndex.Count ? readOnlyMembers[(int)teamIndex] : empty;
+
+        public static TeamIndex GetObjectTeam(GameObject gameObject)
+        {
+            if (!gameObject) return TeamIndex.None;
+            var tc = gameObject.GetComponent<TeamComponent>();
+            if (tc) return tc.teamIndex;
+            var tf = gameObject.GetComponent<TeamFilter>();
+            return tf ? tf.teamIndex : TeamIndex.None;
+        }
+
+        public static bool AreTeamsFriendly(TeamIndex a, TeamIndex b) => a == b && a != TeamIndex.None;
+    }
+
+    public class TeamFilter : MonoBehaviour
+    {
+        [SerializeField] TeamIndex teamIndexInternal = TeamIndex.None;
+        public TeamIndex defaultTeam = TeamIndex.None;
+        public TeamIndex teamIndex { get => teamIndexInternal; set => teamIndexInternal = value; }
+        public TeamIndex NetworkteamIndexInternal { get => teamIndexInternal; set => teamIndexInternal = value; }
+
+        void Awake()
+        {
+            if (teamIndexInternal == TeamIndex.None) teamIndexInternal = defaultTeam;
+        }
+    }
+
+    public class TeamManager : MonoBehaviour
+    {
+        static TeamManager _instance;
+        readonly ulong[] teamExperience = new ulong[(int)TeamIndex.Count];
+        readonly uint[] teamLevels = { 1, 1, 1, 1, 1 };
+
+        public static TeamManager instance
+        {
+            get
+            {
+                if (!_instance) _instance = new GameObject("TeamManager").AddComponent<TeamManager>();
+                return _instance;
+            }
+        }
+
+        void OnDestroy() { if (_instance == this) _instance = null; }
+
+        public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamLevels[(int)teamIndex] : 0u;
+        public ulong GetTeamExperience(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamExperience[(int)teamIndex] : 0ul;
+
+        public void SetTeamLevel(TeamIndex teamIndex, uint level)
+        {
+            if (teamIndex < 0 || teamIndex >= TeamIndex.Count || level == 0) return;
+            teamLevels[(int)teamIndex] = level;
+            foreach (var tc in TeamComponent.GetTeamMembers(teamIndex))
+            {
+                var b = tc ? tc.GetComponent<CharacterBody>() : null;
+                if (b) b.MarkAllStatsDirty();
+            }
+        }
+
+        public void GiveTeamExperience(TeamIndex teamIndex, ulong experience)
+        {
+            if (teamIndex < 0 || teamIndex >= TeamIndex.Count) return;
+            teamExperience[(int)teamIndex] += experience;
+        }
+
+        public static bool IsTeamEnemy(TeamIndex teamA, TeamIndex teamB) => teamA != teamB;
+        public static float GetExperienceForLevel(uint level) => (level - 1) * 20f;
+    }
+
+    public static class FriendlyFireManager
+    {
+        public enum FriendlyFireMode { Off, FriendlyFire, FreeForAll }
+
+        public static FriendlyFireMode friendlyFireMode = FriendlyFireMode.Off;
+
+        public static bool ShouldDirectHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex)
+        {
+            if (!victim) return false;
+            var victimTeam = victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex : TeamComponent.GetObjectTeam(victim.gameObject);
+            return friendlyFireMode != FriendlyFireMode.Off || attackerTeamIndex != victimTeam || attackerTeamIndex == TeamIndex.None;
+        }
+
+        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
+        public static bool ShouldSeekingProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
+    }
+
+    public class HurtBox : MonoBehaviour
+    {
+        public enum DamageModifier { Normal, SniperTarget, Weak, Barrier }
+
+        public HealthComponent healthComponent;
+        public bool isBullseye;
+        public bool isSniperTarget;
+        public DamageModifier damageModifier;
+        public HurtBoxGroup hurtBoxGroup;
+        public short indexInGroup = -1;
+        [NonSerialized] public TeamIndex teamIndexOverride = TeamIndex.None;
+        Collider cachedCollider;
+
+        public static readonly List<HurtBox> bullseyesList = new List<HurtBox>();
+        public static IReadOnlyList<HurtBox> readOnlyBullseyesList => bullseyesList;
+        public static readonly List<HurtBox> sniperTargetsList = new List<HurtBox>();
+        public static IReadOnlyList<HurtBox> readOnlySniperTargetsList => sniperTargetsList;
+
+        public Collider collider
+        {
+            get { if (!cachedCollider) cachedCollider = GetComponent<Collider>(); return cachedCollider; }
+        }
+
+        public TeamIndex teamIndex
+        {
+            get
+            {
+                if (teamIndexOverride != TeamIndex.None) return teamIndexOverride;
+                if (!healthComponent) return TeamIndex.None;
+                var b = healthComponent.body;
+                if (b && b.teamComponent) return b.teamComponent.teamIndex;
+                return TeamComponent.GetObjectTeam(healthComponent.gameObject);
+            }
+            set => teamIndexOverride = value;
+        }
+
+        public Vector3 randomVolumePoint => collider ? collider.bounds.center : transform.position;
+
+        void OnEnable()
+        {
+            if (isBullseye && !bullseyesList.Contains(this)) bullseyesList.Add(this);
+            if (isSniperTarget && !sniperTargetsList.Contains(this)) sniperTargetsList.Add(this);
+        }
+
+        void OnDisable()
+        {
+            bullseyesList.Remove(this);
+            sniperTargetsList.Remove(this);
+        }
+
+        public static HurtBox FindEntityObject(GameObject go) => go ? go.GetComponent<HurtBox>() : null;
+    }
+
+    public class HurtBoxGroup : MonoBehaviour
+    {
+        public HurtBox[] hurtBoxes = Array.Empty<HurtBox>();
+        public HurtBox mainHurtBox;
+        public int bullseyeCount;
+        int deactivatorCount;
+
+        public int hurtBoxesDeactivatorCounter
+        {
+            get => deactivatorCount;
+            set
+            {
+                bool was = deactivatorCount <= 0;
+                deactivatorCount = value;
+                bool now = deactivatorCount <= 0;
+                if (was != now) SetHurtboxesActive(now);
+            }
+        }
+
+        public void SetHurtboxesActive(bool active)
+        {
+            if (hurtBoxes == null) return;
+            foreach (var hb in hurtBoxes) if (hb) hb.gameObject.SetActive(active);
+        }
+
+        public void OnDeathStart() => SetHurtboxesActive(false);
+    }
+}

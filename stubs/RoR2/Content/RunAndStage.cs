@@ -1,0 +1,559 @@
+// Stand-in for RoR2's application, run, stage, scenes and difficulties: one local host playing one run.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using RoR2.Achievements;
+using RoR2.ContentManagement;
+using UnityEngine;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public class RoR2Application : MonoBehaviour
+    {
+        public static RoR2Application instance { get; private set; }
+        public static event Action onLoad;
+        public static event Action onStart;
+        public static event Action onUpdate;
+        public static event Action onFixedUpdate;
+        public static event Action onLateUpdate;
+        public static event Action onShutDown;
+        public static bool loadFinished { get; private set; }
+        public static bool isInSinglePlayer => true;
+        public static bool isInMultiPlayer => false;
+        public static bool isInLocalMultiPlayer => false;
+        public static bool isModded = true;
+        public static readonly Stopwatch stopwatch = Stopwatch.StartNew();
+        public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+        public static float timeSinceStart => (float)stopwatch.Elapsed.TotalSeconds;
+        private static bool wired;
+
+        // The stand-in's start of the game: content, achievements, the local user, then onLoad.
+        public static void Boot()
+        {
+            if (!instance)
+            {
+                var go = new GameObject("RoR2Application");
+                DontDestroyOnLoad(go);
+                instance = go.AddComponent<RoR2Application>();
+                go.AddComponent<Console>();
+                go.AddComponent<MusicController>();
+                RoR2.Networking.NetworkManagerSystem.Ensure();
+            }
+            if (!wired)
+            {
+                wired = true;
+                EngineLoop.onUpdate += () => onUpdate?.Invoke();
+                EngineLoop.onFixedUpdate += () => onFixedUpdate?.Invoke();
+            }
+            HostContent.RegisterResolvers();
+            ContentManager.LoadContent();
+            AchievementManager.RegisterAll();
+            if (!LocalUserManager.isAnyUserSignedIn)
+            {
+                UserProfile.LoadDefaultProfile();
+                var profile = new UserProfile(UserProfile.defaultProfile) { name = "Local player", canSave = false };
+                LocalUserManager.AddMainUser(profile);
+            }
+            loadFinished = true;
+            onStart?.Invoke();
+            onLoad?.Invoke();
+        }
+
+        protected void Awake()
+        {
+            if (!instance) instance = this;
+        }
+
+        protected void LateUpdate() => onLateUpdate?.Invoke();
+
+        protected void OnDestroy()
+        {
+            if (instance == this) onShutDown?.Invoke();
+        }
+    }
+
+    public class Xoroshiro128Plus
+    {
+        private ulong s0, s1;
+
+        public Xoroshiro128Plus(ulong seed)
+        {
+            ResetSeed(seed);
+        }
+
+        public Xoroshiro128Plus(Xoroshiro128Plus other)
+        {
+            s0 = other.s0;
+            s1 = other.s1;
+        }
+
+        public void ResetSeed(ulong seed)
+        {
+            ulong x = seed;
+            s0 = SplitMix(ref x);
+            s1 = SplitMix(ref x);
+        }
+
+        private static ulong SplitMix(ref ulong x)
+        {
+            ulong z = x += 0x9E3779B97F4A7C15UL;
+            z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
+            z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
+            return z ^ (z >> 31);
+        }
+
+        private static ulong Rotl(ulong x, int k) => (x << k) | (x >> (64 - k));
+
+        public ulong nextUlong
+        {
+            get
+            {
+                ulong a = s0, b = s1, r = a + b;
+                b ^= a;
+                s0 = Rotl(a, 55) ^ b ^ (b << 14);
+                s1 = Rotl(b, 36);
+                return r;
+            }
+        }
+
+        public uint nextUint => (uint)nextUlong;
+        public int nextInt => (int)nextUlong;
+        public bool nextBool => (nextUlong & 1UL) == 1UL;
+        public float nextNormalizedFloat => (nextUlong >> 40) / (float)(1UL << 24);
+        public float RangeFloat(float minInclusive, float maxExclusive) => minInclusive + (maxExclusive - minInclusive) * nextNormalizedFloat;
+        public int RangeInt(int minInclusive, int maxExclusive) =>
+            maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(nextUlong % (ulong)(maxExclusive - minInclusive));
+        public T NextElementUniform<T>(T[] array) => array[RangeInt(0, array.Length)];
+        public T NextElementUniform<T>(List<T> list) => list[RangeInt(0, list.Count)];
+        public Vector3 onUnitSphere
+        {
+            get
+            {
+                float z = RangeFloat(-1f, 1f), a = RangeFloat(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z);
+                return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z);
+            }
+        }
+    }
+
+    public enum SceneType
+    {
+        Invalid = -1,
+        Menu,
+        Stage,
+        Cutscene,
+        Intermission,
+        UntitledStageBefore,
+    }
+
+    public class SceneDef : ScriptableObject
+    {
+        public SceneIndex sceneDefIndex = SceneIndex.Invalid;
+        public string cachedName;
+        public string baseSceneNameOverride;
+        public SceneType sceneType = SceneType.Stage;
+        public int stageOrder;
+        public string nameToken;
+        public string subtitleToken;
+        public string loreToken;
+        public bool isOfflineScene;
+        public bool shouldIncludeInLogbook = true;
+        public bool blockOrbitalSkills;
+        public bool suppressPlayerEntry;
+        public bool isFinalStage;
+        public Texture previewTexture;
+        public SceneDef[] destinations = new SceneDef[0];
+        public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
+    }
+
+    public static class SceneCatalog
+    {
+        private static SceneDef[] defs = new SceneDef[0];
+        private static SceneDef current;
+        public static event Action<SceneDef> onMostRecentSceneDefChanged;
+        public static IEnumerable<SceneDef> allSceneDefs => defs;
+        public static IEnumerable<SceneDef> allStageSceneDefs => defs.Where(d => d.sceneType == SceneType.Stage);
+        public static int sceneDefCount => defs.Length;
+
+        public static SceneDef mostRecentSceneDef
+        {
+            get => current;
+            set
+            {
+                current = value;
+                onMostRecentSceneDefChanged?.Invoke(value);
+            }
+        }
+
+        internal static void Load(IEnumerable<SceneDef> items)
+        {
+            defs = Catalogs.Unique(items);
+            for (int i = 0; i < defs.Length; i++)
+            {
+                defs[i].sceneDefIndex = (SceneIndex)i;
+                if (string.IsNullOrEmpty(defs[i].cachedName)) defs[i].cachedName = defs[i].name;
+            }
+        }
+
+        public static SceneDef GetSceneDef(SceneIndex sceneIndex) =>
+            (int)sceneIndex >= 0 && (int)sceneIndex < defs.Length ? defs[(int)sceneIndex] : null;
+        public static SceneDef FindSceneDef(string sceneName) => defs.FirstOrDefault(d => d.cachedName == sceneName);
+        public static SceneIndex FindSceneIndex(string sceneName) => FindSceneDef(sceneName)?.sceneDefIndex ?? SceneIndex.Invalid;
+        public static SceneDef GetSceneDefForCurrentScene() => current;
+        public static SceneDef GetSceneDefFromSceneName(string sceneName) => FindSceneDef(sceneName);
+    }
+
+    public enum DifficultyIndex
+    {
+        Invalid = -1,
+        Easy,
+        Normal,
+        Hard,
+        Eclipse1,
+        Eclipse2,
+        Eclipse3,
+        Eclipse4,
+        Eclipse5,
+        Eclipse6,
+        Eclipse7,
+        Eclipse8,
+        Count,
+    }
+
+    public class DifficultyDef
+    {
+        public float scalingValue;
+        public string descriptionToken;
+        public string nameToken;
+        public string serverTag;
+        public Color color;
+        public bool countsAsHardMode;
+        public Sprite iconSprite;
+
+        public DifficultyDef(float scalingValue, string nameToken, string iconPath, string descriptionToken, Color color, string serverTag, bool countsAsHardMode)
+        {
+            this.scalingValue = scalingValue;
+            this.nameToken = nameToken;
+            this.descriptionToken = descriptionToken;
+            this.color = color;
+            this.serverTag = serverTag;
+            this.countsAsHardMode = countsAsHardMode;
+        }
+
+        public Sprite GetIconSprite() => iconSprite;
+    }
+
+    public static class DifficultyCatalog
+    {
+        private static readonly List<DifficultyDef> defs = new List<DifficultyDef>
+        {
+            new DifficultyDef(1f, "DIFFICULTY_EASY_NAME", null, "DIFFICULTY_EASY_DESCRIPTION", Color.green, "dr", false),
+            new DifficultyDef(2f, "DIFFICULTY_NORMAL_NAME", null, "DIFFICULTY_NORMAL_DESCRIPTION", Color.yellow, "rs", false),
+            new DifficultyDef(3f, "DIFFICULTY_HARD_NAME", null, "DIFFICULTY_HARD_DESCRIPTION", Color.red, "mn", true),
+        };
+
+        static DifficultyCatalog()
+        {
+            for (int i = 1; i <= 8; i++)
+                defs.Add(new DifficultyDef(3f, "ECLIPSE_" + i + "_NAME", null, "ECLIPSE_" + i + "_DESCRIPTION", Color.magenta, "e" + i, true));
+        }
+
+        public static int difficultyCount => defs.Count;
+        public static DifficultyDef GetDifficultyDef(DifficultyIndex difficultyIndex) =>
+            (int)difficultyIndex >= 0 && (int)difficultyIndex < defs.Count ? defs[(int)difficultyIndex] : null;
+        public static DifficultyIndex AddDifficulty(DifficultyDef def)
+        {
+            defs.Add(def);
+            return (DifficultyIndex)(defs.Count - 1);
+        }
+    }
+
+    public class RuleBook
+    {
+        public DifficultyIndex difficulty = DifficultyIndex.Normal;
+        public DifficultyIndex FindDifficulty() => difficulty;
+        public uint startingMoney = 15;
+    }
+
+    public class RunReport
+    {
+        public GameEndingDef gameEnding;
+        public RuleBook ruleBook = new RuleBook();
+        public ulong seed;
+        public float runStopwatchValue;
+        public SceneDef[] sceneDefs = new SceneDef[0];
+
+        public static RunReport Generate(Run run, GameEndingDef gameEnding) => new RunReport
+        {
+            gameEnding = gameEnding,
+            ruleBook = new RuleBook { difficulty = run.selectedDifficulty },
+            seed = run.seed,
+            runStopwatchValue = run.GetRunStopwatch(),
+            sceneDefs = run.visitedScenes.ToArray(),
+        };
+    }
+
+    public class Run : MonoBehaviour
+    {
+        public struct RunStopwatch
+        {
+            public float offsetFromFixedTime;
+            public bool isPaused;
+        }
+
+        public static Run instance { get; private set; }
+        public static event Action<Run> onRunStartGlobal;
+        public static event Action<Run> onRunDestroyGlobal;
+        public static event Action<Run, RunReport> onClientGameOverGlobal;
+        public static event Action<Run, GameEndingDef> onServerGameOver;
+        public static event Action<Run, GameEndingDef> onRunAmbientLevelUp;
+
+        public int stageClearCount;
+        public DifficultyIndex selectedDifficulty = DifficultyIndex.Normal;
+        public ulong seed;
+        public Xoroshiro128Plus runRNG;
+        public Xoroshiro128Plus nextStageRng;
+        public Xoroshiro128Plus stageRngGenerator;
+        public Xoroshiro128Plus stageRng;
+        public Xoroshiro128Plus bossRewardRng;
+        public Xoroshiro128Plus treasureRng;
+        public Xoroshiro128Plus spawnRng;
+        public Xoroshiro128Plus randomSurvivorOnRespawnRng;
+        public SceneDef nextStageScene;
+        public RuleBook ruleBook = new RuleBook();
+        public readonly List<SceneDef> visitedScenes = new List<SceneDef>();
+        public readonly Dictionary<NetworkUser, CharacterMaster> userMasters = new Dictionary<NetworkUser, CharacterMaster>();
+        public bool isGameOverServer { get; private set; }
+        public GameEndingDef gameOverEnding;
+        public RunStopwatch runStopwatch;
+        public float difficultyCoefficient = 1f;
+        public float compensatedDifficultyCoefficient = 1f;
+        public float ambientLevel = 1f;
+        public int ambientLevelFloor = 1;
+        public int livingPlayerCount => LocalUserManager.readOnlyLocalUsersList.Count(u => u.cachedBody && u.cachedBody.healthComponent && u.cachedBody.healthComponent.alive);
+        public int participatingPlayerCount => LocalUserManager.readOnlyLocalUsersList.Count;
+        public float time => GetRunStopwatch();
+        public float fixedTime => Time.fixedTime - startFixedTime;
+        public bool isRunStopwatchPaused => runStopwatch.isPaused;
+        public DifficultyDef selectedDifficultyDef => DifficultyCatalog.GetDifficultyDef(selectedDifficulty);
+        private float startFixedTime;
+
+        public float GetRunStopwatch() => runStopwatch.isPaused ? runStopwatch.offsetFromFixedTime : Time.fixedTime - startFixedTime + runStopwatch.offsetFromFixedTime;
+        public void SetRunStopwatchPaused(bool paused)
+        {
+            if (paused == runStopwatch.isPaused) return;
+            if (paused) runStopwatch.offsetFromFixedTime = GetRunStopwatch();
+            else runStopwatch.offsetFromFixedTime -= Time.fixedTime - startFixedTime;
+            runStopwatch.isPaused = paused;
+        }
+
+        // The stand-in's start of a run on a stage: one host that is both server and client.
+        public static Run Begin(string sceneName, DifficultyIndex difficulty, ulong seed = 1UL)
+        {
+            if (instance) Destroy(instance.gameObject);
+            NetworkServer.active = true;
+            NetworkClient.active = true;
+            var go = new GameObject("Run");
+            var run = go.AddComponent<Run>();
+            instance = run;
+            run.selectedDifficulty = difficulty;
+            run.ruleBook.difficulty = difficulty;
+            run.seed = seed;
+            run.runRNG = new Xoroshiro128Plus(seed);
+            run.nextStageRng = new Xoroshiro128Plus(run.runRNG.nextUlong);
+            run.stageRngGenerator = new Xoroshiro128Plus(run.runRNG.nextUlong);
+            run.bossRewardRng = new Xoroshiro128Plus(run.runRNG.nextUlong);
+            run.treasureRng = new Xoroshiro128Plus(run.runRNG.nextUlong);
+            run.spawnRng = new Xoroshiro128Plus(run.runRNG.nextUlong);
+            run.randomSurvivorOnRespawnRng = new Xoroshiro128Plus(run.runRNG.nextUlong);
+            run.startFixedTime = Time.fixedTime;
+            run.difficultyCoefficient = run.compensatedDifficultyCoefficient = 1f;
+            onRunStartGlobal?.Invoke(run);
+            run.EnterStage(SceneCatalog.FindSceneDef(sceneName) ?? HostContent.EnsureScene(sceneName));
+            return run;
+        }
+
+        // Spawns the local player's master and body (master template + PlayerCharacterMasterController).
+        public CharacterMaster SpawnLocalPlayer(GameObject bodyPrefab, Vector3 position, Quaternion rotation, LocalUser user = null)
+        {
+            user = user ?? LocalUserManager.GetFirstLocalUser();
+            var networkUser = user.currentNetworkUser;
+            if (!networkUser)
+            {
+                networkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
+                DontDestroyOnLoad(networkUser.gameObject);
+                networkUser.Link(user);
+            }
+            var masterObject = Instantiate(HostContent.Get<GameObject>("Prefabs/CharacterMasters/CommandoMaster", HostContent.Kind.PlayerMaster));
+            masterObject.name = "PlayerMaster";
+            var master = masterObject.GetComponent<CharacterMaster>();
+            var pcmc = masterObject.GetComponent<PlayerCharacterMasterController>() ?? masterObject.AddComponent<PlayerCharacterMasterController>();
+            pcmc.LinkToNetworkUserServer(networkUser);
+            networkUser.masterObject = masterObject;
+            master.bodyPrefab = bodyPrefab;
+            master.teamIndex = TeamIndex.Player;
+            var bodyIndex = BodyCatalog.FindBodyIndex(bodyPrefab);
+            networkUser.bodyIndexPreference = bodyIndex;
+            if (user.userProfile != null && master.loadout != null)
+            {
+                user.userProfile.loadout.EnforceUnlockables(user.userProfile);
+                user.userProfile.CopyLoadout(master.loadout);
+            }
+            userMasters[networkUser] = master;
+            master.loadout?.ApplyTo(master.SpawnBody(position, rotation));
+            EnsureCameraAndHud(user);
+            return master;
+        }
+
+        // The local user's camera rig and HUD, as the game creates them for a player (kept across stages).
+        public static CameraRigController EnsureCameraAndHud(LocalUser user)
+        {
+            if (user.cameraRigController) return user.cameraRigController;
+            var go = new GameObject("Main Camera");
+            DontDestroyOnLoad(go);
+            go.AddComponent<Camera>();
+            var rig = go.AddComponent<CameraRigController>();
+            rig.localUserViewer = user;
+            rig.viewer = user.currentNetworkUser;
+            user.cameraRigController = rig;
+            var hud = RoR2.UI.HUD.Create(user, rig);
+            DontDestroyOnLoad(hud.gameObject);
+            rig.target = user.cachedBodyObject;
+            return rig;
+        }
+
+        public Vector3 playerSpawnPosition = Vector3.zero;
+
+        private void EnterStage(SceneDef scene)
+        {
+            SceneCatalog.mostRecentSceneDef = scene;
+            visitedScenes.Add(scene);
+            stageRng = new Xoroshiro128Plus(stageRngGenerator.nextUlong);
+            var stageObject = new GameObject("Stage");
+            var stage = stageObject.AddComponent<Stage>();
+            stage.sceneDef = scene;
+            Stage.instance = stage;
+            if (!SceneInfo.instance) new GameObject("SceneInfo").AddComponent<SceneInfo>();
+            SceneInfo.instance.sceneDef = scene;
+            Stage.RaiseStart(stage);
+        }
+
+        public void AdvanceStage(SceneDef nextScene)
+        {
+            if (!nextScene) nextScene = nextStageScene ?? SceneCatalog.mostRecentSceneDef;
+            stageClearCount++;
+            nextStageScene = null;
+            Stage.RaiseEnd(Stage.instance);
+            // the scene is unloaded: its bodies and stage objects go, the masters stay and respawn their bodies
+            var masters = userMasters.Values.Where(m => m).ToList();
+            foreach (var body in UnityEngine.Object.FindObjectsOfType<CharacterBody>()) Destroy(body.gameObject);
+            if (Stage.instance) Destroy(Stage.instance.gameObject);
+            EnterStage(nextScene);
+            foreach (var m in masters) m.loadout?.ApplyTo(m.SpawnBody(playerSpawnPosition, Quaternion.identity));
+        }
+
+        public void BeginGameOver(GameEndingDef gameEndingDef)
+        {
+            if (isGameOverServer) return;
+            isGameOverServer = true;
+            gameOverEnding = gameEndingDef;
+            onServerGameOver?.Invoke(this, gameEndingDef);
+            onClientGameOverGlobal?.Invoke(this, RunReport.Generate(this, gameEndingDef));
+        }
+
+        public bool IsUnlockableUnlocked(UnlockableDef unlockableDef) =>
+            !unlockableDef || LocalUserManager.readOnlyLocalUsersList.Any(u => u.userProfile != null && u.userProfile.HasUnlockable(unlockableDef));
+        public bool IsUnlockableUnlocked(string unlockableName) => IsUnlockableUnlocked(UnlockableCatalog.GetUnlockableDef(unlockableName));
+        public bool DoesEveryoneHaveThisUnlockableUnlocked(UnlockableDef unlockableDef) => IsUnlockableUnlocked(unlockableDef);
+        public int GetDifficultyScaledCost(int baseCost) => (int)(baseCost * Mathf.Pow(difficultyCoefficient, 1.25f));
+        public bool IsExpansionEnabled(object expansionDef) => true;
+
+        protected void OnDestroy()
+        {
+            if (instance != this) return;
+            onRunDestroyGlobal?.Invoke(this);
+            instance = null;
+            NetworkServer.active = false;
+            NetworkClient.active = false;
+        }
+
+        // Ends the run (as when the host leaves).
+        public static void End()
+        {
+            if (instance) DestroyImmediate(instance.gameObject);
+        }
+    }
+
+    public class Stage : MonoBehaviour
+    {
+        public static Stage instance { get; internal set; }
+        public static event Action<Stage> onServerStageBegin;
+        public static event Action<Stage> onServerStageComplete;
+        public static event Action<Stage> onStageStartGlobal;
+        public SceneDef sceneDef;
+        public float entryTime;
+        public bool completed;
+        public float entryStopwatchValue;
+
+        internal static void RaiseStart(Stage stage)
+        {
+            stage.entryTime = Time.fixedTime;
+            onStageStartGlobal?.Invoke(stage);
+            onServerStageBegin?.Invoke(stage);
+        }
+
+        internal static void RaiseEnd(Stage stage)
+        {
+            if (!stage || stage.completed) return;
+            stage.completed = true;
+            onServerStageComplete?.Invoke(stage);
+        }
+
+        public void BeginAdvanceStage(SceneDef destinationStage) => Run.instance?.AdvanceStage(destinationStage);
+
+        // The stand-in's stage change: clears the stage and enters the next one (or the same scene again).
+        public static void Advance(SceneDef next = null) => Run.instance?.AdvanceStage(next);
+    }
+
+    public class SceneInfo : MonoBehaviour
+    {
+        public static SceneInfo instance { get; private set; }
+        public SceneDef sceneDef;
+        public RoR2.Navigation.NodeGraph groundNodes;
+        public RoR2.Navigation.NodeGraph airNodes;
+        public bool countsAsStage = true;
+        public bool approximateMapBoundMesh;
+
+        protected void Awake() => instance = this;
+        protected void OnDestroy()
+        {
+            if (instance == this) instance = null;
+        }
+    }
+
+    public class PreGameController : MonoBehaviour
+    {
+        public static PreGameController instance { get; private set; }
+        public string sceneName = "golemplains";
+        public DifficultyIndex difficulty = DifficultyIndex.Normal;
+
+        protected void Awake() => instance = this;
+        protected void OnDestroy()
+        {
+            if (instance == this) instance = null;
+        }
+
+        public void StartLaunch() => StartRun();
+
+        public void StartRun()
+        {
+            var run = Run.Begin(sceneName, difficulty);
+            var user = LocalUserManager.GetFirstLocalUser();
+            var networkUser = user?.currentNetworkUser;
+            var body = networkUser ? BodyCatalog.GetBodyPrefab(networkUser.bodyIndexPreference) : null;
+            if (body) run.SpawnLocalPlayer(body, run.playerSpawnPosition, Quaternion.identity, user);
+            Destroy(gameObject);
+        }
+    }
+}

@@ -1,0 +1,608 @@
+// Stand-in for RoR2's network users, camera rig, stage objects (teleporter, bosses, interactables, map zones) and music.
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Networking;
+
+namespace RoR2
+{
+    public class NetworkUser : NetworkBehaviour
+    {
+        private static readonly List<NetworkUser> instances = new List<NetworkUser>();
+        private static readonly List<NetworkUser> localPlayers = new List<NetworkUser>();
+        public static readonly List<NetworkUser> instancesList = instances;
+        public static readonly ReadOnlyCollection<NetworkUser> readOnlyInstancesList = instances.AsReadOnly();
+        public static readonly ReadOnlyCollection<NetworkUser> readOnlyLocalPlayersList = localPlayers.AsReadOnly();
+        public static event Action<NetworkUser> onPostNetworkUserStart;
+        public static event Action<NetworkUser> onNetworkUserBodyPreferenceChanged;
+
+        public LocalUser localUser;
+        public GameObject masterObject;
+        public BodyIndex bodyIndexPreference = BodyIndex.None;
+        public string userName = "Player";
+        public readonly List<UnlockableDef> unlockables = new List<UnlockableDef>();
+        public uint lunarCoins;
+        public bool isParticipating = true;
+
+        public new bool isLocalPlayer => localUser != null;
+        public bool isSplitScreenPlayer => false;
+        public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
+        public PlayerCharacterMasterController masterController => masterObject ? masterObject.GetComponent<PlayerCharacterMasterController>() : null;
+        public CameraRigController cameraRigController => localUser?.cameraRigController;
+        public UserProfile userProfile => localUser?.userProfile;
+        public string GetNetworkPlayerName() => userName;
+
+        protected void Awake()
+        {
+            instances.Add(this);
+        }
+
+        protected void OnDestroy()
+        {
+            instances.Remove(this);
+            localPlayers.Remove(this);
+            if (localUser != null && localUser.currentNetworkUser == this) localUser.currentNetworkUser = null;
+        }
+
+        // Links this network user to a local user (one host, so every user is local).
+        public void Link(LocalUser user)
+        {
+            localUser = user;
+            if (!localPlayers.Contains(this)) localPlayers.Add(this);
+            if (user.userProfile != null)
+            {
+                userName = user.userProfile.name;
+                unlockables.Clear();
+                unlockables.AddRange(user.userProfile.unlockables);
+                UserProfile.onUnlockableGranted += (p, u) =>
+                {
+                    if (this && p == user.userProfile && !unlockables.Contains(u)) unlockables.Add(u);
+                };
+            }
+            user.LinkNetworkUser(this);
+            onPostNetworkUserStart?.Invoke(this);
+        }
+
+        public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
+
+        public void SetBodyPreference(BodyIndex newBodyIndexPreference)
+        {
+            bodyIndexPreference = newBodyIndexPreference;
+            onNetworkUserBodyPreferenceChanged?.Invoke(this);
+        }
+
+        public void CallCmdSetBodyPreference(BodyIndex newBodyIndexPreference) => SetBodyPreference(newBodyIndexPreference);
+        public bool HasUnlockable(UnlockableDef unlockableDef) => !unlockableDef || unlockables.Contains(unlockableDef);
+        public void ServerHandleUnlock(UnlockableDef unlockableDef)
+        {
+            if (unlockableDef && !unlockables.Contains(unlockableDef)) unlockables.Add(unlockableDef);
+        }
+    }
+
+    public struct CameraState
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+        public float fov;
+
+        public static CameraState Lerp(ref CameraState a, ref CameraState b, float t) => new CameraState
+        {
+            position = Vector3.LerpUnclamped(a.position, b.position, t),
+            rotation = Quaternion.SlerpUnclamped(a.rotation, b.rotation, t),
+            fov = Mathf.LerpUnclamped(a.fov, b.fov, t),
+        };
+    }
+
+    public interface ICameraStateProvider
+    {
+        void GetCameraState(CameraRigController cameraRigController, ref CameraState cameraState);
+        bool IsUserLookAllowed(CameraRigController cameraRigController);
+        bool IsUserControlAllowed(CameraRigController cameraRigController);
+        bool IsHudAllowed(CameraRigController cameraRigController);
+    }
+
+    public class CameraRigController : MonoBehaviour
+    {
+        private static readonly List<CameraRigController> instances = new List<CameraRigController>();
+        public static readonly ReadOnlyCollection<CameraRigController> readOnlyInstancesList = instances.AsReadOnly();
+
+        public Camera sceneCam;
+        public Camera uiCam;
+        public GameObject nextTarget;
+        public bool createHud = true;
+        public bool suppressPlayerCameras;
+        public bool enableFading = true;
+        public float baseFov = 60f;
+        public float fadeStartDistance = 1f;
+        public float fadeEndDistance = 4f;
+        public RoR2.UI.HUD hud;
+        public LocalUser localUserViewer;
+        public NetworkUser viewer;
+        public CameraState currentCameraState;
+        public CameraState desiredCameraState;
+        public CameraTargetParams targetParams;
+        public ICameraStateProvider cameraStateProvider { get; private set; }
+        public TeamIndex targetTeamIndex { get; private set; } = TeamIndex.None;
+        public CharacterBody targetBody { get; private set; }
+        private GameObject targetObject;
+
+        public GameObject target
+        {
+            get => targetObject;
+            set
+            {
+                targetObject = value;
+                nextTarget = value;
+                targetBody = value ? value.GetComponent<CharacterBody>() : null;
+                targetParams = value ? value.GetComponent<CameraTargetParams>() : null;
+                targetTeamIndex = targetBody && targetBody.teamComponent ? targetBody.teamComponent.teamIndex : TeamIndex.None;
+            }
+        }
+
+        public Vector3 rawScreenShakeDisplacement => Vector3.zero;
+        public bool hasOverride => cameraStateProvider != null;
+        public bool isControlAllowed => cameraStateProvider == null || cameraStateProvider.IsUserControlAllowed(this);
+        public bool isHudAllowed => cameraStateProvider == null || cameraStateProvider.IsHudAllowed(this);
+
+        protected void Awake()
+        {
+            instances.Add(this);
+            if (!sceneCam) sceneCam = GetComponentInChildren<Camera>();
+            currentCameraState = new CameraState { position = transform.position, rotation = transform.rotation, fov = baseFov };
+        }
+
+        protected void OnDestroy() => instances.Remove(this);
+
+        public void SetOverrideCam(ICameraStateProvider newCameraStateProvider, float lerpDuration = 1f) => cameraStateProvider = newCameraStateProvider;
+        public bool IsOverrideCam(ICameraStateProvider provider) => cameraStateProvider == provider;
+
+        protected void LateUpdate()
+        {
+            if (localUserViewer != null && localUserViewer.cachedBodyObject != targetObject && localUserViewer.cachedBodyObject) nextTarget = localUserViewer.cachedBodyObject;
+            if (nextTarget != targetObject) target = nextTarget;
+            var state = currentCameraState;
+            if (cameraStateProvider != null) cameraStateProvider.GetCameraState(this, ref state);
+            else if (targetBody)
+            {
+                var aim = targetBody.inputBank ? targetBody.inputBank.aimDirection : targetBody.transform.forward;
+                var pivot = targetBody.corePosition;
+                state.rotation = Quaternion.LookRotation(aim);
+                state.position = pivot - aim * 6f + Vector3.up * 1.5f;
+            }
+            currentCameraState = state;
+            transform.SetPositionAndRotation(state.position, state.rotation);
+            if (sceneCam) sceneCam.transform.SetPositionAndRotation(state.position, state.rotation);
+        }
+    }
+
+    public struct BlendableFloat
+    {
+        public float value;
+        public float alpha;
+        public BlendableFloat(float value) { this.value = value; alpha = 1f; }
+        public static implicit operator BlendableFloat(float value) => new BlendableFloat(value);
+    }
+
+    public struct BlendableVector3
+    {
+        public Vector3 value;
+        public float alpha;
+        public BlendableVector3(Vector3 value) { this.value = value; alpha = 1f; }
+        public static implicit operator BlendableVector3(Vector3 value) => new BlendableVector3(value);
+    }
+
+    public struct BlendableBool
+    {
+        public bool value;
+        public float alpha;
+        public BlendableBool(bool value) { this.value = value; alpha = 1f; }
+        public static implicit operator BlendableBool(bool value) => new BlendableBool(value);
+    }
+
+    public struct CharacterCameraParamsData
+    {
+        public BlendableFloat minPitch;
+        public BlendableFloat maxPitch;
+        public BlendableFloat wallCushion;
+        public BlendableFloat pivotVerticalOffset;
+        public BlendableVector3 idealLocalCameraPos;
+        public BlendableFloat fov;
+        public BlendableBool isFirstPerson;
+        public BlendableFloat overrideFirstPersonFadeDuration;
+
+        public static readonly CharacterCameraParamsData basic = new CharacterCameraParamsData
+        {
+            minPitch = -70f,
+            maxPitch = 70f,
+            wallCushion = 0.1f,
+            pivotVerticalOffset = 1.6f,
+            idealLocalCameraPos = new Vector3(0f, 0f, -12f),
+            fov = 60f,
+            isFirstPerson = false,
+        };
+    }
+
+    public class CharacterCameraParams : ScriptableObject
+    {
+        public CharacterCameraParamsData data = CharacterCameraParamsData.basic;
+    }
+
+    public class CameraTargetParams : MonoBehaviour
+    {
+        public struct CameraParamsOverrideHandle
+        {
+            internal object target;
+            public bool isValid => target != null;
+        }
+
+        public struct CameraParamsOverrideRequest
+        {
+            public CharacterCameraParamsData cameraParamsData;
+            public float priority;
+        }
+
+        public enum AimType
+        {
+            Standard,
+            FirstPerson,
+            Aura,
+            Sprinting,
+            OverTheShoulder,
+        }
+
+        public struct AimRequest : IDisposable
+        {
+            public AimType aimType;
+            public void Dispose() { }
+        }
+
+        private class Override
+        {
+            public CameraParamsOverrideRequest request;
+        }
+
+        public CharacterCameraParams cameraParams;
+        public Transform cameraPivotTransform;
+        public float fovOverride = -1f;
+        public bool dontRaycastToPivot;
+        public CharacterCameraParamsData currentCameraParamsData;
+        private readonly List<Override> overrides = new List<Override>();
+
+        protected void Awake()
+        {
+            if (!cameraParams) cameraParams = ScriptableObject.CreateInstance<CharacterCameraParams>();
+            currentCameraParamsData = cameraParams.data;
+        }
+
+        public CameraParamsOverrideHandle AddParamsOverride(CameraParamsOverrideRequest request, float transitionDuration = 0.2f)
+        {
+            var o = new Override { request = request };
+            overrides.Add(o);
+            currentCameraParamsData = request.cameraParamsData;
+            return new CameraParamsOverrideHandle { target = o };
+        }
+
+        public CameraParamsOverrideHandle RemoveParamsOverride(CameraParamsOverrideHandle handle, float transitionDuration = 0.2f)
+        {
+            overrides.Remove(handle.target as Override);
+            var top = overrides.OrderByDescending(x => x.request.priority).FirstOrDefault();
+            currentCameraParamsData = top != null ? top.request.cameraParamsData : cameraParams ? cameraParams.data : CharacterCameraParamsData.basic;
+            return default;
+        }
+
+        public AimRequest RequestAimType(AimType aimType) => new AimRequest { aimType = aimType };
+    }
+
+    public class CombatSquad : MonoBehaviour
+    {
+        private readonly List<CharacterMaster> members = new List<CharacterMaster>();
+        private readonly HashSet<NetworkInstanceId> memberHistory = new HashSet<NetworkInstanceId>();
+        public event Action onDefeatedServer;
+        public event Action<CharacterMaster> onMemberAddedServer;
+        public bool defeatedServer { get; private set; }
+        public ReadOnlyCollection<CharacterMaster> readOnlyMembersList => members.AsReadOnly();
+        public int memberCount => members.Count;
+
+        public void AddMember(CharacterMaster memberMaster)
+        {
+            if (!memberMaster || members.Contains(memberMaster)) return;
+            members.Add(memberMaster);
+            memberHistory.Add(memberMaster.netId);
+            onMemberAddedServer?.Invoke(memberMaster);
+        }
+
+        public void RemoveMember(CharacterMaster memberMaster)
+        {
+            members.Remove(memberMaster);
+            if (members.Count == 0 && !defeatedServer)
+            {
+                defeatedServer = true;
+                onDefeatedServer?.Invoke();
+            }
+        }
+
+        public bool ContainsMember(CharacterMaster master) => members.Contains(master);
+        public bool HasContainedMember(NetworkInstanceId id) => memberHistory.Contains(id);
+    }
+
+    public class BossGroup : MonoBehaviour
+    {
+        public static event Action<BossGroup> onBossGroupStartServer;
+        public static event Action<BossGroup> onBossGroupDefeatedServer;
+        public CombatSquad combatSquad;
+        public bool shouldDisplayHealthBarOnHud = true;
+        public string bestObservedName = "";
+        public string bestObservedSubtitle = "";
+        public int bonusRewardCount;
+
+        protected void Awake()
+        {
+            combatSquad = GetComponent<CombatSquad>() ?? gameObject.AddComponent<CombatSquad>();
+            combatSquad.onDefeatedServer += () => onBossGroupDefeatedServer?.Invoke(this);
+            onBossGroupStartServer?.Invoke(this);
+        }
+    }
+
+    public class CombatDirector : MonoBehaviour
+    {
+        public CombatSquad combatSquad;
+        public float monsterCredit;
+        public float creditMultiplier = 1f;
+        public bool shouldSpawnOneWave;
+        public TeamIndex teamIndex = TeamIndex.Monster;
+        public Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
+
+        protected void Awake()
+        {
+            combatSquad = GetComponent<CombatSquad>();
+        }
+    }
+
+    public class TeleporterInteraction : MonoBehaviour
+    {
+        public enum ActivationState
+        {
+            Idle,
+            IdleToCharging,
+            Charging,
+            Charged,
+            Finished,
+        }
+
+        public static TeleporterInteraction instance { get; private set; }
+        public static event Action<TeleporterInteraction> onTeleporterBeginChargingGlobal;
+        public static event Action<TeleporterInteraction> onTeleporterChargedGlobal;
+        public static event Action<TeleporterInteraction> onTeleporterFinishGlobal;
+
+        public BossGroup bossGroup;
+        public CombatDirector bossDirector;
+        public ActivationState activationState;
+        public float chargeFraction;
+        public float holdoutZoneRadius = 60f;
+        public bool isIdle => activationState == ActivationState.Idle;
+        public bool isCharging => activationState == ActivationState.Charging;
+        public bool isCharged => activationState >= ActivationState.Charged;
+
+        protected void Awake()
+        {
+            instance = this;
+            bossGroup = GetComponent<BossGroup>() ?? gameObject.AddComponent<BossGroup>();
+            bossDirector = GetComponent<CombatDirector>() ?? gameObject.AddComponent<CombatDirector>();
+            bossDirector.combatSquad = bossGroup.combatSquad;
+        }
+
+        protected void OnDestroy()
+        {
+            if (instance == this) instance = null;
+        }
+
+        public void BeginCharging()
+        {
+            activationState = ActivationState.Charging;
+            onTeleporterBeginChargingGlobal?.Invoke(this);
+        }
+
+        public void FinishCharging()
+        {
+            chargeFraction = 1f;
+            activationState = ActivationState.Charged;
+            onTeleporterChargedGlobal?.Invoke(this);
+        }
+
+        public void Finish()
+        {
+            activationState = ActivationState.Finished;
+            onTeleporterFinishGlobal?.Invoke(this);
+        }
+    }
+
+    public enum CostTypeIndex
+    {
+        None,
+        Money,
+        PercentHealth,
+        LunarCoin,
+        WhiteItem,
+        GreenItem,
+        RedItem,
+        Equipment,
+        VolatileBattery,
+        LunarItemOrEquipment,
+        BossItem,
+        ArtifactShellKillerItem,
+        TreasureCacheItem,
+        TreasureCacheVoidItem,
+        VoidCoin,
+        Count,
+    }
+
+    public enum Interactability
+    {
+        Disabled,
+        ConditionsNotMet,
+        Available,
+    }
+
+    public interface IInteractable
+    {
+        string GetContextString(Interactor activator);
+        Interactability GetInteractability(Interactor activator);
+        void OnInteractionBegin(Interactor activator);
+        bool ShouldIgnoreSpherecastForInteractibility(Interactor activator);
+        bool ShouldShowOnScanner();
+    }
+
+    [Serializable]
+    public class InteractorUnityEvent : UnityEvent<Interactor>
+    {
+    }
+
+    public class Interactor : MonoBehaviour
+    {
+        public float maxInteractionDistance = 1f;
+
+        public void AttemptInteraction(GameObject interactableObject)
+        {
+            var interactable = interactableObject ? interactableObject.GetComponent<IInteractable>() : null;
+            if (interactable != null && interactable.GetInteractability(this) == Interactability.Available) interactable.OnInteractionBegin(this);
+        }
+
+        public GameObject FindBestInteractableObject(Ray raycastRay, float maxRaycastDistance, Vector3 overlapPosition, float overlapRadius)
+        {
+            GameObject best = null;
+            float bestDistance = float.MaxValue;
+            foreach (var pi in FindObjectsOfType<PurchaseInteraction>())
+            {
+                float d = Vector3.Distance(pi.transform.position, overlapPosition);
+                if (d <= overlapRadius + maxInteractionDistance && d < bestDistance && pi.available)
+                {
+                    best = pi.gameObject;
+                    bestDistance = d;
+                }
+            }
+            return best;
+        }
+    }
+
+    public class PurchaseInteraction : MonoBehaviour, IInteractable
+    {
+        public string displayNameToken = "";
+        public string contextToken = "";
+        public CostTypeIndex costType;
+        public bool available = true;
+        public int cost;
+        public bool automaticallyScaleCostWithDifficulty;
+        public bool setUnavailableOnTeleporterActivated;
+        public bool isShrine;
+        public bool isGoldShrine;
+        public bool lockGameObject;
+        public bool ignoreSpherecastForInteractability;
+        public InteractorUnityEvent onPurchase = new InteractorUnityEvent();
+
+        public void SetAvailable(bool newAvailable) => available = newAvailable;
+        public string GetDisplayName() => Language.GetString(displayNameToken);
+        public string GetContextString(Interactor activator) => Language.GetString(contextToken);
+        public Interactability GetInteractability(Interactor activator) => available ? Interactability.Available : Interactability.Disabled;
+        public bool CanBeAffordedByInteractor(Interactor activator) => true;
+        public void OnInteractionBegin(Interactor activator)
+        {
+            if (!available) return;
+            onPurchase?.Invoke(activator);
+        }
+        public bool ShouldIgnoreSpherecastForInteractibility(Interactor activator) => ignoreSpherecastForInteractability;
+        public bool ShouldShowOnScanner() => available;
+    }
+
+    public class MapZone : MonoBehaviour
+    {
+        public enum TriggerType
+        {
+            TriggerExit,
+            TriggerEnter,
+        }
+
+        public enum ZoneType
+        {
+            OutOfBounds,
+            KickOutPlayers,
+        }
+
+        public TriggerType triggerType;
+        public ZoneType zoneType;
+
+        public bool IsOutOfBoundsMapZone() => zoneType == ZoneType.OutOfBounds;
+
+        protected void OnTriggerEnter(Collider other)
+        {
+            if (triggerType == TriggerType.TriggerEnter) TryZoneStart(other);
+        }
+
+        protected void OnTriggerExit(Collider other)
+        {
+            if (triggerType == TriggerType.TriggerExit) TryZoneStart(other);
+        }
+
+        public void TryZoneStart(Collider other) => On.RoR2.MapZone.Invoke_TryZoneStart((s, c) => s.TryZoneStartCore(c), this, other);
+
+        private void TryZoneStartCore(Collider other)
+        {
+            var body = other ? other.GetComponent<CharacterBody>() : null;
+            if (!body || zoneType != ZoneType.OutOfBounds) return;
+            // out of bounds: the body is put back on the ground near the origin
+            body.transform.position = Vector3.up * 2f;
+        }
+    }
+
+    public class MusicController : MonoBehaviour
+    {
+        public static MusicController Instance { get; private set; }
+        private ulong musicListenerId;
+        public GameObject target;
+        public bool enableMusicSystem = true;
+
+        protected void Awake()
+        {
+            Instance = this;
+            musicListenerId = 1;
+        }
+
+        protected void OnDestroy()
+        {
+            if (Instance == this) Instance = null;
+        }
+    }
+
+    public class PauseManager : MonoBehaviour
+    {
+        public static GameObject pauseScreenInstance;
+        public static bool isPaused { get; private set; }
+        public static event Action onPauseStartGlobal;
+        public static event Action onPauseEndGlobal;
+        private static float oldTimeScale = 1f;
+
+        public static void TogglePauseScreen() => On.RoR2.PauseManager.Invoke_TogglePauseScreen(TogglePauseScreenCore);
+
+        private static void TogglePauseScreenCore()
+        {
+            if (pauseScreenInstance)
+            {
+                Destroy(pauseScreenInstance);
+                pauseScreenInstance = null;
+                isPaused = false;
+                Time.timeScale = oldTimeScale;
+                onPauseEndGlobal?.Invoke();
+            }
+            else
+            {
+                pauseScreenInstance = new GameObject("PauseScreen");
+                isPaused = true;
+                oldTimeScale = Time.timeScale;
+                Time.timeScale = 0f;
+                onPauseStartGlobal?.Invoke();
+            }
+        }
+    }
+}

@@ -1,0 +1,487 @@
+// Stand-in for UnityEngine.AssetBundle and Resources: bundles are our own blank placeholder files, resources come from a resolver.
+//
+// Bundle file format (UTF-8 JSON, read by the small reader below):
+//   { "assets": [
+//       { "name": "mdlR6", "type": "GameObject",
+//         "components": ["ChildLocator"],                       // optional: component type names (any loaded assembly)
+//         "children": ["Model", { "name": "Armature", "children": ["Hips"], "components": ["SkinnedMeshRenderer"] }] },
+//       { "name": "matR6Avatar", "type": "Material" },
+//       { "name": "texR6Icon", "type": "Texture2D" } ] }
+// A TextAsset entry may carry its content: { "name": "cfg", "type": "TextAsset", "text": "..." }.
+// A child is a plain string (an empty child object) or an object like an asset entry. "type" defaults to "GameObject".
+// LoadAsset<T>(name) matches the name case-insensitively, also against a path's file name without extension.
+// GameObject assets are built once per bundle as prefab assets (outside the scene); other assets are a blank instance of
+// the asked type (or of the entry's type when that is more derived) carrying the name. Unknown names give a blank asset of
+// the asked type (logged). A file that is not JSON is treated as a bundle with no entries.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+
+namespace UnityEngine
+{
+    public class AssetBundle : Object
+    {
+        static readonly List<AssetBundle> loaded = new List<AssetBundle>();
+        readonly List<Dictionary<string, object>> entries = new List<Dictionary<string, object>>();
+        readonly Dictionary<string, Object> built = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
+
+        public bool isStreamedSceneAssetBundle => false;
+
+        public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
+
+        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
+
+        public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
+        {
+            if (!File.Exists(path))
+            {
+                Debug.LogError("Unable to open archive file: " + path);
+                return null;
+            }
+            var b = FromText(File.ReadAllText(path, Encoding.UTF8));
+            b.name = Path.GetFileName(path);
+            return b;
+        }
+
+        public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) };
+
+        public static AssetBundle LoadFromMemory(byte[] binary) => FromText(Encoding.UTF8.GetString(binary));
+
+        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) => new AssetBundleCreateRequest { assetBundle = LoadFromMemory(binary) };
+
+        public static AssetBundle LoadFromStream(Stream stream)
+        {
+            using (var r = new StreamReader(stream, Encoding.UTF8)) return FromText(r.ReadToEnd());
+        }
+
+        static AssetBundle FromText(string text)
+        {
+            var b = new AssetBundle();
+            try
+            {
+                if (MiniJson.Parse(text) is Dictionary<string, object> root && root.TryGetValue("assets", out var a) && a is List<object> list)
+                {
+                    foreach (var e in list.OfType<Dictionary<string, object>>()) b.entries.Add(e);
+                }
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning("AssetBundle: not a placeholder bundle (" + e.Message + ")");
+            }
+            loaded.Add(b);
+            return b;
+        }
+
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.Where(b => !IsNull(b)).ToArray();
+
+        public static void UnloadAllAssetBundles(bool unloadAllObjects)
+        {
+            foreach (var b in loaded.ToArray()) b.Unload(unloadAllObjects);
+        }
+
+        static string Key(string n)
+        {
+            if (n == null) return "";
+            n = n.Replace('\\', '/');
+            int s = n.LastIndexOf('/');
+            if (s >= 0) n = n.Substring(s + 1);
+            int d = n.LastIndexOf('.');
+            if (d > 0) n = n.Substring(0, d);
+            return n;
+        }
+
+        static string EntryName(Dictionary<string, object> e) => e.TryGetValue("name", out var n) ? n as string ?? "" : "";
+
+        static string EntryType(Dictionary<string, object> e) => e.TryGetValue("type", out var t) && t is string s ? s : "GameObject";
+
+        Dictionary<string, object> Find(string name)
+        {
+            string k = Key(name);
+            return entries.FirstOrDefault(e => string.Equals(EntryName(e), name, StringComparison.OrdinalIgnoreCase))
+                ?? entries.FirstOrDefault(e => string.Equals(Key(EntryName(e)), k, StringComparison.OrdinalIgnoreCase));
+        }
+
+        public bool Contains(string name) => Find(name) != null;
+
+        public string[] GetAllAssetNames() => entries.Select(EntryName).ToArray();
+
+        public string[] GetAllScenePaths() => new string[0];
+
+        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
+
+        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
+
+        public Object LoadAsset(string name, Type type)
+        {
+            var e = Find(name);
+            if (e == null)
+            {
+                Debug.LogWarning("AssetBundle " + this.name + ": no asset '" + name + "', giving a blank " + type.Name);
+                return Build(null, name, type);
+            }
+            return Build(e, EntryName(e), type);
+        }
+
+        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { asset = LoadAsset<T>(name) };
+
+        public AssetBundleRequest LoadAssetAsync(string name) => new AssetBundleRequest { asset = LoadAsset(name) };
+
+        public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
+
+        public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
+
+        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
+
+        public Object[] LoadAllAssets(Type type)
+        {
+            var r = new List<Object>();
+            foreach (var e in entries)
+            {
+                Type et = ResolveType(EntryType(e));
+                bool match = type == typeof(Object) || (et != null && type.IsAssignableFrom(et)) || (et == typeof(GameObject) && typeof(Component).IsAssignableFrom(type));
+                if (!match) continue;
+                var o = Build(e, EntryName(e), type == typeof(Object) ? et ?? typeof(Object) : type);
+                if (o != null) r.Add(o);
+            }
+            return r.ToArray();
+        }
+
+        public AssetBundleRequest LoadAllAssetsAsync<T>() where T : Object => new AssetBundleRequest { allAssets = LoadAllAssets<T>() };
+
+        public AssetBundleRequest LoadAllAssetsAsync() => new AssetBundleRequest { allAssets = LoadAllAssets() };
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            if (unloadAllLoadedObjects)
+            {
+                foreach (var o in built.Values) DestroyImmediate(o);
+            }
+            built.Clear();
+            loaded.Remove(this);
+            DestroyNow();
+        }
+
+        Object Build(Dictionary<string, object> e, string name, Type asked)
+        {
+            Type et = e != null ? ResolveType(EntryType(e)) : null;
+            bool isGo = asked == typeof(GameObject) || typeof(Component).IsAssignableFrom(asked) || (asked == typeof(Object) && (et == null ? e != null : et == typeof(GameObject)));
+            if (isGo && (e == null || et == typeof(GameObject) || et == null))
+            {
+                string key = "go:" + name;
+                if (!built.TryGetValue(key, out var o) || IsNull(o))
+                {
+                    var go = BuildObject(e, name);
+                    go.MakePrefabAsset();
+                    built[key] = o = go;
+                }
+                var g = (GameObject)o;
+                if (asked == typeof(GameObject) || asked == typeof(Object)) return g;
+                return g.GetComponent(asked) ?? (asked.IsAbstract ? null : g.AddComponent(asked));
+            }
+            Type t = asked;
+            if (et != null && asked.IsAssignableFrom(et) && !et.IsAbstract) t = et;
+            if (t.IsAbstract || t == typeof(Object))
+            {
+                Debug.LogWarning("AssetBundle: cannot make a blank " + t.Name + " for '" + name + "'");
+                return null;
+            }
+            string k2 = t.FullName + ":" + name;
+            if (!built.TryGetValue(k2, out var a) || IsNull(a))
+            {
+                a = e != null && e.TryGetValue("text", out var txt) && txt is string str && typeof(TextAsset).IsAssignableFrom(t) ? new TextAsset(str) { name = name } : CreateBlank(t, name);
+                if (a != null) built[k2] = a;
+            }
+            return a;
+        }
+
+        // Makes a blank instance of an asset type: parameterless constructor, else the shortest one fed with plain defaults.
+        public static Object CreateBlank(Type t, string name)
+        {
+            Object o = null;
+            try
+            {
+                if (typeof(ScriptableObject).IsAssignableFrom(t)) o = ScriptableObject.CreateInstance(t);
+                else if (t.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null) o = (Object)Activator.CreateInstance(t, true);
+                else
+                {
+                    foreach (var c in t.GetConstructors(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).OrderBy(c => c.GetParameters().Length))
+                    {
+                        try
+                        {
+                            var args = c.GetParameters().Select(p => p.ParameterType == typeof(int) ? 2 : p.ParameterType == typeof(string) ? name : p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null).ToArray();
+                            o = (Object)c.Invoke(args);
+                            break;
+                        }
+                        catch
+                        {
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                EngineLoop.LogException(ex);
+            }
+            if (o != null) o.name = name;
+            return o;
+        }
+
+        static GameObject BuildObject(Dictionary<string, object> e, string name)
+        {
+            var go = new GameObject(name);
+            if (e == null) return go;
+            if (e.TryGetValue("components", out var comps) && comps is List<object> cl)
+            {
+                foreach (var cn in cl.OfType<string>())
+                {
+                    var ct = ResolveType(cn);
+                    if (ct != null && typeof(Component).IsAssignableFrom(ct) && !ct.IsAbstract) go.AddComponent(ct);
+                    else Debug.LogWarning("AssetBundle: unknown component type " + cn);
+                }
+            }
+            if (e.TryGetValue("position", out var pos) && pos is List<object> pl && pl.Count == 3) go.transform.localPosition = new Vector3(F(pl[0]), F(pl[1]), F(pl[2]));
+            if (e.TryGetValue("children", out var ch) && ch is List<object> children)
+            {
+                foreach (var c in children)
+                {
+                    GameObject cg = c is string s ? new GameObject(s) : c is Dictionary<string, object> d ? BuildObject(d, EntryName(d)) : null;
+                    if (cg != null) cg.transform.SetParent(go.transform, false);
+                }
+            }
+            return go;
+        }
+
+        static float F(object o) => o is double d ? (float)d : 0f;
+
+        static readonly Dictionary<string, Type> typeCache = new Dictionary<string, Type>();
+
+        internal static Type ResolveType(string n)
+        {
+            if (string.IsNullOrEmpty(n)) return null;
+            if (typeCache.TryGetValue(n, out var t)) return t;
+            t = typeof(Object).Assembly.GetType("UnityEngine." + n) ?? typeof(Object).Assembly.GetType(n);
+            if (t == null)
+            {
+                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                {
+                    Type[] types;
+                    try
+                    {
+                        types = asm.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException ex)
+                    {
+                        types = ex.Types.Where(x => x != null).ToArray();
+                    }
+                    t = types.FirstOrDefault(x => x.FullName == n) ?? types.FirstOrDefault(x => x.Name == n && typeof(Object).IsAssignableFrom(x));
+                    if (t != null) break;
+                }
+            }
+            typeCache[n] = t;
+            return t;
+        }
+    }
+
+    public class AssetBundleRequest : AsyncOperation
+    {
+        public Object asset { get; internal set; }
+        public Object[] allAssets { get; internal set; } = new Object[0];
+    }
+
+    public class AssetBundleCreateRequest : AsyncOperation
+    {
+        public AssetBundle assetBundle { get; internal set; }
+    }
+
+    public class ResourceRequest : AsyncOperation
+    {
+        public Object asset { get; internal set; }
+    }
+
+    public static class Resources
+    {
+        // Set by the game's stand-in: (path, asked type) -> asset or null.
+        public static Func<string, Type, object> resolver;
+
+        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
+
+        public static Object Load(string path) => Load(path, typeof(Object));
+
+        public static Object Load(string path, Type systemTypeInstance)
+        {
+            object r = resolver?.Invoke(path, systemTypeInstance);
+            if (r is GameObject g && typeof(Component).IsAssignableFrom(systemTypeInstance)) return g.GetComponent(systemTypeInstance);
+            return r as Object;
+        }
+
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { asset = Load<T>(path) };
+
+        public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest { asset = Load(path, type) };
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            object r = resolver?.Invoke(path, typeof(T[]));
+            if (r is T[] arr) return arr;
+            var one = Load<T>(path);
+            return one != null ? new[] { one } : new T[0];
+        }
+
+        public static Object[] LoadAll(string path) => LoadAll<Object>(path);
+
+        public static Object[] LoadAll(string path, Type type)
+        {
+            object r = resolver?.Invoke(path, type.MakeArrayType());
+            if (r is Array a) return a.Cast<Object>().ToArray();
+            var one = Load(path, type);
+            return one != null ? new[] { one } : new Object[0];
+        }
+
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfTypeAll<T>();
+
+        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfTypeAll(type);
+
+        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
+
+        public static Object GetBuiltinResource(Type type, string path) => Load(path, type) ?? AssetBundle.CreateBlank(type, Path.GetFileNameWithoutExtension(path));
+
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
+
+        public static void UnloadAsset(Object assetToUnload)
+        {
+        }
+    }
+
+    // Tiny JSON reader: objects -> Dictionary<string, object>, arrays -> List<object>, numbers -> double.
+    static class MiniJson
+    {
+        public static object Parse(string s)
+        {
+            int i = 0;
+            var v = Value(s, ref i);
+            return v;
+        }
+
+        static void Ws(string s, ref int i)
+        {
+            while (i < s.Length && (char.IsWhiteSpace(s[i]) || s[i] == '\uFEFF')) i++;
+        }
+
+        static object Value(string s, ref int i)
+        {
+            Ws(s, ref i);
+            if (i >= s.Length) throw new FormatException("unexpected end");
+            char c = s[i];
+            if (c == '{')
+            {
+                i++;
+                var d = new Dictionary<string, object>();
+                Ws(s, ref i);
+                if (s[i] == '}')
+                {
+                    i++;
+                    return d;
+                }
+                while (true)
+                {
+                    Ws(s, ref i);
+                    string k = Str(s, ref i);
+                    Ws(s, ref i);
+                    if (s[i] != ':') throw new FormatException("':' expected at " + i);
+                    i++;
+                    d[k] = Value(s, ref i);
+                    Ws(s, ref i);
+                    if (s[i] == ',')
+                    {
+                        i++;
+                        continue;
+                    }
+                    if (s[i] == '}')
+                    {
+                        i++;
+                        return d;
+                    }
+                    throw new FormatException("',' or '}' expected at " + i);
+                }
+            }
+            if (c == '[')
+            {
+                i++;
+                var l = new List<object>();
+                Ws(s, ref i);
+                if (s[i] == ']')
+                {
+                    i++;
+                    return l;
+                }
+                while (true)
+                {
+                    l.Add(Value(s, ref i));
+                    Ws(s, ref i);
+                    if (s[i] == ',')
+                    {
+                        i++;
+                        continue;
+                    }
+                    if (s[i] == ']')
+                    {
+                        i++;
+                        return l;
+                    }
+                    throw new FormatException("',' or ']' expected at " + i);
+                }
+            }
+            if (c == '"') return Str(s, ref i);
+            if (s.Length - i >= 4 && string.CompareOrdinal(s, i, "true", 0, 4) == 0)
+            {
+                i += 4;
+                return true;
+            }
+            if (s.Length - i >= 5 && string.CompareOrdinal(s, i, "false", 0, 5) == 0)
+            {
+                i += 5;
+                return false;
+            }
+            if (s.Length - i >= 4 && string.CompareOrdinal(s, i, "null", 0, 4) == 0)
+            {
+                i += 4;
+                return null;
+            }
+            int st = i;
+            while (i < s.Length && "+-0123456789.eE".IndexOf(s[i]) >= 0) i++;
+            if (st == i) throw new FormatException("value expected at " + i);
+            return double.Parse(s.Substring(st, i - st), CultureInfo.InvariantCulture);
+        }
+
+        static string Str(string s, ref int i)
+        {
+            if (s[i] != '"') throw new FormatException("string expected at " + i);
+            i++;
+            var sb = new StringBuilder();
+            while (s[i] != '"')
+            {
+                char c = s[i++];
+                if (c == '\\')
+                {
+                    char e = s[i++];
+                    switch (e)
+                    {
+                        case 'n': sb.Append('\n'); break;
+                        case 't': sb.Append('\t'); break;
+                        case 'r': sb.Append('\r'); break;
+                        case 'b': sb.Append('\b'); break;
+                        case 'f': sb.Append('\f'); break;
+                        case 'u': sb.Append((char)Convert.ToInt32(s.Substring(i, 4), 16)); i += 4; break;
+                        default: sb.Append(e); break;
+                    }
+                }
+                else sb.Append(c);
+            }
+            i++;
+            return sb.ToString();
+        }
+    }
+}

@@ -1,0 +1,262 @@
+// Stand-in for UnityEngine.Input and KeyCode: key/mouse state set by the start (Input.SetKey), with per-frame down/up edges.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8,
+        Tab = 9,
+        Clear = 12,
+        Return = 13,
+        Pause = 19,
+        Escape = 27,
+        Space = 32,
+        Exclaim = 33,
+        Quote = 39,
+        Comma = 44,
+        Minus = 45,
+        Period = 46,
+        Slash = 47,
+        Alpha0 = 48,
+        Alpha1 = 49,
+        Alpha2 = 50,
+        Alpha3 = 51,
+        Alpha4 = 52,
+        Alpha5 = 53,
+        Alpha6 = 54,
+        Alpha7 = 55,
+        Alpha8 = 56,
+        Alpha9 = 57,
+        Semicolon = 59,
+        Equals = 61,
+        LeftBracket = 91,
+        Backslash = 92,
+        RightBracket = 93,
+        BackQuote = 96,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
+        E = 101,
+        F = 102,
+        G = 103,
+        H = 104,
+        I = 105,
+        J = 106,
+        K = 107,
+        L = 108,
+        M = 109,
+        N = 110,
+        O = 111,
+        P = 112,
+        Q = 113,
+        R = 114,
+        S = 115,
+        T = 116,
+        U = 117,
+        V = 118,
+        W = 119,
+        X = 120,
+        Y = 121,
+        Z = 122,
+        Delete = 127,
+        Keypad0 = 256,
+        Keypad1 = 257,
+        Keypad2 = 258,
+        Keypad3 = 259,
+        Keypad4 = 260,
+        Keypad5 = 261,
+        Keypad6 = 262,
+        Keypad7 = 263,
+        Keypad8 = 264,
+        Keypad9 = 265,
+        KeypadPeriod = 266,
+        KeypadDivide = 267,
+        KeypadMultiply = 268,
+        KeypadMinus = 269,
+        KeypadPlus = 270,
+        KeypadEnter = 271,
+        KeypadEquals = 272,
+        UpArrow = 273,
+        DownArrow = 274,
+        RightArrow = 275,
+        LeftArrow = 276,
+        Insert = 277,
+        Home = 278,
+        End = 279,
+        PageUp = 280,
+        PageDown = 281,
+        F1 = 282,
+        F2 = 283,
+        F3 = 284,
+        F4 = 285,
+        F5 = 286,
+        F6 = 287,
+        F7 = 288,
+        F8 = 289,
+        F9 = 290,
+        F10 = 291,
+        F11 = 292,
+        F12 = 293,
+        F13 = 294,
+        F14 = 295,
+        F15 = 296,
+        Numlock = 300,
+        CapsLock = 301,
+        ScrollLock = 302,
+        RightShift = 303,
+        LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
+        RightAlt = 307,
+        LeftAlt = 308,
+        RightCommand = 309,
+        LeftCommand = 310,
+        Mouse0 = 323,
+        Mouse1 = 324,
+        Mouse2 = 325,
+        Mouse3 = 326,
+        Mouse4 = 327,
+        Mouse5 = 328,
+        Mouse6 = 329,
+        JoystickButton0 = 330,
+        JoystickButton1 = 331,
+        JoystickButton2 = 332,
+        JoystickButton3 = 333,
+        JoystickButton4 = 334,
+        JoystickButton5 = 335,
+        JoystickButton6 = 336,
+        JoystickButton7 = 337,
+        JoystickButton8 = 338,
+        JoystickButton9 = 339,
+        JoystickButton10 = 340,
+        JoystickButton11 = 341,
+        JoystickButton12 = 342,
+        JoystickButton13 = 343,
+        JoystickButton14 = 344,
+        JoystickButton15 = 345,
+        JoystickButton16 = 346,
+        JoystickButton17 = 347,
+        JoystickButton18 = 348,
+        JoystickButton19 = 349
+    }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> previous = new HashSet<KeyCode>();
+        static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
+        static readonly HashSet<string> buttons = new HashSet<string>();
+        static readonly HashSet<string> previousButtons = new HashSet<string>();
+
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta { get; set; }
+        public static bool mousePresent => true;
+        public static string inputString { get; set; } = "";
+        public static bool simulateMouseWithTouches { get; set; }
+        public static int touchCount => 0;
+
+        public static void SetKey(KeyCode key, bool down)
+        {
+            if (down) held.Add(key);
+            else held.Remove(key);
+        }
+
+        public static void SetAxis(string axisName, float value) => axes[axisName] = value;
+
+        public static void SetButton(string buttonName, bool down)
+        {
+            if (down) buttons.Add(buttonName);
+            else buttons.Remove(buttonName);
+        }
+
+        internal static void EndFrame()
+        {
+            previous.Clear();
+            previous.UnionWith(held);
+            previousButtons.Clear();
+            previousButtons.UnionWith(buttons);
+            mouseScrollDelta = Vector2.zero;
+        }
+
+        internal static void ResetAll()
+        {
+            held.Clear();
+            previous.Clear();
+            axes.Clear();
+            buttons.Clear();
+            previousButtons.Clear();
+            mousePosition = Vector3.zero;
+            mouseScrollDelta = Vector2.zero;
+        }
+
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !previous.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && previous.Contains(key);
+        public static bool GetKey(string name) => GetKey(KeyFromName(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static bool GetButton(string name) => buttons.Contains(name);
+        public static bool GetButtonDown(string name) => buttons.Contains(name) && !previousButtons.Contains(name);
+        public static bool GetButtonUp(string name) => !buttons.Contains(name) && previousButtons.Contains(name);
+        public static float GetAxis(string name) => axes.TryGetValue(name, out var v) ? v : 0f;
+        public static float GetAxisRaw(string name) => GetAxis(name);
+        public static bool anyKey => held.Count > 0 || buttons.Count > 0;
+        public static bool anyKeyDown
+        {
+            get
+            {
+                foreach (var k in held)
+                {
+                    if (!previous.Contains(k)) return true;
+                }
+                return false;
+            }
+        }
+
+        public static void ResetInputAxes()
+        {
+            held.Clear();
+            axes.Clear();
+            buttons.Clear();
+        }
+
+        static KeyCode KeyFromName(string name)
+        {
+            if (string.IsNullOrEmpty(name)) return KeyCode.None;
+            string n = name.Trim().ToLowerInvariant();
+            switch (n)
+            {
+                case "space": return KeyCode.Space;
+                case "return": case "enter": return KeyCode.Return;
+                case "escape": case "esc": return KeyCode.Escape;
+                case "tab": return KeyCode.Tab;
+                case "backspace": return KeyCode.Backspace;
+                case "up": return KeyCode.UpArrow;
+                case "down": return KeyCode.DownArrow;
+                case "left": return KeyCode.LeftArrow;
+                case "right": return KeyCode.RightArrow;
+                case "left shift": return KeyCode.LeftShift;
+                case "right shift": return KeyCode.RightShift;
+                case "left ctrl": return KeyCode.LeftControl;
+                case "right ctrl": return KeyCode.RightControl;
+                case "left alt": return KeyCode.LeftAlt;
+                case "right alt": return KeyCode.RightAlt;
+                case "[enter]": return KeyCode.KeypadEnter;
+            }
+            if (n.Length == 1 && n[0] >= 'a' && n[0] <= 'z') return (KeyCode)n[0];
+            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
+            if (n.StartsWith("[") && n.Length == 3 && char.IsDigit(n[1])) return KeyCode.Keypad0 + (n[1] - '0');
+            if (n.StartsWith("mouse ") && int.TryParse(n.Substring(6), out int mb)) return KeyCode.Mouse0 + mb;
+            if (n.StartsWith("f") && int.TryParse(n.Substring(1), out int f) && f >= 1 && f <= 15) return KeyCode.F1 + (f - 1);
+            if (Enum.TryParse(name, true, out KeyCode k)) return k;
+            throw new ArgumentException("Input Key named: " + name + " is unknown");
+        }
+    }
+}

@@ -1,0 +1,581 @@
+// Stand-in for UnityEngine's textures, sprites, Graphics, ImageConversion and ScreenCapture: sizes and set pixels only; PNG files are real (blank unless pixels were set).
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+
+namespace UnityEngine
+{
+    public enum TextureFormat
+    {
+        Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, R16 = 9, DXT1 = 10, DXT5 = 12, RGBA4444 = 13, BGRA32 = 14,
+        RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, YUY2 = 21, BC4 = 26, BC5 = 27, BC6H = 24, BC7 = 25,
+        DXT1Crunched = 28, DXT5Crunched = 29, ETC_RGB4 = 34, ETC2_RGBA8 = 47, ASTC_4x4 = 48, RG16 = 62, R8 = 63
+    }
+
+    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGInt = 18, RInt = 19, BGRA32 = 20, RGB111110Float = 22, RG32 = 23, RGBAUShort = 24, RG16 = 25 }
+    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum SpriteMeshType { FullRect = 0, Tight = 1 }
+    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
+    public enum SpriteMaskInteraction { None = 0, VisibleInsideMask = 1, VisibleOutsideMask = 2 }
+
+    public class Texture : Object
+    {
+        internal int w, h;
+
+        public virtual int width { get => w; set => w = value; }
+        public virtual int height { get => h; set => h = value; }
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
+        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
+        public TextureWrapMode wrapModeW { get => wrapMode; set => wrapMode = value; }
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public virtual int mipmapCount => 1;
+        public Vector2 texelSize => new Vector2(w > 0 ? 1f / w : 0f, h > 0 ? 1f / h : 0f);
+        public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
+        public virtual bool isReadable => true;
+        public uint updateCount { get; internal set; }
+        public void IncrementUpdateCount() => updateCount++;
+        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
+    }
+
+    public class Texture2D : Texture
+    {
+        internal Color[] pixels;
+        private readonly bool mip;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear) : this(width, height, textureFormat, mipCount != 1, linear) { }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            w = width;
+            h = height;
+            format = textureFormat;
+            mip = mipChain;
+            this.linear = linear;
+        }
+
+        public TextureFormat format { get; private set; }
+        public bool linear { get; }
+        public override int mipmapCount => mip ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) : 1;
+        public bool alphaIsTransparency { get; set; }
+        public int requestedMipmapLevel { get; set; }
+
+        private static Texture2D Solid(string name, Color c)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = name };
+            t.pixels = Enumerable.Repeat(c, 16).ToArray();
+            DontDestroyOnLoad(t);
+            return t;
+        }
+
+        private static Texture2D white, black, gray, red, normal;
+        public static Texture2D whiteTexture => white ??= Solid("UnityWhite", Color.white);
+        public static Texture2D blackTexture => black ??= Solid("UnityBlack", new Color(0f, 0f, 0f, 0f));
+        public static Texture2D grayTexture => gray ??= Solid("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
+        public static Texture2D redTexture => red ??= Solid("UnityRed", Color.red);
+        public static Texture2D normalTexture => normal ??= Solid("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
+
+        private Color[] Pixels => pixels ??= new Color[Math.Max(0, w * h)];
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (w == 0 || h == 0) return;
+            x = Wrap(x, w); y = Wrap(y, h);
+            Pixels[y * w + x] = color;
+        }
+
+        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
+
+        public Color GetPixel(int x, int y)
+        {
+            if (w == 0 || h == 0) return Color.clear;
+            x = Wrap(x, w); y = Wrap(y, h);
+            return pixels == null ? new Color(0f, 0f, 0f, 0f) : pixels[y * w + x];
+        }
+
+        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
+
+        private int Wrap(int v, int size)
+        {
+            if (wrapMode == TextureWrapMode.Clamp) return Math.Max(0, Math.Min(size - 1, v));
+            v %= size;
+            return v < 0 ? v + size : v;
+        }
+
+        public Color GetPixelBilinear(float u, float v)
+        {
+            float x = u * w - 0.5f, y = v * h - 0.5f;
+            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
+            float fx = x - x0, fy = y - y0;
+            Color a = Color.LerpUnclamped(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
+            Color b = Color.LerpUnclamped(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
+            return Color.LerpUnclamped(a, b, fy);
+        }
+
+        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
+
+        public Color[] GetPixels() => (Color[])Pixels.Clone();
+        public Color[] GetPixels(int miplevel) => GetPixels();
+
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            var r = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    r[j * blockWidth + i] = GetPixel(x + i, y + j);
+            return r;
+        }
+
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
+        public Color32[] GetPixels32() => Pixels.Select(c => (Color32)c).ToArray();
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+
+        public void SetPixels(Color[] colors)
+        {
+            var p = Pixels;
+            Array.Copy(colors, p, Math.Min(colors.Length, p.Length));
+        }
+
+        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    SetPixel(x + i, y + j, colors[j * blockWidth + i]);
+        }
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
+        public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
+        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors) => SetPixels(x, y, blockWidth, blockHeight, colors.Select(c => (Color)c).ToArray());
+
+        public void Apply() => updateCount++;
+        public void Apply(bool updateMipmaps) => updateCount++;
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => updateCount++;
+
+        public bool Resize(int width, int height)
+        {
+            w = width;
+            h = height;
+            pixels = null;
+            return true;
+        }
+
+        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
+        {
+            this.format = format;
+            return Resize(width, height);
+        }
+
+        public bool Reinitialize(int width, int height) => Resize(width, height);
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) => Resize(width, height, format, hasMipMap);
+
+        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, false);
+
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            var src = RenderTexture.active as Texture2DSource;
+            for (int j = 0; j < (int)source.height; j++)
+                for (int i = 0; i < (int)source.width; i++)
+                {
+                    int x = destX + i, y = destY + j;
+                    if (x < 0 || y < 0 || x >= w || y >= h) continue;
+                    Pixels[y * w + x] = src != null ? src.Sample((int)source.x + i, (int)source.y + j) : Color.black;
+                }
+        }
+
+        public void LoadRawTextureData(byte[] data) { }
+        public byte[] GetRawTextureData() => new byte[w * h * 4];
+        public void Compress(bool highQuality) { }
+
+        internal override Object CloneShallow()
+        {
+            var c = (Texture2D)base.CloneShallow();
+            c.pixels = pixels == null ? null : (Color[])pixels.Clone();
+            return c;
+        }
+    }
+
+    internal interface Texture2DSource
+    {
+        Color Sample(int x, int y);
+    }
+
+    public class Cubemap : Texture
+    {
+        public Cubemap(int width, TextureFormat format, bool mipChain) { w = width; h = width; }
+    }
+
+    public class RenderTexture : Texture, Texture2DSource
+    {
+        private static readonly System.Collections.Generic.List<RenderTexture> temporaries = new System.Collections.Generic.List<RenderTexture>();
+        private bool created;
+        internal Color[] contents;
+
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
+
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
+        {
+            w = width;
+            h = height;
+            this.depth = depth;
+            this.format = format;
+            sRGB = readWrite != RenderTextureReadWrite.Linear;
+        }
+
+        public RenderTexture(RenderTexture other) : this(other.w, other.h, other.depth, other.format) { }
+
+        public static RenderTexture active { get; set; }
+
+        public int depth { get; set; }
+        public RenderTextureFormat format { get; set; }
+        public bool sRGB { get; }
+        public int antiAliasing { get; set; } = 1;
+        public bool useMipMap { get; set; }
+        public bool autoGenerateMips { get; set; } = true;
+        public bool enableRandomWrite { get; set; }
+        public int volumeDepth { get; set; } = 1;
+        public bool isPowerOfTwo { get; set; }
+
+        public bool Create() { created = true; return true; }
+        public void Release() { created = false; contents = null; }
+        public bool IsCreated() => created;
+        public void DiscardContents() { contents = null; }
+        public void DiscardContents(bool discardColor, bool discardDepth) { contents = null; }
+        public void MarkRestoreExpected() { }
+        public void GenerateMips() { }
+
+        Color Texture2DSource.Sample(int x, int y)
+        {
+            if (contents == null || x < 0 || y < 0 || x >= w || y >= h) return Color.black;
+            return contents[y * w + x];
+        }
+
+        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing = 1)
+        {
+            var rt = new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing };
+            rt.Create();
+            temporaries.Add(rt);
+            return rt;
+        }
+
+        public static void ReleaseTemporary(RenderTexture temp)
+        {
+            if (temp is null) return;
+            temporaries.Remove(temp);
+            temp.Release();
+        }
+    }
+
+    public sealed class Sprite : Object
+    {
+        public Texture2D texture { get; private set; }
+        public Rect rect { get; private set; }
+        public Rect textureRect => rect;
+        public Vector2 textureRectOffset => Vector2.zero;
+        public Vector2 pivot { get; private set; }
+        public float pixelsPerUnit { get; private set; } = 100f;
+        public Vector4 border { get; private set; }
+        public bool packed => false;
+        public Texture2D associatedAlphaSplitTexture => null;
+        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
+        public Vector2[] vertices => new[] { Vector2.zero, new Vector2(rect.width, 0f) / pixelsPerUnit, new Vector2(0f, rect.height) / pixelsPerUnit, new Vector2(rect.width, rect.height) / pixelsPerUnit };
+        public ushort[] triangles => new ushort[] { 0, 2, 1, 2, 3, 1 };
+        public Vector2[] uv => new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one };
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude) => Create(texture, rect, pivot, pixelsPerUnit, extrude, SpriteMeshType.Tight, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, border, false);
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
+        {
+            if (texture is null) return null;
+            return new Sprite
+            {
+                texture = texture,
+                rect = rect,
+                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
+                pixelsPerUnit = pixelsPerUnit,
+                border = border,
+                name = texture.name
+            };
+        }
+    }
+
+    public sealed class SpriteRenderer : Renderer
+    {
+        public Sprite sprite { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool flipX { get; set; }
+        public bool flipY { get; set; }
+        public SpriteDrawMode drawMode { get; set; }
+        public Vector2 size { get; set; } = Vector2.one;
+        public SpriteMaskInteraction maskInteraction { get; set; }
+        public float adaptiveModeThreshold { get; set; } = 0.5f;
+    }
+
+    public static class Graphics
+    {
+        public static RenderTexture activeColorBuffer => RenderTexture.active;
+
+        public static void Blit(Texture source, RenderTexture dest) => Copy(source, dest);
+        public static void Blit(Texture source, RenderTexture dest, Material mat) => Copy(source, dest);
+        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Copy(source, dest);
+        public static void Blit(Texture source, Material mat) { }
+        public static void Blit(Texture source, Material mat, int pass) { }
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Copy(source, dest);
+
+        private static void Copy(Texture source, RenderTexture dest)
+        {
+            if (dest is null) return;
+            if (source is Texture2D t && t.pixels != null)
+            {
+                var c = new Color[dest.width * dest.height];
+                for (int y = 0; y < dest.height; y++)
+                    for (int x = 0; x < dest.width; x++)
+                        c[y * dest.width + x] = t.GetPixelBilinear((x + 0.5f) / dest.width, (y + 0.5f) / dest.height);
+                dest.contents = c;
+            }
+            else if (source is RenderTexture r && r.contents != null && r.width == dest.width && r.height == dest.height)
+            {
+                dest.contents = (Color[])r.contents.Clone();
+            }
+            else
+            {
+                dest.contents = null;
+            }
+        }
+
+        public static void CopyTexture(Texture src, Texture dst)
+        {
+            if (src is Texture2D s && dst is Texture2D d && s.pixels != null && s.width == d.width && s.height == d.height) d.pixels = (Color[])s.pixels.Clone();
+        }
+
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
+        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation) { }
+        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
+        public static void DrawTexture(Rect screenRect, Texture texture) { }
+        public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
+        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
+        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
+    }
+
+    public static class ImageConversion
+    {
+        public static bool EnableLegacyPngGammaRuntimeLoadBehavior { get; set; }
+
+        public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.pixels);
+
+        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
+        public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Png.Encode(tex.width, tex.height, tex.pixels);
+        public static byte[] EncodeToTGA(this Texture2D tex) => Png.EncodeTga(tex.width, tex.height, tex.pixels);
+        public static byte[] EncodeToEXR(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.pixels);
+
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex is null || data == null) return false;
+            if (!Png.ReadSize(data, out int w, out int h))
+            {
+                tex.Resize(8, 8);
+                return false;
+            }
+            tex.Resize(w, h, tex.format == TextureFormat.RGBAFloat ? TextureFormat.RGBAFloat : TextureFormat.RGBA32, false);
+            return true;
+        }
+    }
+
+    public static class ScreenCapture
+    {
+        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3 }
+
+        public static readonly System.Collections.Generic.List<string> captured = new System.Collections.Generic.List<string>();
+
+        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
+
+        public static void CaptureScreenshot(string filename, int superSize)
+        {
+            int s = Math.Max(1, superSize);
+            string dir = Path.GetDirectoryName(Path.GetFullPath(filename));
+            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+            File.WriteAllBytes(filename, Png.Encode(Screen.width * s, Screen.height * s, null));
+            captured.Add(filename);
+        }
+
+        public static void CaptureScreenshot(string filename, StereoScreenCaptureMode stereoCaptureMode) => CaptureScreenshot(filename, 1);
+
+        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
+
+        public static Texture2D CaptureScreenshotAsTexture(int superSize)
+        {
+            int s = Math.Max(1, superSize);
+            var t = new Texture2D(Screen.width * s, Screen.height * s, TextureFormat.RGBA32, false);
+            t.SetPixels(Enumerable.Repeat(Color.black, t.width * t.height).ToArray());
+            return t;
+        }
+
+        public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
+    }
+
+    internal static class Png
+    {
+        private static readonly uint[] crcTable = MakeCrcTable();
+
+        private static uint[] MakeCrcTable()
+        {
+            var t = new uint[256];
+            for (uint n = 0; n < 256; n++)
+            {
+                uint c = n;
+                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
+                t[n] = c;
+            }
+            return t;
+        }
+
+        private static uint Crc(byte[] type, byte[] data)
+        {
+            uint c = 0xFFFFFFFFu;
+            foreach (byte b in type) c = crcTable[(c ^ b) & 0xFF] ^ (c >> 8);
+            foreach (byte b in data) c = crcTable[(c ^ b) & 0xFF] ^ (c >> 8);
+            return c ^ 0xFFFFFFFFu;
+        }
+
+        private static void WriteBE(Stream s, uint v)
+        {
+            s.WriteByte((byte)(v >> 24)); s.WriteByte((byte)(v >> 16)); s.WriteByte((byte)(v >> 8)); s.WriteByte((byte)v);
+        }
+
+        private static void Chunk(Stream s, string type, byte[] data)
+        {
+            byte[] t = System.Text.Encoding.ASCII.GetBytes(type);
+            WriteBE(s, (uint)data.Length);
+            s.Write(t, 0, 4);
+            s.Write(data, 0, data.Length);
+            WriteBE(s, Crc(t, data));
+        }
+
+        private static byte B(float f) => (byte)Math.Round(Math.Max(0f, Math.Min(1f, f)) * 255f);
+
+        // Rows are written top first; Unity textures keep row 0 at the bottom.
+        public static byte[] Encode(int width, int height, Color[] pixels)
+        {
+            width = Math.Max(1, width);
+            height = Math.Max(1, height);
+            int stride = 1 + width * 4;
+            var raw = new byte[stride * height];
+            if (pixels != null && pixels.Length >= width * height)
+            {
+                for (int y = 0; y < height; y++)
+                {
+                    int row = (height - 1 - y) * stride;
+                    for (int x = 0; x < width; x++)
+                    {
+                        Color c = pixels[y * width + x];
+                        int o = row + 1 + x * 4;
+                        raw[o] = B(c.r); raw[o + 1] = B(c.g); raw[o + 2] = B(c.b); raw[o + 3] = B(c.a);
+                    }
+                }
+            }
+            else
+            {
+                for (int y = 0; y < height; y++)
+                    for (int x = 0; x < width; x++)
+                        raw[y * stride + 1 + x * 4 + 3] = 255;
+            }
+            byte[] compressed;
+            using (var ms = new MemoryStream())
+            {
+                ms.WriteByte(0x78);
+                ms.WriteByte(0x9C);
+                using (var ds = new DeflateStream(ms, CompressionLevel.Fastest, true)) ds.Write(raw, 0, raw.Length);
+                uint a = 1, b = 0;
+                foreach (byte v in raw)
+                {
+                    a = (a + v) % 65521;
+                    b = (b + a) % 65521;
+                }
+                WriteBE(ms, (b << 16) | a);
+                compressed = ms.ToArray();
+            }
+            using (var png = new MemoryStream())
+            {
+                png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+                var ihdr = new MemoryStream();
+                WriteBE(ihdr, (uint)width);
+                WriteBE(ihdr, (uint)height);
+                ihdr.Write(new byte[] { 8, 6, 0, 0, 0 }, 0, 5);
+                Chunk(png, "IHDR", ihdr.ToArray());
+                Chunk(png, "IDAT", compressed);
+                Chunk(png, "IEND", new byte[0]);
+                return png.ToArray();
+            }
+        }
+
+        public static byte[] EncodeTga(int width, int height, Color[] pixels)
+        {
+            var data = new byte[18 + width * height * 4];
+            data[2] = 2;
+            data[12] = (byte)width; data[13] = (byte)(width >> 8);
+            data[14] = (byte)height; data[15] = (byte)(height >> 8);
+            data[16] = 32; data[17] = 8;
+            for (int i = 0; i < width * height; i++)
+            {
+                Color c = pixels != null && i < pixels.Length ? pixels[i] : Color.black;
+                int o = 18 + i * 4;
+                data[o] = B(c.b); data[o + 1] = B(c.g); data[o + 2] = B(c.r); data[o + 3] = B(c.a);
+            }
+            return data;
+        }
+
+        public static bool ReadSize(byte[] d, out int w, out int h)
+        {
+            w = h = 0;
+            if (d.Length >= 24 && d[0] == 137 && d[1] == 80 && d[2] == 78 && d[3] == 71)
+            {
+                w = (d[16] << 24) | (d[17] << 16) | (d[18] << 8) | d[19];
+                h = (d[20] << 24) | (d[21] << 16) | (d[22] << 8) | d[23];
+                return w > 0 && h > 0;
+            }
+            if (d.Length >= 4 && d[0] == 0xFF && d[1] == 0xD8)
+            {
+                int i = 2;
+                while (i + 9 < d.Length)
+                {
+                    if (d[i] != 0xFF) { i++; continue; }
+                    byte m = d[i + 1];
+                    int len = (d[i + 2] << 8) | d[i + 3];
+                    if (m >= 0xC0 && m <= 0xCF && m != 0xC4 && m != 0xC8 && m != 0xCC)
+                    {
+                        h = (d[i + 5] << 8) | d[i + 6];
+                        w = (d[i + 7] << 8) | d[i + 8];
+                        return w > 0 && h > 0;
+                    }
+                    i += 2 + len;
+                }
+            }
+            return false;
+        }
+    }
+}
