@@ -109,9 +109,15 @@ namespace EvriNia.Modules
 
         private static Transform SetupModel(GameObject bodyPrefab, Transform modelTransform, BodyInfo bodyInfo)
         {
+            // modelBasePosition is given for a body centred on its capsule (-0.9: the feet); the model's feet are put
+            // at the bottom of this body's capsule, and the aim origin and camera pivot are heights above those feet.
+            CapsuleCollider capsule = bodyPrefab.GetComponent<CapsuleCollider>();
+            float feet = capsule ? capsule.center.y - capsule.height * 0.5f : -0.9f;
+            Vector3 toFeet = new Vector3(0f, feet, 0f);
+
             Transform modelBase = new GameObject("ModelBase").transform;
             modelBase.SetParent(bodyPrefab.transform, false);
-            modelBase.localPosition = bodyInfo.modelBasePosition;
+            modelBase.localPosition = bodyInfo.modelBasePosition + new Vector3(0f, feet + 0.9f, 0f);
             modelBase.localRotation = Quaternion.identity;
 
             modelTransform.SetParent(modelBase, false);
@@ -120,12 +126,12 @@ namespace EvriNia.Modules
 
             Transform cameraPivot = new GameObject("CameraPivot").transform;
             cameraPivot.SetParent(bodyPrefab.transform, false);
-            cameraPivot.localPosition = bodyInfo.cameraPivotPosition;
+            cameraPivot.localPosition = toFeet + bodyInfo.cameraPivotPosition;
             cameraPivot.localRotation = Quaternion.identity;
 
             Transform aimOrigin = new GameObject("AimOrigin").transform;
             aimOrigin.SetParent(bodyPrefab.transform, false);
-            aimOrigin.localPosition = bodyInfo.aimOriginPosition;
+            aimOrigin.localPosition = toFeet + bodyInfo.aimOriginPosition;
             aimOrigin.localRotation = Quaternion.identity;
             bodyPrefab.GetComponent<CharacterBody>().aimOriginTransform = aimOrigin;
 

@@ -35,6 +35,9 @@ namespace BepInEx.Logging
         // Lowest-priority level printed (levels are flags: Debug is the largest); Debug lines are hidden by default.
         public static LogLevel ConsoleLevels = LogLevel.Fatal | LogLevel.Error | LogLevel.Warning | LogLevel.Message | LogLevel.Info;
 
+        // When set, every line is also appended to this file (like BepInEx's LogOutput.log).
+        public static string LogFilePath;
+
         public string SourceName { get; }
 
         public ManualLogSource(string sourceName)
@@ -49,6 +52,8 @@ namespace BepInEx.Logging
             string text = data?.ToString() ?? "null";
             if (Echo && (ConsoleLevels & level) != 0)
                 lock (consoleLock) Console.Out.WriteLine(Format(SourceName, level, text));
+            if (LogFilePath != null)
+                lock (consoleLock) System.IO.File.AppendAllText(LogFilePath, Format(SourceName, level, text) + Environment.NewLine);
             LogEvent?.Invoke(SourceName, level, text);
         }
 

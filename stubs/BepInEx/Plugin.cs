@@ -237,11 +237,11 @@ namespace BepInEx.Bootstrap
                     ManagerObject = new GameObject("BepInEx_Manager");
                     UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
                 }
+                BepInEx.Logging.Logger.LogSource.LogInfo($"Loading [{info.Metadata.Name} {info.Metadata.Version}]");
                 var plugin = (BaseUnityPlugin)ManagerObject.AddComponent(type);
                 info.Instance = plugin;
                 Plugins.Add(plugin);
                 created.Add(plugin);
-                BepInEx.Logging.Logger.LogSource.LogInfo($"Loading [{info.Metadata.Name} {info.Metadata.Version}]");
             }
             return created;
         }

@@ -83,7 +83,6 @@ namespace MonoMod.RuntimeDetour
             {
                 var inner = next;
                 var detour = hook.Target;
-                var ps = detour.Method.GetParameters();
                 var invokeParams = detour.GetType().GetMethod("Invoke").GetParameters();
                 var origType = invokeParams.Length > 0 ? invokeParams[0].ParameterType : null;
                 if (origType == null || !typeof(Delegate).IsAssignableFrom(origType))

@@ -1,5 +1,4 @@
-// Stand-in for the host game's monster/ally AI (BaseAI choosing an enemy and an AISkillDriver and writing the body's
-// inputs) and MasterSummon (spawning a master with its body for a summoner).
+// Stand-in for the host game's monster/ally AI (BaseAI choosing an enemy and an AISkillDriver and writing the body's inputs) and MasterSummon (spawning a master with its body for a summoner).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -150,6 +149,8 @@ namespace RoR2.CharacterAI
 
         void Awake()
         {
+            _currentEnemy = _leader = _customTarget = _buddy = null;
+            body = null;
             master = GetComponent<CharacterMaster>();
             skillDrivers = GetComponents<AISkillDriver>();
             stateMachine = GetComponent<EntityStateMachine>();

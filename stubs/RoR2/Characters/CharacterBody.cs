@@ -1,5 +1,4 @@
-// Stand-in for the host game's CharacterBody: base and level stats, RecalculateStats, buffs and timed buffs,
-// links to its master and components, and the global body events.
+// Stand-in for the host game's CharacterBody: base and level stats, RecalculateStats, buffs and timed buffs, links to its master and components, and the global body events.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -41,6 +40,8 @@ namespace RoR2
             public BuffIndex buffIndex;
             public float timer;
             public float totalDuration;
+            internal BuffDef def;
+            internal bool Is(BuffDef buffDef) => buffDef && (def ? def == buffDef : buffIndex == buffDef.buffIndex);
         }
 
         public class ItemBehavior : MonoBehaviour
@@ -259,6 +260,9 @@ namespace RoR2
         // ---- lifecycle ----
         void Awake()
         {
+            started = false;
+            healthInitialized = false;
+            timedBuffs = new List<TimedBuff>();
             CacheComponents();
             try { onBodyAwakeGlobal?.Invoke(this); } catch (Exception e) { EngineLoop.LogException(e); }
         }
@@ -354,7 +358,7 @@ namespace RoR2
                 if (t.timer <= 0f)
                 {
                     timedBuffs.RemoveAt(i);
-                    RemoveBuff(t.buffIndex);
+                    RemoveBuff(t.def ? t.def : Def(t.buffIndex));
                 }
             }
         }
@@ -375,7 +379,8 @@ namespace RoR2
             int feathers = ItemCount(inv, "Feather");
             int hoofs = ItemCount(inv, "Hoof");
             int alienHeads = ItemCount(inv, "AlienHead");
-            int magazines = ItemCount(inv, "SecondarySkillMagazine") + ItemCount(inv, "EquipmentMagazineVoid");
+            int magazines = ItemCount(inv, "SecondarySkillMagazine");
+            int specialMagazines = ItemCount(inv, "EquipmentMagazineVoid");
             int syringes = ItemCount(inv, "Syringe");
             int glasses = ItemCount(inv, "CritGlasses");
 
@@ -423,8 +428,9 @@ namespace RoR2
                 foreach (var skill in skillLocator.allSkills)
                 {
                     if (!skill) continue;
-                    skill.cooldownScale = scale;
-                    skill.bonusStockFromBody = skill == skillLocator.secondary ? magazines : 0;
+                    bool special = skill == skillLocator.special;
+                    skill.cooldownScale = scale * (special && specialMagazines > 0 ? 0.67f : 1f);
+                    skill.bonusStockFromBody = skill == skillLocator.secondary ? magazines : special ? specialMagazines : 0;
                     skill.RecalculateValues();
                 }
             }
@@ -508,37 +514,34 @@ namespace RoR2
         }
 
         public void RemoveBuff(BuffIndex buffType) => RemoveBuff(Def(buffType));
-        public void RemoveOldestTimedBuff(BuffDef buffDef) => RemoveOldestTimedBuff(buffDef ? buffDef.buffIndex : BuffIndex.None);
+        public void RemoveOldestTimedBuff(BuffIndex buffIndex) => RemoveOldestTimedBuff(Def(buffIndex));
 
-        public void RemoveOldestTimedBuff(BuffIndex buffIndex)
+        public void RemoveOldestTimedBuff(BuffDef buffDef)
         {
             int best = -1;
             for (int i = 0; i < timedBuffs.Count; i++)
-                if (timedBuffs[i].buffIndex == buffIndex && (best < 0 || timedBuffs[i].timer < timedBuffs[best].timer)) best = i;
+                if (timedBuffs[i].Is(buffDef) && (best < 0 || timedBuffs[i].timer < timedBuffs[best].timer)) best = i;
             if (best < 0) return;
             timedBuffs.RemoveAt(best);
-            RemoveBuff(buffIndex);
+            RemoveBuff(buffDef);
         }
 
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
             if (buffDef == null) return;
-            var idx = buffDef.buffIndex;
             if (!buffDef.canStack)
             {
                 foreach (var t in timedBuffs)
                 {
-                    if (t.buffIndex != idx || !SameBuff(t.buffIndex, buffDef)) continue;
+                    if (!t.Is(buffDef)) continue;
                     if (t.timer < duration) { t.timer = duration; t.totalDuration = duration; }
                     if (!HasBuff(buffDef)) AddBuff(buffDef);
                     return;
                 }
             }
-            timedBuffs.Add(new TimedBuff { buffIndex = idx, timer = duration, totalDuration = duration });
+            timedBuffs.Add(new TimedBuff { buffIndex = buffDef.buffIndex, def = buffDef, timer = duration, totalDuration = duration });
             AddBuff(buffDef);
         }
-
-        static bool SameBuff(BuffIndex index, BuffDef def) => index != BuffIndex.None || def.buffIndex == BuffIndex.None;
 
         public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks)
         {
@@ -550,7 +553,7 @@ namespace RoR2
             }
             TimedBuff oldest = null;
             foreach (var t in timedBuffs)
-                if (t.buffIndex == buffDef.buffIndex && (oldest == null || t.timer < oldest.timer)) oldest = t;
+                if (t.Is(buffDef) && (oldest == null || t.timer < oldest.timer)) oldest = t;
             if (oldest != null) { oldest.timer = duration; oldest.totalDuration = duration; }
         }
 
@@ -562,7 +565,7 @@ namespace RoR2
             if (buffDef == null) return;
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
             {
-                if (i >= timedBuffs.Count || timedBuffs[i].buffIndex != buffDef.buffIndex) continue;
+                if (i >= timedBuffs.Count || !timedBuffs[i].Is(buffDef)) continue;
                 timedBuffs.RemoveAt(i);
                 RemoveBuff(buffDef);
             }
@@ -572,7 +575,7 @@ namespace RoR2
 
         public void ExtendTimedBuffIfPresent(BuffDef buffDef, float extension)
         {
-            foreach (var t in timedBuffs) if (buffDef && t.buffIndex == buffDef.buffIndex) t.timer += extension;
+            foreach (var t in timedBuffs) if (t.Is(buffDef)) t.timer += extension;
         }
 
         // ---- combat and misc ----

@@ -1,5 +1,4 @@
-// Stand-in for the host game's CharacterMaster (the controller that spawns, links and respawns its body),
-// MinionOwnership and PlayerCharacterMasterController.
+// Stand-in for the host game's CharacterMaster (the controller that spawns, links and respawns its body), MinionOwnership and PlayerCharacterMasterController.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -68,6 +67,8 @@ namespace RoR2
 
         void Awake()
         {
+            bodyInstanceObjectRef = null;
+            trueKilled = false;
             if (!GetComponent<Inventory>()) cachedInventory = gameObject.AddComponent<Inventory>();
         }
 

@@ -1,5 +1,4 @@
-// Stand-in for the host game's HealthComponent (health, shield, barrier, damage with armour and crits, death, healing,
-// regen) and its GlobalEventManager (the static damage and death events).
+// Stand-in for the host game's HealthComponent (health, shield, barrier, damage with armour and crits, death, healing, regen) and its GlobalEventManager (the static damage and death events).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -57,7 +56,11 @@ namespace RoR2
         public bool isHealthDangerous => false;
         public bool isHealthWarning => false;
 
-        void Awake() => cachedBody = GetComponent<CharacterBody>();
+        void Awake()
+        {
+            cachedBody = GetComponent<CharacterBody>();
+            deathHandled = false;
+        }
         void OnEnable() { if (!instancesList.Contains(this)) instancesList.Add(this); }
         void OnDisable() => instancesList.Remove(this);
 
@@ -84,7 +87,7 @@ namespace RoR2
         {
             if (damageInfo == null || !alive || godMode) return;
             var b = body;
-            if (b && (b.HasBuffNamed("HiddenInvincibility") || b.HasBuffNamed("Immune") || b.HasBuffNamed("IntangibleBuff")))
+            if (b && (b.HasBuffNamed("HiddenInvincibility") || b.HasBuffNamed("Immune") || b.HasBuffNamed("Intangible")))
                 damageInfo.rejected = true;
             if (damageInfo.rejected) return;
 

@@ -1,5 +1,4 @@
-// Stand-in for the host game's InputBankTest: the body's buttons, move vector and aim, written by the player
-// controller or the AI and read by states and skills.
+// Stand-in for the host game's InputBankTest: the body's buttons, move vector and aim, written by the player controller or the AI and read by states and skills.
 using System;
 using RoR2;
 using UnityEngine;

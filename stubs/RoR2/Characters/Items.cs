@@ -42,6 +42,7 @@ namespace RoR2
         [Obsolete] public ItemTier deprecatedTier = ItemTier.NoTier;
         public UnlockableDef unlockableDef;
         public GameObject pickupModelPrefab;
+        public UnityEngine.AddressableAssets.AssetReferenceGameObject pickupModelReference;
         public Sprite pickupIconSprite;
         public bool isConsumed;
         public bool hidden;
@@ -66,6 +67,7 @@ namespace RoR2
         public EquipmentIndex _equipmentIndex = EquipmentIndex.None;
         public EquipmentIndex equipmentIndex { get => _equipmentIndex; set => _equipmentIndex = value; }
         public GameObject pickupModelPrefab;
+        public UnityEngine.AddressableAssets.AssetReferenceGameObject pickupModelReference;
         public float cooldown = 30f;
         public string nameToken = "";
         public string pickupToken = "";

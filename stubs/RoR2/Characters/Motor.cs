@@ -1,6 +1,4 @@
-// Stand-in for the character movement of the host game: KinematicCharacterController's motor (moves by velocity,
-// grounds on the flat ground plane), RoR2's CharacterMotor (walk toward moveDirection, gravity, jumps, forces),
-// CharacterDirection (turns the model) and RigidbodyMotor (flying bodies moved through their rigidbody).
+// Stand-in for the character movement of the host game: KinematicCharacterController's motor (moves by velocity, grounds on the flat ground plane), RoR2's CharacterMotor (walk toward moveDirection, gravity, jumps, forces), CharacterDirection (turns the model) and RigidbodyMotor (flying bodies moved through their rigidbody).
 using System;
 using RoR2;
 using UnityEngine;

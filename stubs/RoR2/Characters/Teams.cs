@@ -57,7 +57,12 @@ namespace RoR2
             }
         }
 
-        void Awake() => body = GetComponent<CharacterBody>();
+        void Awake()
+        {
+            body = GetComponent<CharacterBody>();
+            registered = false;
+            registeredTeam = TeamIndex.None;
+        }
 
         void OnEnable()
         {

@@ -42,8 +42,8 @@ namespace RoR2
 
         public static class CommonMasks
         {
-            public static readonly LayerMask bullet = (LayerMask)((1 << 11) | (1 << 12));
-            public static readonly LayerMask laser = (LayerMask)(1 << 11);
+            public static readonly LayerMask bullet = (LayerMask)(world.mask.value | entityPrecise.mask.value);
+            public static readonly LayerMask laser = world.mask;
             public static readonly LayerMask characterBodiesOrDefault = (LayerMask)((1 << 0) | (1 << 9) | (1 << 10));
             public static readonly LayerMask interactable = (LayerMask)(1 << 0);
         }
@@ -282,7 +282,6 @@ namespace RoR2
 
         void FireSingle(Vector3 start, Vector3 dir, TeamIndex team, Vector3 muzzlePos)
         {
-            var mask = (LayerMask)(hitMask.value | stopperMask.value | LayerIndex.entityPrecise.mask.value | LayerIndex.world.mask.value);
             RaycastHit[] hits = radius > 0f
                 ? Physics.SphereCastAll(start, radius, dir, maxDistance, ~0, QueryTriggerInteraction.Collide)
                 : Physics.RaycastAll(start, dir, maxDistance, ~0, QueryTriggerInteraction.Collide);
@@ -302,6 +301,9 @@ namespace RoR2
                 else if (col && col.isTrigger) continue;
                 else if (col && col.attachedRigidbody && col.attachedRigidbody.gameObject == owner) continue;
                 else if (col && owner && col.transform.IsChildOf(owner.transform)) continue;
+                else if (col && col.GetComponentInParent<CharacterBody>()) continue;
+                else if (col && col.gameObject.layer != 0 && !AttackUtil.InMask(col.gameObject, (LayerMask)(hitMask.value | stopperMask.value))) continue;
+                else if (!col && ((hitMask.value | stopperMask.value) & Physics.groundMask) == 0) continue;
                 var point = h.point == Vector3.zero && h.distance == 0f ? start : h.point;
                 var bh = new BulletHit
                 {

@@ -80,7 +80,9 @@ namespace EntityStates
             ProcessJump();
         }
 
-        public virtual void ProcessJump()
+        public virtual void ProcessJump() => On.EntityStates.GenericCharacterMain.Invoke_ProcessJump(s => s.ProcessJumpCore(), this);
+
+        void ProcessJumpCore()
         {
             if (!jumpInputReceived || !characterBody || !characterMotor) return;
             jumpInputReceived = false;

@@ -164,6 +164,41 @@ namespace RoR2
         }
     }
 
+    public class ScaleParticleSystemDuration : MonoBehaviour
+    {
+        public float initialDuration = 1f;
+        public float newDuration = 1f;
+        public ParticleSystem[] particleSystems = Array.Empty<ParticleSystem>();
+
+        void Awake() => UpdateDuration();
+
+        public void UpdateDuration()
+        {
+            float scale = initialDuration > 0f ? newDuration / initialDuration : 1f;
+            foreach (var ps in particleSystems)
+            {
+                if (!ps) continue;
+                var main = ps.main;
+                main.simulationSpeed = 1f / Mathf.Max(scale, 0.0001f);
+            }
+        }
+    }
+
+    public class ApplyTorqueOnStart : MonoBehaviour
+    {
+        public Vector3 localTorque;
+        public bool randomize;
+
+        void Start()
+        {
+            var body = GetComponent<Rigidbody>();
+            if (!body) return;
+            var torque = localTorque;
+            if (randomize) torque = new Vector3(UnityEngine.Random.Range(-torque.x, torque.x), UnityEngine.Random.Range(-torque.y, torque.y), UnityEngine.Random.Range(-torque.z, torque.z));
+            body.AddRelativeTorque(torque);
+        }
+    }
+
     public class DetachParticleOnDestroyAndEndEmission : MonoBehaviour
     {
         public ParticleSystem particleSystem;

@@ -75,6 +75,7 @@ namespace RoR2
 
         void Start()
         {
+            cached = false;
             EnsureCache();
             if (nextState == null && (state == null || state is Uninitialized))
             {
@@ -115,6 +116,9 @@ namespace RoR2
 
         public bool IsInInitialState() => state is Uninitialized || (state != null && state.GetType() == initialStateType.stateType);
 
+        // Stand-in extra: raised for every state a machine enters (before its OnEnter), for the start's account and tests.
+        public static event Action<EntityStateMachine, EntityState> onStateEnteredGlobal;
+
         public void SetState(EntityState newState)
         {
             if (newState == null) return;
@@ -129,6 +133,8 @@ namespace RoR2
                 catch (Exception e) { EngineLoop.LogException(e); }
             }
             state = newState;
+            try { onStateEnteredGlobal?.Invoke(this, newState); }
+            catch (Exception e) { EngineLoop.LogException(e); }
             try { state.OnEnter(); }
             catch (Exception e) { EngineLoop.LogException(e); }
         }

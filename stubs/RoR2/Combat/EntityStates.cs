@@ -317,7 +317,8 @@ namespace EntityStates
     public class StunState : BaseState
     {
         public float stunDuration = 0.35f;
-        public static GameObject stunVfxPrefab;
+        static GameObject _stunVfxPrefab;
+        public static GameObject stunVfxPrefab { get => _stunVfxPrefab ? _stunVfxPrefab : _stunVfxPrefab = HostStateAssets.Effect("StunVfx"); set => _stunVfxPrefab = value; }
 
         public override void OnEnter()
         {

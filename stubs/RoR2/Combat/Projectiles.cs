@@ -69,7 +69,7 @@ namespace RoR2.Projectile
             }
         }
 
-        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force, bool crit, DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f, DamageTypeCombo? damageType = null)
+        public void FireProjectile(GameObject prefab, Vector3 position, Quaternion rotation, GameObject owner, float damage, float force = 0f, bool crit = false, DamageColorIndex damageColorIndex = DamageColorIndex.Default, GameObject target = null, float speedOverride = -1f, DamageTypeCombo? damageType = null)
         {
             FireProjectile(new FireProjectileInfo
             {
@@ -217,7 +217,6 @@ namespace RoR2.Projectile
             foreach (var c in Physics.OverlapSphere(pos, radius, ~0, QueryTriggerInteraction.Collide))
                 candidates.Add((c, c.ClosestPoint(pos), (pos - c.ClosestPoint(pos)).normalized));
             lastPosition = pos;
-            if (Physics.groundEnabled && pos.y - radius <= Physics.groundHeight) candidates.Add((null, new Vector3(pos.x, Physics.groundHeight, pos.z), Vector3.up));
             foreach (var (col, point, normal) in candidates)
             {
                 if (!this) return;

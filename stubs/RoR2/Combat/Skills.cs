@@ -201,6 +201,7 @@ namespace RoR2
         public string skillName = "";
         public SkillFamily _skillFamily;
         public bool hideInCharacterSelect;
+        public string loadoutTitleToken = "";
         [NonSerialized] public SkillDef baseSkill;
         [NonSerialized] public SkillDef skillDef;
         [NonSerialized] public SkillDef.BaseSkillInstanceData skillInstanceData;

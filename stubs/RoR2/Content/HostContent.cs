@@ -1,5 +1,4 @@
-// Stand-in for the host game's own assets: plain templates built by kind (body, master, projectile, effect, ...) and
-// looked up by name through LegacyResourcesAPI, Addressables and Resources; plus the host's content pack.
+// Stand-in for the host game's own assets: plain templates by kind, found by name (LegacyResourcesAPI, Addressables, Resources).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,6 +20,8 @@ namespace RoR2
         public static UnityEngine.Object Load(string path, Type type) => HostContent.Resolve(path, type) as UnityEngine.Object;
         public static T[] LoadAll<T>(string path) where T : UnityEngine.Object => new T[0];
 
+        public static UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<T> LoadAsync<T>(string path) where T : UnityEngine.Object =>
+            UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path);
         public static void LoadAsync<T>(string path, Action<T> onComplete) where T : UnityEngine.Object => onComplete?.Invoke(Load<T>(path));
     }
 
@@ -96,7 +97,7 @@ namespace RoR2
                 return Get<GameObject>(path, KindOf(path, name));
             if (typeof(Component).IsAssignableFrom(type))
                 return Get<GameObject>(path, KindOf(path, name))?.GetComponent(type);
-            if (type == typeof(BuffDef)) return Buff(name);
+            if (type == typeof(BuffDef)) return Buff(name.StartsWith("bd") && name.Length > 2 && char.IsUpper(name[2]) ? name.Substring(2) : name);
             if (type == typeof(ItemDef)) return Item(name);
             if (type == typeof(EquipmentDef)) return Equipment(name);
             if (type == typeof(SceneDef)) return EnsureScene(name);

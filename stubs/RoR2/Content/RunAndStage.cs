@@ -351,7 +351,7 @@ namespace RoR2
         // The stand-in's start of a run on a stage: one host that is both server and client.
         public static Run Begin(string sceneName, DifficultyIndex difficulty, ulong seed = 1UL)
         {
-            if (instance) Destroy(instance.gameObject);
+            if (instance) DestroyImmediate(instance.gameObject);
             NetworkServer.active = true;
             NetworkClient.active = true;
             var go = new GameObject("Run");
@@ -434,8 +434,28 @@ namespace RoR2
             var stage = stageObject.AddComponent<Stage>();
             stage.sceneDef = scene;
             Stage.instance = stage;
-            if (!SceneInfo.instance) new GameObject("SceneInfo").AddComponent<SceneInfo>();
-            SceneInfo.instance.sceneDef = scene;
+            // the scene's own objects: scene info with ground/air nodes, the director and the teleporter
+            var info = new GameObject("SceneInfo");
+            info.transform.SetParent(stageObject.transform, false);
+            var sceneInfo = info.AddComponent<SceneInfo>();
+            sceneInfo.sceneDef = scene;
+            sceneInfo.groundNodes = ScriptableObject.CreateInstance<RoR2.Navigation.NodeGraph>();
+            sceneInfo.airNodes = ScriptableObject.CreateInstance<RoR2.Navigation.NodeGraph>();
+            var ground = new List<Vector3>();
+            for (int x = -4; x <= 4; x++)
+                for (int z = -4; z <= 4; z++) ground.Add(new Vector3(x * 10f, 0f, z * 10f));
+            sceneInfo.groundNodes.SetNodes(ground);
+            sceneInfo.airNodes.SetNodes(ground.Select(p => p + Vector3.up * 12f));
+            var director = new GameObject("Director");
+            director.transform.SetParent(stageObject.transform, false);
+            director.AddComponent<DirectorCore>();
+            if (scene && scene.sceneType == SceneType.Stage)
+            {
+                var teleporter = new GameObject("Teleporter1");
+                teleporter.transform.SetParent(stageObject.transform, false);
+                teleporter.transform.position = new Vector3(0f, 0f, 60f);
+                teleporter.AddComponent<TeleporterInteraction>();
+            }
             Stage.RaiseStart(stage);
         }
 
@@ -447,7 +467,11 @@ namespace RoR2
             Stage.RaiseEnd(Stage.instance);
             // the scene is unloaded: its bodies and stage objects go, the masters stay and respawn their bodies
             var masters = userMasters.Values.Where(m => m).ToList();
-            foreach (var body in UnityEngine.Object.FindObjectsOfType<CharacterBody>()) Destroy(body.gameObject);
+            var prefabs = new HashSet<GameObject>(BodyCatalog.allBodyPrefabs.Concat(MasterCatalog.masterPrefabs));
+            foreach (var body in FindObjectsOfType<CharacterBody>())
+                if (!prefabs.Contains(body.gameObject) && body.transform.root.gameObject.activeSelf) Destroy(body.gameObject);
+            foreach (var m in FindObjectsOfType<CharacterMaster>())
+                if (!masters.Contains(m) && !prefabs.Contains(m.gameObject) && m.transform.root.gameObject.activeSelf) Destroy(m.gameObject);
             if (Stage.instance) Destroy(Stage.instance.gameObject);
             EnterStage(nextScene);
             foreach (var m in masters) m.loadout?.ApplyTo(m.SpawnBody(playerSpawnPosition, Quaternion.identity));
@@ -474,6 +498,16 @@ namespace RoR2
             if (instance != this) return;
             onRunDestroyGlobal?.Invoke(this);
             instance = null;
+            // leaving the run unloads its scene: the stage objects, the players' bodies and masters
+            Stage.RaiseEnd(Stage.instance);
+            if (Stage.instance) Destroy(Stage.instance.gameObject);
+            Stage.instance = null;
+            foreach (var m in userMasters.Values)
+                if (m)
+                {
+                    m.DestroyBody();
+                    Destroy(m.gameObject);
+                }
             NetworkServer.active = false;
             NetworkClient.active = false;
         }

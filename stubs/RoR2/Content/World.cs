@@ -389,6 +389,7 @@ namespace RoR2
         protected void Awake()
         {
             instance = this;
+            if (!GetComponent<CombatSquad>()) gameObject.AddComponent<CombatSquad>();
             bossGroup = GetComponent<BossGroup>() ?? gameObject.AddComponent<BossGroup>();
             bossDirector = GetComponent<CombatDirector>() ?? gameObject.AddComponent<CombatDirector>();
             bossDirector.combatSquad = bossGroup.combatSquad;

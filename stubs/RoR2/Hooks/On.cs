@@ -224,3 +224,17 @@ namespace On.RoR2
         }
     }
 }
+
+namespace On.EntityStates
+{
+    public static class GenericCharacterMain
+    {
+        public delegate void orig_ProcessJump(global::EntityStates.GenericCharacterMain self);
+        public delegate void hook_ProcessJump(orig_ProcessJump orig, global::EntityStates.GenericCharacterMain self);
+        public static event hook_ProcessJump ProcessJump;
+        public static void Invoke_ProcessJump(orig_ProcessJump original, global::EntityStates.GenericCharacterMain self)
+        {
+            HookChain.Chain<hook_ProcessJump, orig_ProcessJump>(ProcessJump, original, (hook, next) => (a0) => hook(next, a0))(self);
+        }
+    }
+}

@@ -264,24 +264,40 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(n)) return null;
             if (typeCache.TryGetValue(n, out var t)) return t;
             t = typeof(Object).Assembly.GetType("UnityEngine." + n) ?? typeof(Object).Assembly.GetType(n);
-            if (t == null)
+            var seen = new HashSet<string>();
+            var queue = new Queue<Assembly>(AppDomain.CurrentDomain.GetAssemblies());
+            while (t == null && queue.Count > 0)
             {
-                foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+                var asm = queue.Dequeue();
+                if (!seen.Add(asm.FullName)) continue;
+                Type[] types;
+                try
                 {
-                    Type[] types;
+                    types = asm.GetTypes();
+                }
+                catch (ReflectionTypeLoadException ex)
+                {
+                    types = ex.Types.Where(x => x != null).ToArray();
+                }
+                catch
+                {
+                    continue;
+                }
+                t = types.FirstOrDefault(x => x.FullName == n) ?? types.FirstOrDefault(x => x.Name == n && typeof(Object).IsAssignableFrom(x));
+                if (t != null || asm.IsDynamic || asm.GetName().Name.StartsWith("System") || asm.GetName().Name.StartsWith("Microsoft")) continue;
+                foreach (var r in asm.GetReferencedAssemblies())
+                {
+                    if (seen.Contains(r.FullName) || r.Name.StartsWith("System") || r.Name.StartsWith("Microsoft") || r.Name == "netstandard" || r.Name == "mscorlib") continue;
                     try
                     {
-                        types = asm.GetTypes();
+                        queue.Enqueue(Assembly.Load(r));
                     }
-                    catch (ReflectionTypeLoadException ex)
+                    catch
                     {
-                        types = ex.Types.Where(x => x != null).ToArray();
                     }
-                    t = types.FirstOrDefault(x => x.FullName == n) ?? types.FirstOrDefault(x => x.Name == n && typeof(Object).IsAssignableFrom(x));
-                    if (t != null) break;
                 }
             }
-            typeCache[n] = t;
+            if (t != null) typeCache[n] = t;
             return t;
         }
     }

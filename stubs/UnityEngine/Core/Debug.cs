@@ -28,18 +28,25 @@ namespace UnityEngine
     public static class Debug
     {
         public static bool isDebugBuild => true;
+        [ThreadStatic] static bool raising;
 
         static void Emit(LogType type, object message, Exception e = null)
         {
             string text = message?.ToString() ?? "Null";
             var w = type == LogType.Log || type == LogType.Warning ? Console.Out : Console.Error;
             w.WriteLine(text);
+            if (raising) return;
+            raising = true;
             try
             {
                 Application.RaiseLog(text, e?.StackTrace ?? "", type);
             }
             catch
             {
+            }
+            finally
+            {
+                raising = false;
             }
         }
 

@@ -1,4 +1,9 @@
 // Stand-in for Unity's player loop: one fixed step = one frame (FixedUpdate, physics, Update, coroutines, LateUpdate, Destroy).
+// Step(): time += fixedDeltaTime * timeScale; pending Starts; FixedUpdate messages, onFixedUpdate, Physics.Simulate and
+// WaitForFixedUpdate coroutines for each fixed step due (one per frame at timeScale 1, none when paused); pending Starts;
+// onUpdate, Update messages, Invokes, coroutines; LateUpdate, onLateUpdate, OnGUI (sendOnGUI); WaitForEndOfFrame
+// coroutines; input edges; deferred Destroy. Run(seconds), RunFrames(n), RunUntil(cond, maxSeconds), Reset() (destroys
+// every scene object, keeps prefab assets, zeroes Time/Input), MakePrefab(go) (outside the scene), LogException(e).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -208,9 +213,11 @@ namespace UnityEngine
             while (!condition() && Time.unscaledTimeValue < end) Step();
         }
 
-        public static void Reset()
+        public static void Reset() => Reset(false);
+
+        public static void Reset(bool keepDontDestroyOnLoad)
         {
-            foreach (var go in Object.allObjects.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parent == null && !g.isPrefabAsset).ToArray())
+            foreach (var go in Object.allObjects.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parent == null && !g.isPrefabAsset && !(keepDontDestroyOnLoad && g.dontDestroyOnLoad)).ToArray())
             {
                 try
                 {
@@ -222,10 +229,11 @@ namespace UnityEngine
                 }
             }
             behaviours.RemoveAll(b => b.destroyed);
-            coroutines.Clear();
-            invokes.Clear();
+            coroutines.RemoveAll(c => Object.IsNull(c.owner));
+            invokes.RemoveAll(i => Object.IsNull(i.owner));
             pendingDestroy.Clear();
-            SceneManagement.SceneManager.roots.Clear();
+            SceneManagement.SceneManager.roots.RemoveAll(g => Object.IsNull(g));
+            Object.Compact();
             Input.ResetAll();
             Time.ResetAll();
             Physics.ResetAll();

@@ -137,6 +137,11 @@ namespace UnityEngine
                 ReplaceTransform(rt);
                 return rt;
             }
+            if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null)
+            {
+                Debug.LogWarning("Can't add component '" + componentType.Name + "' to " + name + " because such a component is already added to the game object!");
+                return null;
+            }
             foreach (var req in componentType.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>())
             {
                 foreach (var rtType in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })

@@ -279,6 +279,11 @@ namespace UnityEngine
                     rt.SetParentNoActivation(parent);
                 }
             }
+            else if (src.transform.parent != null)
+            {
+                rt.position = src.transform.position;
+                rt.rotation = src.transform.rotation;
+            }
             foreach (var g in root.SelfAndDescendants(true)) g.suppressActivation = false;
             root.RecomputeActive();
             if (root.Live) GameObject.ActivateTree(root, true);
@@ -390,8 +395,23 @@ namespace UnityEngine
                 foreach (var f in c.GetFields(Flags))
                 {
                     var ft = f.FieldType;
-                    if (f.IsLiteral || !(ft.IsArray || ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>))) continue;
-                    f.SetValue(copy, Remap(f.GetValue(copy), empty, ft));
+                    if (f.IsLiteral) continue;
+                    object v = f.GetValue(copy);
+                    if (v == null) continue;
+                    var vt = v.GetType();
+                    if (vt.IsArray || vt.IsGenericType && vt.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(copy, Remap(v, empty, ft));
+                    else if (IsFreshCollection(vt))
+                    {
+                        try
+                        {
+                            var g = vt.GetGenericTypeDefinition();
+                            object c2 = g == typeof(Dictionary<,>) ? Activator.CreateInstance(vt, v, vt.GetProperty("Comparer").GetValue(v)) : g == typeof(HashSet<>) ? Activator.CreateInstance(vt, v, vt.GetProperty("Comparer").GetValue(v)) : Activator.CreateInstance(vt, v);
+                            f.SetValue(copy, c2);
+                        }
+                        catch
+                        {
+                        }
+                    }
                 }
             }
         }

@@ -370,7 +370,7 @@ namespace UnityEngine
                 if (IsNull(instance))
                 {
                     var go = new GameObject("Ground");
-                    go.layer = 11;
+                    go.layer = Physics.groundLayer;
                     go.MakePrefabAsset();
                     instance = go.AddComponent<GroundPlaneCollider>();
                     all.Remove(instance);
@@ -547,6 +547,19 @@ namespace UnityEngine
         // (Default and the host's "World" layer 11).
         public static bool groundEnabled { get; set; } = true;
         public static int groundMask { get; set; } = (1 << 0) | (1 << 11);
+        static int groundLayerValue = 11;
+
+        // The layer of the ground's collider; setting it also makes the ground answer to that layer (and Default).
+        public static int groundLayer
+        {
+            get => groundLayerValue;
+            set
+            {
+                groundLayerValue = value;
+                groundMask = (1 << 0) | (1 << value);
+                GroundPlaneCollider.Instance.gameObject.layer = value;
+            }
+        }
         public static float groundHeight { get; set; } = 0f;
 
         internal static void ResetAll()

@@ -93,6 +93,7 @@ namespace UnityEngine
         public string[] layerNames = { "Base Layer" };
         public Dictionary<string, string[]> statesByLayer = new Dictionary<string, string[]>();
         public List<AnimatorControllerParameter> parameterList = new List<AnimatorControllerParameter>();
+        public HashSet<string> loopingStates = new HashSet<string>();
 
         public virtual AnimationClip[] animationClips { get => (AnimationClip[])clips.Clone(); set => clips = value ?? new AnimationClip[0]; }
     }
@@ -116,6 +117,7 @@ namespace UnityEngine
                     layerNames = value.layerNames;
                     statesByLayer = value.statesByLayer;
                     parameterList = value.parameterList;
+                    loopingStates = value.loopingStates;
                 }
             }
         }
@@ -393,7 +395,7 @@ namespace UnityEngine
             all.RemoveAll(a => IsNull(a));
             foreach (var a in all.ToArray())
             {
-                if (a.isActiveAndEnabled && a.controller != null) a.Advance(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+                if (a.isActiveAndEnabled && a.gameObject.Live && a.controller != null) a.Advance(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
             }
         }
 
@@ -461,8 +463,26 @@ namespace UnityEngine
         private LayerState Layer(int i)
         {
             if (i < 0) i = 0;
-            if (!layers.TryGetValue(i, out var l)) layers[i] = l = new LayerState { weight = i == 0 ? 1f : 0f };
+            if (!layers.TryGetValue(i, out var l))
+            {
+                layers[i] = l = new LayerState { weight = i == 0 ? 1f : 0f };
+                if (i > 0) l.state = Remember(i, EmptyState);
+            }
             return l;
+        }
+
+        // Host convention: extra layers rest in an empty state and one-shot states fall back to it when they end.
+        internal const string EmptyState = "BufferEmpty";
+        private readonly Dictionary<int, string> shortNames = new Dictionary<int, string>();
+
+        private float StateLength(int full)
+        {
+            if (controller != null && shortNames.TryGetValue(full, out var n))
+            {
+                foreach (var c in controller.animationClips)
+                    if (c != null && c.name == n) return Math.Max(1e-3f, c.length);
+            }
+            return 1f;
         }
 
         public void Rebind()
@@ -480,8 +500,9 @@ namespace UnityEngine
             for (int i = 0; i < controller.layerNames.Length; i++)
             {
                 var l = Layer(i);
-                if (l.state == 0 && controller.statesByLayer.TryGetValue(controller.layerNames[i], out var states) && states.Length > 0)
-                    l.state = StringToHash(controller.layerNames[i] + "." + states[0]);
+                bool idle = l.state == 0 || (shortNames.TryGetValue(l.state, out var cur) && cur == EmptyState);
+                if (idle && controller.statesByLayer.TryGetValue(controller.layerNames[i], out var states) && states.Length > 0 && !states.Contains(EmptyState))
+                    l.state = Remember(i, states[0]);
             }
         }
 
@@ -493,9 +514,16 @@ namespace UnityEngine
         internal void Advance(float dt)
         {
             dt *= speed;
-            foreach (var l in layers.Values)
+            foreach (var kv in layers)
             {
+                var l = kv.Value;
                 l.time += dt;
+                if (kv.Key > 0 && !l.inTransition && l.state != 0 && shortNames.TryGetValue(l.state, out var sn) && sn != EmptyState
+                    && (controller == null || !controller.loopingStates.Contains(sn)) && l.time >= StateLength(l.state))
+                {
+                    l.state = Remember(kv.Key, EmptyState);
+                    l.time = 0f;
+                }
                 if (l.inTransition)
                 {
                     l.nextTime += dt;
@@ -547,6 +575,7 @@ namespace UnityEngine
             int full = FullHash(layer, stateName);
             string shortName = stateName.Contains(".") ? stateName.Substring(stateName.LastIndexOf('.') + 1) : stateName;
             names[full] = StringToHash(shortName);
+            shortNames[full] = shortName;
             return full;
         }
 
@@ -586,7 +615,7 @@ namespace UnityEngine
         {
             var l = Layer(layer);
             l.state = full;
-            l.time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
+            l.time = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime * StateLength(full);
             l.inTransition = false;
             l.next = 0;
         }
@@ -621,8 +650,8 @@ namespace UnityEngine
         {
             fullHash = full,
             shortHash = full == 0 ? 0 : ShortOf(layer, full),
-            normTime = time,
-            len = 1f,
+            normTime = time / StateLength(full),
+            len = StateLength(full),
             spd = 1f,
             spdMul = 1f
         };

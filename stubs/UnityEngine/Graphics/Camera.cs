@@ -29,7 +29,7 @@ namespace UnityEngine
             cameras.Add(this);
         }
 
-        private static bool Live(Camera c) => !IsNull(c) && c.enabled && c.gameObject != null && c.gameObject.activeInHierarchy;
+        private static bool Live(Camera c) => !IsNull(c) && c.enabled && c.gameObject != null && c.gameObject.Live;
 
         private static List<Camera> Cameras()
         {

@@ -12,7 +12,7 @@ namespace UnityEngine
         internal Vector3[] points = { Vector3.zero, new Vector3(0f, 0f, 1f) };
         internal AnimationCurve widthCurveValue = AnimationCurve.Constant(0f, 1f, 1f);
         internal Gradient gradientValue = new Gradient();
-        internal float widthMul = 0.1f;
+        internal float widthMul = 1f;
 
         public int positionCount
         {
@@ -153,7 +153,7 @@ namespace UnityEngine
 
         private void Tick()
         {
-            if (gameObject == null || !gameObject.activeInHierarchy || !enabled) return;
+            if (gameObject == null || !gameObject.Live || !enabled) return;
             float now = Time.time;
             while (trailTimes.Count > 0 && now - trailTimes[0] > time)
             {

@@ -623,7 +623,7 @@ namespace UnityEngine
             float dt = Time.deltaTime;
             foreach (var p in all.ToArray())
             {
-                if (IsNull(p) || p.gameObject == null || !p.gameObject.activeInHierarchy) continue;
+                if (IsNull(p) || p.gameObject == null || !p.gameObject.Live) continue;
                 p.EnsureFresh();
                 if (!p.playing || p.paused) continue;
                 p.Advance(dt * p.mainD.simulationSpeed);

@@ -562,7 +562,6 @@ namespace UnityEngine
         public Material(Shader shader)
         {
             shaderValue = shader;
-            name = shader != null ? shader.name : "";
         }
 
         public Material(Material source)

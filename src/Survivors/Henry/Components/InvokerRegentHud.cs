@@ -1,4 +1,4 @@
-using EvriNia.SkillStates.Henry;
+using EvriNia.Survivors.Henry.SkillStates;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
