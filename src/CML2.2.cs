@@ -171,8 +171,8 @@ namespace EvriNia
             // charge=1 starts the strike at full charge, so the expected damage uses ChidoriMax.
             weapon.SetNextState(new ChidoriStrike { charge=1 });
             yield return Record("BlackChidoriImpact",1.1f,b);
-            float loss=h-target.healthComponent.health;
-            Check("BlackChidoriDamage",Mathf.Abs(loss-b.damage*SasukeTuning.ChidoriMax.Value*2f)<1,"loss="+loss);
+            float chidoriLoss=h-target.healthComponent.health;
+            Check("BlackChidoriDamage",Mathf.Abs(chidoriLoss-b.damage*SasukeTuning.ChidoriMax.Value*2f)<1,"loss="+chidoriLoss);
             // While the transformation is active, the special's recharge stopwatch must stay near
             // zero.
             Check("RechargeHeld",loc.special.rechargeStopwatch<.05f,"recharge="+loc.special.rechargeStopwatch+" remaining="+c.Remaining);

@@ -42,6 +42,7 @@ burn.Add(h.point,((ProjectileExplosion)GetComponent<ProjectileImpactExplosion>()
 public sealed class CML2Burns:MonoBehaviour{public struct Field{public Vector3 p;public float radius,end,damage;public bool crit;}
 readonly List<Field> fields=new List<Field>();readonly Dictionary<HealthComponent,Field> hits=new Dictionary<HealthComponent,Field>();float nextTick;CharacterBody owner;
 public void Add(Vector3 p,float radius,float impact,bool crit)=>Add(p,radius,impact,crit,p+Vector3.up*.3f);
+public void Add(Vector3 p,float radius,float impact)=>Add(p,radius,impact,false);
 /// <summary>
 /// The tick is at least 0.1 s and the duration at least one tick. BurnFraction of the impact is
 /// spread over the tick count: defaults of 6 s and 0.5 s give 12 ticks, so an impact of 100 burns

@@ -46,6 +46,7 @@ namespace EvriNia
             // The survivor is built before ContentPacks is initialised, and the remaining modules
             // run after both.
             new HenrySurvivor().Initialize();
+            SasukeSurvivor.Init();
             Survivors.Zentatec.ZentatecSurvivor.Init();
             new ContentPacks().Initialize();
             SasukeSmoke.Init();

@@ -106,7 +106,7 @@ public sealed class SasukeChidoriHand : MonoBehaviour
         for (int i = 0; i < 8; i++) free.Add(new SasukeArc(arcRoot, 2));
         for (int i = 0; i < 10; i++) aura.Add(new SasukeArc(arcRoot, 1) { darkOnly = true });
 
-        sparks = SasukeFire01.System(transform, "Chidori sparks", SasukeFire01.Glow, 260, burst: true);
+        sparks = SasukeFire01.System(transform, "Chidori sparks", SasukeFire01.Glow, 260, world: true);
         var m = sparks.main;
         // Emission runs continuously; LateUpdate replaces the rate, colour and speed every frame,
         // so these values are only starting ranges.

@@ -112,7 +112,7 @@ namespace EvriNia
                 : new Color(1f, 0.86f, 0.72f);
 
             // 1) FIRE DOME (up to 40)
-            var fire = SasukeFire01.System(transform, "Fire dome", SasukeFire01.FireAlpha, 40, worldSpace: true);
+            var fire = SasukeFire01.System(transform, "Fire dome", SasukeFire01.FireAlpha, 40, world: true);
             var fm = fire.main;
             fm.startLifetime = new ParticleSystem.MinMaxCurve(1.1f, 1.6f);
             fm.startSize = new ParticleSystem.MinMaxCurve(R * 0.42f, R * 0.62f);
@@ -167,7 +167,7 @@ namespace EvriNia
             fire.Emit(cml ? 34 : 28);
 
             // INNER BLAST FIRE (up to 20): a short, bright burst at the centre.
-            var inner = SasukeFire01.System(transform, "Inner blast fire", SasukeFire01.FireAdd, 20, worldSpace: true);
+            var inner = SasukeFire01.System(transform, "Inner blast fire", SasukeFire01.FireAdd, 20, world: true);
             Fade(inner);
             fm = inner.main;
             fm.startLifetime = new ParticleSystem.MinMaxCurve(0.4f, 0.6f);
@@ -193,7 +193,7 @@ namespace EvriNia
             inner.Emit(14);
 
             // 2) VERTICAL SMOKE (up to 30): a rising column over the centre.
-            var smoke = SasukeFire01.System(transform, "Smoke column", SasukeFire01.Smoke, 30, worldSpace: true);
+            var smoke = SasukeFire01.System(transform, "Smoke column", SasukeFire01.Smoke, 30, world: true);
             Fade(smoke);
             fm = smoke.main;
             fm.duration = 0.9f;
@@ -250,7 +250,7 @@ namespace EvriNia
             smoke.Play();
 
             // 3) EMBERS (up to 90; 64 plain / 80 Cursed Mode)
-            var sparks = SasukeFire01.System(transform, "Embers", SasukeFire01.Glow, 90, worldSpace: true);
+            var sparks = SasukeFire01.System(transform, "Embers", SasukeFire01.Glow, 90, world: true);
             Transform sp = sparks.transform;
             fm = sparks.main;
             fm.startLifetime = new ParticleSystem.MinMaxCurve(0.8f, 1.7f);
@@ -288,7 +288,7 @@ namespace EvriNia
             // 4) ROCK DEBRIS: the same rock sheet Chidori's ground burst uses (4x2 tiles).
             if (hasGround && SasukeChidori01.Debris)
             {
-                var debris = SasukeFire01.System(transform, "Blast debris", SasukeChidori01.Debris, 30, worldSpace: true);
+                var debris = SasukeFire01.System(transform, "Blast debris", SasukeChidori01.Debris, 30, world: true);
                 fm = debris.main;
                 fm.startLifetime = new ParticleSystem.MinMaxCurve(0.9f, 1.6f);
                 fm.startSize = new ParticleSystem.MinMaxCurve(0.2f, 0.6f);
@@ -321,7 +321,7 @@ namespace EvriNia
             // 5) GROUND DUST: a flat expanding ring of dust just above the floor.
             if (hasGround)
             {
-                var fog = SasukeFire01.System(transform, "Dust ring", SasukeFire01.Smoke, 30, worldSpace: true);
+                var fog = SasukeFire01.System(transform, "Dust ring", SasukeFire01.Smoke, 30, world: true);
                 Fade(fog);
                 fm = fog.main;
                 fm.startLifetime = new ParticleSystem.MinMaxCurve(0.8f, 1.2f);

@@ -71,7 +71,7 @@ namespace EvriNia {
   /// contains the built-in shader bundle tag, and finally the first matching bundle file under the
   /// streaming assets folder. Returns null if all three fail.
   /// </summary>
-  static Shader NativeContactShader(){ if(nativeContactShader) return nativeContactShader;
+  internal static Shader NativeContactShader(){ if(nativeContactShader) return nativeContactShader;
    foreach(var loaded in Resources.FindObjectsOfTypeAll<Shader>()) if(loaded.name=="Legacy Shaders/Particles/Alpha Blended") return nativeContactShader=loaded;
    foreach(var bundle in AssetBundle.GetAllLoadedAssetBundles()) if(bundle.name.Contains("calmwater_unitybuiltinshaders")) foreach(var shader in bundle.LoadAllAssets<Shader>()) if(shader.name=="Legacy Shaders/Particles/Alpha Blended") return nativeContactShader=shader;
    string aa=Path.Combine(Application.streamingAssetsPath,"aa","StandaloneWindows64"); if(Directory.Exists(aa)){var candidates=Directory.GetFiles(aa,"calmwater_unitybuiltinshaders_*.bundle"); if(candidates.Length>0){nativeShaderBundle=AssetBundle.LoadFromFile(candidates[0]); if(nativeShaderBundle) foreach(var shader in nativeShaderBundle.LoadAllAssets<Shader>()) if(shader.name=="Legacy Shaders/Particles/Alpha Blended") return nativeContactShader=shader;}}

@@ -104,6 +104,11 @@ namespace EvriNia.Modules
             return buffDef;
         }
 
+        public static void AddItemDef(ItemDef itemDef)
+        {
+            AddOnce(ContentPacks.itemDefs, itemDef);
+        }
+
         public static void AddEffectDef(EffectDef effectDef)
         {
             foreach (EffectDef known in ContentPacks.effectDefs)
@@ -150,6 +155,7 @@ namespace EvriNia.Modules
         public static List<BuffDef> buffDefs = new List<BuffDef>();
         public static List<EffectDef> effectDefs = new List<EffectDef>();
         public static List<NetworkSoundEventDef> networkSoundEventDefs = new List<NetworkSoundEventDef>();
+        public static List<ItemDef> itemDefs = new List<ItemDef>();
 
         internal ContentPack contentPack = new ContentPack();
 
@@ -174,6 +180,7 @@ namespace EvriNia.Modules
             contentPack.buffDefs.Add(buffDefs.ToArray());
             contentPack.effectDefs.Add(effectDefs.ToArray());
             contentPack.networkSoundEventDefs.Add(networkSoundEventDefs.ToArray());
+            contentPack.itemDefs.Add(itemDefs.ToArray());
 
             args.ReportProgress(1f);
             yield break;

@@ -27,7 +27,7 @@ namespace Host
 
         // What happened, in order.
         public readonly List<string> LogLines = new List<string>();      // "[Level:Source] text" of every ManualLogSource line
-        public readonly List<string> Errors = new List<string>();        // Unity errors and exceptions logged (message + stack)
+        public readonly List<string> Errors = new List<string>();        // Unity errors/exceptions (message + stack) and Error/Fatal log lines
         public readonly List<(string body, string machine, string state)> States = new List<(string, string, string)>();
         public readonly List<(string attacker, string victim, float damage)> Damage = new List<(string, string, float)>();
         public readonly List<(string body, string buff)> Buffs = new List<(string, string)>();
@@ -67,7 +67,11 @@ namespace Host
             Directory.CreateDirectory(Paths.PluginPath);
             Directory.CreateDirectory(Paths.ConfigPath);
             ManualLogSource.Echo = echo;
-            ManualLogSource.LogEvent += (source, level, text) => LogLines.Add(ManualLogSource.Format(source, level, text));
+            ManualLogSource.LogEvent += (source, level, text) =>
+            {
+                LogLines.Add(ManualLogSource.Format(source, level, text));
+                if ((level & (LogLevel.Error | LogLevel.Fatal)) != 0) Errors.Add(ManualLogSource.Format(source, level, text));
+            };
             Application.logMessageReceived += (text, stack, type) =>
             {
                 if (type == LogType.Error || type == LogType.Exception) Errors.Add(text + (string.IsNullOrEmpty(stack) ? "" : "\n" + stack));

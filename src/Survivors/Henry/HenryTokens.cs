@@ -408,9 +408,9 @@ namespace EvriNia.Survivors.Henry
                 string.Format("dalvanix로 한 판에서 스테이지 {0}에 도달하세요. 샷건이 해금됩니다.", 5));
 
             // Hidden quest: wake the NPC lying somewhere in stages 1-5
-            Add(Tokens.GetAchievementNameToken("DALVANIX_HENRY_napperRescueAchievement"), "dalvanix: Wake Up",
+            Add(Tokens.GetAchievementNameToken("DALVANIX_HENRY_zentatecRescueAchievement"), "dalvanix: Wake Up",
                 "dalvanix: 일어나");
-            Add(Tokens.GetAchievementDescriptionToken("DALVANIX_HENRY_napperRescueAchievement"),
+            Add(Tokens.GetAchievementDescriptionToken("DALVANIX_HENRY_zentatecRescueAchievement"),
                 "As dalvanix, find napper505 lying somewhere in stages 1-5 and wake them up.",
                 "dalvanix로 스테이지 1~5 어딘가에 쓰러져 있는 napper505 를 찾아 깨우세요.");
             // These token names are taken from R6RescueNpc's own members rather than typed as

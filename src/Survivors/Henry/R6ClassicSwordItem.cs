@@ -17,7 +17,7 @@ namespace EvriNia.Survivors.Henry
     /// Sword item that gives summoned allies to non-hero carriers and records progress when the
     /// hero player picks it up.
     /// </summary>
-    public static class R6ClassicSwordItem
+    public static partial class R6ClassicSwordItem
     {
         public static ItemDef itemDef;
 
@@ -50,7 +50,7 @@ namespace EvriNia.Survivors.Henry
                     UnityEngine.Object.Destroy(t.gameObject);
 
             // One material is applied to every mesh renderer so split gear parts look uniform.
-            Material mat = Materials.LoadMaterial(bundle, "matR6Gears");
+            Material mat = Modules.Materials.LoadMaterial(bundle, "matR6Gears");
             foreach (MeshRenderer r in sword.GetComponentsInChildren<MeshRenderer>(true))
                 r.sharedMaterial = mat;
 
@@ -115,7 +115,7 @@ namespace EvriNia.Survivors.Henry
             timer = 35f; // top-up retries to converge
             int have = R6SummonedAlly.CountItemAlliesFor(body.master);
             for (int i = have; i < Wanted; i++)
-                SummonAllies.SpawnAlly(body, i, Wanted);
+                SummonAllies.SpawnAlly(body, i, Wanted, true);
         }
 
         /// <summary>

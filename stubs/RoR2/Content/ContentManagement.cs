@@ -21,6 +21,9 @@ namespace RoR2.ContentManagement
             if (asset is Type t) return t.FullName;
             if (asset is SkillDef sd && !string.IsNullOrEmpty(sd.skillName)) return sd.skillName;
             if (asset is EffectDef ed) return ed.prefabName;
+            if (asset is UnlockableDef ud && !string.IsNullOrEmpty(ud.cachedName)) return ud.cachedName;
+            if (asset is SurvivorDef sv && !string.IsNullOrEmpty(sv.cachedName)) return sv.cachedName;
+            if (asset is NetworkSoundEventDef ns && !string.IsNullOrEmpty(ns.eventName)) return ns.eventName;
             if (asset is UnityEngine.Object o) return o ? o.name : null;
             return asset?.ToString();
         }

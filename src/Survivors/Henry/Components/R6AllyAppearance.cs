@@ -169,7 +169,7 @@ namespace EvriNia.Survivors.Henry.Components
                 LocalUser localUser = LocalUserManager.GetFirstLocalUser();
                 CharacterMaster localMaster = localUser != null ? localUser.cachedMaster : null;
                 CharacterMaster zentatecOwner = master.minionOwnership ? master.minionOwnership.ownerMaster : null;
-                if (localMaster && zentatecOwner == localMaster) Survivors.Henry.R6Progress.NoteZentatecRescued();
+                if (localMaster && zentatecOwner == localMaster) R6Progress.NoteZentatecRescued();
             }
             catch (System.Exception e) { Log.Warning("[R6] zentatec109 업적 확인 실패: " + e.Message); }
         }

@@ -94,7 +94,7 @@ namespace EvriNia.Survivors.Henry.SkillStates.R6
         {
             if (shownIndex == Index) return;
             shownIndex = Index;
-            if (gear) gear.ShowGear(shownIndex, broadcast: true);
+            if (gear) gear.ShowGear(shownIndex, true);
         }
 
         public override void FixedUpdate()
@@ -276,7 +276,7 @@ namespace EvriNia.Survivors.Henry.SkillStates.R6
         {
             chargeTimer = -1f;
             // Hides the held gear on every exit, whether by release or by interrupt.
-            if (gear) gear.ShowGear(0);
+            if (gear) gear.ShowGear(0, false);
             PlayCrossfade("Gesture, Override", "BufferEmpty", 0.15f);
             base.OnExit();
         }
