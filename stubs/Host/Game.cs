@@ -84,6 +84,8 @@ namespace Host
                 return File.Exists(path) ? ctx.LoadFromAssemblyPath(path) : null;
             };
             Record();
+            // The game's first scene has loaded the engine's built-in particle shaders before any plug-in starts.
+            foreach (var shader in new[] { "Legacy Shaders/Particles/Alpha Blended", "Legacy Shaders/Particles/Additive" }) Shader.Find(shader);
 
             var plugins = Chainloader.Load(PluginDll);
             if (plugins.Count == 0)
@@ -125,7 +127,7 @@ namespace Host
         public void SetUp(string bodyName, string option)
         {
             var profile = User.userProfile;
-            var body = BodyCatalog.FindBodyIndex(bodyName);
+            var body = bodyName != null ? BodyCatalog.FindBodyIndex(bodyName) : BodyIndex.None;
             var (kind, value) = Split(option);
             if (kind == "unlock")
             {
@@ -154,20 +156,26 @@ namespace Host
         // Starts a run (if none) and spawns the survivor as the local player at the origin, facing +z.
         public CharacterBody Spawn(string survivorName, IEnumerable<string> setUp = null, string stage = "golemplains", TextWriter log = null)
         {
+            var options = (setUp ?? Enumerable.Empty<string>()).ToList();
+            foreach (var option in options.Where(o => o.StartsWith("unlock:"))) SetUp(null, option);
             var def = ChooseSurvivor(survivorName, log);
             User.userProfile.loadout.Clear();
-            foreach (var option in setUp ?? Enumerable.Empty<string>()) SetUp(def.bodyPrefab.name, option);
+            foreach (var option in options.Where(o => !o.StartsWith("unlock:"))) SetUp(def.bodyPrefab.name, option);
+            Unlocks.Clear();
             var run = Run.instance ? Run.instance : Run.Begin(stage, DifficultyIndex.Normal);
             if (Player) Destroy(Player.gameObject);
             if (PlayerMaster) Destroy(PlayerMaster.gameObject);
             if (Target) Destroy(Target.gameObject);
             PlayerMaster = run.SpawnLocalPlayer(def.bodyPrefab, Vector3.zero, Quaternion.identity);
+            // the player gets control once the spawn state has ended
+            var machine = EntityStateMachine.FindByCustomName(Player.gameObject, "Body");
             EngineLoop.Step();
+            EngineLoop.RunUntil(() => !machine || machine.IsInMainState(), 5f);
             return Player;
         }
 
         // A monster in front of the player: a master name spawns with its AI (ai:false removes it), a body name alone.
-        public CharacterBody SpawnTarget(string name = "LemurianMaster", float distance = 5f, bool ai = true)
+        public CharacterBody SpawnTarget(string name = "LemurianMaster", float distance = 3f, bool ai = true)
         {
             var position = Player ? Player.transform.position + Player.transform.forward * distance : new Vector3(0f, 0f, distance);
             var rotation = Quaternion.LookRotation(Player ? -Player.transform.forward : Vector3.back);

@@ -57,7 +57,8 @@ namespace Host
             try
             {
                 var body = game.Spawn(survivor, setUp, stage, Console.Out);
-                Console.WriteLine($"--- spawned {body?.name} as the local player on {stage} ---");
+                var skills = body && body.skillLocator ? string.Join(", ", body.skillLocator.allSkills.Select(s => s.skillDef ? s.skillDef.skillName : "-")) : "";
+                Console.WriteLine($"--- spawned {body?.name} as the local player on {stage}; skills: {skills} ---");
                 if (target != "none")
                 {
                     var t = game.SpawnTarget(target);

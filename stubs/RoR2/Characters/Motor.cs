@@ -210,6 +210,34 @@ namespace KinematicCharacterController
 
         void FixedUpdate() => Simulate(Time.fixedDeltaTime);
 
+        // Characters block each other: a capsule moved into another one is pushed back out sideways.
+        static readonly System.Collections.Generic.List<KinematicCharacterMotor> enabledMotors = new System.Collections.Generic.List<KinematicCharacterMotor>();
+        void OnEnable() => enabledMotors.Add(this);
+        void OnDisable() => enabledMotors.Remove(this);
+
+        Vector3 PushOutOfCharacters(Vector3 pos)
+        {
+            if (!Capsule || !Capsule.enabled) return pos;
+            foreach (var other in enabledMotors)
+            {
+                var oc = other.Capsule;
+                if (other == this || !oc || !oc.enabled || !other.gameObject.activeInHierarchy) continue;
+                if (CharacterController != null && !CharacterController.IsColliderValidForCollisions(oc)) continue;
+                Vector3 o = other.transform.position;
+                float bottom = pos.y + Capsule.center.y - Capsule.height * 0.5f, top = bottom + Capsule.height;
+                float oBottom = o.y + oc.center.y - oc.height * 0.5f, oTop = oBottom + oc.height;
+                if (top <= oBottom || oTop <= bottom) continue;
+                Vector3 away = new Vector3(pos.x - o.x, 0f, pos.z - o.z);
+                float reach = Capsule.radius + oc.radius;
+                if (away.sqrMagnitude >= reach * reach) continue;
+                if (away.sqrMagnitude < 1e-6f) away = new Vector3(-BaseVelocity.x, 0f, -BaseVelocity.z).sqrMagnitude > 1e-6f ? new Vector3(-BaseVelocity.x, 0f, -BaseVelocity.z) : Vector3.back;
+                Vector3 outside = away.normalized * reach;
+                pos.x = o.x + outside.x;
+                pos.z = o.z + outside.z;
+            }
+            return pos;
+        }
+
         public void Simulate(float deltaTime)
         {
             if (deltaTime <= 0f) return;
@@ -249,7 +277,7 @@ namespace KinematicCharacterController
             BaseVelocity = v;
             CharacterController?.UpdateRotation(ref rot, deltaTime);
 
-            pos += BaseVelocity * deltaTime;
+            pos = PushOutOfCharacters(pos + BaseVelocity * deltaTime);
             bool landed = false;
             if (pos.y - foot < ground)
             {

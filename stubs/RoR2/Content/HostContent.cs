@@ -197,6 +197,7 @@ namespace RoR2
             body.baseCrit = 1f;
             body.sprintingSpeedMultiplier = 1.45f;
             go.AddComponent<HealthComponent>();
+            go.AddComponent<EquipmentSlot>();
             var locator = go.AddComponent<SkillLocator>();
             var bodyMachine = go.AddComponent<EntityStateMachine>();
             bodyMachine.customName = "Body";

@@ -9,6 +9,8 @@
 //       { "name": "texR6Icon", "type": "Texture2D" } ] }
 // A TextAsset entry may carry its content: { "name": "cfg", "type": "TextAsset", "text": "..." }.
 // A child is a plain string (an empty child object) or an object like an asset entry. "type" defaults to "GameObject".
+// GameObject entries and children may set their local pose: "position": [x,y,z], "rotation": [x,y,z] (Euler degrees),
+// "scale": [x,y,z] (all optional).
 // LoadAsset<T>(name) matches the name case-insensitively, also against a path's file name without extension.
 // GameObject assets are built once per bundle as prefab assets (outside the scene); other assets are a blank instance of
 // the asked type (or of the entry's type when that is more derived) carrying the name. Unknown names give a blank asset of
@@ -244,6 +246,8 @@ namespace UnityEngine
                 }
             }
             if (e.TryGetValue("position", out var pos) && pos is List<object> pl && pl.Count == 3) go.transform.localPosition = new Vector3(F(pl[0]), F(pl[1]), F(pl[2]));
+            if (e.TryGetValue("rotation", out var rot) && rot is List<object> rl && rl.Count == 3) go.transform.localRotation = Quaternion.Euler(F(rl[0]), F(rl[1]), F(rl[2]));
+            if (e.TryGetValue("scale", out var scl) && scl is List<object> sl && sl.Count == 3) go.transform.localScale = new Vector3(F(sl[0]), F(sl[1]), F(sl[2]));
             if (e.TryGetValue("children", out var ch) && ch is List<object> children)
             {
                 foreach (var c in children)

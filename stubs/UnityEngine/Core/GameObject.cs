@@ -112,7 +112,7 @@ namespace UnityEngine
             var mesh = new Mesh { name = type.ToString() };
             mesh.bounds = new Bounds(Vector3.zero, size);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;

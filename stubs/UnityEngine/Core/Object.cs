@@ -354,6 +354,7 @@ namespace UnityEngine
         {
             if (v == null) return null;
             if (v is Object o) return map.TryGetValue(o, out var m) ? m : v;
+            if (v is UnityEngine.Events.UnityEventBase e) return e.CloneEmpty();
             if (depth > 8) return v;
             var vt = v.GetType();
             if (vt.IsPrimitive || vt.IsEnum || v is string) return v;
@@ -362,7 +363,7 @@ namespace UnityEngine
                 if (arr.Rank != 1) return arr.Clone();
                 var et = vt.GetElementType();
                 var na = Array.CreateInstance(et, arr.Length);
-                bool walk = typeof(Object).IsAssignableFrom(et) || !et.IsPrimitive && !et.IsEnum && et != typeof(string) && (NeedsDeep(et) || et == typeof(object));
+                bool walk = !et.IsPrimitive && !et.IsEnum && et != typeof(string) && (!et.IsSealed || NeedsDeep(et));
                 for (int i = 0; i < arr.Length; i++) na.SetValue(walk ? Remap(arr.GetValue(i), map, et, depth + 1) : arr.GetValue(i), i);
                 return na;
             }
@@ -370,7 +371,7 @@ namespace UnityEngine
             {
                 var et = vt.GetGenericArguments()[0];
                 var nl = (IList)Activator.CreateInstance(vt);
-                bool walk = typeof(Object).IsAssignableFrom(et) || NeedsDeep(et);
+                bool walk = !et.IsPrimitive && !et.IsEnum && et != typeof(string) && (!et.IsSealed || NeedsDeep(et));
                 foreach (var item in (IList)v) nl.Add(walk ? Remap(item, map, et, depth + 1) : item);
                 return nl;
             }

@@ -1,0 +1,113 @@
+// R6 avatar jobs R1-R5 and R7: punches, melee combos and the guard, each on a still Lemurian in reach.
+using System.Linq;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace EvriNia.Tests
+{
+    [Collection("game")]
+    public class R6CombatTests
+    {
+        readonly GameFixture f;
+        public R6CombatTests(GameFixture f) => this.f = f;
+
+        [Fact]
+        public void R1_PunchTapIsAJabAndAHeldPunchChargesUp()
+        {
+            var p = R6.Spawn(f);
+            var t = f.SpawnTarget(distance: 1.5f);
+            f.Play("press:primary", "wait:0.6");
+            Assert.Equal(2.4f * p.damage, R6.Dealt(f), 2);           // jab: 2.4x
+            Assert.Equal(0, R6.Get<int>(R6.Comp(f, p, "R6GearController"), "punchHand"));   // jabs alternate hands
+            f.Play("hold:primary:1.3", "wait:0.8");                   // full charge: 8x, which kills
+            Assert.Equal((2.4f + 8f) * p.damage, R6.Dealt(f), 2);
+            Assert.Contains("LemurianBody (by R6AvatarBody)", f.Game.Deaths);
+        }
+
+        [Fact]
+        public void R2_RapidPunchHitsAtHalfDamageEachSwing()
+        {
+            var p = R6.Spawn(f, "loadout:primary=1");
+            f.SpawnTarget(distance: 1.5f);
+            f.Play("hold:primary:1");
+            var hits = f.Game.Damage.Where(d => d.attacker == R6.Body).ToList();
+            Assert.True(hits.Count >= 4, hits.Count + " hits");
+            Assert.All(hits, h => Assert.Equal(0.5f * p.damage, h.damage, 2));
+        }
+
+        [Fact]
+        public void R3_FullPowerPunchWindsUpThenStrikesForTwentyTimes()
+        {
+            var p = R6.Spawn(f, "loadout:primary=2");
+            f.SpawnTarget(distance: 3.5f);                            // the strike lunges about 2 m first
+            f.Play("hold:primary:2");
+            Assert.Equal(0f, R6.Dealt(f));                            // still winding up (2.2 s)
+            f.Play("hold:primary:1");
+            Assert.Equal(20f * p.damage, R6.Dealt(f), 2);
+            Assert.Contains("FullPowerPunchAttack", f.Game.States.Select(s => s.state));
+        }
+
+        [Fact]
+        public void R4_ClassicSwordComboEndsInALungingFinisher()
+        {
+            var p = R6.Spawn(f, "loadout:primary=3");
+            var t = f.SpawnTarget(distance: 1.5f);
+            var swings = new System.Collections.Generic.List<int>();
+            System.Action<EntityStateMachine, EntityStates.EntityState> onState = (m, s) =>
+            {
+                if (s.GetType().Name != "ClassicSwordSwing") return;
+                swings.Add(R6.Get<int>(s, "swingIndex"));
+                // the stand-in has no body-to-body collision: put the target where the lunge ends, as a blocked lunge would
+                if (swings.Count == 4) t.transform.position = p.transform.position + p.transform.forward * 4f;
+            };
+            EntityStateMachine.onStateEnteredGlobal += onState;
+            try { f.Play("hold:primary:2"); } finally { EntityStateMachine.onStateEnteredGlobal -= onState; }
+            Assert.Equal(new[] { 0, 1, 2, 3 }, swings.Take(4));
+            var hits = f.Game.Damage.Where(d => d.attacker == R6.Body).Select(d => d.damage / p.damage).ToArray();
+            Assert.Equal(new[] { 1f, 1f, 1f, 2.5f }, hits.Select(h => (float)System.Math.Round(h, 2)));
+            Assert.Equal(0, p.skillLocator.primary.stock);           // the finisher empties the stock: the combo waits
+        }
+
+        [Fact]
+        public void R5_SteelPipeComboPulverizesTheTarget()
+        {
+            var p = R6.Spawn(f, "loadout:primary=4");
+            var t = f.SpawnTarget(distance: 1.5f);
+            f.Play("hold:primary:2.2");
+            var hits = f.Game.Damage.Where(d => d.attacker == R6.Body).ToList();
+            Assert.Equal(2, hits.Count);
+            Assert.Equal(2.5f * p.damage, hits[0].damage, 2);
+            Assert.True(t.HasBuff(RoR2Content.Buffs.Pulverized));
+            Assert.True(hits[1].damage > 4f * p.damage);              // the finisher lands on the pulverized armour
+        }
+
+        static DamageInfo Hit(CharacterBody from, float damage, GameObject inflictor = null) =>
+            new DamageInfo { attacker = from.gameObject, inflictor = inflictor ? inflictor : from.gameObject, damage = damage, position = from.corePosition, procCoefficient = 1f };
+
+        [Fact]
+        public void R7_GuardParriesInItsWindowAndCountersThenBlocksSixtyPercent()
+        {
+            var p = R6.Spawn(f, "loadout:secondary=1");
+            var t = f.SpawnTarget(distance: 2f);
+            var stun = t.gameObject.AddComponent<SetStateOnHurt>();   // as the host's Lemurian has
+            stun.targetStateMachine = EntityStateMachine.FindByCustomName(t.gameObject, "Body");
+            stun.canBeHitStunned = false;
+            Input.SetKey(KeyCode.Mouse1, true);
+            f.Step(0.1f);
+            float hp = p.healthComponent.health;
+            var parried = Hit(t, 30f);
+            p.healthComponent.TakeDamage(parried);
+            Assert.True(parried.rejected);
+            Assert.Equal(hp, p.healthComponent.health);
+            f.Step(0.4f);                                              // the counter comes 0.25 s later: 4x and a stun
+            Assert.Equal(4f * p.damage, R6.Dealt(f), 2);
+            Assert.Contains(f.Game.States, s => s.body == "LemurianBody" && s.state == "StunState");
+            p.healthComponent.TakeDamage(Hit(t, 30f));                 // past the window: 60% blocked
+            Assert.Equal(hp - 12f, p.healthComponent.health, 2);
+            Input.SetKey(KeyCode.Mouse1, false);
+            f.Step(0.1f);
+            Assert.False(R6.Get<bool>(R6.Comp(f, p, "R6Guard"), "guarding"));
+        }
+    }
+}
