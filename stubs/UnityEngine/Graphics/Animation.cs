@@ -373,7 +373,13 @@ namespace UnityEngine
         private static readonly List<Animator> all = new List<Animator>();
         private static bool hooked;
 
-        internal RuntimeAnimatorController controller;
+        // Until given a controller, an Animator has the host's usual layer set (host templates and bundle placeholders carry none).
+        internal static readonly RuntimeAnimatorController hostLayers = new RuntimeAnimatorController
+        {
+            name = "HostLayers",
+            layerNames = new[] { "Body", "Gesture, Additive", "Gesture, Override", "FullBody, Override", "Impact", "LeftArm, Override", "UpperBody, Override" }
+        };
+        internal RuntimeAnimatorController controller = hostLayers;
         internal Dictionary<int, float> floats = new Dictionary<int, float>();
         internal Dictionary<int, int> ints = new Dictionary<int, int>();
         internal Dictionary<int, bool> bools = new Dictionary<int, bool>();

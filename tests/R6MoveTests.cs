@@ -1,0 +1,102 @@
+// R6 avatar jobs R6 (gear guns), R8 (dash), R9 (bomb jump), R10 (grapple): movement and gear from the start.
+using System.Linq;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace EvriNia.Tests
+{
+    [Collection("game")]
+    public class R6MoveTests
+    {
+        readonly GameFixture f;
+        public R6MoveTests(GameFixture f) => this.f = f;
+
+        [Fact]
+        public void R8_DashRollsForwardAndLeavesTheArmourBuff()
+        {
+            var p = R6.Spawn(f);
+            int dashes = (int)R6.Counter(f, "dashUses");
+            f.Play("press:utility");
+            Assert.Contains(f.Game.States, s => s.body == R6.Body && s.state == "R6Dash");
+            f.Step(0.3f);
+            Assert.True(p.transform.position.z > 5f, "rolled to " + p.transform.position);
+            Assert.Contains((R6.Body, "R6ArmorBuff"), f.Game.Buffs);
+            Assert.Equal(300f, p.armor);                              // the stat hook: +300 armour while the buff lasts
+            Assert.Equal(dashes + 1, (int)R6.Counter(f, "dashUses"));
+            f.Step(1f);
+            Assert.Equal(0f, p.armor);
+        }
+
+        [Fact]
+        public void R9_BombJumpBlastsLaunchesFlipsAndGuardsTheFall()
+        {
+            var p = R6.Spawn(f, "loadout:utility=1");
+            f.SpawnTarget(distance: 3f);
+            int jumps = (int)R6.Counter(f, "bombJumps");
+            float hp = p.healthComponent.health;
+            f.Play("press:utility", "wait:0.3");
+            Assert.Equal(4f * p.damage, R6.Dealt(f), 2);              // the blast at the feet
+            Assert.Equal(hp - p.damage, p.healthComponent.health, 0);   // a quarter of it back to the user (regen aside)
+            Assert.True(p.characterMotor.velocity.y > 10f && p.transform.position.y > 0.5f);
+            Assert.True(R6.Get<bool>(R6.Comp(f, p, "R6BombFlip"), "Spinning"));
+            Assert.True((p.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) != 0);
+            Assert.Equal(jumps + 1, (int)R6.Counter(f, "bombJumps"));
+            f.Step(6f);                                               // landed: the fall guard is dropped again
+            Assert.True(p.characterMotor.isGrounded);
+            Assert.True((p.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) == 0);
+            Assert.False(R6.Get<bool>(R6.Comp(f, p, "R6BombFlip"), "Spinning"));
+        }
+    
+        [Fact]
+        public void R6_GearGunsFireFromTheMagazineReloadAndSwap()
+        {
+            var p = R6.Spawn(f, "loadout:2=3");                        // gear slots: shotgun and (default) pistol
+            var gear = R6.Comp(f, p, "R6GearController");
+            Assert.Equal(new[] { 3, 1 }, R6.Get<int[]>(gear, "pair"));
+            Assert.Equal(3, R6.Get<int>(gear, "gearIndex"));
+            var t = f.SpawnTarget(distance: 6f);
+            var ammo = R6.Get<int[]>(gear, "ammo");
+            Assert.Equal(6, p.skillLocator.secondary.stock);            // the secondary's stock mirrors the magazine
+            Input.SetKey(KeyCode.Mouse1, true);                         // hold the gear up, pull the trigger once
+            f.Step(0.3f);
+            f.Play("press:primary");
+            Assert.Equal(5, ammo[3]);
+            Assert.Equal(5, p.skillLocator.secondary.stock);
+            Assert.True(R6.Dealt(f) > 0f);
+            Assert.True(p.modelLocator.modelTransform.GetComponent<ChildLocator>().FindChildGameObject("GearShotgun").activeSelf);
+            Input.SetKey(KeyCode.Mouse1, false);
+            f.Step(0.3f);
+            f.Play("press:special", "wait:0.3");                        // Swap Gear: the pistol, with its own magazine
+            Assert.Equal(1, R6.Get<int>(gear, "gearIndex"));
+            Assert.Equal(7, p.skillLocator.secondary.stock);
+            Input.SetKey(KeyCode.Mouse1, true);
+            f.Step(0.3f);
+            for (int i = 0; i < 7; i++) f.Play("press:primary", "wait:0.12");
+            Assert.Equal(0, ammo[1]);                                   // dry: the reload starts by itself (1.2 s)
+            f.Step(1.3f);
+            Assert.Equal(7, ammo[1]);
+            Input.SetKey(KeyCode.Mouse1, false);
+            f.Step(0.3f);
+            Assert.Equal(5, ammo[3]);                                   // the other gear kept its rounds
+        }
+    
+        [Fact]
+        public void R10_GrapplePullsToTheEnemyPunchesAndGrantsAChainUse()
+        {
+            var p = R6.Spawn(f, "loadout:utility=2");
+            var utility = p.skillLocator.utility;
+            f.Play("press:utility", "wait:0.5");                        // nothing ahead: a miss keeps the full 9 s cooldown
+            Assert.Equal(0, utility.stock);
+            Assert.True(utility.cooldownRemaining > 8f);
+            f.SpawnTarget(distance: 15f);
+            utility.stock = 1;
+            f.Play("press:utility", "wait:0.8");
+            Assert.True(p.transform.position.z > 10f, "pulled to " + p.transform.position);
+            Assert.Equal(3f * p.damage, R6.Dealt(f), 2);               // the punch on arrival
+            Assert.Equal(1, utility.stock);                              // a hit grants a chained use for 1.5 s
+            f.Step(1.6f);
+            Assert.Equal(0, utility.stock);                              // unused: the window takes it back
+        }
+    }
+}

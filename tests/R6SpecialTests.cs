@@ -1,0 +1,83 @@
+// R6 avatar jobs R11-R14 and R19: the specials, death and the stat hook, from the start.
+using System.Linq;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace EvriNia.Tests
+{
+    [Collection("game")]
+    public class R6SpecialTests
+    {
+        readonly GameFixture f;
+        public R6SpecialTests(GameFixture f) => this.f = f;
+
+        static CharacterMaster[] Allies(CharacterMaster owner) =>
+            CharacterMaster.readOnlyInstancesList.Where(m => m && m.minionOwnership && m.minionOwnership.ownerMaster == owner && m.GetBody()).ToArray();
+
+        [Fact]
+        public void R11_ReinforcementsSummonTwoHalvedAlliesInAvatarLooks()
+        {
+            var p = R6.Spawn(f, "loadout:special=1");
+            f.Play("press:special", "wait:0.5");
+            var allies = Allies(p.master);
+            Assert.Equal(2, allies.Length);
+            foreach (var m in allies)
+            {
+                var b = m.GetBody();
+                Assert.StartsWith("R6AvatarSummonMaster", m.name);
+                Assert.Equal(TeamIndex.Player, b.teamComponent.teamIndex);
+                Assert.StartsWith("DALVANIX_ALLY_", b.baseNameToken);      // one of the bundle's avatars
+                var model = b.modelLocator.modelTransform;
+                Assert.StartsWith("meshAllyR_", model.GetComponent<ChildLocator>().FindChild("Model").GetComponent<SkinnedMeshRenderer>().sharedMesh.name);
+                Assert.Equal(0.5f, model.localScale.x, 3);
+                Assert.Equal(p.damage * 0.5f, b.damage, 1);               // the stat hook halves a summon
+            }
+            for (int i = 0; i < 2; i++)                                   // more casts replace the oldest: four at most
+            {
+                p.skillLocator.special.stock = 1;
+                f.Play("press:special", "wait:0.5");
+            }
+            Assert.Equal(4, R6.Call(R6.Type(f, "R6SummonedAlly"), "CountFor", p.master));
+        }
+    
+        [Fact]
+        public void R12_UltimateFreezesForTheCutInThenSendsTheFistWave()
+        {
+            var p = R6.Spawn(f, "loadout:special=2");
+            var t = f.SpawnTarget(distance: 20f);
+            f.Play("press:special");
+            Assert.Contains(f.Game.States, s => s.body == R6.Body && s.state == "R6DomainExpansion");
+            Assert.Equal(0f, Time.timeScale);                             // single player: the cut-in stops the game
+            Assert.True(GameObject.Find("R6DomainCutscene"));
+            f.Step(3f);
+            Assert.Equal(1f, Time.timeScale);
+            Assert.Equal(30f * p.damage, R6.Dealt(f), 2);                 // bare hands: the wave hits for 30x
+        }
+    
+        [Fact]
+        public void R13_UnstoppableRoarsSlamsAndShrugsOffKnockbackUnderItsAura()
+        {
+            var p = R6.Spawn(f, "loadout:special=3");
+            var t = f.SpawnTarget(distance: 3f);
+            float damage = p.damage, speed = p.moveSpeed;
+            f.Play("press:special");
+            Assert.Contains((R6.Body, "R6UnstoppableBuff"), f.Game.Buffs);
+            Assert.Equal("R6UnstoppableLock", EntityStateMachine.FindByCustomName(p.gameObject, "Weapon").state.GetType().Name);
+            f.Step(0.2f);
+            Assert.Equal(speed * 1.4f, p.moveSpeed, 2);                   // the stat hook: +40% speed, +30% damage
+            Assert.Equal(damage * 1.3f, p.damage, 2);
+            var push = new DamageInfo { attacker = t.gameObject, damage = 1f, force = Vector3.up * 5000f, damageType = DamageType.Stun1s };
+            p.healthComponent.TakeDamage(push);
+            Assert.Equal(Vector3.zero, push.force);
+            Assert.Equal(0u, (uint)(push.damageType.damageType & DamageType.Stun1s));
+            var glow = GameObject.Find("R6UnstoppableAura").GetComponentInChildren<Light>();
+            Assert.True(glow.enabled && glow.intensity > 0f);
+            f.Step(1.2f);                                                 // the slam at 1.27 s: 5x around the feet
+            Assert.Equal(5f * damage, R6.Dealt(f), 0);
+            f.Step(7f);                                                   // the buff ends and the aura fades out
+            Assert.False(p.HasBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff")));
+            Assert.False(glow.enabled);
+        }
+    }
+}

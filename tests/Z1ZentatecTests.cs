@@ -1,0 +1,124 @@
+// Z1 Zentatec: registered locked behind the rescue unlock; once granted it spawns; punch combo (3 jabs + a lunging
+// straight, then the combo cooldown), guard key (config Zentatec/GuardKey), equipment-key dashes, no equipment use.
+using System.Linq;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace EvriNia.Tests
+{
+    [Collection("game")]
+    public class Z1ZentatecTests
+    {
+        const string Unlock = "DALVANIX_HENRY_zentatecUnlockable";
+        const string Rescue = "DALVANIX_HENRY_zentatecRescueAchievement";
+        readonly GameFixture f;
+        public Z1ZentatecTests(GameFixture f) => this.f = f;
+
+        static EntityStateMachine Machine(CharacterBody b, string name) => EntityStateMachine.FindByCustomName(b.gameObject, name);
+
+        CharacterBody SpawnZentatec()
+        {
+            Host.Game.User.userProfile.GrantUnlockable(UnlockableCatalog.GetUnlockableDef(Unlock));
+            var p = f.Spawn("ZentatecBody");
+            f.Step(1.5f);                                   // past the spawn state
+            Assert.Equal("ZentatecBody(Clone)", p.name);
+            return p;
+        }
+
+        [Fact]
+        public void LockedUntilTheRescueUnlocksIt()
+        {
+            var def = SurvivorCatalog.allSurvivorDefs.Single(d => d.bodyPrefab && d.bodyPrefab.name == "ZentatecBody");
+            Assert.Equal(Unlock, def.unlockableDef.cachedName);
+            Assert.Equal(Rescue, AchievementManager.GetAchievementDefFromUnlockable(Unlock).identifier);
+
+            var profile = Host.Game.User.userProfile;
+            profile.RevokeUnlockable(def.unlockableDef);
+            Assert.NotEqual("ZentatecBody(Clone)", f.Spawn("ZentatecBody").name);   // the lobby falls back
+
+            if (!profile.HasAchievement(Rescue))
+            {
+                // The rescue, noted while playing the R6 avatar, grants the unlock.
+                var progress = f.Game.Plugin.GetType().Assembly.GetType("EvriNia.Survivors.Henry.Components.R6Progress");
+                var counter = (BepInEx.Configuration.ConfigEntry<int>)progress.GetField("zentatecRescued").GetValue(null);
+                counter.Value = 0;
+                f.Spawn("R6AvatarBody");
+                f.Step(0.1f);
+                progress.GetMethod("NoteZentatecRescued").Invoke(null, null);
+                f.Step(0.1f);
+                Assert.Contains(Unlock, f.Game.Unlocks);
+            }
+            else profile.GrantUnlockable(def.unlockableDef);   // already earned earlier in this test run
+            Assert.True(profile.HasUnlockable(def.unlockableDef));
+            Assert.Equal("ZentatecBody(Clone)", f.Spawn("ZentatecBody").name);
+        }
+
+        [Fact]
+        public void PunchComboJabsThreeTimesThenLungesAndCoolsDown()
+        {
+            var p = SpawnZentatec();
+            var target = f.SpawnTarget(distance: 2f);
+            for (int i = 0; i < 4; i++) f.Play("press:primary", "wait:0.34");
+            var hits = f.Game.Damage.Where(d => d.attacker == "ZentatecBody" && d.victim == "LemurianBody").Select(d => d.damage).ToList();
+            float dmg = p.damage;
+            Assert.Equal(new[] { dmg, dmg, dmg, dmg * 2.5f }, hits);
+            Assert.Equal(4, f.Game.States.Count(s => s.body == "ZentatecBody" && s.state == "ZentatecPunchCombo"));
+            Assert.Equal(0, p.skillLocator.primary.stock);              // the finisher starts the combo cooldown
+            f.Play("press:primary", "wait:0.3");
+            Assert.Equal(4, f.Game.States.Count(s => s.state == "ZentatecPunchCombo"));
+            f.Step(1.6f);
+            f.Play("press:primary");
+            Assert.Equal(5, f.Game.States.Count(s => s.state == "ZentatecPunchCombo"));
+        }
+
+        [Fact]
+        public void GuardKeyRaisesTheGuardWhileHeld()
+        {
+            var p = SpawnZentatec();
+            var enemy = f.SpawnTarget(distance: 3f);
+            var plugin = f.Game.Plugin;
+            var entry = plugin.Config.Keys.Single(k => k.Section == "Zentatec" && k.Key == "GuardKey");
+            Assert.Equal(KeyCode.F, (KeyCode)plugin.Config[entry].BoxedValue);
+
+            Input.SetKey(KeyCode.F, true);
+            f.Step(0.5f);                                               // past the parry window
+            Assert.Equal("ZentatecGuardState", Machine(p, "Guard").state.GetType().Name);
+            float before = p.healthComponent.health;
+            p.healthComponent.TakeDamage(new DamageInfo { attacker = enemy.gameObject, inflictor = enemy.gameObject, damage = 50f, position = p.transform.position + Vector3.forward, force = Vector3.zero, procCoefficient = 0f });
+            Assert.Equal(50f * 0.4f, before - p.healthComponent.health, 2);     // outside the parry window the guard takes 60% off
+            Input.SetKey(KeyCode.F, false);
+            f.Step(0.1f);
+            Assert.Equal("Idle", Machine(p, "Guard").state.GetType().Name);
+        }
+
+        [Fact]
+        public void EquipmentKeyDashesInsteadOfUsingEquipment()
+        {
+            var p = SpawnZentatec();
+            p.inventory.SetEquipmentIndex(EquipmentCatalog.FindEquipmentIndex("Fruit"));
+            int used = 0;
+            System.Action<EquipmentSlot, EquipmentIndex> count = (s, i) => { if (s.characterBody == p) used++; };
+            EquipmentSlot.onServerEquipmentActivated += count;
+            try
+            {
+                // Forward (no move input): slides into the target and punches it.
+                var target = f.SpawnTarget(distance: 5f);
+                float start = p.transform.position.z;
+                f.Play("press:equipment");
+                Assert.Equal("ZentatecFrontDashState", Machine(p, "Body").state.GetType().Name);
+                f.Step(0.8f);
+                Assert.True(p.transform.position.z - start > 2f, "front dash moved " + (p.transform.position.z - start));
+                Assert.Contains(f.Game.Damage, d => d.attacker == "ZentatecBody" && d.victim == "LemurianBody" && Mathf.Approximately(d.damage, p.damage * 3f));
+                // Sideways: a quick step to the right.
+                float x = p.transform.position.x;
+                f.Play("move:1,0", "press:equipment", "move:0,0", "wait:0.3");
+                Assert.Contains(f.Game.States, s => s.body == "ZentatecBody" && s.state == "ZentatecSideDashState");
+                Assert.True(p.transform.position.x - x > 4f, "side dash moved " + (p.transform.position.x - x));
+                Assert.Equal(0, used);
+                Assert.Equal(1, p.equipmentSlot.stock);
+            }
+            finally { EquipmentSlot.onServerEquipmentActivated -= count; }
+        }
+    }
+}
