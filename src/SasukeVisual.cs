@@ -236,10 +236,12 @@ namespace EvriNia
                 {
                     // The Before pass reads the Baseline-*.json files and the After pass reads
                     // Original.json and Chunin.json. Each result goes into the static field named
-                    // by the lowercased skin name.
+                    // by the lowercased skin name and into its slot of the cached models array,
+                    // which Build and Start read.
                     var model = typeof(SasukeVisual).GetMethod("ReadModel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
                         .Invoke(null, new object[] { pipeline == "Before" ? skin.File : skin.Name + ".json" });
                     typeof(SasukeVisual).GetField(skin.Name.ToLower(), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, model);
+                    ((Array)typeof(SasukeVisual).GetField("models", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).SetValue(model, skin.Name == "Original" ? 0 : 1);
                 }
                 ((IDictionary)typeof(SasukeVisual).GetField("clips", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
                 visual = SasukeVisual.Build(parent, false);

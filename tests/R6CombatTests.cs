@@ -40,7 +40,7 @@ namespace EvriNia.Tests
         public void R3_FullPowerPunchWindsUpThenStrikesForTwentyTimes()
         {
             var p = R6.Spawn(f, "loadout:primary=2");
-            f.SpawnTarget(distance: 3.5f);                            // the strike lunges about 2 m first
+            f.SpawnTarget(distance: 1.5f);
             f.Play("hold:primary:2");
             Assert.Equal(0f, R6.Dealt(f));                            // still winding up (2.2 s)
             f.Play("hold:primary:1");
@@ -58,8 +58,6 @@ namespace EvriNia.Tests
             {
                 if (s.GetType().Name != "ClassicSwordSwing") return;
                 swings.Add(R6.Get<int>(s, "swingIndex"));
-                // the stand-in has no body-to-body collision: put the target where the lunge ends, as a blocked lunge would
-                if (swings.Count == 4) t.transform.position = p.transform.position + p.transform.forward * 4f;
             };
             EntityStateMachine.onStateEnteredGlobal += onState;
             try { f.Play("hold:primary:2"); } finally { EntityStateMachine.onStateEnteredGlobal -= onState; }
@@ -100,7 +98,7 @@ namespace EvriNia.Tests
             p.healthComponent.TakeDamage(parried);
             Assert.True(parried.rejected);
             Assert.Equal(hp, p.healthComponent.health);
-            f.Step(0.4f);                                              // the counter comes 0.25 s later: 4x and a stun
+            f.Step(0.6f);                                              // after the hitstop, the counter comes 0.25 s later: 4x and a stun
             Assert.Equal(4f * p.damage, R6.Dealt(f), 2);
             Assert.Contains(f.Game.States, s => s.body == "LemurianBody" && s.state == "StunState");
             p.healthComponent.TakeDamage(Hit(t, 30f));                 // past the window: 60% blocked

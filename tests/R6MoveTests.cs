@@ -79,6 +79,18 @@ namespace EvriNia.Tests
             Input.SetKey(KeyCode.Mouse1, false);
             f.Step(0.3f);
             Assert.Equal(5, ammo[3]);                                   // the other gear kept its rounds
+
+            p = R6.Spawn(f, "loadout:2=2", "loadout:3=1");              // slingshot and rifle
+            ammo = R6.Get<int[]>(R6.Comp(f, p, "R6GearController"), "ammo");
+            Input.SetKey(KeyCode.Mouse1, true);
+            f.Step(0.3f);
+            f.Play("hold:primary:0.7", "wait:0.04");                     // a charged stone, arcing under gravity; never reloads
+            var stone = Object.FindObjectsOfType<RoR2.Projectile.ProjectileController>().Single(c => c.name.StartsWith("R6StoneProjectile"));
+            Assert.True(stone.GetComponent<Rigidbody>().useGravity);
+            Assert.Equal(1, ammo[2]);
+            f.Play("press:special", "wait:0.3", "hold:primary:0.5");     // swapped while held: the full-auto rifle
+            Assert.InRange(ammo[0], 14, 17);
+            Input.SetKey(KeyCode.Mouse1, false);
         }
     
         [Fact]
@@ -97,6 +109,26 @@ namespace EvriNia.Tests
             Assert.Equal(1, utility.stock);                              // a hit grants a chained use for 1.5 s
             f.Step(1.6f);
             Assert.Equal(0, utility.stock);                              // unused: the window takes it back
+        }
+    
+        [Fact]
+        public void R17_FirstPersonToggleKeyAndTheItemOrbit()
+        {
+            var p = R6.Spawn(f);
+            var head = p.modelLocator.modelTransform.GetComponent<ChildLocator>().FindChild("Head");
+            f.Play("key:V");                                             // the [Controls] FirstPersonToggleKey default
+            Assert.True(R6.Get<bool>(R6.Comp(f, p, "R6FirstPerson"), "active"));
+            Assert.Equal(Vector3.zero, head.localScale);                 // the head is hidden from the eye
+            f.Play("key:V");
+            Assert.False(R6.Get<bool>(R6.Comp(f, p, "R6FirstPerson"), "active"));
+            Assert.Equal(Vector3.one, head.localScale);
+
+            p.inventory.GiveItem(ItemCatalog.FindItemIndex("R6ClassicSword"));
+            f.Step(0.2f);
+            var orbit = R6.Get<Transform>(R6.Comp(f, p, "R6ItemOrbit"), "root");
+            Assert.Equal(1, orbit.childCount);                            // one pickup model circling the body
+            var slot = orbit.GetChild(0).position - p.corePosition;
+            Assert.Equal(3f, new Vector2(slot.x, slot.z).magnitude, 1);
         }
     }
 }

@@ -79,5 +79,60 @@ namespace EvriNia.Tests
             Assert.False(p.HasBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff")));
             Assert.False(glow.enabled);
         }
+    
+        // The bundle's placeholder model has no geometry: give it two triangles, one on the head and one on the chest.
+        static void GiveMesh(CharacterBody b)
+        {
+            var locator = b.modelLocator.modelTransform.GetComponent<ChildLocator>();
+            var smr = locator.FindChild("Model").GetComponent<SkinnedMeshRenderer>();
+            var mesh = new Mesh { vertices = new[] { new Vector3(0, 1.6f, 0), new Vector3(0.2f, 1.8f, 0), new Vector3(0, 1.8f, 0.1f), new Vector3(0, 1f, 0), new Vector3(0.3f, 1.2f, 0), new Vector3(0, 1.2f, 0.2f) } };
+            mesh.triangles = new[] { 0, 1, 2, 3, 4, 5 };
+            mesh.boneWeights = new[] { 0, 0, 0, 1, 1, 1 }.Select(i => new BoneWeight { boneIndex0 = i, weight0 = 1f }).ToArray();
+            smr.bones = new[] { locator.FindChild("Head"), locator.FindChild("Chest") };
+            smr.sharedMesh = mesh;
+        }
+
+        [Fact]
+        public void R14_DeathShattersSoundsAndTheRespawnPassiveReassembles()
+        {
+            var p = R6.Spawn(f);
+            var master = p.master;
+            GiveMesh(p);
+            var platform = Application.platform;
+            Application.platform = RuntimePlatform.WindowsPlayer;         // the death sound is a Windows (winmm) device
+            try { p.healthComponent.Suicide(); f.Step(); } finally { Application.platform = platform; }
+            Assert.Contains(f.Game.States, s => s.body == R6.Body && s.state == "R6DeathState");
+            Assert.True(GameObject.Find("R6Piece0") && GameObject.Find("R6Piece1"));   // head and torso fly apart
+            Assert.Contains(f.Game.LogLines, l => l.Contains("[R6] death sound"));
+            f.Step(3.8f);                                                 // the passive: back after 3 s at half health
+            var again = master.GetBody();
+            Assert.True(again && again.healthComponent.alive);
+            Assert.Equal(0.5f, again.healthComponent.combinedHealthFraction, 1);
+            Assert.False(GameObject.Find("R6Piece0"));                   // the pieces were gathered back in 0.5 s
+            again.healthComponent.Suicide();                               // once per stage: the next death is final
+            f.Step(3.5f);
+            Assert.False(master.GetBody());
+        }
+    
+        [Fact]
+        public void R19_StatHookAddsArmourSpeedAndDamageAndSlowsTheGuard()
+        {
+            var p = R6.Spawn(f, "loadout:secondary=1");
+            float speed = p.moveSpeed, damage = p.damage;
+            Assert.Equal(0f, p.armor);
+            p.AddBuff(BuffCatalog.FindBuffIndex("R6ArmorBuff"));
+            p.AddBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff"));
+            f.Step();
+            Assert.Equal(300f, p.armor);
+            Assert.Equal(speed * 1.4f, p.moveSpeed, 2);
+            Assert.Equal(damage * 1.3f, p.damage, 2);
+            p.RemoveBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff"));
+            Input.SetKey(KeyCode.Mouse1, true);                            // guarding: 40% slower
+            f.Step(0.1f);
+            Assert.Equal(speed / 1.4f, p.moveSpeed, 2);
+            Input.SetKey(KeyCode.Mouse1, false);
+            f.Step(0.1f);
+            Assert.Equal(speed, p.moveSpeed, 2);
+        }
     }
 }

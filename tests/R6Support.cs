@@ -13,26 +13,29 @@ namespace EvriNia.Tests
         public const string Body = "R6AvatarBody";
         const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        // Spawns the R6 avatar with everything unlocked, past its spawn state.
-        public static CharacterBody Spawn(GameFixture f, params string[] setUp)
+        // Spawns a survivor as the player after clearing the scene of earlier tests' characters (allies with AI,
+        // companions, targets) and the keys still held.
+        public static CharacterBody SpawnAs(GameFixture f, string survivor, params string[] setUp)
         {
             Input.ResetInputAxes();
-            var body = f.Spawn(Body, setUp.Prepend("unlock:all").ToArray());
-            f.Step(0.6f);
+            foreach (var m in UnityEngine.Object.FindObjectsOfType<CharacterMaster>()) if (!EngineLoop.IsPrefab(m.gameObject)) UnityEngine.Object.DestroyImmediate(m.gameObject);
+            foreach (var b in UnityEngine.Object.FindObjectsOfType<CharacterBody>()) if (!EngineLoop.IsPrefab(b.gameObject)) UnityEngine.Object.DestroyImmediate(b.gameObject);
+            var body = f.Spawn(survivor, setUp);
+            f.Step(0.6f);                                                  // past the spawn state
+            return body;
+        }
+
+        // The R6 avatar with everything unlocked; no crits, so that damage is exact.
+        public static CharacterBody Spawn(GameFixture f, params string[] setUp)
+        {
+            var body = SpawnAs(f, Body, setUp.Prepend("unlock:all").ToArray());
+            body.baseCrit = 0f;
+            body.RecalculateStats();
             return body;
         }
 
         public static float Dealt(GameFixture f, string victim = "LemurianBody") =>
             f.Game.Damage.Where(d => d.attacker == Body && d.victim == victim).Sum(d => d.damage);
-
-        // Holds the keys together for the given seconds, then releases them.
-        public static void Hold(GameFixture f, float seconds, params KeyCode[] keys)
-        {
-            foreach (var k in keys) Input.SetKey(k, true);
-            f.Step(seconds);
-            foreach (var k in keys) Input.SetKey(k, false);
-            f.Step();
-        }
 
         public static Type Type(GameFixture f, string name) => f.Game.Plugin.GetType().Assembly.GetTypes().Single(t => t.Name == name);
 

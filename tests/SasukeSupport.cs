@@ -1,6 +1,7 @@
-// The Young Sasuke tests' helpers: spawn past the spawn state, damage sums, the mod's members by name
-// (the mod is loaded at run time, as the host loads it).
+// The Young Sasuke tests' helpers: spawn past the spawn state with no crits, sturdy targets, damage lists, the visual,
+// and the mod's members by name (the mod is loaded at run time, as the host loads it).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using RoR2;
@@ -13,23 +14,49 @@ namespace EvriNia.Tests
         public const string Body = "YoungSasukeBody";
         const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
-        // Spawns Young Sasuke with everything unlocked; inputs before the spawn state ends are ignored, so wait it out.
+        // Spawns Young Sasuke with everything unlocked; inputs given before the spawn state ends are ignored, so wait
+        // that out. Crits are turned off so that every hit is its plain coefficient.
         public static CharacterBody Spawn(GameFixture f, params string[] setUp)
         {
             Input.ResetInputAxes();
+            foreach (var b in UnityEngine.Object.FindObjectsOfType<CharacterBody>())     // targets left by earlier tests
+                if (b.gameObject.activeInHierarchy && b.teamComponent && b.teamComponent.teamIndex == TeamIndex.Monster)
+                    UnityEngine.Object.DestroyImmediate(b.master ? b.master.gameObject : b.gameObject);
             var body = f.Spawn(Body, setUp.Prepend("unlock:all").ToArray());
             f.Step(1f);
+            body.baseCrit = 0f;
+            body.levelCrit = 0f;
+            body.RecalculateStats();
             return body;
         }
 
-        public static float Dealt(GameFixture f, string victim = "LemurianBody") =>
-            f.Game.Damage.Where(d => d.attacker == Body && d.victim == victim).Sum(d => d.damage);
+        // A still Lemurian that survives the hits, so that every hit and tick can be counted.
+        public static CharacterBody Target(GameFixture f, float distance)
+        {
+            var t = f.SpawnTarget(distance: distance);
+            t.baseMaxHealth = t.levelMaxHealth = 20000f;
+            t.RecalculateStats();
+            t.healthComponent.health = t.maxHealth;
+            return t;
+        }
 
-        public static bool Entered(GameFixture f, string state) => f.Game.States.Any(s => s.body == Body && s.state == state);
+        public static List<float> Hits(GameFixture f, string victim = "LemurianBody") =>
+            f.Game.Damage.Where(d => d.attacker == Body && d.victim == victim).Select(d => d.damage).ToList();
+
+        public static List<string> States(GameFixture f, string machine) =>
+            f.Game.States.Where(s => s.body == Body && s.machine == machine).Select(s => s.state).ToList();
 
         public static Type Type(GameFixture f, string name) => f.Game.Plugin.GetType().Assembly.GetTypes().Single(t => t.Name == name);
 
         public static Component Comp(GameFixture f, Component body, string name) => body.GetComponent(Type(f, name));
+
+        // The SasukeVisual of a body (on the "ApprovedSasuke" root under the model).
+        public static Component Visual(GameFixture f, CharacterBody body) => (Component)Call(Type(f, "SasukeVisual"), "Find", body);
+
+        // The names of the costume roots that are switched on.
+        public static string[] Costumes(Component visual) =>
+            Enumerable.Range(0, visual.transform.childCount).Select(i => visual.transform.GetChild(i).gameObject)
+                .Where(g => g.activeSelf && g.name.EndsWith("Costume")).Select(g => g.name).ToArray();
 
         // A field or property of an object, or a static one of a type.
         public static object Get(object o, string member)
@@ -45,15 +72,31 @@ namespace EvriNia.Tests
 
         public static T Get<T>(object o, string member) => (T)Get(o, member);
 
+        public static void Set(object o, string member, object value)
+        {
+            var t = o.GetType();
+            if (t.GetField(member, All) is FieldInfo fi) fi.SetValue(o, value);
+            else t.GetProperty(member, All).SetValue(o, value);
+        }
+
         public static object Call(object o, string method, params object[] args)
         {
             var (t, target) = o is Type ty ? (ty, null) : (o.GetType(), o);
             return t.GetMethods(All).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
         }
 
-        // A tuning entry's value (SasukeTuning.X.Value).
-        public static T Tune<T>(GameFixture f, string name, string cls = "SasukeTuning") => (T)Get(Get(Type(f, cls), name), "Value");
+        // A config entry's value, e.g. Tune<float>(f, "SasukeTuning", "Punch").
+        public static T Tune<T>(GameFixture f, string cls, string name) => (T)Get(Get(Type(f, cls), name), "Value");
 
         public static BuffDef Buff(string name) => BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex(name));
+
+        // Holds the keys together for the given seconds, then releases them.
+        public static void Hold(GameFixture f, float seconds, params KeyCode[] keys)
+        {
+            foreach (var k in keys) Input.SetKey(k, true);
+            f.Step(seconds);
+            foreach (var k in keys) Input.SetKey(k, false);
+            f.Step();
+        }
     }
 }

@@ -3,7 +3,7 @@
 //   set-up (before the spawn): loadout:SLOT=VARIANT  skin:N  unlock:NAME|all
 //   input (in order):          press:SLOT|KEY  hold:SLOT|KEY:SECONDS  move:X,Z  jump  key:KEY  wait:SECONDS
 //   slots: primary secondary utility special jump sprint interact equipment; keys: Unity KeyCode names (F, V, Alpha1...)
-//   no survivor: lists the registered survivors and their skill variants, then exits.
+//   no survivor: lists the registered survivors and their skill variants, then runs the inputs (wait:SECONDS) and exits.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -52,6 +52,9 @@ namespace Host
             if (survivor == null)
             {
                 Game.WriteSurvivors(Console.Out);
+                // no survivor but inputs (e.g. `wait:120` for the mod's marker-file self-tests): the loop runs, up to Application.Quit
+                foreach (var input in inputs.TakeWhile(_ => !Application.quitRequested)) game.Do(input);
+                if (Application.quitRequested) Console.WriteLine("--- Application.Quit requested ---");
                 return 0;
             }
             try

@@ -112,6 +112,7 @@ namespace RoR2
             float foot = prefabBody ? prefabBody.FootOffset() : 0f;
             var bodyObject = Instantiate(bodyPrefab, position + Vector3.up * foot, rotation);
             bodyObject.SetActive(true);
+            if (NetworkServer.active && bodyObject.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(bodyObject);
             return LinkBody(bodyObject);
         }
 

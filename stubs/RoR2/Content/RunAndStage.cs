@@ -469,7 +469,7 @@ namespace RoR2
             var masters = userMasters.Values.Where(m => m).ToList();
             var prefabs = new HashSet<GameObject>(BodyCatalog.allBodyPrefabs.Concat(MasterCatalog.masterPrefabs));
             foreach (var body in FindObjectsOfType<CharacterBody>())
-                if (!prefabs.Contains(body.gameObject) && body.transform.root.gameObject.activeSelf) Destroy(body.gameObject);
+                if (!prefabs.Contains(body.gameObject) && body.transform.root.gameObject.activeSelf) DestroyImmediate(body.gameObject);
             foreach (var m in FindObjectsOfType<CharacterMaster>())
                 if (!masters.Contains(m) && !prefabs.Contains(m.gameObject) && m.transform.root.gameObject.activeSelf) Destroy(m.gameObject);
             if (Stage.instance) Destroy(Stage.instance.gameObject);

@@ -183,6 +183,12 @@ namespace UnityEngine
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             var src = RenderTexture.active as Texture2DSource;
+            // The whole of a same-width render texture: rows copied at once.
+            if (RenderTexture.active is RenderTexture rt && rt.contents != null && rt.width == w && (int)source.width == w && source.x == 0 && source.y == 0 && destX == 0 && destY == 0 && (int)source.height <= Math.Min(h, rt.height))
+            {
+                Array.Copy(rt.contents, Pixels, w * (int)source.height);
+                return;
+            }
             for (int j = 0; j < (int)source.height; j++)
                 for (int i = 0; i < (int)source.width; i++)
                 {
@@ -479,10 +485,27 @@ namespace UnityEngine
         private static byte B(float f) => (byte)Math.Round(Math.Max(0f, Math.Min(1f, f)) * 255f);
 
         // Rows are written top first; Unity textures keep row 0 at the bottom.
+        // One-colour images (all of them here: nothing draws) are encoded once per size and colour.
+        private static readonly System.Collections.Generic.Dictionary<(int, int, Color), byte[]> uniform = new System.Collections.Generic.Dictionary<(int, int, Color), byte[]>();
+
         public static byte[] Encode(int width, int height, Color[] pixels)
         {
             width = Math.Max(1, width);
             height = Math.Max(1, height);
+            bool full = pixels != null && pixels.Length >= width * height;
+            var key = (width, height, full ? pixels[0] : new Color(0f, 0f, 0f, 1f));
+            bool same = true;
+            for (int i = 1; full && same && i < width * height; i++) same = pixels[i].r == key.Item3.r && pixels[i].g == key.Item3.g && pixels[i].b == key.Item3.b && pixels[i].a == key.Item3.a;
+            if (!full || same)
+            {
+                if (!uniform.TryGetValue(key, out var bytes)) uniform[key] = bytes = Encode(width, height, full ? pixels : null, true);
+                return (byte[])bytes.Clone();
+            }
+            return Encode(width, height, pixels, true);
+        }
+
+        private static byte[] Encode(int width, int height, Color[] pixels, bool encode)
+        {
             int stride = 1 + width * 4;
             var raw = new byte[stride * height];
             if (pixels != null && pixels.Length >= width * height)

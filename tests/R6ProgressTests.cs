@@ -1,0 +1,141 @@
+// R6 avatar jobs R15 (progress counters, achievements and unlocks, mastery), R16 (Classic Sword item) and
+// R18 (rescue NPC, companion, Zentatec unlock), from the start.
+using System.IO;
+using System.Linq;
+using RoR2;
+using UnityEngine;
+using Xunit;
+
+namespace EvriNia.Tests
+{
+    [Collection("game")]
+    public class R6ProgressTests
+    {
+        readonly GameFixture f;
+        public R6ProgressTests(GameFixture f) => this.f = f;
+
+        static UserProfile Profile => LocalUserManager.GetFirstLocalUser().userProfile;
+
+        // Takes an unlock (and its achievement) back, so that the test sees it granted again.
+        static UnlockableDef Revoke(string unlockable, string achievement)
+        {
+            var def = UnlockableCatalog.GetUnlockableDef(unlockable);
+            Profile.RevokeUnlockable(def);
+            Profile.RevokeAchievement(achievement);                       // and track the achievement again
+            var manager = AchievementManager.GetUserAchievementManager(LocalUserManager.GetFirstLocalUser());
+            R6.Call(manager, "Refresh");
+            return def;
+        }
+
+        string Cfg => File.ReadAllText(Path.Combine(f.Root, "BepInEx", "config", "local.henry.YoungSasuke.cfg"));
+
+        [Fact]
+        public void R15_APunchKillIsCountedInTheConfigAndTheHundredthUnlocksRapidPunch()
+        {
+            var rapid = Revoke("DALVANIX_HENRY_rapidPunchUnlockable", "DALVANIX_HENRY_rapidPunchAchievement");
+            R6.SetCounter(f, "punchKills", 98);
+            var p = R6.SpawnAs(f, R6.Body);
+            var t = f.SpawnTarget(distance: 10f);
+            f.Step(1f);                                                    // a kill outside the punch's window does not count
+            t.healthComponent.TakeDamage(new DamageInfo { attacker = p.gameObject, damage = 1000f, position = t.corePosition });
+            Assert.Contains(f.Game.Deaths, d => d == "LemurianBody (by R6AvatarBody)");
+            Assert.Equal(98, (int)R6.Counter(f, "punchKills"));
+            for (int i = 0; i < 2; i++)
+            {
+                t = f.SpawnTarget(distance: 1.5f);
+                t.healthComponent.health = 1f;
+                f.Play("press:primary", "wait:0.5");
+            }
+            Assert.Equal(100, (int)R6.Counter(f, "punchKills"));
+            Assert.Contains("PunchKills = 100", Cfg);                      // written to the [Progress] section
+            Assert.Contains("[Progress]", Cfg);
+            Assert.True(Profile.HasAchievement("DALVANIX_HENRY_rapidPunchAchievement"));
+            Assert.True(Profile.HasUnlockable(rapid));
+            Assert.Contains("DALVANIX_HENRY_rapidPunchUnlockable", f.Game.Unlocks);
+        }
+
+        static void EndRun(bool win, DifficultyIndex difficulty, GameFixture f)
+        {
+            Run.Begin("golemplains", difficulty);
+            R6.SpawnAs(f, R6.Body);
+            var ending = ScriptableObject.CreateInstance<GameEndingDef>();
+            ending.cachedName = ending.name = win ? "MainEnding" : "StandardLoss";
+            ending.isWin = win;
+            Run.instance.BeginGameOver(ending);
+            f.Step();
+        }
+
+        [Fact]
+        public void R15_MasteryIsAWinOnMonsoonAndUnlocksTheUltimate()
+        {
+            var mastery = Revoke("DALVANIX_HENRY_masteryUnlockable", "DALVANIX_HENRY_masteryAchievement");
+            try
+            {
+                EndRun(true, DifficultyIndex.Normal, f);                   // a win on a lower difficulty is not enough
+                EndRun(false, DifficultyIndex.Hard, f);                    // nor a loss on Monsoon
+                Assert.False(Profile.HasUnlockable(mastery));
+                EndRun(true, DifficultyIndex.Hard, f);
+                Assert.True(Profile.HasUnlockable(mastery));
+                var special = BodyCatalog.FindBodyPrefab(R6.Body).GetComponent<SkillLocator>().special.skillFamily;
+                Assert.Contains(special.variants, v => v.unlockableDef == mastery && v.skillDef.skillName == "R6Domain");
+            }
+            finally { Run.Begin("golemplains", DifficultyIndex.Normal); }
+        }
+
+        [Fact]
+        public void R16_ClassicSwordItemUnlocksTheSwordForTheAvatarAndBringsAlliesToOthers()
+        {
+            var item = ItemCatalog.GetItemDef(ItemCatalog.FindItemIndex("R6ClassicSword"));
+            Assert.Equal(ItemTier.Tier3, item.tier);
+            Assert.NotEqual(item.nameToken, Language.GetString(item.nameToken));
+            Assert.True(item.pickupModelPrefab && item.pickupModelPrefab.GetComponentInChildren<MeshRenderer>(true));
+            var sword = Revoke("DALVANIX_HENRY_classicSwordUnlockable", "DALVANIX_HENRY_classicSwordAchievement");
+            R6.SetCounter(f, "swordFound", 0);
+            var p = R6.SpawnAs(f, R6.Body);
+            p.inventory.GiveItem(item);
+            f.Step();
+            Assert.Equal(1, (int)R6.Counter(f, "swordFound"));
+            Assert.True(Profile.HasUnlockable(sword));
+            Assert.Empty(CharacterMaster.readOnlyInstancesList.Where(m => m.minionOwnership && m.minionOwnership.ownerMaster == p.master));
+
+            var other = R6.SpawnAs(f, "YoungSasukeBody");                        // on any other survivor: two avatar allies
+            other.inventory.GiveItem(item);
+            f.Step(0.5f);
+            var allies = CharacterMaster.readOnlyInstancesList.Where(m => m.minionOwnership && m.minionOwnership.ownerMaster == other.master).ToList();
+            Assert.Equal(2, allies.Count);
+            float full = BodyCatalog.FindBodyPrefab(R6.Body).GetComponent<CharacterBody>().baseDamage;
+            Assert.All(allies, m => Assert.Equal(full, m.GetBody().damage, 1));   // the item's allies are not halved
+            other.inventory.RemoveItem(item);                              // dropped: they leave
+            f.Step(0.5f);
+            Assert.Equal(0, R6.Call(R6.Type(f, "R6SummonedAlly"), "CountItemAlliesFor", other.master));
+        }
+
+        [Fact]
+        public void R18_OnlyTheAvatarWakesZentatecWhoFollowsAndUnlocksTheSurvivor()
+        {
+            var unlock = Revoke("DALVANIX_HENRY_zentatecUnlockable", "DALVANIX_HENRY_zentatecRescueAchievement");
+            R6.SetCounter(f, "zentatecRescued", 0);
+            var prefab = (GameObject)R6.Get(R6.Type(f, "R6RescueNpc"), "rescuePrefab");
+
+            var other = R6.SpawnAs(f, "YoungSasukeBody");
+            var point = Object.Instantiate(prefab, new Vector3(0f, 0f, 2f), Quaternion.identity);
+            f.Step();
+            point.GetComponent<PurchaseInteraction>().OnInteractionBegin(other.gameObject.AddComponent<Interactor>());
+            Assert.Equal(Language.GetString("DALVANIX_RESCUE_ZENTATEC_ONLYBLUE"), Chat.readOnlyLog.Last());
+            Assert.True(point);                                            // still lying there
+
+            var p = R6.Spawn(f);
+            point = Object.Instantiate(prefab, new Vector3(0f, 0f, 2f), Quaternion.identity);
+            f.Step();
+            point.GetComponent<PurchaseInteraction>().OnInteractionBegin(p.gameObject.AddComponent<Interactor>());
+            f.Step(0.5f);
+            Assert.False(point);
+            var companion = CharacterMaster.readOnlyInstancesList.Single(m => m.name.StartsWith("R6AvatarSummonMasterZentatec"));
+            Assert.Equal(p.master, companion.minionOwnership.ownerMaster);
+            Assert.Equal("DALVANIX_ALLY_ZENTATEC109_NAME", companion.GetBody().baseNameToken);
+            Assert.Equal(1, (int)R6.Counter(f, "zentatecRescued"));
+            Assert.True(Profile.HasUnlockable(unlock));
+            Assert.Equal(unlock, SurvivorCatalog.allSurvivorDefs.Single(s => s.bodyPrefab.name == "ZentatecBody").unlockableDef);
+        }
+    }
+}
