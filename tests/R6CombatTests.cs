@@ -52,12 +52,11 @@ namespace EvriNia.Tests
         public void R4_ClassicSwordComboEndsInALungingFinisher()
         {
             var p = R6.Spawn(f, "loadout:primary=3");
-            var t = f.SpawnTarget(distance: 1.5f);
+            f.SpawnTarget(distance: 1.5f);
             var swings = new System.Collections.Generic.List<int>();
             System.Action<EntityStateMachine, EntityStates.EntityState> onState = (m, s) =>
             {
-                if (s.GetType().Name != "ClassicSwordSwing") return;
-                swings.Add(R6.Get<int>(s, "swingIndex"));
+                if (s.GetType().Name == "ClassicSwordSwing") swings.Add(R6.Get<int>(s, "swingIndex"));
             };
             EntityStateMachine.onStateEnteredGlobal += onState;
             try { f.Play("hold:primary:2"); } finally { EntityStateMachine.onStateEnteredGlobal -= onState; }
@@ -94,12 +93,16 @@ namespace EvriNia.Tests
             Input.SetKey(KeyCode.Mouse1, true);
             f.Step(0.1f);
             float hp = p.healthComponent.health;
-            var parried = Hit(t, 30f);
+            var stone = Object.Instantiate(Enumerable.Range(0, ProjectileCatalog.projectilePrefabCount)
+                .Select(ProjectileCatalog.GetProjectilePrefab).First(g => g.name == "R6StoneProjectile"), t.corePosition, Quaternion.identity);
+            var parried = Hit(t, 30f, stone);                          // a projectile's hit in the window
             p.healthComponent.TakeDamage(parried);
+            Object.DestroyImmediate(stone);
             Assert.True(parried.rejected);
             Assert.Equal(hp, p.healthComponent.health);
+            Assert.Contains("R6StoneProjectile", f.Game.Projectiles);  // reflected back at the thrower
             f.Step(0.6f);                                              // after the hitstop, the counter comes 0.25 s later: 4x and a stun
-            Assert.Equal(4f * p.damage, R6.Dealt(f), 2);
+            Assert.Contains(f.Game.Damage, d => d.attacker == R6.Body && d.damage == 4f * p.damage);
             Assert.Contains(f.Game.States, s => s.body == "LemurianBody" && s.state == "StunState");
             p.healthComponent.TakeDamage(Hit(t, 30f));                 // past the window: 60% blocked
             Assert.Equal(hp - 12f, p.healthComponent.health, 2);

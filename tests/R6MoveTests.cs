@@ -1,4 +1,4 @@
-// R6 avatar jobs R6 (gear guns), R8 (dash), R9 (bomb jump), R10 (grapple): movement and gear from the start.
+// R6 avatar jobs R6 (gear guns), R8 (dash), R9 (bomb jump), R10 (grapple) and R17 (first person, item orbit), from the start.
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -47,7 +47,7 @@ namespace EvriNia.Tests
             Assert.True((p.bodyFlags & CharacterBody.BodyFlags.IgnoreFallDamage) == 0);
             Assert.False(R6.Get<bool>(R6.Comp(f, p, "R6BombFlip"), "Spinning"));
         }
-    
+
         [Fact]
         public void R6_GearGunsFireFromTheMagazineReloadAndSwap()
         {
@@ -92,7 +92,7 @@ namespace EvriNia.Tests
             Assert.InRange(ammo[0], 14, 17);
             Input.SetKey(KeyCode.Mouse1, false);
         }
-    
+
         [Fact]
         public void R10_GrapplePullsToTheEnemyPunchesAndGrantsAChainUse()
         {
@@ -110,7 +110,7 @@ namespace EvriNia.Tests
             f.Step(1.6f);
             Assert.Equal(0, utility.stock);                              // unused: the window takes it back
         }
-    
+
         [Fact]
         public void R17_FirstPersonToggleKeyAndTheItemOrbit()
         {

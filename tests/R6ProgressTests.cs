@@ -115,27 +115,37 @@ namespace EvriNia.Tests
         {
             var unlock = Revoke("DALVANIX_HENRY_zentatecUnlockable", "DALVANIX_HENRY_zentatecRescueAchievement");
             R6.SetCounter(f, "zentatecRescued", 0);
-            var prefab = (GameObject)R6.Get(R6.Type(f, "R6RescueNpc"), "rescuePrefab");
-
-            var other = R6.SpawnAs(f, "YoungSasukeBody");
-            var point = Object.Instantiate(prefab, new Vector3(0f, 0f, 2f), Quaternion.identity);
-            f.Step();
+            var point = Object.Instantiate((GameObject)R6.Get(R6.Type(f, "R6RescueNpc"), "rescuePrefab"));
+            var other = R6.SpawnAs(f, "YoungSasukeBody");                 // another survivor cannot wake it
             point.GetComponent<PurchaseInteraction>().OnInteractionBegin(other.gameObject.AddComponent<Interactor>());
             Assert.Equal(Language.GetString("DALVANIX_RESCUE_ZENTATEC_ONLYBLUE"), Chat.readOnlyLog.Last());
-            Assert.True(point);                                            // still lying there
+            Assert.True(point);
+            Object.DestroyImmediate(point);
 
-            var p = R6.Spawn(f);
-            point = Object.Instantiate(prefab, new Vector3(0f, 0f, 2f), Quaternion.identity);
-            f.Step();
-            point.GetComponent<PurchaseInteraction>().OnInteractionBegin(p.gameObject.AddComponent<Interactor>());
-            f.Step(0.5f);
-            Assert.False(point);
-            var companion = CharacterMaster.readOnlyInstancesList.Single(m => m.name.StartsWith("R6AvatarSummonMasterZentatec"));
-            Assert.Equal(p.master, companion.minionOwnership.ownerMaster);
-            Assert.Equal("DALVANIX_ALLY_ZENTATEC109_NAME", companion.GetBody().baseNameToken);
-            Assert.Equal(1, (int)R6.Counter(f, "zentatecRescued"));
-            Assert.True(Profile.HasUnlockable(unlock));
-            Assert.Equal(unlock, SurvivorCatalog.allSurvivorDefs.Single(s => s.bodyPrefab.name == "ZentatecBody").unlockableDef);
+            try
+            {
+                Run.Begin("golemplains", DifficultyIndex.Normal);          // this seed lays zentatec109 on stage 3
+                var master = R6.Spawn(f).master;
+                Run.instance.AdvanceStage(null);
+                Run.instance.AdvanceStage(null);
+                var rescue = (Component)Object.FindObjectOfType(R6.Type(f, "R6ZentatecRescuePoint"));
+                Assert.True(rescue);
+                Assert.Equal(Language.GetString("DALVANIX_RESCUE_ZENTATEC_HINT"), Chat.readOnlyLog.Last());
+                f.Step(0.6f);
+                rescue.GetComponent<PurchaseInteraction>().OnInteractionBegin(master.GetBody().gameObject.AddComponent<Interactor>());
+                f.Step(0.5f);
+                Assert.False(rescue);
+                CharacterMaster Companion() => CharacterMaster.readOnlyInstancesList.SingleOrDefault(m => m.name.StartsWith("R6AvatarSummonMasterZentatec") && m.GetBody());
+                Assert.Equal(master, Companion().minionOwnership.ownerMaster);
+                Assert.Equal("DALVANIX_ALLY_ZENTATEC109_NAME", Companion().GetBody().baseNameToken);
+                Assert.Equal(1, (int)R6.Counter(f, "zentatecRescued"));
+                Assert.True(Profile.HasUnlockable(unlock));                // the Zentatec survivor's unlock
+                Assert.Equal(unlock, SurvivorCatalog.allSurvivorDefs.Single(s => s.bodyPrefab.name == "ZentatecBody").unlockableDef);
+                Run.instance.AdvanceStage(null);                           // the companion follows to the next stage
+                f.Step(3.5f);
+                Assert.Equal(master, Companion().minionOwnership.ownerMaster);
+            }
+            finally { Run.Begin("golemplains", DifficultyIndex.Normal); }
         }
     }
 }

@@ -103,7 +103,7 @@ namespace EvriNia.Tests
             try { p.healthComponent.Suicide(); f.Step(); } finally { Application.platform = platform; }
             Assert.Contains(f.Game.States, s => s.body == R6.Body && s.state == "R6DeathState");
             Assert.True(GameObject.Find("R6Piece0") && GameObject.Find("R6Piece1"));   // head and torso fly apart
-            Assert.Contains(f.Game.LogLines, l => l.Contains("[R6] death sound"));
+            Assert.Contains(f.Game.LogLines, l => l.Contains("[R6] death sound play failed") && l.Contains("winmm"));   // followed to the device call
             f.Step(3.8f);                                                 // the passive: back after 3 s at half health
             var again = master.GetBody();
             Assert.True(again && again.healthComponent.alive);

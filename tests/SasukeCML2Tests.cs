@@ -104,13 +104,17 @@ namespace EvriNia.Tests
             Transform(p);
             Assert.Equal(0, p.skillLocator.special.stock);
             Stage.Advance();
-            f.Step(0.5f);
-            var next = f.Game.Player;
-            Assert.NotSame(p, next);
-            Assert.Equal(0, next.skillLocator.special.stock);                        // not a fresh stock
-            Assert.InRange(next.skillLocator.special.rechargeStopwatch, 0.3f, 0.6f); // the recharge starts afresh
-            Assert.False(Sk.Get<bool>(Sk.Comp(f, next, "CML2Controller"), "Transformed"));
-            Assert.Equal("SasukeLionsBarrage", next.skillLocator.primary.skillDef.skillName);
+            try
+            {
+                f.Step(0.5f);
+                var next = f.Game.Player;
+                Assert.NotSame(p, next);
+                Assert.Equal(0, next.skillLocator.special.stock);                    // not a fresh stock
+                Assert.InRange(next.skillLocator.special.rechargeStopwatch, 0.3f, 0.6f); // the recharge starts afresh
+                Assert.False(Sk.Get<bool>(Sk.Comp(f, next, "CML2Controller"), "Transformed"));
+                Assert.Equal("SasukeLionsBarrage", next.skillLocator.primary.skillDef.skillName);
+            }
+            finally { Run.End(); }                                                   // the other tests start on the first stage
         }
 
         static GameObject Wall()

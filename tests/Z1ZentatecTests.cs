@@ -23,6 +23,8 @@ namespace EvriNia.Tests
             var p = f.Spawn("ZentatecBody");
             f.Step(1.5f);                                   // past the spawn state
             Assert.Equal("ZentatecBody(Clone)", p.name);
+            p.baseCrit = 0f;                                // no crits, so that each hit is its plain coefficient
+            p.RecalculateStats();
             return p;
         }
 

@@ -55,6 +55,7 @@ namespace Host
                 // no survivor but inputs (e.g. `wait:120` for the mod's marker-file self-tests): the loop runs, up to Application.Quit
                 foreach (var input in inputs.TakeWhile(_ => !Application.quitRequested)) game.Do(input);
                 if (Application.quitRequested) Console.WriteLine("--- Application.Quit requested ---");
+                if (inputs.Count > 0) game.WriteAccount(Console.Out);
                 return 0;
             }
             try
