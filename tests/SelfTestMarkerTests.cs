@@ -133,11 +133,13 @@ namespace EvriNia.Tests
         }
 
         // Keywords in RUN_POLISH_TEST select the fixture: none = SasukePolishTest's own pass; CML2_TEST = CML2Test's
-        // default fixture (CML2.2.cs); ANIM02 = SasukeAnimation02Test; FIRE_POLISH = SasukeFirePolishTest (its CONTINUE
-        // file placed beforehand); FIRE_POLISH FIRE_CURSE = SasukeFireCurseTest.
+        // default fixture (CML2.2.cs), and with REV02_CAPTURE one of the fixtures it dispatches to; ANIM02 =
+        // SasukeAnimation02Test; FIRE_POLISH = SasukeFirePolishTest (its CONTINUE file placed beforehand);
+        // FIRE_POLISH FIRE_CURSE = SasukeFireCurseTest.
         [Theory]
         [InlineData("")]
         [InlineData("CML2_TEST")]
+        [InlineData("CML2_TEST REV02_CAPTURE")]
         [InlineData("ANIM02")]
         [InlineData("FIRE_POLISH")]
         [InlineData("FIRE_POLISH FIRE_CURSE")]
@@ -163,6 +165,12 @@ namespace EvriNia.Tests
                     Assert.Single(run.Lines("CML2_FIXTURE_END"));
                     Assert.Contains("--- Application.Quit requested ---", run.Output);
                     Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Assets, "CML2Evidence")));
+                    break;
+                case "CML2_TEST REV02_CAPTURE":
+                    Passed(run, "R02_CHECK", 15);
+                    Assert.Single(run.Lines("R02_CAPTURE_END"));
+                    Assert.Contains("--- Application.Quit requested ---", run.Output);
+                    Assert.True(run.Has("R02Evidence/Verified-Outfit1-GameOutput.wav"));
                     break;
                 case "ANIM02":
                     Assert.Equal(2, run.Lines("U02_JUMP ").Length);

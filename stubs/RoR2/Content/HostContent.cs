@@ -177,7 +177,7 @@ namespace RoR2
             capsule.height = 1.8f;
             capsule.center = new Vector3(0f, 0.9f, 0f);
             var direction = go.AddComponent<CharacterDirection>();
-            go.AddComponent<CharacterMotor>();
+            if (name != "VultureEggBody") go.AddComponent<CharacterMotor>();   // the egg is a stationary body
             go.AddComponent<InputBankTest>();
             go.AddComponent<TeamComponent>();
             var body = go.AddComponent<CharacterBody>();
