@@ -67,6 +67,7 @@ namespace Host
             Directory.CreateDirectory(Paths.PluginPath);
             Directory.CreateDirectory(Paths.ConfigPath);
             ManualLogSource.Echo = echo;
+            UnityEngine.Random.InitState(1);                // one seed, so that a run plays the same each time
             ManualLogSource.LogEvent += (source, level, text) =>
             {
                 LogLines.Add(ManualLogSource.Format(source, level, text));
