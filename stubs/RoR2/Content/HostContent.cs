@@ -223,7 +223,7 @@ namespace RoR2
                 def.skillNameToken = def.skillName.ToUpperInvariant() + "_NAME";
                 def.activationStateMachineName = "Weapon";
                 def.activationState = new SerializableEntityStateType(typeof(Idle));
-                def.baseRechargeInterval = i == 0 ? 0f : 4f;
+                def.baseRechargeInterval = i == 0 ? 1f : 4f;
                 def.baseMaxStock = 1;
                 def.rechargeStock = 1;
                 def.requiredStock = 1;
