@@ -59,18 +59,9 @@ namespace EvriNia.Tests
                 .Where(g => g.activeSelf && g.name.EndsWith("Costume")).Select(g => g.name).ToArray();
 
         // A field or property of an object, or a static one of a type.
-        public static object Get(object o, string member)
-        {
-            var (t, target) = o is Type ty ? (ty, null) : (o.GetType(), o);
-            for (; t != null; t = t.BaseType)
-            {
-                if (t.GetField(member, All) is FieldInfo fi) return fi.GetValue(target);
-                if (t.GetProperty(member, All) is PropertyInfo pi) return pi.GetValue(target);
-            }
-            throw new MissingMemberException(o.ToString(), member);
-        }
+        public static object Get(object o, string member) => R6.Get(o, member);
 
-        public static T Get<T>(object o, string member) => (T)Get(o, member);
+        public static T Get<T>(object o, string member) => R6.Get<T>(o, member);
 
         public static void Set(object o, string member, object value)
         {
