@@ -7,12 +7,68 @@ namespace UnityEngine
     public enum LineAlignment { View = 0, Local = 1, TransformZ = 1 }
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3, Static = 4 }
 
-    public class LineRenderer : Renderer
+    // The width and colour settings that line and trail renderers share.
+    public abstract class LineRendererBase : Renderer
     {
-        internal Vector3[] points = { Vector3.zero, new Vector3(0f, 0f, 1f) };
         internal AnimationCurve widthCurveValue = AnimationCurve.Constant(0f, 1f, 1f);
         internal Gradient gradientValue = new Gradient();
         internal float widthMul = 1f;
+
+        public float widthMultiplier { get => widthMul; set => widthMul = value; }
+        public AnimationCurve widthCurve { get => new AnimationCurve(widthCurveValue.keys); set => widthCurveValue = value == null ? AnimationCurve.Constant(0f, 1f, 1f) : new AnimationCurve(value.keys); }
+
+        public float startWidth
+        {
+            get => widthCurveValue.length > 0 ? widthCurveValue[0].value * widthMul : widthMul;
+            set => SetWidthKey(true, value);
+        }
+
+        public float endWidth
+        {
+            get => widthCurveValue.length > 0 ? widthCurveValue[widthCurveValue.length - 1].value * widthMul : widthMul;
+            set => SetWidthKey(false, value);
+        }
+
+        private void SetWidthKey(bool start, float value)
+        {
+            float mul = widthMul == 0f ? 1f : widthMul;
+            float s = start ? value / mul : (widthCurveValue.length > 0 ? widthCurveValue[0].value : 1f);
+            float e = start ? (widthCurveValue.length > 0 ? widthCurveValue[widthCurveValue.length - 1].value : 1f) : value / mul;
+            if (widthMul == 0f) { widthMul = 1f; }
+            widthCurveValue = AnimationCurve.Linear(0f, s, 1f, e);
+        }
+
+        public Gradient colorGradient
+        {
+            get { var g = new Gradient { mode = gradientValue.mode }; g.SetKeys(gradientValue.colorKeys, gradientValue.alphaKeys); return g; }
+            set { gradientValue = new Gradient { mode = value?.mode ?? GradientMode.Blend }; if (value != null) gradientValue.SetKeys(value.colorKeys, value.alphaKeys); }
+        }
+
+        public Color startColor
+        {
+            get => gradientValue.Evaluate(0f);
+            set => SetColorKey(true, value);
+        }
+
+        public Color endColor
+        {
+            get => gradientValue.Evaluate(1f);
+            set => SetColorKey(false, value);
+        }
+
+        private void SetColorKey(bool start, Color value)
+        {
+            Color s = start ? value : gradientValue.Evaluate(0f);
+            Color e = start ? gradientValue.Evaluate(1f) : value;
+            var g = new Gradient { mode = gradientValue.mode };
+            g.SetKeys(new[] { new GradientColorKey(s, 0f), new GradientColorKey(e, 1f) }, new[] { new GradientAlphaKey(s.a, 0f), new GradientAlphaKey(e.a, 1f) });
+            gradientValue = g;
+        }
+    }
+
+    public class LineRenderer : LineRendererBase
+    {
+        internal Vector3[] points = { Vector3.zero, new Vector3(0f, 0f, 1f) };
 
         public int positionCount
         {
@@ -65,57 +121,6 @@ namespace UnityEngine
         public float shadowBias { get; set; }
         public Vector2 textureScale { get; set; } = Vector2.one;
 
-        public float widthMultiplier { get => widthMul; set => widthMul = value; }
-        public AnimationCurve widthCurve { get => new AnimationCurve(widthCurveValue.keys); set => widthCurveValue = value == null ? AnimationCurve.Constant(0f, 1f, 1f) : new AnimationCurve(value.keys); }
-
-        public float startWidth
-        {
-            get => widthCurveValue.length > 0 ? widthCurveValue[0].value * widthMul : widthMul;
-            set => SetWidthKey(true, value);
-        }
-
-        public float endWidth
-        {
-            get => widthCurveValue.length > 0 ? widthCurveValue[widthCurveValue.length - 1].value * widthMul : widthMul;
-            set => SetWidthKey(false, value);
-        }
-
-        private void SetWidthKey(bool start, float value)
-        {
-            float mul = widthMul == 0f ? 1f : widthMul;
-            float s = start ? value / mul : (widthCurveValue.length > 0 ? widthCurveValue[0].value : 1f);
-            float e = start ? (widthCurveValue.length > 0 ? widthCurveValue[widthCurveValue.length - 1].value : 1f) : value / mul;
-            if (widthMul == 0f) { widthMul = 1f; }
-            widthCurveValue = AnimationCurve.Linear(0f, s, 1f, e);
-        }
-
-        public Gradient colorGradient
-        {
-            get { var g = new Gradient { mode = gradientValue.mode }; g.SetKeys(gradientValue.colorKeys, gradientValue.alphaKeys); return g; }
-            set { gradientValue = new Gradient { mode = value?.mode ?? GradientMode.Blend }; if (value != null) gradientValue.SetKeys(value.colorKeys, value.alphaKeys); }
-        }
-
-        public Color startColor
-        {
-            get => gradientValue.Evaluate(0f);
-            set => SetColorKey(true, value);
-        }
-
-        public Color endColor
-        {
-            get => gradientValue.Evaluate(1f);
-            set => SetColorKey(false, value);
-        }
-
-        private void SetColorKey(bool start, Color value)
-        {
-            Color s = start ? value : gradientValue.Evaluate(0f);
-            Color e = start ? gradientValue.Evaluate(1f) : value;
-            var g = new Gradient { mode = gradientValue.mode };
-            g.SetKeys(new[] { new GradientColorKey(s, 0f), new GradientColorKey(e, 1f) }, new[] { new GradientAlphaKey(s.a, 0f), new GradientAlphaKey(e.a, 1f) });
-            gradientValue = g;
-        }
-
         public void BakeMesh(Mesh mesh, bool useTransform = false) => BakeMesh(mesh, Camera.main, useTransform);
 
         public void BakeMesh(Mesh mesh, Camera camera, bool useTransform = false)
@@ -125,13 +130,10 @@ namespace UnityEngine
         }
     }
 
-    public class TrailRenderer : Renderer
+    public class TrailRenderer : LineRendererBase
     {
         internal readonly List<Vector3> trail = new List<Vector3>();
         internal readonly List<float> trailTimes = new List<float>();
-        internal AnimationCurve widthCurveValue = AnimationCurve.Constant(0f, 1f, 1f);
-        internal Gradient gradientValue = new Gradient();
-        internal float widthMul = 1f;
         private static readonly List<TrailRenderer> live = new List<TrailRenderer>();
         private static bool hooked;
 
@@ -213,55 +215,5 @@ namespace UnityEngine
             trailTimes.Clear();
         }
 
-        public float widthMultiplier { get => widthMul; set => widthMul = value; }
-        public AnimationCurve widthCurve { get => new AnimationCurve(widthCurveValue.keys); set => widthCurveValue = value == null ? AnimationCurve.Constant(0f, 1f, 1f) : new AnimationCurve(value.keys); }
-
-        public float startWidth
-        {
-            get => widthCurveValue.length > 0 ? widthCurveValue[0].value * widthMul : widthMul;
-            set => SetWidthKey(true, value);
-        }
-
-        public float endWidth
-        {
-            get => widthCurveValue.length > 0 ? widthCurveValue[widthCurveValue.length - 1].value * widthMul : widthMul;
-            set => SetWidthKey(false, value);
-        }
-
-        private void SetWidthKey(bool start, float value)
-        {
-            float mul = widthMul == 0f ? 1f : widthMul;
-            float s = start ? value / mul : (widthCurveValue.length > 0 ? widthCurveValue[0].value : 1f);
-            float e = start ? (widthCurveValue.length > 0 ? widthCurveValue[widthCurveValue.length - 1].value : 1f) : value / mul;
-            if (widthMul == 0f) { widthMul = 1f; }
-            widthCurveValue = AnimationCurve.Linear(0f, s, 1f, e);
-        }
-
-        public Gradient colorGradient
-        {
-            get { var g = new Gradient { mode = gradientValue.mode }; g.SetKeys(gradientValue.colorKeys, gradientValue.alphaKeys); return g; }
-            set { gradientValue = new Gradient { mode = value?.mode ?? GradientMode.Blend }; if (value != null) gradientValue.SetKeys(value.colorKeys, value.alphaKeys); }
-        }
-
-        public Color startColor
-        {
-            get => gradientValue.Evaluate(0f);
-            set => SetColorKey(true, value);
-        }
-
-        public Color endColor
-        {
-            get => gradientValue.Evaluate(1f);
-            set => SetColorKey(false, value);
-        }
-
-        private void SetColorKey(bool start, Color value)
-        {
-            Color s = start ? value : gradientValue.Evaluate(0f);
-            Color e = start ? gradientValue.Evaluate(1f) : value;
-            var g = new Gradient { mode = gradientValue.mode };
-            g.SetKeys(new[] { new GradientColorKey(s, 0f), new GradientColorKey(e, 1f) }, new[] { new GradientAlphaKey(s.a, 0f), new GradientAlphaKey(e.a, 1f) });
-            gradientValue = g;
-        }
     }
 }
