@@ -30,8 +30,8 @@ namespace EvriNia {
             // The old body is kept so the new stage's body can be recognised as a different body
             // from the same master.
             var natural=b.master; var oldBody=b;
-            // The evidence folders are made here too, since this phase may run without the earlier ones.
-            Directory.CreateDirectory(Path.Combine(SasukeVisual.Assets,"R02Evidence")); Directory.CreateDirectory(Path.Combine(SasukeVisual.Assets,"CML2Evidence"));
+            // The evidence folder is made here too, since this phase may run without the earlier ones.
+            Directory.CreateDirectory(Path.Combine(SasukeVisual.Assets,"CML2Evidence"));
             RoR2.Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("shipgraveyard"));
             // Polls once a second for up to 90 seconds; if no new body appears, b stays the old
             // body and the run quits after the failed arrival check.

@@ -1,4 +1,4 @@
-// The mod's log: forwards to the plug-in's BepInEx log source once Init has run, to the console before.
+// The mod's log: forwards to the plug-in's BepInEx log source that Init sets.
 using BepInEx.Logging;
 
 namespace EvriNia
@@ -12,28 +12,19 @@ namespace EvriNia
             logSource = source;
         }
 
-        public static void Message(object data)
-        {
-            if (logSource != null) logSource.LogMessage(data);
-            else System.Console.WriteLine("[Message] " + data);
-        }
-
         public static void Info(object data)
         {
-            if (logSource != null) logSource.LogInfo(data);
-            else System.Console.WriteLine("[Info] " + data);
+            logSource.LogInfo(data);
         }
 
         public static void Warning(object data)
         {
-            if (logSource != null) logSource.LogWarning(data);
-            else System.Console.WriteLine("[Warning] " + data);
+            logSource.LogWarning(data);
         }
 
         public static void Error(object data)
         {
-            if (logSource != null) logSource.LogError(data);
-            else System.Console.WriteLine("[Error] " + data);
+            logSource.LogError(data);
         }
     }
 }

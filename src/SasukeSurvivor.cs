@@ -35,7 +35,6 @@ namespace EvriNia
             {
                 bodyName = BodyName,
                 bodyNameToken = TokenPrefix + "NAME",
-                subtitleNameToken = TokenPrefix + "SUBTITLE",
                 bodyColor = new Color(.3f, .45f, .85f),
                 characterPortrait = SasukeIcons.Get("skin_blue_white").texture,
                 sortPosition = 101f,
@@ -78,13 +77,6 @@ namespace EvriNia
         static void Texts()
         {
             LanguageAPI.Add(TokenPrefix + "NAME", HenryPlugin.MODNAME);
-            LanguageAPI.Add(TokenPrefix + "SUBTITLE", "Last of the Uchiha");
-            LanguageAPI.Add(TokenPrefix + "DESCRIPTION", "Young Sasuke fights up close with Lion's Barrage, burns crowds with the Fireball Jutsu and closes in with Chidori."
-                + "\n\n< ! > Hold Jump toward a wall to run along it; back + Jump lets go."
-                + "\n\n< ! > Curse Mark: Sharingan empowers every skill for a while; Curse Mark Level 2 grants flight.");
-            LanguageAPI.Add(TokenPrefix + "LORE", "");
-            LanguageAPI.Add(TokenPrefix + "OUTRO_FLAVOR", "..and so he left, still seeking power.");
-            LanguageAPI.Add(TokenPrefix + "OUTRO_FAILURE", "..and so he vanished, his vengeance unfinished.");
         }
     }
 }

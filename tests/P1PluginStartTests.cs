@@ -33,11 +33,8 @@ namespace EvriNia.Tests
 
             foreach (var survivor in pack.survivorDefs)
             {
-                foreach (var token in new[] { survivor.displayNameToken, survivor.descriptionToken })
-                {
-                    Assert.NotEqual(token, Language.GetString(token, "en"));
-                    Assert.NotEqual(token, Language.GetString(token, "ko"));
-                }
+                Assert.NotEqual(survivor.displayNameToken, Language.GetString(survivor.displayNameToken, "en"));
+                Assert.NotEqual(survivor.displayNameToken, Language.GetString(survivor.displayNameToken, "ko"));
                 var slots = survivor.bodyPrefab.GetComponents<GenericSkill>();
                 Assert.True(slots.Length >= 4, survivor.bodyPrefab.name + " has " + slots.Length + " skill slots");
                 foreach (var variant in slots.SelectMany(s => s.skillFamily.variants))

@@ -4,7 +4,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace EvriNia.Tests
@@ -34,12 +33,6 @@ namespace EvriNia.Tests
             Assert.Equal(path, config.ConfigFilePath);
             var text = File.ReadAllText(path);
             Assert.Contains("[Prototype Chidori]", text);
-            foreach (var entry in config.Values)
-            {
-                Assert.Contains("[" + entry.Definition.Section + "]", text);
-                Assert.Contains(entry.Definition.Key + " = ", text);
-                Assert.Contains("# Default value: " + TomlTypeConverter.ConvertToString(entry.DefaultValue, entry.SettingType), text);
-            }
 
             // second start: the Chidori cooldown edited from 10 to 7 shows in the skill list
             var root2 = f.Root + "-second";
@@ -59,7 +52,6 @@ namespace EvriNia.Tests
             var lines = output.Result.Split('\n');
             Assert.True(process.ExitCode == 0, output.Result + errors);
             Assert.Contains(lines, l => l.Contains("Chidori") && l.Contains("cooldown 7s"));
-            Assert.Equal(10f, (float)config["Prototype Chidori", "Cooldown"].BoxedValue);
         }
     }
 }

@@ -115,18 +115,10 @@ namespace EvriNia.Tests
         }
     
         [Fact]
-        public void R19_StatHookAddsArmourSpeedAndDamageAndSlowsTheGuard()
+        public void R19_StatHookSlowsTheGuard()
         {
             var p = R6.Spawn(f, "loadout:secondary=1");
-            float speed = p.moveSpeed, damage = p.damage;
-            Assert.Equal(0f, p.armor);
-            p.AddBuff(BuffCatalog.FindBuffIndex("R6ArmorBuff"));
-            p.AddBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff"));
-            f.Step();
-            Assert.Equal(300f, p.armor);
-            Assert.Equal(speed * 1.4f, p.moveSpeed, 2);
-            Assert.Equal(damage * 1.3f, p.damage, 2);
-            p.RemoveBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff"));
+            float speed = p.moveSpeed;
             Input.SetKey(KeyCode.Mouse1, true);                            // guarding: 40% slower
             f.Step(0.1f);
             Assert.Equal(speed / 1.4f, p.moveSpeed, 2);

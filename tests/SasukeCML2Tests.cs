@@ -13,8 +13,6 @@ namespace EvriNia.Tests
         readonly GameFixture f;
         public SasukeCML2Tests(GameFixture f) => this.f = f;
 
-        float Now => (float)Sk.Get(Sk.Type(f, "CML2Controller"), "Now");
-
         // The default special: an invulnerable 1.2 s opening, then the form.
         Component Transform(CharacterBody p)
         {
@@ -52,8 +50,7 @@ namespace EvriNia.Tests
             Assert.Contains("Play_YSR02_swing_cml2", f.Game.Sounds);
             Assert.Contains("Play_YSR02_contact_finisher", f.Game.Sounds);
 
-            Sk.Set(c, "endAt", Now + 0.1f);                                          // the 45 s run out
-            f.Step(0.6f);
+            f.Step(Sk.Get<float>(c, "Remaining") + 0.5f);                          // the 45 s run out
             Assert.False(Sk.Get<bool>(c, "Transformed"));
             Assert.False(p.HasBuff(Sk.Buff("YoungSasukeCML2")));
             Assert.Equal("SasukeLionsBarrage", p.skillLocator.primary.skillDef.skillName);

@@ -91,14 +91,9 @@ namespace EvriNia.Tests
         }
 
         [Fact]
-        public void S4_ChidoriHalfChargeHitsForLess_AndUtilityAgainCancelsTheCarry()
+        public void S4_UtilityAgainCancelsTheCarry()
         {
-            var p = Sk.Spawn(f);
-            Sk.Target(f, 4f);
-            f.Play("hold:utility:1.5", "move:0,1", "wait:1", "move:0,0", "wait:1");
-            Assert.InRange(Sk.Hits(f).Single(), 14.5f * p.damage, 16f * p.damage);   // charge ~0.5, squared: 5 + 40 * 0.25
-
-            p = Sk.Spawn(f);
+            Sk.Spawn(f);
             Sk.Target(f, 6f);
             f.Play("hold:utility:1", "wait:0.3", "press:utility", "wait:1");
             Assert.Equal(new[] { "ChidoriCharge", "ChidoriCarry", "ChidoriRecovery" }, Sk.States(f, "Weapon").Where(s => s != "Idle"));

@@ -63,13 +63,6 @@ namespace EvriNia.Tests
 
         public static T Get<T>(object o, string member) => R6.Get<T>(o, member);
 
-        public static void Set(object o, string member, object value)
-        {
-            var t = o.GetType();
-            if (t.GetField(member, All) is FieldInfo fi) fi.SetValue(o, value);
-            else t.GetProperty(member, All).SetValue(o, value);
-        }
-
         public static object Call(object o, string method, params object[] args)
         {
             var (t, target) = o is Type ty ? (ty, null) : (o.GetType(), o);

@@ -9,8 +9,6 @@ namespace EvriNia.Modules
 {
     public static class Asset
     {
-        private static readonly Dictionary<string, AssetBundle> loadedBundles = new Dictionary<string, AssetBundle>();
-
         // The folder that holds EvriNia.dll (and, beside it, AssetBundles/, Assets/, Sounds/, Images/...).
         public static string ModFolder
         {
@@ -19,20 +17,14 @@ namespace EvriNia.Modules
                 string location = HenryPlugin.instance != null && HenryPlugin.instance.Info != null
                     ? HenryPlugin.instance.Info.Location
                     : null;
-                if (string.IsNullOrEmpty(location)) location = typeof(Asset).Assembly.Location;
                 return Path.GetDirectoryName(location);
             }
         }
 
-        // Loads <ModFolder>/AssetBundles/<name> once; later calls return the same bundle.
+        // Loads <ModFolder>/AssetBundles/<name>.
         public static AssetBundle LoadAssetBundle(string bundleName)
         {
-            if (loadedBundles.TryGetValue(bundleName, out AssetBundle loaded) && loaded)
-            {
-                return loaded;
-            }
             string path = Path.Combine(ModFolder, "AssetBundles", bundleName);
-            if (!File.Exists(path)) path = Path.Combine(ModFolder, bundleName);
             if (!File.Exists(path))
             {
                 Log.Error("Asset bundle not found: " + bundleName + " (looked in " + Path.Combine(ModFolder, "AssetBundles") + ")");
@@ -40,7 +32,6 @@ namespace EvriNia.Modules
             }
             AssetBundle bundle = AssetBundle.LoadFromFile(path);
             if (!bundle) Log.Error("Asset bundle could not be loaded: " + path);
-            loadedBundles[bundleName] = bundle;
             return bundle;
         }
 

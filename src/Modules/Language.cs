@@ -5,11 +5,8 @@ namespace EvriNia.Modules
 {
     public static class Language
     {
-        public static bool initialized;
-
         public static void Init()
         {
-            initialized = true;
         }
 
         public static void Add(string token, string text)

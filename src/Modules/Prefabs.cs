@@ -24,11 +24,6 @@ namespace EvriNia.Modules
             return model;
         }
 
-        public static GameObject CreateBodyPrefab(AssetBundle assetBundle, string modelName, BodyInfo bodyInfo)
-        {
-            return CreateBodyPrefab(LoadCharacterModel(assetBundle, modelName), bodyInfo);
-        }
-
         // Clones the host's body template, puts the model under a new ModelBase, sets the BodyInfo stats and
         // registers the body.
         public static GameObject CreateBodyPrefab(GameObject model, BodyInfo bodyInfo)

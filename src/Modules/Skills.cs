@@ -189,23 +189,5 @@ namespace EvriNia.Modules
         public bool canceledFromSprinting = false;
         public bool cancelSprintingOnActivation = true;
         public bool forceSprintDuringState = false;
-
-        public SkillDefInfo()
-        {
-        }
-
-        // The common case: a skill on one machine; an agile one can be used while sprinting.
-        public SkillDefInfo(string skillName, string skillNameToken, string skillDescriptionToken, Sprite skillIcon,
-            SerializableEntityStateType activationState, string activationStateMachineName = "Weapon", bool agile = false)
-        {
-            this.skillName = skillName;
-            this.skillNameToken = skillNameToken;
-            this.skillDescriptionToken = skillDescriptionToken;
-            this.skillIcon = skillIcon;
-            this.activationState = activationState;
-            this.activationStateMachineName = activationStateMachineName;
-            cancelSprintingOnActivation = !agile;
-            if (agile) keywordTokens = new string[] { "KEYWORD_AGILE" };
-        }
     }
 }

@@ -37,7 +37,6 @@ namespace EvriNia.Modules.Achievements
 
         private void OnClientGameOverGlobal(Run run, RunReport runReport)
         {
-            if (runReport == null || !runReport.gameEnding) return;
             bool obliterated = runReport.gameEnding.cachedName == "ObliterationEnding" || runReport.gameEnding.name == "ObliterationEnding";
             if (!runReport.gameEnding.isWin && !obliterated) return;
 

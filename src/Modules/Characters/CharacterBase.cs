@@ -132,9 +132,6 @@ namespace EvriNia.Modules.Characters
         public Vector3 modelBasePosition = new Vector3(0f, -0.9f, 0f);
         public Vector3 aimOriginPosition = new Vector3(0f, 1.6f, 0f);
         public Vector3 cameraPivotPosition = new Vector3(0f, 0.8f, 0f);
-
-        public float cameraParamsVerticalOffset = 1.37f;
-        public float cameraParamsDepth = -10f;
     }
 
     // A renderer of the model, found by child name, and the material it is drawn with.

@@ -22,7 +22,6 @@ namespace EvriNia.Survivors.Henry
         public static NetworkSoundEventDef swordHitSoundEvent;
 
         // projectiles
-        public static GameObject bombProjectilePrefab;
         // The slingshot's stone (GearGun.FireStone): flies from the muzzle and falls under gravity.
         public static GameObject stoneProjectilePrefab;
 
@@ -126,31 +125,8 @@ namespace EvriNia.Survivors.Henry
         #region projectiles
         private static void CreateProjectiles()
         {
-            CreateBombProjectile();
-            Content.AddProjectilePrefab(bombProjectilePrefab);
-
             CreateStoneProjectile();
             Content.AddProjectilePrefab(stoneProjectilePrefab);
-        }
-
-        private static void CreateBombProjectile()
-        {
-            // The host's grenade already arcs and explodes.
-            bombProjectilePrefab = Asset.CloneProjectilePrefab("CommandoGrenadeProjectile", "HenryBombProjectile");
-            if (!bombProjectilePrefab)
-            {
-                return;
-            }
-
-            ProjectileImpactExplosion bombImpactExplosion = bombProjectilePrefab.GetComponent<ProjectileImpactExplosion>();
-            bombImpactExplosion.blastRadius = 16f;
-            bombImpactExplosion.blastDamageCoefficient = 1f;
-            bombImpactExplosion.blastProcCoefficient = 1f;
-            bombImpactExplosion.destroyOnEnemy = true;
-            bombImpactExplosion.lifetime = 12f;
-            bombImpactExplosion.impactEffect = bombExplosionEffect;
-            bombImpactExplosion.timerAfterImpact = true;
-            bombImpactExplosion.lifetimeAfterImpact = 0.1f;
         }
 
         private static void CreateStoneProjectile()

@@ -15,15 +15,14 @@ namespace EvriNia.Survivors.Henry
 
         public static void Init(AssetBundle assetBundle)
         {
-            BuffDef armorTemplate = LegacyResourcesAPI.Load<BuffDef>("BuffDefs/ArmorBoost");
             armorBuff = Modules.Content.CreateAndAddBuff("R6ArmorBuff",
-                armorTemplate ? armorTemplate.iconSprite : null,
+                LegacyResourcesAPI.Load<BuffDef>("BuffDefs/ArmorBoost").iconSprite,
                 Color.white,
                 false,
                 false);
 
             unstoppableBuff = Modules.Content.CreateAndAddBuff("R6UnstoppableBuff",
-                assetBundle ? assetBundle.LoadAsset<Sprite>("texR6UnstoppableIcon") : null,
+                assetBundle.LoadAsset<Sprite>("texR6UnstoppableIcon"),
                 new Color(1f, 0.35f, 0.2f),
                 false,
                 false);

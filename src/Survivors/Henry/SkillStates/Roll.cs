@@ -45,10 +45,7 @@ namespace EvriNia.Survivors.Henry.SkillStates
 
             if (NetworkServer.active && characterBody)
             {
-                if (HenryBuffs.armorBuff)
-                {
-                    characterBody.AddTimedBuff(HenryBuffs.armorBuff, 3f * duration);
-                }
+                characterBody.AddTimedBuff(HenryBuffs.armorBuff, 3f * duration);
                 characterBody.AddTimedBuff(RoR2Content.Buffs.HiddenInvincibility, 0.5f * duration);
             }
         }
