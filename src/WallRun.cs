@@ -41,7 +41,10 @@ namespace EvriNia
                     return;
                 }
                 if (wall.ProcessJump()) { self.jumpInputReceived = false; return; }
+                // An ordinary jump let through in the air (the double jump) plays the flip.
+                var motor = self.characterMotor; bool air = motor && !motor.isGrounded; int jumps = motor ? motor.jumpCount : 0;
                 orig(self);
+                if (air && motor.jumpCount > jumps) SasukeVisual.Find(self.characterBody)?.Flip();
             };
             On.RoR2.CharacterMotor.PreMove += (orig, motor, dt) =>
             {

@@ -48,6 +48,19 @@ namespace EvriNia.Tests
         }
 
         [Fact]
+        public void S8_ASecondJumpInTheAirFlips()
+        {
+            var p = Sk.Spawn(f);
+            var visual = Sk.Visual(f, p);
+            f.Play("jump", "wait:0.1");
+            Assert.NotEqual("DoubleJump_Flip", Current(visual));                      // the first jump, from the ground
+            f.Play("jump", "wait:0.1");
+            Assert.Equal("DoubleJump_Flip", Current(visual));
+            f.Play("wait:2", "press:special", "wait:4", "jump", "wait:0.1", "jump", "wait:0.1");   // landed in the awakened form
+            Assert.Equal("CML2_DoubleJump_Flip", Current(visual));                   // the awakened form's clip
+        }
+
+        [Fact]
         public void S8_LobbyDisplayWarmsUpAndShowsTheChosenSkin()
         {
             Assert.Contains(f.Game.LogLines, l => l.Contains("SASUKE_WARM lobby display prepared=True"));

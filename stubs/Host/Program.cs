@@ -3,6 +3,7 @@
 //   set-up (before the spawn): loadout:SLOT=VARIANT  skin:N  unlock:NAME|all
 //   input (in order):          press:SLOT|KEY  hold:SLOT|KEY:SECONDS  move:X,Z  jump  key:KEY  wait:SECONDS
 //   slots: primary secondary utility special jump sprint interact equipment; keys: Unity KeyCode names (F, V, Alpha1...)
+//   --vr: plays as a VR user (VRMod and the VRAPI plug-in loaded, VR and motion controls on).
 //   no survivor: lists the registered survivors and their skill variants, then runs the inputs (wait:SECONDS) and exits.
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,7 @@ namespace Host
                     case "--stage": stage = args[++i]; break;
                     case "--target": target = args[++i]; break;
                     case "--plugin": plugin = args[++i]; break;
+                    case "--vr": VrUser.Install(Console.Out); break;
                     case "-h":
                     case "--help":
                         Console.WriteLine("usage: Host [--root DIR] [--stage NAME] [--target MASTER|BODY|none] [--plugin DLL] [SURVIVOR [loadout:SLOT=N skin:N unlock:NAME|all] [press:SLOT hold:SLOT:SECONDS move:X,Z jump key:KEY wait:SECONDS]...]");

@@ -129,6 +129,9 @@ namespace EvriNia.Survivors.Henry
             HenryConfig.Init();
             R6Progress.Init();
             R6FirstPerson.InitConfig();
+            R6VRHand.InitConfig();
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.DrBibop.VRAPI"))
+                R6VRCompat.Init();
             HenryStates.Init();
             HenryTokens.Init();
 
