@@ -27,6 +27,9 @@ namespace EvriNia
             yield return new WaitForSeconds(.2f);
             // A huge pool without armour or regeneration makes every health drop a hit.
             egg.baseMaxHealth = 100000f; egg.baseArmor = 0f; egg.baseRegen = 0f; egg.RecalculateStats(); egg.healthComponent.health = 100000f;
+            // Each step starts from the body placed at the origin after a short settle, as PrimaryContact does.
+            b.characterMotor.Motor.SetPosition(origin, true); b.characterMotor.velocity = Vector3.zero;
+            yield return new WaitForSeconds(.1f);
             float before = egg.healthComponent.health;
             weapon.SetNextState(new LionCombo { step = 0 });
             yield return new WaitForSeconds(.6f);
@@ -37,7 +40,8 @@ namespace EvriNia
             yield return new WaitForSeconds(1.4f);
             for (int step = 0; step < 4; step++)
             {
-                yield return Ground(b, input, origin);
+                b.characterMotor.Motor.SetPosition(origin, true); b.characterMotor.velocity = Vector3.zero;
+                yield return new WaitForSeconds(.1f);
                 before = egg.healthComponent.health;
                 float crit = b.crit; b.crit = 0f;
                 weapon.SetNextState(new CML2Melee { step = step });

@@ -133,13 +133,15 @@ namespace EvriNia.Tests
         }
 
         // Keywords in RUN_POLISH_TEST select the fixture: none = SasukePolishTest's own pass; CML2_TEST = CML2Test's
-        // default fixture (CML2.2.cs), and with REV02_CAPTURE one of the fixtures it dispatches to; ANIM02 =
+        // default fixture (CML2.2.cs), with REV02_CAPTURE one of the fixtures it dispatches to, with REV02 the second
+        // revision fixture (CML2Revision02Test; its eggs half is checked here); ANIM02 =
         // SasukeAnimation02Test; FIRE_POLISH = SasukeFirePolishTest (its CONTINUE file placed beforehand);
         // FIRE_POLISH FIRE_CURSE = SasukeFireCurseTest.
         [Theory]
         [InlineData("")]
         [InlineData("CML2_TEST")]
         [InlineData("CML2_TEST REV02_CAPTURE")]
+        [InlineData("CML2_TEST REV02")]
         [InlineData("ANIM02")]
         [InlineData("FIRE_POLISH")]
         [InlineData("FIRE_POLISH FIRE_CURSE")]
@@ -171,6 +173,12 @@ namespace EvriNia.Tests
                     Assert.Single(run.Lines("R02_CAPTURE_END"));
                     Assert.Contains("--- Application.Quit requested ---", run.Output);
                     Assert.True(run.Has("R02Evidence/Verified-Outfit1-GameOutput.wav"));
+                    break;
+                case "CML2_TEST REV02":
+                    foreach (var check in new[] { "EggNormalMelee", "EggCML2Melee0", "EggCML2Melee1", "EggCML2Melee2", "EggCML2Melee3" })
+                        Assert.Single(run.Lines($"R02_CHECK {check} PASS"));
+                    Assert.Single(run.Lines("R02_FIXTURE_END"));
+                    Assert.Contains("--- Application.Quit requested ---", run.Output);
                     break;
                 case "ANIM02":
                     Assert.Equal(2, run.Lines("U02_JUMP ").Length);
