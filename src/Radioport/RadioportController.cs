@@ -570,7 +570,7 @@ namespace EvriNia.Radioport
             // An index that no longer resolves to a track, for example after a rescan, is ignored
             // and playback stays as it was.
             if (tr == null) return;
-            model.Played(s, t, remember: !back);
+            model.Played(s, t, countInShuffle: !back);
             // The output is started before Play. Playing is set to the track here, but failure or
             // the end of the song arrives later through audio.failed and audio.finished.
             audio.StartOutput();

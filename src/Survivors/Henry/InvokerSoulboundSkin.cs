@@ -60,7 +60,7 @@ namespace EvriNia.Survivors.Henry
             // materials.
             foreach (GameObject root in new[] { model.gameObject, display })
                 foreach (InvokerVisibleMeshKeeper keeper in root.GetComponentsInChildren<InvokerVisibleMeshKeeper>(true)) { keeper.soulboundMesh = mesh; keeper.soulboundMaterials = finished; }
-            EvriNia.Log.Info("Soulbound registered at skin index 2; matching summons and Monsoon mastery unlock. Test access: " + HenryConfig.soulboundTestAccess.Value);
+            EvriNia.Modules.Log.Info("Soulbound registered at skin index 2; matching summons and Monsoon mastery unlock. Test access: " + HenryConfig.soulboundTestAccess.Value);
             return definition;
         }
         internal static SkinDef Summon(AssetBundle bundle, string name, CharacterModel model, SkinnedMeshRenderer renderer)

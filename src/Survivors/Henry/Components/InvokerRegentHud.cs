@@ -1,4 +1,4 @@
-using EvriNia.Survivors.Henry.SkillStates;
+using EvriNia.SkillStates.Henry;
 using RoR2;
 using RoR2.UI;
 using UnityEngine;
