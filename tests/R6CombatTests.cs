@@ -22,7 +22,7 @@ namespace EvriNia.Tests
             Assert.Equal(0, R6.Get<int>(R6.Comp(f, p, "R6GearController"), "punchHand"));   // jabs alternate hands
             f.Play("hold:primary:1.3", "wait:0.8");                   // full charge: 8x, which kills
             Assert.Equal((2.4f + 8f) * p.damage, R6.Dealt(f), 2);
-            Assert.Contains("LemurianBody (by R6AvatarBody)", f.Game.Deaths);
+            Assert.Contains(("LemurianBody", R6.Body), f.Game.Deaths.Select(d => (d.victim, d.by)));
         }
 
         [Fact]

@@ -21,7 +21,7 @@ namespace EvriNia.Tests
             Assert.Contains(f.Game.States, s => s.body == R6.Body && s.state == "R6Dash");
             f.Step(0.3f);
             Assert.True(p.transform.position.z > 5f, "rolled to " + p.transform.position);
-            Assert.Contains((R6.Body, "R6ArmorBuff"), f.Game.Buffs);
+            Assert.Contains((R6.Body, "R6ArmorBuff"), f.Game.Buffs.Select(b => (b.body, b.buff)));
             Assert.Equal(300f, p.armor);                              // the stat hook: +300 armour while the buff lasts
             Assert.Equal(dashes + 1, (int)R6.Counter(f, "dashUses"));
             f.Step(1f);

@@ -38,7 +38,7 @@ namespace EvriNia.Tests
             var t = f.SpawnTarget(distance: 10f);
             f.Step(1f);                                                    // a kill outside the punch's window does not count
             t.healthComponent.TakeDamage(new DamageInfo { attacker = p.gameObject, damage = 1000f, position = t.corePosition });
-            Assert.Contains(f.Game.Deaths, d => d == "LemurianBody (by R6AvatarBody)");
+            Assert.Contains(f.Game.Deaths, d => d.victim == "LemurianBody" && d.by == R6.Body);
             Assert.Equal(98, (int)R6.Counter(f, "punchKills"));
             for (int i = 0; i < 2; i++)
             {

@@ -62,7 +62,7 @@ namespace EvriNia.Tests
             var t = f.SpawnTarget(distance: 3f);
             float damage = p.damage, speed = p.moveSpeed;
             f.Play("press:special");
-            Assert.Contains((R6.Body, "R6UnstoppableBuff"), f.Game.Buffs);
+            Assert.Contains((R6.Body, "R6UnstoppableBuff"), f.Game.Buffs.Select(b => (b.body, b.buff)));
             Assert.Equal("R6UnstoppableLock", EntityStateMachine.FindByCustomName(p.gameObject, "Weapon").state.GetType().Name);
             f.Step(0.2f);
             Assert.Equal(speed * 1.4f, p.moveSpeed, 2);                   // the stat hook: +40% speed, +30% damage

@@ -80,7 +80,7 @@ namespace EvriNia.Tests
             p.healthComponent.Suicide();
             f.Step(0.1f);
             Assert.Contains("SasukeDeath", Sk.States(f, "Body"));
-            Assert.Contains("YoungSasukeBody", f.Game.Deaths);
+            Assert.Contains("YoungSasukeBody", f.Game.Deaths.Select(d => d.victim));
             Assert.Equal(new[] { "ChuninCostume" }, Sk.Costumes(visual));
             Assert.Contains(f.Game.LogLines, l => l.Contains("CML2_REVERT reason=death-or-replaced"));
             f.Step(2f);

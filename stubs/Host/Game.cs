@@ -29,9 +29,10 @@ namespace Host
         public readonly List<string> LogLines = new List<string>();      // "[Level:Source] text" of every ManualLogSource line
         public readonly List<string> Errors = new List<string>();        // Unity errors/exceptions (message + stack) and Error/Fatal log lines
         public readonly List<(string body, string machine, string state)> States = new List<(string, string, string)>();
-        public readonly List<(string attacker, string victim, float damage)> Damage = new List<(string, string, float)>();
-        public readonly List<(string body, string buff)> Buffs = new List<(string, string)>();
-        public readonly List<string> Deaths = new List<string>();
+        // Damage, buffs and deaths by body name and body object (Label tells the objects apart and marks the player's).
+        public readonly List<(string attacker, string victim, float damage, CharacterBody attackerBody, CharacterBody victimBody)> Damage = new List<(string, string, float, CharacterBody, CharacterBody)>();
+        public readonly List<(string body, string buff, CharacterBody of)> Buffs = new List<(string, string, CharacterBody)>();
+        public readonly List<(string victim, string by, CharacterBody victimBody, CharacterBody byBody)> Deaths = new List<(string, string, CharacterBody, CharacterBody)>();
         public readonly List<string> Unlocks = new List<string>();
         public readonly List<string> Effects = new List<string>();
         public readonly List<string> Sounds = new List<string>();
@@ -39,6 +40,26 @@ namespace Host
         public IEnumerable<string> Projectiles => ProjectileManager.firedProjectileNames.Skip(projectileMark);
 
         static string Name(Component c) => c ? c.gameObject.name.Replace("(Clone)", "") : "?";
+
+        // Each body met gets a number per name in the order met; a body of a player's master is marked (kept once gone).
+        readonly Dictionary<CharacterBody, (string name, int number)> bodies = new Dictionary<CharacterBody, (string, int)>();
+        readonly HashSet<CharacterBody> players = new HashSet<CharacterBody>();
+
+        CharacterBody Meet(CharacterBody b)
+        {
+            if (b is null) return null;
+            if (!bodies.ContainsKey(b))
+            {
+                var name = Name(b);
+                bodies[b] = (name, bodies.Values.Count(v => v.name == name) + 1);
+            }
+            if (b && b.isPlayerControlled) players.Add(b);
+            return b;
+        }
+
+        // "YoungSasukeBody#1 (player)", "LemurianBody#2"; a name alone where no body object did it.
+        public string Label(CharacterBody b, string name = "?") =>
+            b is null ? name : bodies.TryGetValue(b, out var v) ? $"{v.name}#{v.number}{(players.Contains(b) ? " (player)" : "")}" : Name(b);
 
         // The plug-in build folder: src/bin/<Configuration>/netstandard2.1/EvriNia.dll, found above this assembly's folder.
         public static string FindPluginDll()
@@ -64,6 +85,7 @@ namespace Host
             Root = Path.GetFullPath(root ?? Path.Combine(Directory.GetCurrentDirectory(), "GameRoot"));
             PluginDll = Path.GetFullPath(pluginDll ?? FindPluginDll());
             Paths.SetRoot(Root);
+            Application.workingDirectory = Root;            // the game's data folder and saved profiles lie in the game folder
             Directory.CreateDirectory(Paths.PluginPath);
             Directory.CreateDirectory(Paths.ConfigPath);
             ManualLogSource.Echo = echo;
@@ -99,9 +121,11 @@ namespace Host
         void Record()
         {
             EntityStateMachine.onStateEnteredGlobal += (esm, state) => States.Add((Name(esm), esm.customName, state.GetType().Name));
-            GlobalEventManager.onServerDamageDealt += r => Damage.Add((r.attackerBody ? Name(r.attackerBody) : Name(r.attacker ? r.attacker.transform : null), Name(r.victimBody), r.damageDealt));
-            GlobalEventManager.onCharacterDeathGlobal += r => Deaths.Add(Name(r.victimBody) + (r.attackerBody ? " (by " + Name(r.attackerBody) + ")" : ""));
-            CharacterBody.onBodyStartGlobal += b => b.onBuffAdded += (body, index) => Buffs.Add((Name(body), BuffCatalog.GetBuffDef(index)?.name ?? index.ToString()));
+            GlobalEventManager.onServerDamageDealt += r => Damage.Add((r.attackerBody ? Name(r.attackerBody) : Name(r.attacker ? r.attacker.transform : null), Name(r.victimBody), r.damageDealt, Meet(r.attackerBody), Meet(r.victimBody)));
+            GlobalEventManager.onCharacterDeathGlobal += r => Deaths.Add((Name(r.victimBody), r.attackerBody ? Name(r.attackerBody) : null, Meet(r.victimBody), Meet(r.attackerBody)));
+            CharacterBody.onBodyStartGlobal += b => Meet(b);
+            // from the body's start on, so that what its spawn gives is booked too
+            CharacterBody.onBodyAwakeGlobal += b => b.onBuffAdded += (body, index) => Buffs.Add((Name(body), BuffCatalog.GetBuffDef(index)?.name ?? index.ToString(), Meet(body)));
             UserProfile.onUnlockableGranted += (profile, def) => Unlocks.Add(def ? def.cachedName ?? def.name : "?");
             EffectManager.onEffectSpawned += (go, data) => Effects.Add(go ? go.name.Replace("(Clone)", "") : "?");
             AkSoundEngine.onPost += (name, go, id) => Sounds.Add(name);
@@ -124,7 +148,8 @@ namespace Host
             return def;
         }
 
-        // Loadout and profile settings applied before the spawn: "loadout:secondary=1", "skin:1", "unlock:NAME" or "unlock:all".
+        // Loadout and profile settings applied before the spawn: "loadout:secondary=1", "loadout:R6Gear1=3", "skin:1",
+        // "unlock:NAME" or "unlock:all", "difficulty:Hard"; "item:NAME[=COUNT]" and "equipment:NAME" are given after it.
         public void SetUp(string bodyName, string option)
         {
             var profile = User.userProfile;
@@ -140,39 +165,81 @@ namespace Host
                 var (slotName, variant) = (value.Split('=')[0], uint.Parse(value.Split('=')[1]));
                 profile.loadout.bodyLoadoutManager.SetSkillVariant(body, SlotIndex(body, slotName), variant);
             }
-            else throw new ArgumentException("Unknown set-up option " + option);
+            else if (kind == "difficulty")
+                Difficulty = Enum.TryParse<DifficultyIndex>(value, true, out var d) && d >= 0 && d < DifficultyIndex.Count ? d : throw new ArgumentException("No difficulty " + value + "; one of " + string.Join(", ", Enumerable.Range(0, (int)DifficultyIndex.Count).Select(i => (DifficultyIndex)i)));
+            else if (kind != "item" && kind != "equipment") throw new ArgumentException("Unknown set-up option " + option);
         }
 
+        // The run's difficulty for the next spawn (set-up difficulty:NAME).
+        public DifficultyIndex Difficulty { get; set; } = DifficultyIndex.Normal;
+
+        // A slot by its SkillSlot name (primary...), its row name in the listing (R6Gear1) or its index.
         static int SlotIndex(BodyIndex body, string slotName)
         {
             if (int.TryParse(slotName, out int n)) return n;
             var prefab = BodyCatalog.GetBodyPrefab(body);
             var slots = BodyCatalog.GetBodyPrefabSkillSlots(body);
             var locator = prefab.GetComponent<SkillLocator>();
-            var wanted = Enum.TryParse<SkillSlot>(slotName, true, out var s) && locator ? locator.GetSkill(s) : null;
+            var wanted = Enum.TryParse<SkillSlot>(slotName, true, out var s) && locator ? locator.GetSkill(s) : slots.FirstOrDefault(g => string.Equals(g.skillName, slotName, StringComparison.OrdinalIgnoreCase));
             int i = Array.IndexOf(slots, wanted);
             return i >= 0 ? i : throw new ArgumentException("No skill slot " + slotName + " on " + prefab.name);
         }
 
-        // Starts a run (if none) and spawns the survivor as the local player at the origin, facing +z.
+        // Gives the player's master an item or equipment, as picking it up does: "item:NAME[=COUNT]", "equipment:NAME".
+        public void Give(string option)
+        {
+            var (kind, value) = Split(option);
+            var inventory = PlayerMaster ? PlayerMaster.inventory : null;
+            if (!inventory) throw new InvalidOperationException("No player to give " + value + " to");
+            if (kind == "item")
+            {
+                var name = value.Split('=')[0];
+                var index = ItemCatalog.FindItemIndex(name);
+                if (index == ItemIndex.None) throw new ArgumentException("No item named " + name);
+                inventory.GiveItem(index, value.Contains('=') ? int.Parse(value.Split('=')[1]) : 1);
+            }
+            else
+            {
+                var index = EquipmentCatalog.FindEquipmentIndex(value);
+                if (index == EquipmentIndex.None) throw new ArgumentException("No equipment named " + value);
+                inventory.SetEquipmentIndex(index);
+            }
+        }
+
+        // Starts a run as the game does (the lobby hosted, the survivor picked, a frame, the run started; an earlier run
+        // ends first) and spawns the survivor as the local player at the origin, facing +z.
         public CharacterBody Spawn(string survivorName, IEnumerable<string> setUp = null, string stage = "golemplains", TextWriter log = null)
         {
             var options = (setUp ?? Enumerable.Empty<string>()).ToList();
             foreach (var option in options.Where(o => o.StartsWith("unlock:"))) SetUp(null, option);
             var def = ChooseSurvivor(survivorName, log);
             User.userProfile.loadout.Clear();
+            Difficulty = DifficultyIndex.Normal;
             foreach (var option in options.Where(o => !o.StartsWith("unlock:"))) SetUp(def.bodyPrefab.name, option);
             Unlocks.Clear();
-            var run = Run.instance ? Run.instance : Run.Begin(stage, DifficultyIndex.Normal);
-            if (Player) Destroy(Player.gameObject);
-            if (PlayerMaster) Destroy(PlayerMaster.gameObject);
+            aim = null;
             if (Target) Destroy(Target.gameObject);
-            PlayerMaster = run.SpawnLocalPlayer(def.bodyPrefab, Vector3.zero, Quaternion.identity);
-            // the player gets control once the spawn state has ended
+            Run.End();
+            RoR2.Console.instance.SubmitCmd(null, "host 0");
+            var lobby = new GameObject("CharacterSelect").AddComponent<RoR2.UI.CharacterSelectController>();
+            lobby.SelectSurvivor(def.survivorIndex);
+            EngineLoop.Step();
+            PreGameController.instance.sceneName = stage;
+            PreGameController.instance.difficulty = Difficulty;
+            PreGameController.instance.StartRun();
+            Destroy(lobby.gameObject);
+            PlayerMaster = User.cachedMaster;
+            foreach (var option in options.Where(o => o.StartsWith("item:") || o.StartsWith("equipment:"))) Give(option);
+            AwaitControl();
+            return Player;
+        }
+
+        // The player gets control once the spawn state has ended.
+        void AwaitControl()
+        {
             var machine = EntityStateMachine.FindByCustomName(Player.gameObject, "Body");
             EngineLoop.Step();
             EngineLoop.RunUntil(() => !machine || machine.IsInMainState(), 5f);
-            return Player;
         }
 
         // A monster in front of the player: a master name spawns with its AI (ai:false removes it), a body name alone.
@@ -219,10 +286,13 @@ namespace Host
             _ => Enum.TryParse<KeyCode>(name, true, out var k) ? k : throw new ArgumentException("Unknown key " + name),
         };
 
-        static readonly string[] inputKinds = { "press", "hold", "move", "jump", "key", "wait" };
+        static readonly string[] inputKinds = { "press", "hold", "down", "up", "move", "aim", "jump", "key", "wait", "next-stage", "win" };
         public static bool IsInput(string action) => inputKinds.Contains(Split(action).Item1);
 
-        // One input action: press:SLOT|KEY, hold:SLOT|KEY:SECONDS, move:X,Z (held until move:0,0), jump, key:KEY, wait:SECONDS.
+        Vector3? aim;   // the player's look (aim:X,Y,Z), kept for the bodies it gets later
+
+        // One input action: press:SLOT|KEY, hold:SLOT|KEY:SECONDS, down:SLOT|KEY (kept until up:SLOT|KEY), move:X,Z (held
+        // until move:0,0), aim:X,Y,Z, jump, key:KEY, wait:SECONDS, next-stage (as the teleporter), win (the run ends won).
         public void Do(string action)
         {
             var (kind, value) = Split(action);
@@ -231,6 +301,28 @@ namespace Host
                 case "press":
                 case "key":
                     Hold(Key(value), 0.04f);
+                    break;
+                case "down":
+                case "up":
+                    Input.SetKey(Key(value), kind == "down");
+                    Step(0.02f);
+                    break;
+                case "aim":
+                    var xyz = value.Split(',').Select(Seconds).ToArray();
+                    aim = new Vector3(xyz[0], xyz[1], xyz[2]);
+                    Look();
+                    Step(0.02f);
+                    break;
+                case "next-stage":
+                    if (!Run.instance) throw new InvalidOperationException("No run to advance");
+                    Run.instance.AdvanceStage(null);
+                    Look();
+                    if (Player) AwaitControl();
+                    break;
+                case "win":
+                    if (!Run.instance) throw new InvalidOperationException("No run to end");
+                    Run.instance.BeginGameOver(GameEndingCatalog.FindGameEndingDef("MainEnding"));
+                    Step(0.02f);
                     break;
                 case "jump":
                     Hold(KeyCode.Space, 0.04f);
@@ -255,6 +347,11 @@ namespace Host
         }
 
         static float Seconds(string s) => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture);
+
+        void Look()
+        {
+            if (aim is Vector3 look && Player && Player.inputBank) Player.inputBank.aimDirection = look;
+        }
 
         public void Hold(KeyCode key, float seconds)
         {
@@ -287,13 +384,17 @@ namespace Host
             w.WriteLine("states entered:");
             foreach (var m in States.GroupBy(s => s.body + "/" + s.machine))
                 w.WriteLine($"  {m.Key}: {Counted(m.Select(s => s.state))}");
-            string player = Player ? Name(Player) : "";
-            var dealt = Damage.Where(d => d.attacker == player).ToList();
-            var taken = Damage.Where(d => d.victim == player).ToList();
-            w.WriteLine($"damage dealt: {dealt.Sum(d => d.damage):0.#} in {dealt.Count} hits ({Counted(dealt.Select(d => d.victim))})");
-            w.WriteLine($"damage taken: {taken.Sum(d => d.damage):0.#} in {taken.Count} hits ({Counted(taken.Select(d => d.attacker))})");
-            w.WriteLine("buffs: " + Counted(Buffs.Select(b => b.body + "+" + b.buff)));
-            w.WriteLine("deaths: " + Counted(Deaths));
+            // per body object, the player's first
+            void PerBody<T>(string title, IEnumerable<T> items, Func<T, string> who, Func<IGrouping<string, T>, string> line)
+            {
+                var groups = items.GroupBy(who).OrderBy(g => g.Key.EndsWith(" (player)") ? 0 : 1).ToList();
+                w.WriteLine(title + ":" + (groups.Count == 0 ? " none" : ""));
+                foreach (var g in groups) w.WriteLine($"  {g.Key}: {line(g)}");
+            }
+            PerBody("damage dealt", Damage, d => Label(d.attackerBody, d.attacker), g => $"{g.Sum(d => d.damage):0.#} in {g.Count()} hits ({Counted(g.Select(d => Label(d.victimBody, d.victim)))})");
+            PerBody("damage taken", Damage, d => Label(d.victimBody, d.victim), g => $"{g.Sum(d => d.damage):0.#} in {g.Count()} hits ({Counted(g.Select(d => Label(d.attackerBody, d.attacker)))})");
+            PerBody("buffs", Buffs, b => Label(b.of, b.body), g => Counted(g.Select(b => b.buff)));
+            w.WriteLine("deaths: " + Counted(Deaths.Select(d => Label(d.victimBody, d.victim) + (d.by != null ? " (by " + Label(d.byBody, d.by) + ")" : ""))));
             w.WriteLine("unlocks: " + Counted(Unlocks));
             w.WriteLine("effects: " + Counted(Effects));
             w.WriteLine("projectiles: " + Counted(Projectiles));

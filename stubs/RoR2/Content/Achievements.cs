@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
@@ -279,6 +280,7 @@ namespace RoR2
             if (!unlockableDef || unlockables.Contains(unlockableDef)) return;
             unlockables.Add(unlockableDef);
             if (!unlockableNames.Contains(unlockableDef.cachedName)) unlockableNames.Add(unlockableDef.cachedName);
+            RequestEventualSave();
             onUnlockableGranted?.Invoke(this, unlockableDef);
         }
 
@@ -286,13 +288,18 @@ namespace RoR2
         {
             var def = UnlockableCatalog.GetUnlockableDef(unlockableName);
             if (def) GrantUnlockable(def);
-            else if (!string.IsNullOrEmpty(unlockableName) && !unlockableNames.Contains(unlockableName)) unlockableNames.Add(unlockableName);
+            else if (!string.IsNullOrEmpty(unlockableName) && !unlockableNames.Contains(unlockableName))
+            {
+                unlockableNames.Add(unlockableName);
+                RequestEventualSave();
+            }
         }
 
         public void RevokeUnlockable(UnlockableDef unlockableDef)
         {
             unlockables.Remove(unlockableDef);
             if (unlockableDef) unlockableNames.Remove(unlockableDef.cachedName);
+            RequestEventualSave();
         }
 
         public bool HasAchievement(string achievementName) => achievementsList.Contains(achievementName);
@@ -312,10 +319,15 @@ namespace RoR2
                 GrantUnlockable(def.unlockableRewardIdentifier);
                 coins += def.lunarCoinReward;
             }
+            RequestEventualSave();
             onAchievementGranted?.Invoke(this, achievementName);
         }
 
-        public void RevokeAchievement(string achievementName) => achievementsList.Remove(achievementName);
+        public void RevokeAchievement(string achievementName)
+        {
+            achievementsList.Remove(achievementName);
+            RequestEventualSave();
+        }
 
         public void CopyLoadout(Loadout dest) => loadout.Copy(dest);
 
@@ -326,7 +338,37 @@ namespace RoR2
             onLoadoutChangedGlobal?.Invoke(this);
         }
 
-        public void RequestEventualSave() { }
+        // The game keeps a profile as UserProfiles/<fileName>.xml; here under the game folder (the data folder's parent).
+        static string FilePath(string fileName) => Path.Combine(Path.GetDirectoryName(Application.dataPath), "UserProfiles", fileName + ".xml");
+
+        // Writes the profile's name, coins, achievements and unlockables (a profile that cannot save keeps them in memory).
+        public void RequestEventualSave()
+        {
+            if (!canSave || string.IsNullOrEmpty(fileName)) return;
+            var path = FilePath(fileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            new XElement("UserProfile", new XElement("name", name), new XElement("coins", coins),
+                new XElement("achievementsList", string.Join(" ", achievementsList)),
+                new XElement("stats", unlockableNames.Select(u => new XElement("unlock", u)))).Save(path);
+        }
+
+        // The saved profile of that file name (null when there is none yet); unlockables by name, as the catalog knows them.
+        public static UserProfile Load(string fileName)
+        {
+            var path = FilePath(fileName);
+            if (!File.Exists(path)) return null;
+            var xml = XElement.Load(path);
+            var profile = new UserProfile { fileName = fileName, canSave = true, name = (string)xml.Element("name") ?? "Player", coins = (ulong?)xml.Element("coins") ?? 0 };
+            profile.achievementsList.AddRange(((string)xml.Element("achievementsList") ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries));
+            foreach (var unlock in xml.Element("stats")?.Elements("unlock") ?? Enumerable.Empty<XElement>())
+            {
+                profile.unlockableNames.Add(unlock.Value);
+                var def = UnlockableCatalog.GetUnlockableDef(unlock.Value);
+                if (def) profile.unlockables.Add(def);
+            }
+            return profile;
+        }
+
         public void SetSurvivorPreference(SurvivorDef survivorDef) => survivorPreference = survivorDef;
         public SurvivorDef GetSurvivorPreference() => survivorPreference;
     }

@@ -239,6 +239,11 @@ namespace RoR2
             locator.utility = skills[2];
             locator.special = skills[3];
             go.AddComponent<CameraTargetParams>();
+            if (name == "CommandoBody")                      // a survivor reaches interactables 3 m away
+            {
+                go.AddComponent<Interactor>().maxInteractionDistance = 3f;
+                go.AddComponent<InteractionDriver>();
+            }
 
             var modelBase = new GameObject("ModelBase");
             modelBase.transform.SetParent(go.transform, false);
@@ -474,6 +479,9 @@ namespace RoR2
                 foreach (var i in hostItems.Concat(hostDlc1Items)) pack.itemDefs.Add(Item(i));
                 foreach (var e in hostEquipment.Concat(hostDlc1Equipment)) pack.equipmentDefs.Add(Equipment(e));
                 foreach (var s in hostScenes) pack.sceneDefs.Add(EnsureScene(s));
+                var mainEnding = Def<GameEndingDef>("MainEnding");  // the run won
+                mainEnding.isWin = true;
+                pack.gameEndingDefs.Add(mainEnding);
                 foreach (var d in cache.Values.OfType<BuffDef>()) pack.buffDefs.Add(d);
                 foreach (var d in cache.Values.OfType<ItemDef>()) pack.itemDefs.Add(d);
                 foreach (var d in cache.Values.OfType<EquipmentDef>()) pack.equipmentDefs.Add(d);

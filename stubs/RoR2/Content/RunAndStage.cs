@@ -53,7 +53,8 @@ namespace RoR2
             if (!LocalUserManager.isAnyUserSignedIn)
             {
                 UserProfile.LoadDefaultProfile();
-                var profile = new UserProfile(UserProfile.defaultProfile) { name = "Local player", canSave = false };
+                // the local profile saved under the game folder, or a new one made from the default
+                var profile = UserProfile.Load("LocalPlayer") ?? new UserProfile(UserProfile.defaultProfile) { name = "Local player", fileName = "LocalPlayer", canSave = true };
                 LocalUserManager.AddMainUser(profile);
             }
             loadFinished = true;

@@ -478,13 +478,42 @@ namespace RoR2
             foreach (var pi in FindObjectsOfType<PurchaseInteraction>())
             {
                 float d = Vector3.Distance(pi.transform.position, overlapPosition);
-                if (d <= overlapRadius + maxInteractionDistance && d < bestDistance && pi.available)
+                if (d <= overlapRadius && d < bestDistance && pi.available)
                 {
                     best = pi.gameObject;
                     bestDistance = d;
                 }
             }
             return best;
+        }
+    }
+
+    // A player body's driver of its interactor: the nearest interactable within reach, used when interact is pressed
+    // (or, held, every quarter second).
+    public class InteractionDriver : MonoBehaviour
+    {
+        public Interactor interactor;
+        public InputBankTest inputBank;
+        public CharacterBody characterBody;
+        public GameObject currentInteractable { get; private set; }
+        private float interactableCooldown;
+
+        protected void Awake()
+        {
+            interactor = GetComponent<Interactor>();
+            inputBank = GetComponent<InputBankTest>();
+            characterBody = GetComponent<CharacterBody>();
+        }
+
+        protected void FixedUpdate()
+        {
+            if (!interactor || !inputBank || !characterBody) return;
+            float reach = interactor.maxInteractionDistance;
+            currentInteractable = interactor.FindBestInteractableObject(inputBank.GetAimRay(), reach, characterBody.corePosition, reach);
+            interactableCooldown -= Time.fixedDeltaTime;
+            if (!characterBody.hasEffectiveAuthority || !(inputBank.interact.justPressed || (inputBank.interact.down && interactableCooldown <= 0f))) return;
+            interactableCooldown = 0.25f;
+            if (currentInteractable) interactor.AttemptInteraction(currentInteractable);
         }
     }
 
