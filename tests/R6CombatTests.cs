@@ -90,8 +90,7 @@ namespace EvriNia.Tests
             var stun = t.gameObject.AddComponent<SetStateOnHurt>();   // as the host's Lemurian has
             stun.targetStateMachine = EntityStateMachine.FindByCustomName(t.gameObject, "Body");
             stun.canBeHitStunned = false;
-            Input.SetKey(KeyCode.Mouse1, true);
-            f.Step(0.1f);
+            f.Play("down:secondary", "wait:0.08");
             float hp = p.healthComponent.health;
             var stone = Object.Instantiate(Enumerable.Range(0, ProjectileCatalog.projectilePrefabCount)
                 .Select(ProjectileCatalog.GetProjectilePrefab).First(g => g.name == "R6StoneProjectile"), t.corePosition, Quaternion.identity);
@@ -106,8 +105,9 @@ namespace EvriNia.Tests
             Assert.Contains(f.Game.States, s => s.body == "LemurianBody" && s.state == "StunState");
             p.healthComponent.TakeDamage(Hit(t, 30f));                 // past the window: 60% blocked
             Assert.Equal(hp - 12f, p.healthComponent.health, 2);
-            Input.SetKey(KeyCode.Mouse1, false);
-            f.Step(0.1f);
+            f.Play("press:primary", "wait:0.3");                       // a jab while guarding leaves the guard up
+            Assert.True(R6.Get<bool>(R6.Comp(f, p, "R6Guard"), "guarding"));
+            f.Play("up:secondary", "wait:0.08");
             Assert.False(R6.Get<bool>(R6.Comp(f, p, "R6Guard"), "guarding"));
         }
     }

@@ -58,39 +58,31 @@ namespace EvriNia.Tests
             var t = f.SpawnTarget(distance: 6f);
             var ammo = R6.Get<int[]>(gear, "ammo");
             Assert.Equal(6, p.skillLocator.secondary.stock);            // the secondary's stock mirrors the magazine
-            Input.SetKey(KeyCode.Mouse1, true);                         // hold the gear up, pull the trigger once
-            f.Step(0.3f);
-            f.Play("press:primary");
+            f.Play("down:secondary", "wait:0.28", "press:primary");     // hold the gear up, pull the trigger once
             Assert.Equal(5, ammo[3]);
             Assert.Equal(5, p.skillLocator.secondary.stock);
             Assert.True(R6.Dealt(f) > 0f);
             Assert.True(p.modelLocator.modelTransform.GetComponent<ChildLocator>().FindChildGameObject("GearShotgun").activeSelf);
-            Input.SetKey(KeyCode.Mouse1, false);
-            f.Step(0.3f);
-            f.Play("press:special", "wait:0.3");                        // Swap Gear: the pistol, with its own magazine
+            f.Play("up:secondary", "wait:0.28", "press:special", "wait:0.3");   // Swap Gear: the pistol, with its own magazine
             Assert.Equal(1, R6.Get<int>(gear, "gearIndex"));
             Assert.Equal(7, p.skillLocator.secondary.stock);
-            Input.SetKey(KeyCode.Mouse1, true);
-            f.Step(0.3f);
+            f.Play("down:secondary", "wait:0.28");
             for (int i = 0; i < 7; i++) f.Play("press:primary", "wait:0.12");
             Assert.Equal(0, ammo[1]);                                   // dry: the reload starts by itself (1.2 s)
             f.Step(1.3f);
             Assert.Equal(7, ammo[1]);
-            Input.SetKey(KeyCode.Mouse1, false);
-            f.Step(0.3f);
+            f.Play("up:secondary", "wait:0.28");
             Assert.Equal(5, ammo[3]);                                   // the other gear kept its rounds
 
             p = R6.Spawn(f, "loadout:2=2", "loadout:3=1");              // slingshot and rifle
             ammo = R6.Get<int[]>(R6.Comp(f, p, "R6GearController"), "ammo");
-            Input.SetKey(KeyCode.Mouse1, true);
-            f.Step(0.3f);
-            f.Play("hold:primary:0.7", "wait:0.04");                     // a charged stone, arcing under gravity; never reloads
+            f.Play("down:secondary", "wait:0.28", "hold:primary:0.7", "wait:0.04");                     // a charged stone, arcing under gravity; never reloads
             var stone = Object.FindObjectsOfType<RoR2.Projectile.ProjectileController>().Single(c => c.name.StartsWith("R6StoneProjectile"));
             Assert.True(stone.GetComponent<Rigidbody>().useGravity);
             Assert.Equal(1, ammo[2]);
             f.Play("press:special", "wait:0.3", "hold:primary:0.5");     // swapped while held: the full-auto rifle
             Assert.InRange(ammo[0], 14, 17);
-            Input.SetKey(KeyCode.Mouse1, false);
+            f.Play("up:secondary");
         }
 
         [Fact]
@@ -114,7 +106,7 @@ namespace EvriNia.Tests
         [Fact]
         public void R17_FirstPersonToggleKeyAndTheItemOrbit()
         {
-            var p = R6.Spawn(f);
+            var p = R6.Spawn(f, "item:R6ClassicSword");                  // carried from the start, as picked up
             var head = p.modelLocator.modelTransform.GetComponent<ChildLocator>().FindChild("Head");
             f.Play("key:V");                                             // the [Controls] FirstPersonToggleKey default
             Assert.True(R6.Get<bool>(R6.Comp(f, p, "R6FirstPerson"), "active"));
@@ -123,8 +115,6 @@ namespace EvriNia.Tests
             Assert.False(R6.Get<bool>(R6.Comp(f, p, "R6FirstPerson"), "active"));
             Assert.Equal(Vector3.one, head.localScale);
 
-            p.inventory.GiveItem(ItemCatalog.FindItemIndex("R6ClassicSword"));
-            f.Step(0.2f);
             var orbit = R6.Get<Transform>(R6.Comp(f, p, "R6ItemOrbit"), "root");
             Assert.Equal(1, orbit.childCount);                            // one pickup model circling the body
             var slot = orbit.GetChild(0).position - p.corePosition;

@@ -56,12 +56,15 @@ namespace EvriNia.Tests
 
         static void EndRun(bool win, DifficultyIndex difficulty, GameFixture f)
         {
-            Run.Begin("golemplains", difficulty);
-            R6.SpawnAs(f, R6.Body);
-            var ending = ScriptableObject.CreateInstance<GameEndingDef>();
-            ending.cachedName = ending.name = win ? "MainEnding" : "StandardLoss";
-            ending.isWin = win;
-            Run.instance.BeginGameOver(ending);
+            R6.SpawnAs(f, R6.Body, "difficulty:" + difficulty);
+            if (win)
+            {
+                f.Play("win");
+                return;
+            }
+            var loss = ScriptableObject.CreateInstance<GameEndingDef>();
+            loss.cachedName = loss.name = "StandardLoss";
+            Run.instance.BeginGameOver(loss);
             f.Step();
         }
 
@@ -79,7 +82,7 @@ namespace EvriNia.Tests
                 var special = BodyCatalog.FindBodyPrefab(R6.Body).GetComponent<SkillLocator>().special.skillFamily;
                 Assert.Contains(special.variants, v => v.unlockableDef == mastery && v.skillDef.skillName == "R6Domain");
             }
-            finally { Run.Begin("golemplains", DifficultyIndex.Normal); }
+            finally { Run.End(); }
         }
 
         [Fact]
@@ -98,8 +101,7 @@ namespace EvriNia.Tests
             Assert.True(Profile.HasUnlockable(sword));
             Assert.Empty(CharacterMaster.readOnlyInstancesList.Where(m => m.minionOwnership && m.minionOwnership.ownerMaster == p.master));
 
-            var other = R6.SpawnAs(f, "YoungSasukeBody");                        // on any other survivor: two avatar allies
-            other.inventory.GiveItem(item);
+            var other = R6.SpawnAs(f, "YoungSasukeBody", "item:R6ClassicSword");  // on any other survivor: two avatar allies
             f.Step(0.5f);
             var allies = CharacterMaster.readOnlyInstancesList.Where(m => m.minionOwnership && m.minionOwnership.ownerMaster == other.master).ToList();
             Assert.Equal(2, allies.Count);
@@ -124,28 +126,27 @@ namespace EvriNia.Tests
 
             try
             {
-                Run.Begin("golemplains", DifficultyIndex.Normal);          // this seed lays zentatec109 on stage 3
                 var master = R6.Spawn(f).master;
-                Run.instance.AdvanceStage(null);
-                Run.instance.AdvanceStage(null);
+                f.Play("next-stage", "next-stage");                        // this seed lays zentatec109 on stage 3
                 var rescue = (Component)Object.FindObjectOfType(R6.Type(f, "R6ZentatecRescuePoint"));
                 Assert.True(rescue);
                 Assert.Equal(Language.GetString("DALVANIX_RESCUE_ZENTATEC_HINT"), Chat.readOnlyLog.Last());
-                f.Step(0.6f);
-                rescue.GetComponent<PurchaseInteraction>().OnInteractionBegin(master.GetBody().gameObject.AddComponent<Interactor>());
-                f.Step(0.5f);
+                var to = rescue.transform.position - master.GetBody().transform.position;
+                f.Play(System.FormattableString.Invariant($"aim:{to.x},0,{to.z}"), "move:0,1");    // walk up to it and interact
+                EngineLoop.RunUntil(() => Vector3.Distance(master.GetBody().corePosition, rescue.transform.position) < 2.5f, 10f);
+                f.Play("move:0,0", "press:interact", "wait:0.5");
                 Assert.False(rescue);
                 CharacterMaster Companion() => CharacterMaster.readOnlyInstancesList.SingleOrDefault(m => m.name.StartsWith("R6AvatarSummonMasterZentatec") && m.GetBody());
                 Assert.Equal(master, Companion().minionOwnership.ownerMaster);
                 Assert.Equal("DALVANIX_ALLY_ZENTATEC109_NAME", Companion().GetBody().baseNameToken);
                 Assert.Equal(1, (int)R6.Counter(f, "zentatecRescued"));
-                Assert.True(Profile.HasUnlockable(unlock));                // the Zentatec survivor's unlock
+                Assert.True(Profile.HasUnlockable(unlock));                // the Zentatec survivor's unlock, saved in the game folder
+                Assert.Contains("<unlock>DALVANIX_HENRY_zentatecUnlockable</unlock>", File.ReadAllText(Path.Combine(f.Root, "UserProfiles", "LocalPlayer.xml")));
                 Assert.Equal(unlock, SurvivorCatalog.allSurvivorDefs.Single(s => s.bodyPrefab.name == "ZentatecBody").unlockableDef);
-                Run.instance.AdvanceStage(null);                           // the companion follows to the next stage
-                f.Step(3.5f);
+                f.Play("next-stage", "wait:3.5");                          // the companion follows to the next stage
                 Assert.Equal(master, Companion().minionOwnership.ownerMaster);
             }
-            finally { Run.Begin("golemplains", DifficultyIndex.Normal); }
+            finally { Run.End(); }
         }
     }
 }

@@ -53,6 +53,9 @@ namespace EvriNia.Tests
             f.Step(3f);
             Assert.Equal(1f, Time.timeScale);
             Assert.Equal(30f * p.damage, R6.Dealt(f), 2);                 // bare hands: the wave hits for 30x
+            R6.Spawn(f, "loadout:special=2");
+            f.Play("down:secondary", "wait:0.3", "press:special", "wait:3", "up:secondary");
+            Assert.Contains(f.Game.LogLines, l => l.Contains("영역전개: Gun (GearRifle)"));   // with the gear held: the gun's
         }
     
         [Fact]
@@ -127,11 +130,9 @@ namespace EvriNia.Tests
             Assert.Equal(speed * 1.4f, p.moveSpeed, 2);
             Assert.Equal(damage * 1.3f, p.damage, 2);
             p.RemoveBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff"));
-            Input.SetKey(KeyCode.Mouse1, true);                            // guarding: 40% slower
-            f.Step(0.1f);
+            f.Play("down:secondary", "wait:0.08");                         // guarding: 40% slower
             Assert.Equal(speed / 1.4f, p.moveSpeed, 2);
-            Input.SetKey(KeyCode.Mouse1, false);
-            f.Step(0.1f);
+            f.Play("up:secondary", "wait:0.08");
             Assert.Equal(speed, p.moveSpeed, 2);
         }
     }

@@ -95,6 +95,8 @@ namespace EvriNia.Tests
             f.Step(1f);
             Assert.Equal(y, p.transform.position.y, 0);                              // no input: hover, no fall
             Assert.True(Sk.Get<bool>(c, "ActiveFlight"));
+            f.Play("aim:0,-1,1", "move:0,1", "wait:0.5", "move:0,0");                // looking down, forward dives
+            Assert.True(p.transform.position.y < y - 1f);
         }
 
         [Fact]
@@ -103,10 +105,9 @@ namespace EvriNia.Tests
             var p = Sk.Spawn(f);
             Transform(p);
             Assert.Equal(0, p.skillLocator.special.stock);
-            Stage.Advance();
+            f.Play("next-stage");                                                   // up to the player's control
             try
             {
-                f.Step(0.5f);
                 var next = f.Game.Player;
                 Assert.NotSame(p, next);
                 Assert.Equal(0, next.skillLocator.special.stock);                    // not a fresh stock

@@ -69,6 +69,10 @@ namespace EvriNia.Tests
             Assert.Equal(new[] { 7f * p.damage }, Sk.Hits(f));                        // one hit, on the nearer target
             Assert.Equal(second.maxHealth, second.healthComponent.health);
             Assert.Equal(0, p.skillLocator.secondary.stock);
+            Assert.DoesNotContain("DemonWindGroundRemnantPrefab", f.Game.Effects);
+            Object.DestroyImmediate(first.gameObject);
+            f.Play("aim:0,-1,1", "wait:4", "press:secondary", "wait:1");          // thrown at the ground: it leaves its mark there
+            Assert.Contains("DemonWindGroundRemnantPrefab", f.Game.Effects);
         }
 
         [Fact]

@@ -229,8 +229,8 @@ namespace Host
             PreGameController.instance.StartRun();
             Destroy(lobby.gameObject);
             PlayerMaster = User.cachedMaster;
-            foreach (var option in options.Where(o => o.StartsWith("item:") || o.StartsWith("equipment:"))) Give(option);
             AwaitControl();
+            foreach (var option in options.Where(o => o.StartsWith("item:") || o.StartsWith("equipment:"))) Give(option);
             return Player;
         }
 
