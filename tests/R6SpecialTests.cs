@@ -111,6 +111,9 @@ namespace EvriNia.Tests
             var again = master.GetBody();
             Assert.True(again && again.healthComponent.alive);
             Assert.Equal(0.5f, again.healthComponent.combinedHealthFraction, 1);
+            Assert.Contains(f.Game.Buffs, b => b.of == again && b.buff == "HiddenInvincibility");   // booked per body, from its spawn on
+            Assert.NotEqual(f.Game.Label(p), f.Game.Label(again));
+            Assert.EndsWith(" (player)", f.Game.Label(p));                 // the gone body is still the player's
             Assert.False(GameObject.Find("R6Piece0"));                   // the pieces were gathered back in 0.5 s
             again.healthComponent.Suicide();                               // once per stage: the next death is final
             f.Step(3.5f);

@@ -28,7 +28,7 @@ namespace Host
         // What happened, in order.
         public readonly List<string> LogLines = new List<string>();      // "[Level:Source] text" of every ManualLogSource line
         public readonly List<string> Errors = new List<string>();        // Unity errors/exceptions (message + stack) and Error/Fatal log lines
-        public readonly List<(string body, string machine, string state)> States = new List<(string, string, string)>();
+        public readonly List<(string body, string machine, string state, CharacterBody of)> States = new List<(string, string, string, CharacterBody)>();
         // Damage, buffs and deaths by body name and body object (Label tells the objects apart and marks the player's).
         public readonly List<(string attacker, string victim, float damage, CharacterBody attackerBody, CharacterBody victimBody)> Damage = new List<(string, string, float, CharacterBody, CharacterBody)>();
         public readonly List<(string body, string buff, CharacterBody of)> Buffs = new List<(string, string, CharacterBody)>();
@@ -120,7 +120,7 @@ namespace Host
 
         void Record()
         {
-            EntityStateMachine.onStateEnteredGlobal += (esm, state) => States.Add((Name(esm), esm.customName, state.GetType().Name));
+            EntityStateMachine.onStateEnteredGlobal += (esm, state) => States.Add((Name(esm), esm.customName, state.GetType().Name, Meet(esm ? esm.GetComponent<CharacterBody>() : null)));
             GlobalEventManager.onServerDamageDealt += r => Damage.Add((r.attackerBody ? Name(r.attackerBody) : Name(r.attacker ? r.attacker.transform : null), Name(r.victimBody), r.damageDealt, Meet(r.attackerBody), Meet(r.victimBody)));
             GlobalEventManager.onCharacterDeathGlobal += r => Deaths.Add((Name(r.victimBody), r.attackerBody ? Name(r.attackerBody) : null, Meet(r.victimBody), Meet(r.attackerBody)));
             CharacterBody.onBodyStartGlobal += b => Meet(b);
@@ -382,7 +382,7 @@ namespace Host
         {
             w.WriteLine("--- account ---");
             w.WriteLine("states entered:");
-            foreach (var m in States.GroupBy(s => s.body + "/" + s.machine))
+            foreach (var m in States.GroupBy(s => Label(s.of, s.body) + "/" + s.machine))
                 w.WriteLine($"  {m.Key}: {Counted(m.Select(s => s.state))}");
             // per body object, the player's first
             void PerBody<T>(string title, IEnumerable<T> items, Func<T, string> who, Func<IGrouping<string, T>, string> line)

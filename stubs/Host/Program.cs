@@ -1,8 +1,11 @@
 // The start (stand-in for the host's part): boots the plug-in, plays the survivor named on the command line, prints an account.
 // usage: Host [--root DIR] [--stage NAME] [--target MASTER|BODY|none] [--plugin DLL] [SURVIVOR [SET-UP...] [INPUT...]]
-//   set-up (before the spawn): loadout:SLOT=VARIANT  skin:N  unlock:NAME|all
-//   input (in order):          press:SLOT|KEY  hold:SLOT|KEY:SECONDS  move:X,Z  jump  key:KEY  wait:SECONDS
-//   slots: primary secondary utility special jump sprint interact equipment; keys: Unity KeyCode names (F, V, Alpha1...)
+//   set-up (before the spawn):  loadout:SLOT=VARIANT  skin:N  unlock:NAME|all  difficulty:NAME
+//           (after it, as picked up): item:NAME[=COUNT]  equipment:NAME
+//   input (in order): press:SLOT|KEY  hold:SLOT|KEY:SECONDS  down:SLOT|KEY  up:SLOT|KEY  move:X,Z  aim:X,Y,Z  jump  key:KEY
+//                     wait:SECONDS  next-stage  win
+//   slots: primary secondary utility special jump sprint interact equipment, or a listed row (R6Gear1); keys: Unity
+//   KeyCode names (F, V, Alpha1...); difficulties: Easy Normal Hard Eclipse1..Eclipse8
 //   no survivor: lists the registered survivors and their skill variants, then runs the inputs (wait:SECONDS) and exits.
 using System;
 using System.Collections.Generic;
@@ -28,7 +31,7 @@ namespace Host
                     case "--plugin": plugin = args[++i]; break;
                     case "-h":
                     case "--help":
-                        Console.WriteLine("usage: Host [--root DIR] [--stage NAME] [--target MASTER|BODY|none] [--plugin DLL] [SURVIVOR [loadout:SLOT=N skin:N unlock:NAME|all] [press:SLOT hold:SLOT:SECONDS move:X,Z jump key:KEY wait:SECONDS]...]");
+                        Console.WriteLine("usage: Host [--root DIR] [--stage NAME] [--target MASTER|BODY|none] [--plugin DLL] [SURVIVOR [loadout:SLOT=N skin:N unlock:NAME|all difficulty:NAME item:NAME[=N] equipment:NAME] [press:SLOT hold:SLOT:SECONDS down:SLOT up:SLOT move:X,Z aim:X,Y,Z jump key:KEY wait:SECONDS next-stage win]...]");
                         return 0;
                     default:
                         if (survivor == null && !args[i].Contains(':') && !Game.IsInput(args[i])) survivor = args[i];
