@@ -51,7 +51,7 @@ namespace EvriNia.Tests
         [Fact]
         public void R6_GearGunsFireFromTheMagazineReloadAndSwap()
         {
-            var p = R6.Spawn(f, "loadout:2=3");                        // gear slots: shotgun and (default) pistol
+            var p = R6.Spawn(f, "loadout:R6Gear1=3");                  // gear slots (rows as listed): shotgun and (default) pistol
             var gear = R6.Comp(f, p, "R6GearController");
             Assert.Equal(new[] { 3, 1 }, R6.Get<int[]>(gear, "pair"));
             Assert.Equal(3, R6.Get<int>(gear, "gearIndex"));
@@ -74,7 +74,7 @@ namespace EvriNia.Tests
             f.Play("up:secondary", "wait:0.28");
             Assert.Equal(5, ammo[3]);                                   // the other gear kept its rounds
 
-            p = R6.Spawn(f, "loadout:2=2", "loadout:3=1");              // slingshot and rifle
+            p = R6.Spawn(f, "loadout:R6Gear1=2", "loadout:R6Gear2=1");  // slingshot and rifle
             ammo = R6.Get<int[]>(R6.Comp(f, p, "R6GearController"), "ammo");
             f.Play("down:secondary", "wait:0.28", "hold:primary:0.7", "wait:0.04");                     // a charged stone, arcing under gravity; never reloads
             var stone = Object.FindObjectsOfType<RoR2.Projectile.ProjectileController>().Single(c => c.name.StartsWith("R6StoneProjectile"));
