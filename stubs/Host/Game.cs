@@ -171,7 +171,7 @@ namespace Host
         }
 
         // The run's difficulty for the next spawn (set-up difficulty:NAME).
-        public DifficultyIndex Difficulty { get; set; } = DifficultyIndex.Normal;
+        public DifficultyIndex Difficulty { get; private set; } = DifficultyIndex.Normal;
 
         // A slot by its SkillSlot name (primary...), its row name in the listing (R6Gear1) or its index.
         static int SlotIndex(BodyIndex body, string slotName)
@@ -289,7 +289,7 @@ namespace Host
         static readonly string[] inputKinds = { "press", "hold", "down", "up", "move", "aim", "jump", "key", "wait", "next-stage", "win" };
         public static bool IsInput(string action) => inputKinds.Contains(Split(action).Item1);
 
-        Vector3? aim;   // the player's look (aim:X,Y,Z), kept for the bodies it gets later
+        Vector3? aim;   // the player's look (aim:X,Y,Z), given to its body at every step
 
         // One input action: press:SLOT|KEY, hold:SLOT|KEY:SECONDS, down:SLOT|KEY (kept until up:SLOT|KEY), move:X,Z (held
         // until move:0,0), aim:X,Y,Z, jump, key:KEY, wait:SECONDS, next-stage (as the teleporter), win (the run ends won).
@@ -310,7 +310,6 @@ namespace Host
                 case "aim":
                     var xyz = value.Split(',').Select(Seconds).ToArray();
                     aim = new Vector3(xyz[0], xyz[1], xyz[2]);
-                    Look();
                     Step(0.02f);
                     break;
                 case "next-stage":
@@ -365,7 +364,11 @@ namespace Host
         public void Step(float seconds = 0.02f)
         {
             int steps = Math.Max(1, (int)Math.Round(seconds / Time.fixedDeltaTime));
-            for (int i = 0; i < steps && !Application.quitRequested; i++) EngineLoop.Step();
+            for (int i = 0; i < steps && !Application.quitRequested; i++)
+            {
+                Look();                                     // the look stays, as the mouse's does, on whatever body the player has
+                EngineLoop.Step();
+            }
         }
 
         // Clears the record (e.g. between tests sharing one boot).
