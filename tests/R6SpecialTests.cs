@@ -53,6 +53,9 @@ namespace EvriNia.Tests
             f.Step(3f);
             Assert.Equal(1f, Time.timeScale);
             Assert.Equal(30f * p.damage, R6.Dealt(f), 2);                 // bare hands: the wave hits for 30x
+            R6.Spawn(f, "loadout:special=2");
+            f.Play("down:secondary", "wait:0.3", "press:special", "wait:3", "up:secondary");
+            Assert.Contains(f.Game.LogLines, l => l.Contains("영역전개: Gun (GearRifle)"));   // with the gear held: the gun's
         }
     
         [Fact]
@@ -62,7 +65,7 @@ namespace EvriNia.Tests
             var t = f.SpawnTarget(distance: 3f);
             float damage = p.damage, speed = p.moveSpeed;
             f.Play("press:special");
-            Assert.Contains((R6.Body, "R6UnstoppableBuff"), f.Game.Buffs);
+            Assert.Contains((R6.Body, "R6UnstoppableBuff"), f.Game.Buffs.Select(b => (b.body, b.buff)));
             Assert.Equal("R6UnstoppableLock", EntityStateMachine.FindByCustomName(p.gameObject, "Weapon").state.GetType().Name);
             f.Step(0.2f);
             Assert.Equal(speed * 1.4f, p.moveSpeed, 2);                   // the stat hook: +40% speed, +30% damage
@@ -108,6 +111,9 @@ namespace EvriNia.Tests
             var again = master.GetBody();
             Assert.True(again && again.healthComponent.alive);
             Assert.Equal(0.5f, again.healthComponent.combinedHealthFraction, 1);
+            Assert.Contains(f.Game.Buffs, b => b.of == again && b.buff == "HiddenInvincibility");   // booked per body, from its spawn on
+            Assert.NotEqual(f.Game.Label(p), f.Game.Label(again));
+            Assert.EndsWith(" (player)", f.Game.Label(p));                 // the gone body is still the player's
             Assert.False(GameObject.Find("R6Piece0"));                   // the pieces were gathered back in 0.5 s
             again.healthComponent.Suicide();                               // once per stage: the next death is final
             f.Step(3.5f);
@@ -118,12 +124,24 @@ namespace EvriNia.Tests
         public void R19_StatHookSlowsTheGuard()
         {
             var p = R6.Spawn(f, "loadout:secondary=1");
+<<<<<<< HEAD
             float speed = p.moveSpeed;
             Input.SetKey(KeyCode.Mouse1, true);                            // guarding: 40% slower
             f.Step(0.1f);
+=======
+            float speed = p.moveSpeed, damage = p.damage;
+            Assert.Equal(0f, p.armor);
+            p.AddBuff(BuffCatalog.FindBuffIndex("R6ArmorBuff"));
+            p.AddBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff"));
+            f.Step();
+            Assert.Equal(300f, p.armor);
+            Assert.Equal(speed * 1.4f, p.moveSpeed, 2);
+            Assert.Equal(damage * 1.3f, p.damage, 2);
+            p.RemoveBuff(BuffCatalog.FindBuffIndex("R6UnstoppableBuff"));
+            f.Play("down:secondary", "wait:0.08");                         // guarding: 40% slower
+>>>>>>> b14
             Assert.Equal(speed / 1.4f, p.moveSpeed, 2);
-            Input.SetKey(KeyCode.Mouse1, false);
-            f.Step(0.1f);
+            f.Play("up:secondary", "wait:0.08");
             Assert.Equal(speed, p.moveSpeed, 2);
         }
     }
