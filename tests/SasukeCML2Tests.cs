@@ -117,44 +117,43 @@ namespace EvriNia.Tests
             finally { Run.End(); }                                                   // the other tests start on the first stage
         }
 
-        static GameObject Wall()
+        // The stage's right-hand wall: walked to on the ground (its face stands 6 m to the right), where the motor stops.
+        static void WalkToTheWall(GameFixture f, CharacterBody p)
         {
-            var wall = new GameObject("Wall") { layer = LayerIndex.world.intVal };
-            wall.transform.position = new Vector3(0f, 10f, 1.2f);                    // its face 1 m in front
-            wall.AddComponent<BoxCollider>().size = new Vector3(20f, 20f, 0.4f);
-            return wall;
+            f.Play("move:1,0", "wait:1", "move:0,0");
+            Assert.Equal(5.5f, p.transform.position.x, 1);
         }
 
         [Fact]
-        public void S7_WallRunClimbsWhileJumpIsHeld_AndBackJumpKicksOff()
+        public void S7_WallRunRunsAlongTheWallWhileJumpIsHeld_AndBackJumpKicksOff()
         {
             var p = Sk.Spawn(f);
-            var wall = Wall();
+            WalkToTheWall(f, p);
             try
             {
                 var run = Sk.Comp(f, p, "WallRun");
-                f.Play("jump");
                 Input.SetKey(KeyCode.Space, true);
-                Input.SetKey(KeyCode.W, true);
+                Input.SetKey(KeyCode.D, true);
                 f.Step(0.3f);
                 Assert.True(Sk.Get<bool>(run, "Running"));
-                Assert.Equal(Vector3.back, Sk.Get<Vector3>(run, "Normal"));
-                Assert.Equal(Vector3.up * 10f, p.characterMotor.velocity);          // aiming into the wall runs up at WallSpeed
-                float y = p.transform.position.y;
+                Assert.Contains(f.Game.LogLines, l => l.Contains("WALLRUN attach normal=(-1.00, 0.00, 0.00)"));
+                Assert.Equal(Vector3.forward * 10f, p.characterMotor.velocity);     // the aim (ahead) along the wall at WallSpeed
+                float z = p.transform.position.z;
                 f.Step(0.5f);
-                Assert.Equal(y + 5f, p.transform.position.y, 1);
-                Input.SetKey(KeyCode.W, false);
-                Input.SetKey(KeyCode.S, true);                                       // back + Jump
+                Assert.Equal(z + 5f, p.transform.position.z, 1);
+                Assert.Equal(5.5f, p.transform.position.x, 1);
+                Input.SetKey(KeyCode.D, false);
+                Input.SetKey(KeyCode.A, true);                                       // back + Jump
                 f.Step(0.04f);
                 Assert.False(Sk.Get<bool>(run, "Running"));
-                Assert.True(p.characterMotor.velocity.z < -5f);
+                Assert.True(p.characterMotor.velocity.x < -5f);
                 Assert.Contains(f.Game.LogLines, l => l.Contains("WALLRUN detach reason=kick"));
             }
             finally
             {
                 Input.SetKey(KeyCode.Space, false);
-                Input.SetKey(KeyCode.S, false);
-                Object.DestroyImmediate(wall);
+                Input.SetKey(KeyCode.A, false);
+                Input.SetKey(KeyCode.D, false);
             }
             f.Step(2f);
         }
@@ -164,15 +163,11 @@ namespace EvriNia.Tests
         {
             var p = Sk.Spawn(f);
             var c = Transform(p);
-            var wall = Wall();
-            try
-            {
-                f.Play("jump");
-                Sk.Hold(f, 0.6f, KeyCode.Space, KeyCode.W);                          // held 0.3 s in the air: flight
-                Assert.True(Sk.Get<bool>(c, "ActiveFlight"));
-                Assert.False(Sk.Get<bool>(Sk.Comp(f, p, "WallRun"), "Running"));
-            }
-            finally { Object.DestroyImmediate(wall); }
+            WalkToTheWall(f, p);
+            f.Play("jump");
+            Sk.Hold(f, 0.6f, KeyCode.Space, KeyCode.D);                              // held 0.3 s in the air: flight
+            Assert.True(Sk.Get<bool>(c, "ActiveFlight"));
+            Assert.False(Sk.Get<bool>(Sk.Comp(f, p, "WallRun"), "Running"));
         }
     }
 }

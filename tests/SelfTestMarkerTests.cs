@@ -64,11 +64,11 @@ namespace EvriNia.Tests
             return run;
         }
 
-        static void Passed(SelfTestRun run, string prefix, int atLeast, params string[] knownGaps)
+        static void Passed(SelfTestRun run, string prefix, int atLeast)
         {
             var checks = run.Lines(prefix + " ");
             Assert.True(checks.Length >= atLeast, $"{checks.Length} {prefix} lines, expected at least {atLeast}\n{run.Output}");
-            var failed = checks.Where(l => l.Contains(" FAIL") && !knownGaps.Any(g => l.Contains(prefix + " " + g + " "))).ToArray();
+            var failed = checks.Where(l => l.Contains(" FAIL")).ToArray();
             Assert.True(failed.Length == 0, string.Join("\n", failed));
         }
 
@@ -159,9 +159,7 @@ namespace EvriNia.Tests
                     foreach (var file in new[] { "RC_Fire1.csv", "RC_Fire2.wav", "RC_Repeated.wav", "RC_Countdown.csv", "RC_Sprint1.csv", "Gameplay_RC_Sprint1_0000.png" }) Assert.True(run.Has(file), file);
                     break;
                 case "CML2_TEST":
-                    // FireImpactAndBurn: on the stand-in the pinned target sinks into the fixture's platform between pins
-                    // (the motor stands bodies on the flat ground plane only), so the floor cuts the burn field's line.
-                    Passed(run, "CML2_CHECK", 24, "FireImpactAndBurn");
+                    Passed(run, "CML2_CHECK", 24);
                     Assert.Single(run.Lines("CML2_FIXTURE_END"));
                     Assert.Contains("--- Application.Quit requested ---", run.Output);
                     Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Assets, "CML2Evidence")));

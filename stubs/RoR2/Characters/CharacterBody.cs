@@ -233,7 +233,8 @@ namespace RoR2
             }
         }
 
-        public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position;
+        // without a core transform: the centre of the body's capsule
+        public Vector3 corePosition => coreTransform ? coreTransform.position : GetComponent<CapsuleCollider>() is var cap && cap ? cap.transform.TransformPoint(cap.center) : transform.position;
         public Vector3 footPosition => transform.position + Vector3.down * FootOffset();
         public Vector3 aimOrigin => aimOriginTransform ? aimOriginTransform.position : corePosition;
         public float radius

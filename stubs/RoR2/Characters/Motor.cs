@@ -1,4 +1,4 @@
-// Stand-in for the character movement of the host game: KinematicCharacterController's motor (moves by velocity, grounds on the flat ground plane), RoR2's CharacterMotor (walk toward moveDirection, gravity, jumps, forces), CharacterDirection (turns the model) and RigidbodyMotor (flying bodies moved through their rigidbody).
+// Stand-in for the character movement of the host game: KinematicCharacterController's motor (moves by velocity, stops at world colliders, grounds on the flat ground plane or a world collider below), RoR2's CharacterMotor (walk toward moveDirection, gravity, jumps, forces), CharacterDirection (turns the model) and RigidbodyMotor (flying bodies moved through their rigidbody).
 using System;
 using RoR2;
 using UnityEngine;
@@ -203,9 +203,37 @@ namespace KinematicCharacterController
         public void SetMovementCollisionsSolvingActivation(bool movementCollisionsSolvingActive) { }
         public void SetGroundSolvingActivation(bool stabilitySolvingActive) { }
 
+        // The ground under the feet: the higher of the flat plane and the first world collider a ray cast down from the feet
+        // plus the step height meets.
         float GroundHeightBelow(Vector3 position)
         {
-            return Physics.groundEnabled ? Physics.groundHeight : float.NegativeInfinity;
+            float plane = Physics.groundEnabled ? Physics.groundHeight : float.NegativeInfinity;
+            Vector3 from = position + Vector3.up * (MaxStepHeight - FootOffset());
+            if (Physics.Raycast(from, Vector3.down, out var hit, float.PositiveInfinity, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                return Mathf.Max(plane, hit.point.y);
+            return plane;
+        }
+
+        // World colliders stop the move: the capsule above the step height is swept along the horizontal move, halts short of
+        // the first world collider it meets and keeps only the part of the move and velocity along that collider.
+        Vector3 StopAtWorld(Vector3 pos, Vector3 move)
+        {
+            Vector3 flat = new Vector3(move.x, 0f, move.z);
+            if (!Capsule || !Capsule.enabled || flat.sqrMagnitude < 1e-10f) return pos + move;
+            const float skin = 0.02f;
+            float r = Capsule.radius, bottom = pos.y + Capsule.center.y - Capsule.height * 0.5f;
+            Vector3 low = new Vector3(pos.x, bottom + MaxStepHeight + r, pos.z);
+            Vector3 high = new Vector3(pos.x, Mathf.Max(low.y, bottom + Capsule.height - r), pos.z);
+            float length = flat.magnitude;
+            RaycastHit? first = null;
+            foreach (var h in Physics.CapsuleCastAll(low, high, r, flat / length, length + skin, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (h.distance > 1e-4f && (first == null || h.distance < first.Value.distance)) first = h;
+            if (first == null) return pos + move;
+            Vector3 n = new Vector3(first.Value.normal.x, 0f, first.Value.normal.z).normalized;
+            Vector3 stop = flat / length * Mathf.Max(0f, first.Value.distance - skin);
+            Vector3 slide = Vector3.ProjectOnPlane(flat - stop, n);
+            if (Vector3.Dot(BaseVelocity, n) < 0f) BaseVelocity -= n * Vector3.Dot(BaseVelocity, n);
+            return pos + stop + slide + Vector3.up * move.y;
         }
 
         void FixedUpdate() => Simulate(Time.fixedDeltaTime);
@@ -277,7 +305,7 @@ namespace KinematicCharacterController
             BaseVelocity = v;
             CharacterController?.UpdateRotation(ref rot, deltaTime);
 
-            pos = PushOutOfCharacters(pos + BaseVelocity * deltaTime);
+            pos = PushOutOfCharacters(StopAtWorld(pos, BaseVelocity * deltaTime));
             bool landed = false;
             if (pos.y - foot < ground)
             {

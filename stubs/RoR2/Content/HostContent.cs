@@ -251,11 +251,11 @@ namespace RoR2
             var hurtBoxGroup = model.AddComponent<HurtBoxGroup>();
             var hurtBoxObject = new GameObject("HurtBox");
             hurtBoxObject.transform.SetParent(model.transform, false);
+            hurtBoxObject.transform.localPosition = new Vector3(0f, 0.9f, 0f);   // at the body centre
             hurtBoxObject.layer = LayerIndex.entityPrecise.intVal;
             var hurtCapsule = hurtBoxObject.AddComponent<CapsuleCollider>();
             hurtCapsule.radius = 0.5f;
             hurtCapsule.height = 1.8f;
-            hurtCapsule.center = new Vector3(0f, 0.9f, 0f);
             var hurtBox = hurtBoxObject.AddComponent<HurtBox>();
             hurtBox.healthComponent = go.GetComponent<HealthComponent>();
             hurtBox.hurtBoxGroup = hurtBoxGroup;
