@@ -42,6 +42,9 @@ namespace EvriNia.Tests
             Assert.Contains(Current(visual), new[] { "Takeoff", "Airborne" });
             f.Play("wait:1.5", "press:primary");
             Assert.Equal("LionsBarrage_01_Punch", Current(visual));
+            f.Step(0.1f);
+            Assert.InRange(player["LionsBarrage_01_Punch"].time, 0.1f, 0.3f);        // the clip plays on
+            Assert.Equal(-0.7071f, ((Transform)Sk.Call(visual, "Bone", "upper_arm.R")).localRotation.x, 3); // and raises the arm
 
             visual = Sk.Visual(f, Sk.Spawn(f, "skin:0"));
             Assert.Equal(new[] { "OriginalCostume" }, Sk.Costumes(visual));

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Animator, Animation, AnimationClip, controllers, avatars and state infos: hold parameters and the current state per layer, advance time; no poses.
+// Stand-in for UnityEngine's Animator, Animation, AnimationClip, controllers, avatars and state infos: hold parameters and the current state per layer, advance time; the legacy Animation's clips pose the transforms their curves name (the Animator poses nothing).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -264,7 +264,7 @@ namespace UnityEngine
 
         public void ClearCurves() => curves.Clear();
         public void EnsureQuaternionContinuity() { }
-        public void SampleAnimation(GameObject go, float time) { }
+        public void SampleAnimation(GameObject go, float time) { if (go != null) Animation.Pose(Animation.Bind(go.transform, this), time, 1f); }
     }
 
     public sealed class AnimationState
@@ -288,6 +288,98 @@ namespace UnityEngine
     public sealed class Animation : Behaviour, IEnumerable<AnimationState>
     {
         internal List<AnimationState> states = new List<AnimationState>();
+        private static readonly List<Animation> all = new List<Animation>();
+        private static bool hooked;
+        private readonly Dictionary<AnimationClip, Binding[]> bindings = new Dictionary<AnimationClip, Binding[]>();
+
+        // One transform property (localPosition, localRotation or localScale) and the clip's curves for its components.
+        internal sealed class Binding
+        {
+            public Transform target;
+            public string property;
+            public AnimationCurve[] curves;
+        }
+
+        public Animation()
+        {
+            all.Add(this);
+            if (!hooked)
+            {
+                hooked = true;
+                EngineLoop.onUpdate += UpdateAll;
+            }
+        }
+
+        // Each frame the playing states advance by their speed and pose the bound transforms; a Once (or Default) state
+        // stops at its end and rewinds, as the engine's.
+        private static void UpdateAll()
+        {
+            all.RemoveAll(a => IsNull(a));
+            foreach (var a in all.ToArray())
+            {
+                if (!a.isActiveAndEnabled || !a.gameObject.Live) continue;
+                foreach (var s in a.states.Where(s => s.enabled).ToArray())
+                {
+                    s.time += s.speed * Time.deltaTime;
+                    if (a.Mode(s) != WrapMode.Once || s.time < s.length) continue;
+                    Pose(a.Bound(s.clip), s.length, s.weight);
+                    s.enabled = false;
+                    s.time = 0f;
+                }
+                a.Sample();
+            }
+        }
+
+        private WrapMode Mode(AnimationState s) => s.wrapMode != WrapMode.Default ? s.wrapMode : wrapMode != WrapMode.Default ? wrapMode : WrapMode.Once;
+
+        private Binding[] Bound(AnimationClip c)
+        {
+            if (c == null) return new Binding[0];
+            if (!bindings.TryGetValue(c, out var b) || b.Any(x => IsNull(x.target))) bindings[c] = b = Bind(transform, c);
+            return b;
+        }
+
+        // The clip's curves ("path|Type|property.component") grouped per transform property, paths relative to root.
+        internal static Binding[] Bind(Transform root, AnimationClip clip)
+        {
+            var list = new List<Binding>();
+            foreach (var g in clip.curves.Where(kv => kv.Key.LastIndexOf('.') > kv.Key.LastIndexOf('|')).GroupBy(kv => kv.Key.Substring(0, kv.Key.LastIndexOf('.'))))
+            {
+                var parts = g.Key.Split('|');
+                var target = parts[0].Length == 0 ? root : root.Find(parts[0]);
+                if (target == null || parts[1] != nameof(Transform)) continue;
+                var b = new Binding { target = target, property = parts[2], curves = new AnimationCurve[parts[2] == "localRotation" ? 4 : 3] };
+                foreach (var kv in g)
+                {
+                    int i = "xyzw".IndexOf(kv.Key[kv.Key.Length - 1]);
+                    if (i >= 0 && i < b.curves.Length) b.curves[i] = kv.Value;
+                }
+                list.Add(b);
+            }
+            return list.ToArray();
+        }
+
+        // Sets each bound property to its curves' values at the time, blended in by the weight.
+        internal static void Pose(Binding[] bound, float time, float weight)
+        {
+            foreach (var b in bound)
+            {
+                if (IsNull(b.target)) continue;
+                if (b.property == "localRotation")
+                {
+                    var q = b.target.localRotation;
+                    var v = new Quaternion(Value(b, 0, time, q.x), Value(b, 1, time, q.y), Value(b, 2, time, q.z), Value(b, 3, time, q.w));
+                    b.target.localRotation = Quaternion.Slerp(q, v.normalized, weight);
+                    continue;
+                }
+                var current = b.property == "localPosition" ? b.target.localPosition : b.target.localScale;
+                var value = Vector3.Lerp(current, new Vector3(Value(b, 0, time, current.x), Value(b, 1, time, current.y), Value(b, 2, time, current.z)), weight);
+                if (b.property == "localPosition") b.target.localPosition = value;
+                else if (b.property == "localScale") b.target.localScale = value;
+            }
+        }
+
+        private static float Value(Binding b, int i, float time, float current) => b.curves[i] != null ? b.curves[i].Evaluate(time) : current;
 
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
@@ -349,7 +441,16 @@ namespace UnityEngine
         public void Rewind() { foreach (var s in states) s.time = 0f; }
         public void Rewind(string name) { var s = this[name]; if (s != null) s.time = 0f; }
         public bool IsPlaying(string name) => this[name]?.enabled ?? false;
-        public void Sample() { }
+        // Poses the bound transforms from every playing state at its time, wrapped by its wrap mode.
+        public void Sample()
+        {
+            foreach (var s in states.Where(s => s.enabled && s.weight > 0f && s.clip != null).ToArray())
+            {
+                var mode = Mode(s);
+                float t = s.length <= 0f ? 0f : mode == WrapMode.Loop ? Mathf.Repeat(s.time, s.length) : mode == WrapMode.PingPong ? Mathf.PingPong(s.time, s.length) : Mathf.Clamp(s.time, 0f, s.length);
+                Pose(Bound(s.clip), t, s.weight);
+            }
+        }
         public void SyncLayer(int layer) { }
 
         public IEnumerator<AnimationState> GetEnumerator() => states.GetEnumerator();
