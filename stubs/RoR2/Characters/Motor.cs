@@ -215,8 +215,8 @@ namespace KinematicCharacterController
         }
 
         // World colliders stop the move: the capsule above the step height is swept along the horizontal move, halts short of
-        // the first world collider it meets and keeps only the part of the move and velocity along that collider.
-        Vector3 StopAtWorld(Vector3 pos, Vector3 move)
+        // the first world collider it meets and keeps only the part of the move and velocity along that collider (swept again).
+        Vector3 StopAtWorld(Vector3 pos, Vector3 move, int depth = 0)
         {
             Vector3 flat = new Vector3(move.x, 0f, move.z);
             if (!Capsule || !Capsule.enabled || flat.sqrMagnitude < 1e-10f) return pos + move;
@@ -233,7 +233,7 @@ namespace KinematicCharacterController
             Vector3 stop = flat / length * Mathf.Max(0f, first.Value.distance - skin);
             Vector3 slide = Vector3.ProjectOnPlane(flat - stop, n);
             if (Vector3.Dot(BaseVelocity, n) < 0f) BaseVelocity -= n * Vector3.Dot(BaseVelocity, n);
-            return pos + stop + slide + Vector3.up * move.y;
+            return depth < 2 ? StopAtWorld(pos + stop, slide + Vector3.up * move.y, depth + 1) : pos + stop + Vector3.up * move.y;
         }
 
         void FixedUpdate() => Simulate(Time.fixedDeltaTime);
