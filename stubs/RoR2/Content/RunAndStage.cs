@@ -1,4 +1,4 @@
-// Stand-in for RoR2's application, run, stage (with its upright walls), scenes and difficulties: one local host playing one run.
+// Stand-in for RoR2's application, run, stage (the first with its upright walls), scenes and difficulties: one local host playing one run.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -456,9 +456,9 @@ namespace RoR2
                 teleporter.transform.SetParent(stageObject.transform, false);
                 teleporter.transform.position = new Vector3(0f, 0f, 60f);
                 teleporter.AddComponent<TeleporterInteraction>();
-                // two upright walls (world colliders 1 m thick, 10 m high, 60 m long) whose faces stand 6 m to either side of
-                // the spawn point, along the direction the player faces
-                foreach (float side in new[] { -1f, 1f })
+                // on the run's first stage, two upright walls (world colliders 1 m thick, 10 m high, 60 m long) whose faces
+                // stand 6 m to either side of the spawn point, along the direction the player faces
+                foreach (float side in stageClearCount == 0 ? new[] { -1f, 1f } : new float[0])
                 {
                     var wall = new GameObject(side < 0f ? "WallLeft" : "WallRight");
                     wall.transform.SetParent(stageObject.transform, false);
