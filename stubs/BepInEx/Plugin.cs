@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's plug-in side: the [BepInPlugin] attributes, BaseUnityPlugin, PluginInfo, Paths and UnityInput.
+// Stand-in for BepInEx's plug-in side: the [BepInPlugin] attributes, BaseUnityPlugin, PluginInfo and Paths.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -155,46 +155,6 @@ namespace BepInEx
             ExecutablePath = Path.Combine(GameRootPath, ProcessName + ".exe");
             DllSearchPaths = new[] { ManagedPath };
         }
-    }
-
-    public interface IInputSystem
-    {
-        Vector3 mousePosition { get; }
-        Vector2 mouseScrollDelta { get; }
-        bool anyKey { get; }
-        bool anyKeyDown { get; }
-        bool GetKey(KeyCode key);
-        bool GetKeyDown(KeyCode key);
-        bool GetKeyUp(KeyCode key);
-        bool GetKey(string name);
-        bool GetKeyDown(string name);
-        bool GetKeyUp(string name);
-        bool GetMouseButton(int button);
-        bool GetMouseButtonDown(int button);
-        bool GetMouseButtonUp(int button);
-    }
-
-    // Forwards to the engine stand-in's UnityEngine.Input.
-    public static class UnityInput
-    {
-        sealed class LegacyInputSystem : IInputSystem
-        {
-            public Vector3 mousePosition => Input.mousePosition;
-            public Vector2 mouseScrollDelta => Input.mouseScrollDelta;
-            public bool anyKey => Input.anyKey;
-            public bool anyKeyDown => Input.anyKeyDown;
-            public bool GetKey(KeyCode key) => Input.GetKey(key);
-            public bool GetKeyDown(KeyCode key) => Input.GetKeyDown(key);
-            public bool GetKeyUp(KeyCode key) => Input.GetKeyUp(key);
-            public bool GetKey(string name) => Input.GetKey(name);
-            public bool GetKeyDown(string name) => Input.GetKeyDown(name);
-            public bool GetKeyUp(string name) => Input.GetKeyUp(name);
-            public bool GetMouseButton(int button) => Input.GetMouseButton(button);
-            public bool GetMouseButtonDown(int button) => Input.GetMouseButtonDown(button);
-            public bool GetMouseButtonUp(int button) => Input.GetMouseButtonUp(button);
-        }
-
-        public static IInputSystem Current { get; set; } = new LegacyInputSystem();
     }
 }
 
