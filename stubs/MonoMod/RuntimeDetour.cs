@@ -15,7 +15,6 @@ namespace MonoMod.RuntimeDetour
         public MethodBase Method { get; }
         public Delegate Target { get; }
         public bool IsApplied { get; private set; }
-        public bool IsValid => !disposed;
         bool disposed;
 
         public Hook(MethodBase from, Delegate to) : this(from, to, true) { }
@@ -64,11 +63,6 @@ namespace MonoMod.RuntimeDetour
         static MethodBase Normalize(MethodBase m) => m is MethodInfo mi && mi.ReflectedType != mi.DeclaringType && mi.DeclaringType != null
             ? mi.DeclaringType.GetMethod(mi.Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static, null, mi.GetParameters().Select(p => p.ParameterType).ToArray(), null) ?? m
             : m;
-
-        public static bool HasHooks(MethodBase target)
-        {
-            lock (live) return live.TryGetValue(Normalize(target), out var list) && list.Count > 0;
-        }
 
         // Runs the live hooks of target chained (last applied outermost) down to original; selfAndArgs = instance (if any) then the arguments.
         public static object Invoke(MethodBase target, Delegate original, params object[] selfAndArgs)
@@ -152,13 +146,5 @@ namespace MonoMod.RuntimeDetour
             foreach (var d in hooks.GetInvocationList()) next = wrap((THook)d, next);
             return next;
         }
-    }
-
-    public class HookConfig
-    {
-        public bool ManualApply;
-        public int Priority;
-        public string ID;
-        public IEnumerable<string> Before, After;
     }
 }
