@@ -41,25 +41,6 @@ namespace R2API
             foreach (var kv in tokenDictionary) Add(kv.Key, kv.Value, language);
         }
 
-        public static LanguageOverlay AddOverlay(string key, string value) => AddOverlay(key, value, DefaultLanguage);
-
-        public static LanguageOverlay AddOverlay(string key, string value, string language)
-        {
-            Add(key, value, language);
-            return new LanguageOverlay(key, value, language);
-        }
-
-        public class LanguageOverlay
-        {
-            public readonly string key, value, language;
-            internal LanguageOverlay(string key, string value, string language)
-            {
-                this.key = key;
-                this.value = value;
-                this.language = language;
-            }
-            public void Remove() { }
-        }
     }
 
     public static class PrefabAPI
@@ -81,8 +62,6 @@ namespace R2API
             }
         }
 
-        public static bool IsPrefabHashed(GameObject prefabToCheck) => networkPrefabs.Contains(prefabToCheck);
-
         public static GameObject InstantiateClone(this GameObject g, string nameToSet) => InstantiateClone(g, nameToSet, true);
 
         public static GameObject InstantiateClone(this GameObject g, string nameToSet, bool registerNetwork)
@@ -92,9 +71,6 @@ namespace R2API
             if (registerNetwork) RegisterNetworkPrefab(prefab);
             return prefab;
         }
-
-        public static GameObject InstantiateClone(this GameObject g, string nameToSet, bool registerNetwork, string file, string member, int line)
-            => InstantiateClone(g, nameToSet, registerNetwork);
 
         // Gives the prefab a NetworkIdentity with an asset id hashed from its name and registers it with the client scene.
         public static void RegisterNetworkPrefab(this GameObject g)
@@ -134,13 +110,6 @@ namespace R2API
                 if (result != AKRESULT.AK_Success && result != AKRESULT.AK_BankAlreadyLoaded) return 0;
                 loaded[id] = path;
                 return id;
-            }
-
-            public static bool Remove(uint bankId)
-            {
-                if (!loaded.Remove(bankId)) return false;
-                AkSoundEngine.UnloadBank(bankId, IntPtr.Zero);
-                return true;
             }
         }
     }

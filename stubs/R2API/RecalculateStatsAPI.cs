@@ -22,19 +22,10 @@ namespace R2API
             public float critAdd, levelCritAdd, critDamageMultAdd;
             public float armorAdd, levelArmorAdd, armorMultAdd;
             public float baseCurseAdd;
-            public float cooldownMultAdd, cooldownReductionAdd;
-            public float primaryCooldownMultAdd, secondaryCooldownMultAdd, utilityCooldownMultAdd, specialCooldownMultAdd;
-            public float primarySkill, secondarySkill, utilitySkill, specialSkill;
             public float sprintSpeedAdd;
         }
 
-        static event StatHookEventHandler getStatCoefficients;
-
-        public static event StatHookEventHandler GetStatCoefficients
-        {
-            add => getStatCoefficients += value;
-            remove => getStatCoefficients -= value;
-        }
+        public static event StatHookEventHandler GetStatCoefficients;
 
         static RecalculateStatsAPI()
         {
@@ -44,7 +35,7 @@ namespace R2API
         // Called (through the game's event) with the body's stats computed from base, level, items and buffs; adds the handlers' coefficients.
         public static void Apply(CharacterBody body)
         {
-            var handlers = getStatCoefficients;
+            var handlers = GetStatCoefficients;
             if (handlers == null || !body) return;
             var a = new StatHookEventArgs();
             foreach (StatHookEventHandler h in handlers.GetInvocationList())
@@ -71,23 +62,6 @@ namespace R2API
             body.critMultiplier = body.critMultiplier + a.critDamageMultAdd;
             body.armor = (body.armor + a.armorAdd + a.levelArmorAdd * lv) * (1f + a.armorMultAdd);
             body.cursePenalty = body.cursePenalty + a.baseCurseAdd;
-
-            var skills = body.skillLocator;
-            if (skills)
-            {
-                float all = Mathf.Max(0f, 1f + a.cooldownMultAdd);
-                Scale(skills.primary, all * Mathf.Max(0f, 1f + a.primaryCooldownMultAdd), a.cooldownReductionAdd);
-                Scale(skills.secondary, all * Mathf.Max(0f, 1f + a.secondaryCooldownMultAdd), a.cooldownReductionAdd);
-                Scale(skills.utility, all * Mathf.Max(0f, 1f + a.utilityCooldownMultAdd), a.cooldownReductionAdd);
-                Scale(skills.special, all * Mathf.Max(0f, 1f + a.specialCooldownMultAdd), a.cooldownReductionAdd);
-            }
-        }
-
-        static void Scale(GenericSkill skill, float scale, float flat)
-        {
-            if (!skill || (scale == 1f && flat == 0f)) return;
-            skill.cooldownScale *= scale;
-            skill.flatCooldownReduction += flat;
         }
     }
 }

@@ -1,4 +1,4 @@
-// Small working replacement for R2API.Utils: the network compatibility attributes (recorded, not enforced) and submodule dependency attribute.
+// Small working replacement for R2API.Utils: the network compatibility attribute (not enforced).
 using System;
 
 namespace R2API.Utils
@@ -18,21 +18,9 @@ namespace R2API.Utils
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
-
         public NetworkCompatibility(CompatibilityLevel compatibility = CompatibilityLevel.EveryoneMustHaveMod,
             VersionStrictness versionStrictness = VersionStrictness.EveryoneNeedSameModVersion)
         {
-            CompatibilityLevel = compatibility;
-            VersionStrictness = versionStrictness;
         }
-    }
-
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly, AllowMultiple = true)]
-    public class R2APISubmoduleDependency : Attribute
-    {
-        public string[] SubmoduleNames { get; }
-        public R2APISubmoduleDependency(params string[] submoduleName) => SubmoduleNames = submoduleName;
     }
 }
