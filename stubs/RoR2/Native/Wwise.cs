@@ -1,4 +1,4 @@
-// Stand-in for the Wwise sound engine's Unity API: no sound; posted events, RTPCs, switches, states and banks are recorded.
+// Stand-in for the Wwise sound engine's Unity API: no sound; posted events, RTPCs and banks are recorded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,34 +40,6 @@ public enum AkCallbackType
     AK_EnableGetSourcePlayPosition = 0x100000,
 }
 
-public enum AkCurveInterpolation
-{
-    AkCurveInterpolation_Log3 = 0,
-    AkCurveInterpolation_Sine = 1,
-    AkCurveInterpolation_Log1 = 2,
-    AkCurveInterpolation_InvSCurve = 3,
-    AkCurveInterpolation_Linear = 4,
-    AkCurveInterpolation_SCurve = 5,
-    AkCurveInterpolation_Exp1 = 6,
-    AkCurveInterpolation_SineRecip = 7,
-    AkCurveInterpolation_Exp3 = 8,
-    AkCurveInterpolation_Constant = 9,
-}
-
-public enum AkMonitorErrorLevel
-{
-    ErrorLevel_Message = 1,
-    ErrorLevel_Error = 2,
-    ErrorLevel_All = 3,
-}
-
-public enum AkMonitorErrorCode
-{
-    ErrorCode_NoError = 0,
-    ErrorCode_FileNotFound = 1,
-    ErrorCode_CannotOpenFile = 2,
-}
-
 public class AkCallbackInfo
 {
     public IntPtr pCookie;
@@ -89,34 +61,15 @@ public class AkDurationCallbackInfo : AkEventCallbackInfo
     public bool bStreaming;
 }
 
-public class AkMarkerCallbackInfo : AkEventCallbackInfo
-{
-    public uint uIdentifier;
-    public uint uPosition;
-    public string strLabel;
-}
-
 public static class AkCallbackManager
 {
     public delegate void EventCallback(object in_cookie, AkCallbackType in_type, AkCallbackInfo in_info);
-    public delegate void MonitoringCallback(AkMonitorErrorCode in_errorCode, AkMonitorErrorLevel in_errorLevel, uint in_playingID, ulong in_gameObjID, string in_msg);
-    public delegate void BankCallback(uint in_bankID, IntPtr in_InMemoryBankPtr, AKRESULT in_eLoadResult, object in_Cookie);
-
-    public static MonitoringCallback monitoringCallback;
-    public static AkMonitorErrorLevel monitoringLevel;
-
-    public static void SetMonitoringCallback(AkMonitorErrorLevel in_Level, MonitoringCallback in_CB)
-    {
-        monitoringLevel = in_Level;
-        monitoringCallback = in_CB;
-    }
 }
 
 public class AkGameObj : MonoBehaviour
 {
     public bool isEnvironmentAware = true;
     public bool isStaticObject;
-    public ulong AkGameObjectID => AkSoundEngine.GetAkGameObjectID(gameObject);
 }
 
 public class AkAudioListener : MonoBehaviour
@@ -162,8 +115,6 @@ public static class AkBankManager
         AkSoundEngine.LoadBank(name, out _);
     }
 
-    public static void LoadBankAsync(string name, AkCallbackManager.BankCallback callback = null) => LoadBank(name, false, false);
-
     public static void UnloadBank(string name)
     {
         if (!loaded.TryGetValue(name, out int count)) return;
@@ -196,11 +147,7 @@ public static class AkSoundEngine
     public static readonly List<uint> stopped = new List<uint>();
     public static readonly Dictionary<string, float> globalRtpc = new Dictionary<string, float>();
     public static readonly Dictionary<(ulong, string), float> rtpc = new Dictionary<(ulong, string), float>();
-    public static readonly Dictionary<(ulong, string), string> switches = new Dictionary<(ulong, string), string>();
-    public static readonly Dictionary<string, string> states = new Dictionary<string, string>();
     public static readonly Dictionary<string, uint> banks = new Dictionary<string, uint>();
-    public static readonly List<string> basePaths = new List<string>();
-    public static readonly HashSet<ulong> registered = new HashSet<ulong>();
     public static readonly Dictionary<ulong, float> outputVolumes = new Dictionary<ulong, float>();
     public static bool initialized = true;
     public static string captureFile;
@@ -208,13 +155,6 @@ public static class AkSoundEngine
     static uint nextPlayingId = 1;
 
     public static bool IsInitialized() => initialized;
-
-    public static void ClearRecords()
-    {
-        posted.Clear();
-        playing.Clear();
-        stopped.Clear();
-    }
 
     // FNV-1 32-bit hash of the lower-case name, the way Wwise turns names into ids.
     public static uint GetIDFromString(string in_pszString)
@@ -252,17 +192,8 @@ public static class AkSoundEngine
     public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID, uint in_uFlags, AkCallbackManager.EventCallback in_pfnCallback, object in_pCookie)
         => Post(in_pszEventName, GetIDFromString(in_pszEventName), in_gameObjectID, GetAkGameObjectID(in_gameObjectID), in_uFlags, in_pfnCallback, in_pCookie);
 
-    public static uint PostEvent(string in_pszEventName, ulong in_gameObjectID)
-        => Post(in_pszEventName, GetIDFromString(in_pszEventName), null, in_gameObjectID, 0, null, null);
-
     public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID)
         => Post(in_eventID.ToString(), in_eventID, in_gameObjectID, GetAkGameObjectID(in_gameObjectID), 0, null, null);
-
-    public static uint PostEvent(uint in_eventID, GameObject in_gameObjectID, uint in_uFlags, AkCallbackManager.EventCallback in_pfnCallback, object in_pCookie)
-        => Post(in_eventID.ToString(), in_eventID, in_gameObjectID, GetAkGameObjectID(in_gameObjectID), in_uFlags, in_pfnCallback, in_pCookie);
-
-    public static uint PostEvent(uint in_eventID, ulong in_gameObjectID)
-        => Post(in_eventID.ToString(), in_eventID, null, in_gameObjectID, 0, null, null);
 
     static void End(uint id)
     {
@@ -273,28 +204,7 @@ public static class AkSoundEngine
             p.callback(p.cookie, AkCallbackType.AK_EndOfEvent, new AkEventCallbackInfo { playingID = id, eventID = p.eventId, gameObjID = p.gameObjectId });
     }
 
-    public static void StopPlayingID(uint in_playingID) => End(in_playingID);
     public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration) => End(in_playingID);
-    public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration, AkCurveInterpolation in_eFadeCurve) => End(in_playingID);
-
-    public static void StopAll()
-    {
-        foreach (var id in new List<uint>(playing.Keys)) End(id);
-    }
-
-    public static void StopAll(GameObject in_gameObjectID)
-    {
-        ulong obj = GetAkGameObjectID(in_gameObjectID);
-        foreach (var p in new List<Playing>(playing.Values)) if (p.gameObjectId == obj) End(p.playingId);
-    }
-
-    public static AKRESULT ExecuteActionOnEvent(string in_pszEventName, int in_ActionType, GameObject in_gameObjectID, int in_uTransitionDuration = 0, AkCurveInterpolation in_eFadeCurve = AkCurveInterpolation.AkCurveInterpolation_Linear)
-    {
-        ulong obj = GetAkGameObjectID(in_gameObjectID);
-        if (in_ActionType == 0)
-            foreach (var p in new List<Playing>(playing.Values)) if (p.name == in_pszEventName && (in_gameObjectID == null || p.gameObjectId == obj)) End(p.playingId);
-        return AKRESULT.AK_Success;
-    }
 
     public static AKRESULT GetSourcePlayPosition(uint in_PlayingID, out int out_puPosition)
     {
@@ -320,46 +230,12 @@ public static class AkSoundEngine
         return AKRESULT.AK_Success;
     }
 
-    public static AKRESULT SetRTPCValue(uint in_rtpcID, float in_value, GameObject in_gameObjectID) => SetRTPCValue(in_rtpcID.ToString(), in_value, in_gameObjectID);
-
-    public static AKRESULT SetSwitch(string in_pszSwitchGroup, string in_pszSwitchState, GameObject in_gameObjectID)
-    {
-        switches[(GetAkGameObjectID(in_gameObjectID), in_pszSwitchGroup)] = in_pszSwitchState;
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT SetSwitch(uint in_switchGroup, uint in_switchState, GameObject in_gameObjectID) => SetSwitch(in_switchGroup.ToString(), in_switchState.ToString(), in_gameObjectID);
-
-    public static AKRESULT SetState(string in_pszStateGroup, string in_pszState)
-    {
-        states[in_pszStateGroup] = in_pszState;
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT SetState(uint in_stateGroup, uint in_state) => SetState(in_stateGroup.ToString(), in_state.ToString());
-
-    public static AKRESULT AddBasePath(string in_pszBasePath)
-    {
-        basePaths.Add(in_pszBasePath);
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT SetBasePath(string in_pszBasePath) => AddBasePath(in_pszBasePath);
-
     public static AKRESULT LoadBank(string in_pszString, out uint out_bankID)
     {
         if (banks.TryGetValue(in_pszString, out out_bankID)) return AKRESULT.AK_BankAlreadyLoaded;
         out_bankID = GetIDFromString(Path.GetFileNameWithoutExtension(in_pszString));
         banks[in_pszString] = out_bankID;
         return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT LoadBank(string in_pszString, int in_memPoolId, out uint out_bankID) => LoadBank(in_pszString, out out_bankID);
-
-    public static AKRESULT LoadBank(IntPtr in_pInMemoryBankPtr, uint in_uInMemoryBankSize, out uint out_bankID)
-    {
-        string name = "memory:" + in_pInMemoryBankPtr.ToInt64() + ":" + in_uInMemoryBankSize;
-        return LoadBank(name, out out_bankID);
     }
 
     // Records an in-memory bank (the bytes are not read) under a name; used by the sound-bank API.
@@ -370,36 +246,9 @@ public static class AkSoundEngine
         return banks.Remove(in_pszString) ? AKRESULT.AK_Success : AKRESULT.AK_Fail;
     }
 
-    public static AKRESULT UnloadBank(uint in_bankID, IntPtr in_pInMemoryBankPtr)
-    {
-        foreach (var kv in banks)
-            if (kv.Value == in_bankID) { banks.Remove(kv.Key); return AKRESULT.AK_Success; }
-        return AKRESULT.AK_Fail;
-    }
-
-    public static AKRESULT RegisterGameObj(GameObject in_gameObjectID)
-    {
-        registered.Add(GetAkGameObjectID(in_gameObjectID));
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT RegisterGameObj(GameObject in_gameObjectID, string in_pszObjName) => RegisterGameObj(in_gameObjectID);
-
-    public static AKRESULT UnregisterGameObj(GameObject in_gameObjectID)
-    {
-        registered.Remove(GetAkGameObjectID(in_gameObjectID));
-        return AKRESULT.AK_Success;
-    }
-
     public static AKRESULT SetGameObjectOutputBusVolume(GameObject in_emitterID, GameObject in_listenerID, float in_fControlValue)
     {
         outputVolumes[GetAkGameObjectID(in_emitterID)] = in_fControlValue;
-        return AKRESULT.AK_Success;
-    }
-
-    public static AKRESULT SetOutputVolume(ulong in_idOutput, float in_fVolume)
-    {
-        outputVolumes[in_idOutput] = in_fVolume;
         return AKRESULT.AK_Success;
     }
 
