@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading.Tasks;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace UnityEngine.ResourceManagement.AsyncOperations
@@ -16,24 +15,13 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         Failed
     }
 
-    public struct DownloadStatus
-    {
-        public long TotalBytes;
-        public long DownloadedBytes;
-        public bool IsDone;
-        public float Percent => TotalBytes > 0 ? (float)DownloadedBytes / TotalBytes : IsDone ? 1f : 0f;
-    }
-
     // The operation behind a handle; handles are structs that share it.
     internal class AddressableOperation
     {
         public object result;
         public AsyncOperationStatus status;
         public Exception exception;
-        public string debugName = "";
         public bool released;
-        public readonly List<Action<AsyncOperationHandle>> completedTypeless = new List<Action<AsyncOperationHandle>>();
-        public readonly List<Action<AsyncOperationHandle>> destroyed = new List<Action<AsyncOperationHandle>>();
         public readonly List<Delegate> completed = new List<Delegate>();
     }
 
@@ -52,21 +40,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool IsDone => op == null || op.status != AsyncOperationStatus.None;
 
-        public float PercentComplete => IsDone ? 1f : 0f;
-
-        public Exception OperationException => op?.exception;
-
-        public string DebugName => op?.debugName ?? "";
-
-        public Task<TObject> Task => System.Threading.Tasks.Task.FromResult(Result);
-
         public System.Collections.IEnumerator GetEnumerator() => Enumerable.Empty<object>().GetEnumerator();
-
-        public bool IsValid() => op != null && !op.released;
-
-        public TObject WaitForCompletion() => Result;
-
-        public DownloadStatus GetDownloadStatus() => new DownloadStatus { IsDone = IsDone };
 
         public event Action<AsyncOperationHandle<TObject>> Completed
         {
@@ -77,26 +51,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
                 if (IsDone) Fire(value, this);
             }
             remove => op?.completed.Remove(value);
-        }
-
-        public event Action<AsyncOperationHandle> CompletedTypeless
-        {
-            add
-            {
-                if (value == null || op == null) return;
-                op.completedTypeless.Add(value);
-                if (IsDone) AsyncOperationHandle.Fire(value, new AsyncOperationHandle(op));
-            }
-            remove => op?.completedTypeless.Remove(value);
-        }
-
-        public event Action<AsyncOperationHandle> Destroyed
-        {
-            add
-            {
-                if (value != null) op?.destroyed.Add(value);
-            }
-            remove => op?.destroyed.Remove(value);
         }
 
         static void Fire(Action<AsyncOperationHandle<TObject>> a, AsyncOperationHandle<TObject> h)
@@ -129,58 +83,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             this.op = op;
         }
 
-        public object Result => op?.result;
-
-        public AsyncOperationStatus Status => op?.status ?? AsyncOperationStatus.None;
-
-        public bool IsDone => op == null || op.status != AsyncOperationStatus.None;
-
-        public float PercentComplete => IsDone ? 1f : 0f;
-
-        public Exception OperationException => op?.exception;
-
-        public string DebugName => op?.debugName ?? "";
-
-        public Task<object> Task => System.Threading.Tasks.Task.FromResult(Result);
-
-        public bool IsValid() => op != null && !op.released;
-
-        public object WaitForCompletion() => Result;
-
-        public AsyncOperationHandle<T> Convert<T>() => new AsyncOperationHandle<T>(op);
-
-        public event Action<AsyncOperationHandle> Completed
-        {
-            add
-            {
-                if (value == null || op == null) return;
-                op.completedTypeless.Add(value);
-                if (IsDone) Fire(value, this);
-            }
-            remove => op?.completedTypeless.Remove(value);
-        }
-
-        public event Action<AsyncOperationHandle> Destroyed
-        {
-            add
-            {
-                if (value != null) op?.destroyed.Add(value);
-            }
-            remove => op?.destroyed.Remove(value);
-        }
-
-        internal static void Fire(Action<AsyncOperationHandle> a, AsyncOperationHandle h)
-        {
-            try
-            {
-                a(h);
-            }
-            catch (Exception e)
-            {
-                EngineLoop.LogException(e);
-            }
-        }
-
         public bool Equals(AsyncOperationHandle other) => ReferenceEquals(op, other.op);
 
         public override bool Equals(object obj) => obj is AsyncOperationHandle h && Equals(h);
@@ -201,15 +103,9 @@ namespace UnityEngine.AddressableAssets
 
         public static readonly List<object> released = new List<object>();
 
-        public static string RuntimePath => "";
-
-        public static string BuildPath => "";
-
-        public static string PlayerBuildDataPath => "";
-
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
-            var op = new AddressableOperation { debugName = KeyString(key) };
+            var op = new AddressableOperation();
             try
             {
                 object asset = Resolve(key, typeof(TObject));
@@ -234,35 +130,6 @@ namespace UnityEngine.AddressableAssets
             return new AsyncOperationHandle<TObject>(op);
         }
 
-        public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(object key, Action<TObject> callback)
-        {
-            var list = new List<TObject>();
-            var single = LoadAssetAsync<TObject>(key);
-            if (single.Status == AsyncOperationStatus.Succeeded)
-            {
-                list.Add(single.Result);
-                callback?.Invoke(single.Result);
-            }
-            var op = new AddressableOperation { debugName = KeyString(key), result = list, status = single.Status, exception = single.OperationException };
-            return new AsyncOperationHandle<IList<TObject>>(op);
-        }
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false, bool trackHandle = true)
-        {
-            var load = LoadAssetAsync<GameObject>(key);
-            var op = new AddressableOperation { debugName = KeyString(key), status = load.Status, exception = load.OperationException };
-            if (load.Status == AsyncOperationStatus.Succeeded) op.result = Object.Instantiate(load.Result, parent, instantiateInWorldSpace);
-            return new AsyncOperationHandle<GameObject>(op);
-        }
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null, bool trackHandle = true)
-        {
-            var load = LoadAssetAsync<GameObject>(key);
-            var op = new AddressableOperation { debugName = KeyString(key), status = load.Status, exception = load.OperationException };
-            if (load.Status == AsyncOperationStatus.Succeeded) op.result = Object.Instantiate(load.Result, position, rotation, parent);
-            return new AsyncOperationHandle<GameObject>(op);
-        }
-
         public static void Release<TObject>(TObject obj)
         {
             released.Add(obj);
@@ -275,20 +142,6 @@ namespace UnityEngine.AddressableAssets
             if (handle.op == null || handle.op.released) return;
             handle.op.released = true;
             released.Add(handle.op.result);
-            foreach (var d in handle.op.destroyed.ToArray()) AsyncOperationHandle.Fire(d, handle);
-        }
-
-        public static bool ReleaseInstance(GameObject instance)
-        {
-            if (!instance) return false;
-            Object.Destroy(instance);
-            return true;
-        }
-
-        public static bool ReleaseInstance(AsyncOperationHandle handle)
-        {
-            Release(handle);
-            return handle.Result is GameObject go && ReleaseInstance(go);
         }
 
         static string KeyString(object key)
@@ -384,8 +237,6 @@ namespace UnityEngine.AddressableAssets
     public class AssetReference : IKeyEvaluator
     {
         [SerializeField] protected internal string m_AssetGUID = "";
-        [SerializeField] string m_SubObjectName;
-        AsyncOperationHandle m_Operation;
 
         public AssetReference()
         {
@@ -398,46 +249,7 @@ namespace UnityEngine.AddressableAssets
 
         public virtual object RuntimeKey => m_AssetGUID;
 
-        public virtual string AssetGUID => m_AssetGUID;
-
-        public virtual string SubObjectName
-        {
-            get => m_SubObjectName;
-            set => m_SubObjectName = value;
-        }
-
-        public AsyncOperationHandle OperationHandle => m_Operation;
-
-        public bool IsDone => m_Operation.IsDone;
-
-        public virtual Object Asset => m_Operation.IsValid() ? m_Operation.Result as Object : null;
-
         public virtual bool RuntimeKeyIsValid() => !string.IsNullOrEmpty(m_AssetGUID);
-
-        public bool IsValid() => m_Operation.IsValid();
-
-        public virtual AsyncOperationHandle<TObject> LoadAssetAsync<TObject>()
-        {
-            var h = Addressables.LoadAssetAsync<TObject>(RuntimeKey);
-            m_Operation = h;
-            return h;
-        }
-
-        public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Transform parent = null, bool instantiateInWorldSpace = false) => Addressables.InstantiateAsync(RuntimeKey, parent, instantiateInWorldSpace);
-
-        public virtual AsyncOperationHandle<GameObject> InstantiateAsync(Vector3 position, Quaternion rotation, Transform parent = null) => Addressables.InstantiateAsync(RuntimeKey, position, rotation, parent);
-
-        public virtual void ReleaseAsset()
-        {
-            if (m_Operation.IsValid()) Addressables.Release(m_Operation);
-            m_Operation = default;
-        }
-
-        public virtual void ReleaseInstance(GameObject obj) => Addressables.ReleaseInstance(obj);
-
-        public virtual bool ValidateAsset(Object obj) => true;
-
-        public virtual bool ValidateAsset(string path) => true;
 
         public override string ToString() => "[" + m_AssetGUID + "]";
     }
@@ -448,42 +260,12 @@ namespace UnityEngine.AddressableAssets
         public AssetReferenceT(string guid) : base(guid)
         {
         }
-
-        public virtual AsyncOperationHandle<TObject> LoadAssetAsync() => LoadAssetAsync<TObject>();
-
-        public new TObject Asset => base.Asset as TObject;
-
-        public override bool ValidateAsset(Object obj) => obj is TObject;
     }
 
     [Serializable]
     public class AssetReferenceGameObject : AssetReferenceT<GameObject>
     {
         public AssetReferenceGameObject(string guid) : base(guid)
-        {
-        }
-    }
-
-    [Serializable]
-    public class AssetReferenceTexture : AssetReferenceT<Texture>
-    {
-        public AssetReferenceTexture(string guid) : base(guid)
-        {
-        }
-    }
-
-    [Serializable]
-    public class AssetReferenceTexture2D : AssetReferenceT<Texture2D>
-    {
-        public AssetReferenceTexture2D(string guid) : base(guid)
-        {
-        }
-    }
-
-    [Serializable]
-    public class AssetReferenceSprite : AssetReferenceT<Sprite>
-    {
-        public AssetReferenceSprite(string guid) : base(guid)
         {
         }
     }
