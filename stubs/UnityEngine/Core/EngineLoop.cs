@@ -70,8 +70,6 @@ namespace UnityEngine
             return o;
         }
 
-        internal static bool HasMessage(MonoBehaviour mb, string name) => FindMethod(mb.GetType(), name, 0) != null;
-
         internal static bool CallMessage(MonoBehaviour mb, string name, object arg = null)
         {
             var m = FindMethod(mb.GetType(), name, arg == null ? 0 : 1);
@@ -166,7 +164,6 @@ namespace UnityEngine
             Time.unscaledTimeValue += dt;
             Time.deltaTimeValue = scaled;
             Time.timeValue += scaled;
-            Time.timeSinceLevelLoadValue += scaled;
             behaviours.RemoveAll(b => b.destroyed);
             RunStarts();
             // Fixed steps catch up with the scaled time: one per frame at timeScale 1, fewer when slowed, none when paused.
@@ -200,11 +197,6 @@ namespace UnityEngine
         {
             int steps = Mathf.Max(1, Mathf.RoundToInt(seconds / Time.fixedDeltaTime));
             for (int i = 0; i < steps; i++) Step();
-        }
-
-        public static void RunFrames(int frames)
-        {
-            for (int i = 0; i < frames; i++) Step();
         }
 
         public static void RunUntil(Func<bool> condition, float maxSeconds)
@@ -295,8 +287,6 @@ namespace UnityEngine
 
         internal static void CancelInvoke(MonoBehaviour mb, string method) => invokes.RemoveAll(i => i.owner == (object)mb && (method == null || i.method == method));
 
-        internal static bool IsInvoking(MonoBehaviour mb, string method) => invokes.Any(i => i.owner == (object)mb && (method == null || i.method == method));
-
         static void RunInvokes()
         {
             foreach (var inv in invokes.ToArray())
@@ -315,10 +305,10 @@ namespace UnityEngine
 
         // ---- coroutines ----
 
-        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName = null)
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null) return null;
-            var co = new Coroutine { owner = owner, methodName = methodName, root = routine };
+            var co = new Coroutine { owner = owner, root = routine };
             co.stack.Push(routine);
             if (owner == null || !owner.gameObjectRef.Live)
             {
@@ -336,16 +326,6 @@ namespace UnityEngine
             if (co == null) return;
             co.done = true;
             coroutines.Remove(co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in coroutines.Where(c => c.owner == (object)owner && c.root == routine).ToArray()) StopCoroutine(owner, co);
-        }
-
-        internal static void StopCoroutine(MonoBehaviour owner, string name)
-        {
-            foreach (var co in coroutines.Where(c => c.owner == (object)owner && c.methodName == name).ToArray()) StopCoroutine(owner, co);
         }
 
         internal static void StopAllCoroutines(MonoBehaviour owner)
@@ -444,30 +424,24 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static float timeValue, fixedTimeValue, deltaTimeValue, unscaledTimeValue, unscaledDeltaTimeValue, timeSinceLevelLoadValue;
+        internal static float timeValue, fixedTimeValue, deltaTimeValue, unscaledTimeValue, unscaledDeltaTimeValue;
         internal static int frameCountValue;
 
         public static float time => timeValue;
         public static float fixedTime => fixedTimeValue;
         public static float deltaTime => EngineLoop.inFixedUpdate ? fixedDeltaTime : frameCountValue == 0 ? fixedDeltaTime * timeScale : deltaTimeValue;
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedUnscaledTime => unscaledTimeValue;
         public static float unscaledTime => unscaledTimeValue;
         public static float unscaledDeltaTime => unscaledDeltaTimeValue == 0f ? fixedDeltaTime : unscaledDeltaTimeValue;
         public static float realtimeSinceStartup => unscaledTimeValue;
+
         public static double realtimeSinceStartupAsDouble => unscaledTimeValue;
-        public static double timeAsDouble => timeValue;
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount => frameCountValue;
-        public static float timeSinceLevelLoad => timeSinceLevelLoadValue;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep => EngineLoop.inFixedUpdate;
 
         internal static void ResetAll()
         {
-            timeValue = fixedTimeValue = deltaTimeValue = unscaledTimeValue = unscaledDeltaTimeValue = timeSinceLevelLoadValue = 0f;
+            timeValue = fixedTimeValue = deltaTimeValue = unscaledTimeValue = unscaledDeltaTimeValue = 0f;
             frameCountValue = 0;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;
@@ -483,7 +457,6 @@ namespace UnityEngine
         internal enum Phase { Update, FixedUpdate, EndOfFrame }
 
         internal MonoBehaviour owner;
-        internal string methodName;
         internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
@@ -569,46 +542,9 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
         public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone) value?.Invoke(this);
-            }
-            remove
-            {
-            }
-        }
     }
 }

@@ -66,18 +66,12 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
-        public bool isStatic { get; set; }
-
-        public Scene scene => SceneManager.GetActiveScene();
-
         public bool activeSelf => activeSelfFlag;
 
         public bool activeInHierarchy => activeInHierarchyFlag && !destroyed;
 
         // Active and in the scene (not part of a prefab asset): receives messages, is found, collides.
         internal bool Live => activeInHierarchyFlag && !prefabContent && !destroyed;
-
-        public bool CompareTag(string t) => tag == t;
 
         internal void AttachComponentRaw(Component c)
         {
@@ -164,25 +158,7 @@ namespace UnityEngine
 
         public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type && !IsNull(c));
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && IsNull(o));
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => components.Where(c => c is T && !IsNull(c)).Cast<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
 
         public Component[] GetComponents(Type type) => components.Where(c => type.IsInstanceOfType(c) && !IsNull(c)).ToArray();
 
@@ -224,18 +200,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive) => SelfAndDescendants(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
-
         internal IEnumerable<GameObject> SelfAndAncestors()
         {
             for (Transform t = transformRef; t != null; t = t.parent) yield return t.gameObject;
@@ -253,14 +217,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public Component GetComponentInParent(Type type) => SelfAndAncestors().Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive) => SelfAndAncestors().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false) => SelfAndAncestors().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents(type)).ToArray();
 
         public void SetActive(bool value)
         {
@@ -333,10 +289,6 @@ namespace UnityEngine
             base.DestroyNow();
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-
         public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
 
         public void SendMessage(string methodName, object value, SendMessageOptions options)
@@ -347,16 +299,6 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb && !IsNull(mb)) any |= EngineLoop.CallMessage(mb, methodName, value);
             }
             if (!any && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void SendMessageUpwards(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in SelfAndAncestors().ToArray()) g.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
-        }
-
-        public void BroadcastMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in SelfAndDescendants(false).ToArray()) g.SendMessage(methodName, value, SendMessageOptions.DontRequireReceiver);
         }
 
         public static GameObject Find(string name)
@@ -376,11 +318,5 @@ namespace UnityEngine
             }
             return allObjects.OfType<GameObject>().FirstOrDefault(g => g.Live && g.name == name);
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag) => allObjects.OfType<GameObject>().FirstOrDefault(g => g.Live && g.tag == tag);
-
-        public static GameObject[] FindGameObjectsWithTag(string tag) => allObjects.OfType<GameObject>().Where(g => g.Live && g.tag == tag).ToArray();
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.JsonUtility: reads/writes public and [SerializeField] fields (primitives, strings, enums as
+// Stand-in for UnityEngine.JsonUtility: reads public and [SerializeField] fields (primitives, strings, enums as
 // numbers, arrays, List<T>, nested serializable classes/structs, Unity structs like Vector3 by their fields).
 using System;
 using System.Collections;
@@ -32,8 +32,6 @@ namespace UnityEngine
             object target = type.IsValueType ? Activator.CreateInstance(type) : Activator.CreateInstance(type, true);
             return Fill(target, MiniJson.Parse(json) as Dictionary<string, object>);
         }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => Fill(objectToOverwrite, MiniJson.Parse(json) as Dictionary<string, object>);
 
         static object Fill(object target, Dictionary<string, object> d)
         {
@@ -73,85 +71,6 @@ namespace UnityEngine
                 return Fill(o, d);
             }
             return existing;
-        }
-
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null) return "";
-            var sb = new StringBuilder();
-            Write(sb, obj, prettyPrint, 0);
-            return sb.ToString();
-        }
-
-        static void Write(StringBuilder sb, object v, bool pretty, int depth)
-        {
-            string nl = pretty ? "\n" + new string(' ', 4 * (depth + 1)) : "";
-            string end = pretty ? "\n" + new string(' ', 4 * depth) : "";
-            switch (v)
-            {
-                case null: sb.Append("null"); return;
-                case string s: WriteString(sb, s); return;
-                case bool b: sb.Append(b ? "true" : "false"); return;
-                case Enum e: sb.Append(System.Convert.ToInt64(e).ToString(CultureInfo.InvariantCulture)); return;
-                case float f: sb.Append(f.ToString("R", CultureInfo.InvariantCulture)); return;
-                case double dd: sb.Append(dd.ToString("R", CultureInfo.InvariantCulture)); return;
-                case Object uo: sb.Append("{\"instanceID\":").Append(uo.GetInstanceID()).Append('}'); return;
-            }
-            var t = v.GetType();
-            if (t.IsPrimitive || v is decimal)
-            {
-                sb.Append(System.Convert.ToString(v, CultureInfo.InvariantCulture));
-                return;
-            }
-            if (v is IList list)
-            {
-                sb.Append('[');
-                for (int i = 0; i < list.Count; i++)
-                {
-                    if (i > 0) sb.Append(',');
-                    sb.Append(nl);
-                    Write(sb, list[i], pretty, depth + 1);
-                }
-                if (list.Count > 0) sb.Append(end);
-                sb.Append(']');
-                return;
-            }
-            sb.Append('{');
-            bool first = true;
-            foreach (var f in Fields(t))
-            {
-                if (!first) sb.Append(',');
-                first = false;
-                sb.Append(nl);
-                WriteString(sb, f.Name);
-                sb.Append(pretty ? ": " : ":");
-                Write(sb, f.GetValue(v), pretty, depth + 1);
-            }
-            if (!first) sb.Append(end);
-            sb.Append('}');
-        }
-
-        static void WriteString(StringBuilder sb, string s)
-        {
-            sb.Append('"');
-            foreach (char c in s)
-            {
-                switch (c)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    default:
-                        if (c < ' ') sb.Append("\\u").Append(((int)c).ToString("x4"));
-                        else sb.Append(c);
-                        break;
-                }
-            }
-            sb.Append('"');
         }
     }
 }

@@ -81,8 +81,6 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
-        public static void DestroyObject(Object obj) => Destroy(obj);
-
         internal static int destroyedSinceCompact;
 
         internal virtual void DestroyNow()
@@ -119,13 +117,6 @@ namespace UnityEngine
             return true;
         }
 
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive)
-        {
-            return allObjects.Where(o => type.IsInstanceOfType(o) && IsFindable(o, includeInactive)).ToArray();
-        }
-
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
 
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
@@ -151,10 +142,6 @@ namespace UnityEngine
 
         public static Object[] FindObjectsOfTypeAll(Type type) => allObjects.Where(o => type.IsInstanceOfType(o) && !o.destroyed).ToArray();
 
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
-
         // ---- Instantiate ----
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, null, null);
@@ -166,16 +153,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, null, true, position, rotation);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneObject(original, parent, true, position, rotation);
-
-        public static Object Instantiate(Object original) => CloneObject(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => CloneObject(original, parent, instantiateInWorldSpace, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneObject(original, null, true, position, rotation);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => CloneObject(original, parent, true, position, rotation);
 
         internal virtual Object CloneShallow()
         {

@@ -16,30 +16,6 @@ namespace UnityEngine
             return so;
         }
 
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                foreach (var t in SafeTypes(asm))
-                {
-                    if ((t.Name == className || t.FullName == className) && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-                }
-            }
-            return null;
-        }
-
-        static Type[] SafeTypes(Assembly a)
-        {
-            try
-            {
-                return a.GetTypes();
-            }
-            catch (ReflectionTypeLoadException e)
-            {
-                return Array.FindAll(e.Types, t => t != null);
-            }
-        }
-
         internal void SendMessageSelf(string message)
         {
             for (Type c = GetType(); c != null && c != typeof(ScriptableObject); c = c.BaseType)
@@ -64,10 +40,6 @@ namespace UnityEngine
             SendMessageSelf("OnDisable");
             SendMessageSelf("OnDestroy");
             base.DestroyNow();
-        }
-
-        public void SetDirty()
-        {
         }
     }
 }

@@ -6,11 +6,6 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World,
-        Self
-    }
 
     public class Transform : Component, IEnumerable
     {
@@ -88,11 +83,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToArray()) c.SetParent(null, true);
-        }
-
         public Transform Find(string n)
         {
             Transform cur = this;
@@ -119,22 +109,6 @@ namespace UnityEngine
             }
             return cur;
         }
-
-        public Transform FindChild(string n) => Find(n);
-
-        public int GetSiblingIndex() => parentRaw != null ? parentRaw.children.IndexOf(this) : SceneManager.roots.IndexOf(gameObject);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentRaw == null) return;
-            var list = parentRaw.children;
-            list.Remove(this);
-            list.Insert(Mathf.Clamp(index, 0, list.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         // ---- local pose ----
 
@@ -175,12 +149,6 @@ namespace UnityEngine
             return new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotationRaw.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         // ---- world pose ----
 
         public Vector3 position
@@ -198,7 +166,6 @@ namespace UnityEngine
         public Vector3 eulerAngles
         {
             get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
         }
 
         public Vector3 lossyScale
@@ -214,7 +181,6 @@ namespace UnityEngine
         public Vector3 forward
         {
             get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
         }
 
         public Vector3 right
@@ -226,25 +192,12 @@ namespace UnityEngine
         public Vector3 up
         {
             get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
         }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
         {
             position = p;
             rotation = r;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r)
-        {
-            localPosition = p;
-            localRotation = r;
-        }
-
-        public void GetPositionAndRotation(out Vector3 p, out Quaternion r)
-        {
-            p = position;
-            r = rotation;
         }
 
         // ---- conversions ----
@@ -255,8 +208,6 @@ namespace UnityEngine
             return p;
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             if (parentRaw != null) p = parentRaw.InverseTransformPoint(p);
@@ -264,23 +215,15 @@ namespace UnityEngine
             return new Vector3(Div(p.x, localScaleRaw.x), Div(p.y, localScaleRaw.y), Div(p.z, localScaleRaw.z));
         }
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
-
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
 
         public Vector3 TransformVector(Vector3 v)
         {
             for (Transform t = this; t != null; t = t.parentRaw) v = t.localRotationRaw * Vector3.Scale(t.localScaleRaw, v);
             return v;
         }
-
-        public Vector3 TransformVector(float x, float y, float z) => TransformVector(new Vector3(x, y, z));
 
         public Vector3 InverseTransformVector(Vector3 v)
         {
@@ -299,58 +242,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        // ---- motion ----
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            if (relativeTo == Space.World) position += translation;
-            else position += TransformDirection(translation);
-        }
-
-        public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
-
-        public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
-
-        public void Translate(Vector3 translation, Transform relativeTo)
-        {
-            if (relativeTo != null) position += relativeTo.TransformDirection(translation);
-            else position += translation;
-        }
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = localRotationRaw * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-
-        public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = localRotationRaw * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
 
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
 
@@ -379,9 +270,6 @@ namespace UnityEngine
 
     public sealed class RectTransform : Transform
     {
-        public enum Edge { Left, Right, Top, Bottom }
-
-        public enum Axis { Horizontal, Vertical }
 
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
@@ -392,12 +280,6 @@ namespace UnityEngine
         {
             get => new Vector2(localPosition.x, localPosition.y);
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => localPosition;
-            set => localPosition = value;
         }
 
         public Vector2 offsetMin
@@ -436,53 +318,6 @@ namespace UnityEngine
                 Vector2 size = sizeDelta + Vector2.Scale(anchorMax - anchorMin, ps);
                 return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
             }
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 ps = ParentSize();
-            Vector2 sd = sizeDelta;
-            if (axis == Axis.Horizontal) sd.x = size - (anchorMax.x - anchorMin.x) * ps.x;
-            else sd.y = size - (anchorMax.y - anchorMin.y) * ps.y;
-            sizeDelta = sd;
-        }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            bool horizontal = edge == Edge.Left || edge == Edge.Right;
-            bool far = edge == Edge.Right || edge == Edge.Top;
-            int i = horizontal ? 0 : 1;
-            Vector2 amin = anchorMin, amax = anchorMax, sd = sizeDelta, ap = anchoredPosition;
-            float a = far ? 1f : 0f;
-            amin[i] = a;
-            amax[i] = a;
-            sd[i] = size;
-            ap[i] = far ? -inset - size * (1f - pivot[i]) : inset + size * pivot[i];
-            anchorMin = amin;
-            anchorMax = amax;
-            sizeDelta = sd;
-            anchoredPosition = ap;
-        }
-
-        public void GetWorldCorners(Vector3[] corners) => GetCorners(corners, true);
-
-        public void GetLocalCorners(Vector3[] corners) => GetCorners(corners, false);
-
-        void GetCorners(Vector3[] corners, bool world)
-        {
-            Rect r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0f);
-            corners[1] = new Vector3(r.xMin, r.yMax, 0f);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0f);
-            corners[3] = new Vector3(r.xMax, r.yMin, 0f);
-            if (world)
-            {
-                for (int i = 0; i < 4; i++) corners[i] = TransformPoint(corners[i]);
-            }
-        }
-
-        public void ForceUpdateRectTransforms()
-        {
         }
 
         internal void CopyRectFrom(RectTransform o)
