@@ -160,8 +160,6 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => components.Where(c => c is T && !IsNull(c)).Cast<T>().ToArray();
 
-        public Component[] GetComponents(Type type) => components.Where(c => type.IsInstanceOfType(c) && !IsNull(c)).ToArray();
-
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy) yield break;
