@@ -92,6 +92,7 @@ namespace UnityEngine
                 if (baseDir == null) baseDir = Path.Combine(Path.GetTempPath(), "unity_standin_" + System.Diagnostics.Process.GetCurrentProcess().Id);
                 return baseDir;
             }
+            set => baseDir = value;
         }
 
         static string Dir(string sub)
@@ -109,6 +110,7 @@ namespace UnityEngine
         public static string productName { get; set; } = "Risk of Rain 2";
         public static string companyName { get; set; } = "Hopoo Games";
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        public static string dataPath => Dir("Risk of Rain 2_Data");
         public static string streamingAssetsPath => Dir(Path.Combine("Risk of Rain 2_Data", "StreamingAssets"));
 
         public static void Quit() => Quit(0);

@@ -369,7 +369,7 @@ namespace UnityEngine
                 {
                     var q = b.target.localRotation;
                     var v = new Quaternion(Value(b, 0, time, q.x), Value(b, 1, time, q.y), Value(b, 2, time, q.z), Value(b, 3, time, q.w));
-                    b.target.localRotation = Quaternion.Slerp(q, v.normalized, weight);
+                    b.target.localRotation = Quaternion.Slerp(q, Quaternion.Normalize(v), weight);
                     continue;
                 }
                 var current = b.property == "localPosition" ? b.target.localPosition : b.target.localScale;
