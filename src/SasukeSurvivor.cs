@@ -31,6 +31,7 @@ namespace EvriNia
             Texts();
 
             model = new GameObject("mdlYoungSasuke");
+            model.AddComponent<ChildLocator>();
             var bodyInfo = new BodyInfo
             {
                 bodyName = BodyName,

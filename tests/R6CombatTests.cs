@@ -79,33 +79,22 @@ namespace EvriNia.Tests
             Assert.True(hits[1].damage > 4f * p.damage);              // the finisher lands on the pulverized armour
         }
 
-        static DamageInfo Hit(CharacterBody from, float damage, GameObject inflictor = null) =>
-            new DamageInfo { attacker = from.gameObject, inflictor = inflictor ? inflictor : from.gameObject, damage = damage, position = from.corePosition, procCoefficient = 1f };
-
         [Fact]
-        public void R7_GuardParriesInItsWindowAndCountersThenBlocksSixtyPercent()
+        public void R7_GuardReflectsTheLemuriansFireballCountersAndThenBlocksItsBiteBySixtyPercent()
         {
             var p = R6.Spawn(f, "loadout:secondary=1");
-            var t = f.SpawnTarget(distance: 2f);
-            var stun = t.gameObject.AddComponent<SetStateOnHurt>();   // as the host's Lemurian has
-            stun.targetStateMachine = EntityStateMachine.FindByCustomName(t.gameObject, "Body");
-            stun.canBeHitStunned = false;
             Input.SetKey(KeyCode.Mouse1, true);
-            f.Step(0.1f);
+            f.Step(0.04f);
             float hp = p.healthComponent.health;
-            var stone = Object.Instantiate(Enumerable.Range(0, ProjectileCatalog.projectilePrefabCount)
-                .Select(ProjectileCatalog.GetProjectilePrefab).First(g => g.name == "R6StoneProjectile"), t.corePosition, Quaternion.identity);
-            var parried = Hit(t, 30f, stone);                          // a projectile's hit in the window
-            p.healthComponent.TakeDamage(parried);
-            Object.DestroyImmediate(stone);
-            Assert.True(parried.rejected);
-            Assert.Equal(hp, p.healthComponent.health);
-            Assert.Contains("R6StoneProjectile", f.Game.Projectiles);  // reflected back at the thrower
-            f.Step(0.6f);                                              // after the hitstop, the counter comes 0.25 s later: 4x and a stun
+            var t = f.SpawnTarget(distance: 6f, ai: true);             // its AI spits a fireball at once, then comes to bite
+            f.Step(0.2f);
+            Assert.Equal(hp, p.healthComponent.health);               // parried in the window
+            Assert.Equal(new[] { "Fireball", "Fireball" }, f.Game.Projectiles);   // and sent back at the thrower
+            f.Step(0.4f);                                              // after the hitstop, the counter comes 0.25 s later: 4x and a stun
             Assert.Contains(f.Game.Damage, d => d.attacker == R6.Body && d.damage == 4f * p.damage);
             Assert.Contains(f.Game.States, s => s.body == "LemurianBody" && s.state == "StunState");
-            p.healthComponent.TakeDamage(Hit(t, 30f));                 // past the window: 60% blocked
-            Assert.Equal(hp - 12f, p.healthComponent.health, 2);
+            f.Step(3f);                                                // past the window the bite (2x its damage) is 60% blocked
+            Assert.Contains(f.Game.Damage, d => d.attacker == "LemurianBody" && d.victim == R6.Body && System.Math.Abs(d.damage - 0.4f * 2f * t.damage) < 0.01f);
             Input.SetKey(KeyCode.Mouse1, false);
             f.Step(0.1f);
             Assert.False(R6.Get<bool>(R6.Comp(f, p, "R6Guard"), "guarding"));

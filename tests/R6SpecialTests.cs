@@ -32,6 +32,9 @@ namespace EvriNia.Tests
                 Assert.StartsWith("meshAllyR_", model.GetComponent<ChildLocator>().FindChild("Model").GetComponent<SkinnedMeshRenderer>().sharedMesh.name);
                 Assert.Equal(0.5f, model.localScale.x, 3);
                 Assert.Equal(p.damage * 0.5f, b.damage, 1);               // the stat hook halves a summon
+                var slots = b.GetComponents<GenericSkill>();              // armed with the loadout it rolled
+                for (int i = 0; i < slots.Length; i++)
+                    Assert.Same(slots[i].skillFamily.variants[m.loadout.bodyLoadoutManager.GetSkillVariant(b.bodyIndex, i)].skillDef, slots[i].skillDef);
             }
             for (int i = 0; i < 2; i++)                                   // more casts replace the oldest: four at most
             {
@@ -39,6 +42,9 @@ namespace EvriNia.Tests
                 f.Play("press:special", "wait:0.5");
             }
             Assert.Equal(4, R6.Call(R6.Type(f, "R6SummonedAlly"), "CountFor", p.master));
+            allies = Allies(p.master);                                    // each spawned on the network with its own id,
+            Assert.Equal(allies.Length, allies.Select(m => m.netId.Value).Where(id => id != 0).Distinct().Count());
+            Assert.True(allies.Select(m => m.GetBody().baseNameToken).Distinct().Count() > 1);   // which picks their looks
         }
     
         [Fact]
@@ -80,34 +86,25 @@ namespace EvriNia.Tests
             Assert.False(glow.enabled);
         }
     
-        // The bundle's placeholder model has no geometry: give it two triangles, one on the head and one on the chest.
-        static void GiveMesh(CharacterBody b)
-        {
-            var locator = b.modelLocator.modelTransform.GetComponent<ChildLocator>();
-            var smr = locator.FindChild("Model").GetComponent<SkinnedMeshRenderer>();
-            var mesh = new Mesh { vertices = new[] { new Vector3(0, 1.6f, 0), new Vector3(0.2f, 1.8f, 0), new Vector3(0, 1.8f, 0.1f), new Vector3(0, 1f, 0), new Vector3(0.3f, 1.2f, 0), new Vector3(0, 1.2f, 0.2f) } };
-            mesh.triangles = new[] { 0, 1, 2, 3, 4, 5 };
-            mesh.boneWeights = new[] { 0, 0, 0, 1, 1, 1 }.Select(i => new BoneWeight { boneIndex0 = i, weight0 = 1f }).ToArray();
-            smr.bones = new[] { locator.FindChild("Head"), locator.FindChild("Chest") };
-            smr.sharedMesh = mesh;
-        }
-
         [Fact]
-        public void R14_DeathShattersSoundsAndTheRespawnPassiveReassembles()
+        public void R14_DeathShattersSoundsAndTheRespawnPassiveReassemblesWithTheLoadout()
         {
-            var p = R6.Spawn(f);
+            Run.Begin("golemplains", DifficultyIndex.Normal);                // a run not yet over
+            var p = R6.Spawn(f, "loadout:primary=3");
             var master = p.master;
-            GiveMesh(p);
             var platform = Application.platform;
             Application.platform = RuntimePlatform.WindowsPlayer;         // the death sound is a Windows (winmm) device
             try { p.healthComponent.Suicide(); f.Step(); } finally { Application.platform = platform; }
             Assert.Contains(f.Game.States, s => s.body == R6.Body && s.state == "R6DeathState");
-            Assert.True(GameObject.Find("R6Piece0") && GameObject.Find("R6Piece1"));   // head and torso fly apart
+            Assert.True(GameObject.Find("R6Piece0") && GameObject.Find("R6Piece1"));   // the bundle's head and torso boxes fly apart
             Assert.Contains(f.Game.LogLines, l => l.Contains("[R6] death sound play failed") && l.Contains("winmm"));   // followed to the device call
-            f.Step(3.8f);                                                 // the passive: back after 3 s at half health
+            f.Step(1f);
+            Assert.False(Run.instance.isGameOverServer);                  // the passive holds the run while the player is down
+            f.Step(2.8f);                                                 // the passive: back after 3 s at half health
             var again = master.GetBody();
             Assert.True(again && again.healthComponent.alive);
             Assert.Equal(0.5f, again.healthComponent.combinedHealthFraction, 1);
+            Assert.Equal("R6ClassicSword", again.skillLocator.primary.skillDef.skillName);   // the chosen loadout comes back
             Assert.False(GameObject.Find("R6Piece0"));                   // the pieces were gathered back in 0.5 s
             again.healthComponent.Suicide();                               // once per stage: the next death is final
             f.Step(3.5f);

@@ -100,7 +100,6 @@ namespace EvriNia.Modules
                 SetupCharacterDirection(newBodyPrefab, modelBase, model);
                 SetupMainHurtbox(newBodyPrefab, model);
                 SetupFootstepController(model);
-                FillChildLocator(model);
             }
 
             Content.AddCharacterBodyPrefab(newBodyPrefab);
@@ -297,7 +296,6 @@ namespace EvriNia.Modules
                 rendererInfos.Add(info);
             }
             characterModel.baseRendererInfos = rendererInfos.ToArray();
-            FillChildLocator(display);
 
             CharacterSelectSurvivorPreviewDisplayController preview = display.GetComponent<CharacterSelectSurvivorPreviewDisplayController>();
             if (!preview) preview = display.AddComponent<CharacterSelectSurvivorPreviewDisplayController>();
@@ -330,25 +328,6 @@ namespace EvriNia.Modules
             HitBoxGroup hitBoxGroup = modelPrefab.AddComponent<HitBoxGroup>();
             hitBoxGroup.hitBoxes = hitBoxes.ToArray();
             hitBoxGroup.groupName = hitBoxGroupName;
-        }
-
-        // Gives the model a ChildLocator that also names every object under it (names it already has are kept).
-        public static ChildLocator FillChildLocator(GameObject model)
-        {
-            ChildLocator locator = model.GetComponent<ChildLocator>();
-            if (!locator) locator = model.AddComponent<ChildLocator>();
-            List<ChildLocator.NameTransformPair> pairs = new List<ChildLocator.NameTransformPair>();
-            if (locator.transformPairs != null) pairs.AddRange(locator.transformPairs);
-            HashSet<string> names = new HashSet<string>(pairs.Select(p => p.name));
-            foreach (Transform t in model.GetComponentsInChildren<Transform>(true))
-            {
-                if (t != model.transform && names.Add(t.name))
-                {
-                    pairs.Add(new ChildLocator.NameTransformPair { name = t.name, transform = t });
-                }
-            }
-            locator.transformPairs = pairs.ToArray();
-            return locator;
         }
 
         // A child by the model's ChildLocator name, else by object name anywhere under the model.

@@ -294,6 +294,7 @@ namespace Host
             w.WriteLine($"damage taken: {taken.Sum(d => d.damage):0.#} in {taken.Count} hits ({Counted(taken.Select(d => d.attacker))})");
             w.WriteLine("buffs: " + Counted(Buffs.Select(b => b.body + "+" + b.buff)));
             w.WriteLine("deaths: " + Counted(Deaths));
+            if (Run.instance && Run.instance.isGameOverServer) w.WriteLine("run over: " + Run.instance.gameOverEnding.cachedName);
             w.WriteLine("unlocks: " + Counted(Unlocks));
             w.WriteLine("effects: " + Counted(Effects));
             w.WriteLine("projectiles: " + Counted(Projectiles));

@@ -408,6 +408,7 @@ namespace RoR2
             }
             if (loadout != null) master.SetLoadoutServer(loadout);
             try { preSpawnSetupCallback?.Invoke(master); } catch (Exception e) { EngineLoop.LogException(e); }
+            if (UnityEngine.Networking.NetworkServer.active) UnityEngine.Networking.NetworkServer.Spawn(masterObject);
             var body = master.SpawnBody(position, rotation);
             if (body && summonerBody && summonerBody.master)
             {

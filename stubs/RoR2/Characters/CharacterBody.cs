@@ -634,7 +634,24 @@ namespace RoR2
         public float GetNormalizedThreatValue() => 1f;
         public Vector3 GetWorldAimDirection() => inputBank ? inputBank.aimDirection : transform.forward;
         public void SetBodyStateToPreferredInitialState() { }
-        public void SetLoadoutServer(Loadout loadout) { }
+        // Puts the loadout's variants into the skill slots and takes its skin, as a spawn with this loadout does.
+        public void SetLoadoutServer(Loadout loadout)
+        {
+            var index = bodyIndex != BodyIndex.None ? bodyIndex : BodyCatalog.FindBodyIndex(this);
+            if (loadout == null || index == BodyIndex.None) return;
+            var slots = GetComponents<GenericSkill>();
+            for (int i = 0; i < slots.Length; i++)
+            {
+                var family = slots[i].skillFamily;
+                if (!family || family.variants == null || family.variants.Length == 0) continue;
+                var v = loadout.bodyLoadoutManager.GetSkillVariant(index, i);
+                if (v < family.variants.Length && family.variants[v].skillDef) slots[i].SetBaseSkill(family.variants[v].skillDef);
+            }
+            skinIndex = loadout.bodyLoadoutManager.GetSkinIndex(index);
+            var model = modelLocator ? modelLocator.modelTransform : null;
+            var skins = model ? model.GetComponent<ModelSkinController>() : null;
+            if (skins && skins.currentSkinIndex >= 0) skins.ApplySkin((int)skinIndex);
+        }
         public void HandleOnKillEffectsServer(DamageReport damageReport) { }
     }
 

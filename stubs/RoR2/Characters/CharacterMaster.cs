@@ -14,7 +14,7 @@ namespace RoR2
         public bool spawnOnStart;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.Neutral;
         public bool destroyOnBodyDeath = true;
-        public bool preventGameOver = true;
+        public bool preventGameOver;
         public bool isBoss;
         public bool killedByUnsafeArea;
         public bool godMode;
@@ -26,6 +26,7 @@ namespace RoR2
         [NonSerialized] public float luck;
         GameObject bodyInstanceObjectRef;
         bool trueKilled;
+        bool extraLifePending;
         Inventory cachedInventory;
 
         public static readonly List<CharacterMaster> instancesList = new List<CharacterMaster>();
@@ -62,13 +63,14 @@ namespace RoR2
         public new bool isServer => true;
         public new bool hasAuthority => true;
         public int seekerUniqueID => GetInstanceID();
-        public bool IsDeadAndOutOfLivesServer() => !hasBody && (trueKilled || !HasExtraLife());
-        public bool IsExtraLifePendingServer() => false;
+        public bool IsDeadAndOutOfLivesServer() => (!GetBody() || !GetBody().healthComponent || !GetBody().healthComponent.alive) && !IsExtraLifePendingServer();
+        public bool IsExtraLifePendingServer() => extraLifePending;
 
         void Awake()
         {
             bodyInstanceObjectRef = null;
             trueKilled = false;
+            loadout = new Loadout();                                           // each master its own, not the prefab's
             if (!GetComponent<Inventory>()) cachedInventory = gameObject.AddComponent<Inventory>();
         }
 
@@ -112,6 +114,8 @@ namespace RoR2
             float foot = prefabBody ? prefabBody.FootOffset() : 0f;
             var bodyObject = Instantiate(bodyPrefab, position + Vector3.up * foot, rotation);
             bodyObject.SetActive(true);
+            var spawned = bodyObject.GetComponent<CharacterBody>();
+            if (spawned) spawned.SetLoadoutServer(loadout);
             if (NetworkServer.active && bodyObject.GetComponent<NetworkIdentity>()) NetworkServer.Spawn(bodyObject);
             return LinkBody(bodyObject);
         }
@@ -166,6 +170,7 @@ namespace RoR2
                 inv.RemoveItem(extra, 1);
                 var consumed = ItemCatalog.FindItemIndex("ExtraLifeConsumed");
                 if (consumed != ItemIndex.None) inv.GiveItem(consumed, 1);
+                extraLifePending = true;
                 StartCoroutine(RespawnLater(2f, deathFootPosition, Quaternion.LookRotation(new Vector3(deathAimVector.x, 0f, deathAimVector.z).sqrMagnitude > 0f ? new Vector3(deathAimVector.x, 0f, deathAimVector.z) : Vector3.forward)));
                 return;
             }
@@ -175,6 +180,7 @@ namespace RoR2
         IEnumerator RespawnLater(float delay, Vector3 foot, Quaternion rotation)
         {
             yield return new WaitForSeconds(delay);
+            extraLifePending = false;
             Respawn(foot, rotation, true);
         }
 
@@ -206,7 +212,10 @@ namespace RoR2
 
         public void SetLoadoutServer(Loadout newLoadout)
         {
-            if (newLoadout != null) loadout = newLoadout;
+            if (newLoadout == null) return;
+            newLoadout.Copy(loadout);
+            var body = GetBody();
+            if (body) body.SetLoadoutServer(loadout);
         }
 
         public void GiveMoney(uint amount) => money += amount;

@@ -1,6 +1,7 @@
 // Stand-in for the host game's items, equipment and buffs: definitions, indices, the inventory and the equipment slot.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace RoR2
@@ -294,7 +295,30 @@ namespace RoR2
         public bool PerformEquipmentAction(EquipmentDef equipmentDef) =>
             On.RoR2.EquipmentSlot.Invoke_PerformEquipmentAction((s, d) => s.PerformEquipmentActionCore(d), this, equipmentDef);
 
-        bool PerformEquipmentActionCore(EquipmentDef equipmentDef) => equipmentDef != null;
+        // Goobo Jr. (GummyClone) copies the enemy under the aim onto this body's side and succeeds only when it did;
+        // the stand-in carries out no other equipment.
+        bool PerformEquipmentActionCore(EquipmentDef equipmentDef)
+        {
+            if (!equipmentDef || equipmentDef != DLC1Content.Equipment.GummyClone) return false;
+            var aim = GetAimRay();
+            var search = new BullseyeSearch
+            {
+                viewer = characterBody,
+                searchOrigin = aim.origin,
+                searchDirection = aim.direction,
+                maxAngleFilter = 10f,
+                maxDistanceFilter = 100f,
+                teamMaskFilter = TeamMask.AllExcept(teamComponent ? teamComponent.teamIndex : TeamIndex.None),
+                sortMode = BullseyeSearch.SortMode.Angle,
+                filterByDistinctEntity = true
+            };
+            search.RefreshCandidates();
+            search.FilterOutGameObject(gameObject);
+            var target = search.GetResults().Select(h => h.healthComponent.body).FirstOrDefault(b => b && b.master);
+            var prefab = target ? MasterCatalog.GetMasterPrefab(MasterCatalog.FindMasterIndex(target.master.gameObject)) : null;
+            if (!prefab) return false;
+            return new MasterSummon { masterPrefab = prefab, position = target.footPosition, rotation = target.transform.rotation, summonerBodyObject = gameObject, ignoreTeamMemberLimit = true, useAmbientLevel = true }.Perform();
+        }
 
         public Ray GetAimRay() => inputBank ? inputBank.GetAimRay() : new Ray(transform.position, transform.forward);
     }

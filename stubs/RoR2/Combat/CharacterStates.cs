@@ -62,6 +62,7 @@ namespace EntityStates
         {
             if (useRootMotion) return;
             if (characterMotor) characterMotor.moveDirection = moveVector;
+            if (rigidbodyMotor) rigidbodyMotor.moveVector = moveVector;
             if (characterDirection)
             {
                 if (characterBody && characterBody.shouldAim)

@@ -1,4 +1,5 @@
-// Stand-in for the host game's named monster/survivor states the mod references: their static prefabs (templates by name) and hookable methods.
+// Stand-in for the host game's named monster/survivor states the mod references (their static prefabs, templates by name, and
+// hookable methods) and the Lemurian's bite and fireball that the host monsters attack with.
 using System;
 using RoR2;
 using UnityEngine;
@@ -73,6 +74,68 @@ namespace EntityStates.Commando.CommandoWeapon
         {
             base.FixedUpdate();
             if (fixedAge >= baseDuration / attackSpeedStat && isAuthority) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;
+    }
+}
+
+namespace EntityStates.LemurianMonster
+{
+    // One bite on the model's "Bite" hit box part-way through.
+    public class Bite : BaseState
+    {
+        public static float baseDuration = 1f;
+        public static float damageCoefficient = 2f;
+        public static float forceMagnitude = 16f;
+        float duration;
+        bool bitten;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            duration = baseDuration / attackSpeedStat;
+            StartAimMode(duration, false);
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (isAuthority && !bitten && fixedAge >= duration * 0.4f)
+            {
+                bitten = true;
+                FireMeleeOverlap(InitMeleeOverlap(damageCoefficient, null, GetModelTransform(), "Bite"), null, "", forceMagnitude);
+            }
+            if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.PrioritySkill;
+    }
+
+    // A fireball projectile along the aim, fired on entering.
+    public class FireFireball : BaseState
+    {
+        static GameObject _projectilePrefab;
+        public static GameObject projectilePrefab { get => _projectilePrefab ? _projectilePrefab : _projectilePrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/Projectiles/Fireball"); set => _projectilePrefab = value; }
+        public static float baseDuration = 2f;
+        public static float damageCoefficient = 1f;
+        public static float force = 20f;
+        float duration;
+
+        public override void OnEnter()
+        {
+            base.OnEnter();
+            duration = baseDuration / attackSpeedStat;
+            var aim = GetAimRay();
+            StartAimMode(aim, 2f, false);
+            if (isAuthority && projectilePrefab)
+                RoR2.Projectile.ProjectileManager.instance.FireProjectile(projectilePrefab, aim.origin, Util.QuaternionSafeLookRotation(aim.direction), gameObject, damageStat * damageCoefficient, force, RollCrit());
+        }
+
+        public override void FixedUpdate()
+        {
+            base.FixedUpdate();
+            if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Skill;

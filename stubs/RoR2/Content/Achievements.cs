@@ -403,25 +403,6 @@ namespace RoR2
 
         public void Copy(Loadout dest) => bodyLoadoutManager.Copy(dest.bodyLoadoutManager);
 
-        // Puts the chosen variants into the body's skill slots and sets its skin, as a spawn with this loadout does.
-        public void ApplyTo(CharacterBody body)
-        {
-            if (!body) return;
-            var bodyIndex = body.bodyIndex != BodyIndex.None ? body.bodyIndex : BodyCatalog.FindBodyIndex(body);
-            if (bodyIndex == BodyIndex.None) return;
-            var slots = body.GetComponents<GenericSkill>();
-            for (int i = 0; i < slots.Length; i++)
-            {
-                var family = slots[i].skillFamily;
-                if (!family || family.variants == null || family.variants.Length == 0) continue;
-                var v = bodyLoadoutManager.GetSkillVariant(bodyIndex, i);
-                if (v < family.variants.Length && family.variants[v].skillDef) slots[i].SetBaseSkill(family.variants[v].skillDef);
-            }
-            body.skinIndex = bodyLoadoutManager.GetSkinIndex(bodyIndex);
-            var model = body.modelLocator ? body.modelLocator.modelTransform : null;
-            var skins = model ? model.GetComponent<ModelSkinController>() : null;
-            if (skins && skins.currentSkinIndex >= 0) skins.ApplySkin((int)body.skinIndex);
-        }
         public Loadout Clone()
         {
             var l = new Loadout();

@@ -177,14 +177,19 @@ namespace RoR2
             capsule.height = 1.8f;
             capsule.center = new Vector3(0f, 0.9f, 0f);
             var direction = go.AddComponent<CharacterDirection>();
-            if (name != "VultureEggBody") go.AddComponent<CharacterMotor>();   // the egg is a stationary body
+            if (name == "VagrantBody")                                         // the Vagrant floats: a rigidbody without gravity
+            {
+                go.AddComponent<Rigidbody>().useGravity = false;
+                go.AddComponent<RigidbodyMotor>();
+            }
+            else if (name != "VultureEggBody") go.AddComponent<CharacterMotor>();   // the egg is a stationary body
             go.AddComponent<InputBankTest>();
             go.AddComponent<TeamComponent>();
             var body = go.AddComponent<CharacterBody>();
             body.baseNameToken = name.Replace("Body", "").ToUpperInvariant() + "_BODY_NAME";
             body.subtitleNameToken = name.Replace("Body", "").ToUpperInvariant() + "_BODY_SUBTITLE";
-            body.baseMaxHealth = 110f;
-            body.levelMaxHealth = 33f;
+            body.baseMaxHealth = BaseHealth(name);
+            body.levelMaxHealth = body.baseMaxHealth * 0.3f;
             body.baseRegen = 1f;
             body.levelRegen = 0.2f;
             body.baseDamage = 12f;
@@ -211,6 +216,10 @@ namespace RoR2
             death.deathStateMachine = bodyMachine;
             death.deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath));
             death.idleStateMachine = new[] { weaponMachine };
+            var hurt = go.AddComponent<SetStateOnHurt>();
+            hurt.targetStateMachine = bodyMachine;
+            hurt.idleStateMachine = new[] { weaponMachine };
+            hurt.canBeHitStunned = false;
             var skills = new GenericSkill[4];
             string[] slots = { "Primary", "Secondary", "Utility", "Special" };
             for (int i = 0; i < 4; i++)
@@ -222,7 +231,7 @@ namespace RoR2
                 def.skillName = name + slots[i];
                 def.skillNameToken = def.skillName.ToUpperInvariant() + "_NAME";
                 def.activationStateMachineName = "Weapon";
-                def.activationState = new SerializableEntityStateType(typeof(Idle));
+                def.activationState = new SerializableEntityStateType(AttackState(name, i));
                 def.baseRechargeInterval = i == 0 ? 1f : 4f;
                 def.baseMaxStock = 1;
                 def.rechargeStock = 1;
@@ -239,6 +248,10 @@ namespace RoR2
             locator.utility = skills[2];
             locator.special = skills[3];
             go.AddComponent<CameraTargetParams>();
+            var aimOrigin = new GameObject("AimOrigin");                        // where shots leave: head height
+            aimOrigin.transform.SetParent(go.transform, false);
+            aimOrigin.transform.localPosition = new Vector3(0f, 1.4f, 0f);
+            body.aimOriginTransform = aimOrigin.transform;
 
             var modelBase = new GameObject("ModelBase");
             modelBase.transform.SetParent(go.transform, false);
@@ -271,11 +284,42 @@ namespace RoR2
                 pairs.Add(new ChildLocator.NameTransformPair { name = child, transform = c.transform });
             }
             childLocator.transformPairs = pairs.ToArray();
+            var bite = new GameObject("Bite");                                  // the melee reach in front of the body
+            bite.transform.SetParent(model.transform, false);
+            bite.transform.localPosition = new Vector3(0f, 0.9f, 1.1f);
+            bite.transform.localScale = new Vector3(1.6f, 1.8f, 1.6f);
+            var hitBoxGroup = model.AddComponent<HitBoxGroup>();
+            hitBoxGroup.groupName = "Bite";
+            hitBoxGroup.hitBoxes = new[] { bite.AddComponent<HitBox>() };
             var modelLocator = go.AddComponent<ModelLocator>();
             modelLocator.modelTransform = model.transform;
             modelLocator.modelBaseTransform = modelBase.transform;
             direction.targetTransform = modelBase.transform;
             return go;
+        }
+
+        // The host monsters' base health (the game's values); other bodies 110.
+        private static float BaseHealth(string body)
+        {
+            switch (body)
+            {
+                case "LemurianBody": case "BeetleBody": return 80f;
+                case "WispBody": return 35f;
+                case "ImpBody": return 140f;
+                case "GolemBody": return 480f;
+                case "BeetleQueen2Body": case "VagrantBody": case "TitanBody": return 2100f;
+                default: return 110f;
+            }
+        }
+
+        // The host monsters' plain attacks: every monster bites (primary), the Lemurian also spits a fireball
+        // (secondary); survivors' templates and the egg keep Idle.
+        private static Type AttackState(string body, int slot)
+        {
+            bool monster = Array.IndexOf(hostBodies, body) >= 0 && body != "CommandoBody" && body != "VultureEggBody";
+            if (monster && slot == 0) return typeof(EntityStates.LemurianMonster.Bite);
+            if (body == "LemurianBody" && slot == 1) return typeof(EntityStates.LemurianMonster.FireFireball);
+            return typeof(Idle);
         }
 
         private static GameObject BuildMaster(string name, bool player)
@@ -296,10 +340,22 @@ namespace RoR2
             if (bodyName == "BeetleQueenBody") bodyName = "BeetleQueen2Body";
             master.bodyPrefab = Body(bodyName);
             go.AddComponent<BaseAI>();
+            bool bites = AttackState(bodyName, 0) == typeof(EntityStates.LemurianMonster.Bite);
+            if (AttackState(bodyName, 1) == typeof(EntityStates.LemurianMonster.FireFireball))
+            {
+                var shoot = go.AddComponent<AISkillDriver>();
+                shoot.customName = "Fireball";
+                shoot.skillSlot = SkillSlot.Secondary;
+                shoot.requireSkillReady = true;
+                shoot.maxDistance = 40f;
+                shoot.moveTargetType = AISkillDriver.TargetType.CurrentEnemy;
+                shoot.movementType = AISkillDriver.MovementType.Stop;
+                shoot.aimType = AISkillDriver.AimType.AtCurrentEnemy;
+            }
             var chase = go.AddComponent<AISkillDriver>();
-            chase.customName = "ChaseAndShoot";
+            chase.customName = bites ? "Bite" : "ChaseAndShoot";
             chase.skillSlot = SkillSlot.Primary;
-            chase.maxDistance = 40f;
+            chase.maxDistance = bites ? 4f : 40f;
             chase.moveTargetType = AISkillDriver.TargetType.CurrentEnemy;
             chase.movementType = AISkillDriver.MovementType.ChaseMoveTarget;
             chase.aimType = AISkillDriver.AimType.AtCurrentEnemy;
@@ -416,6 +472,15 @@ namespace RoR2
             return def;
         }
 
+        public static GameEndingDef GameEnding(string name, bool isWin)
+        {
+            var def = Def<GameEndingDef>(name);
+            def.cachedName = name;
+            def.isWin = isWin;
+            def.endingTextToken = "GAME_RESULT_" + (isWin ? "WON" : "LOST");
+            return def;
+        }
+
         public static SceneDef EnsureScene(string name)
         {
             if (string.IsNullOrEmpty(name)) name = "golemplains";
@@ -461,6 +526,7 @@ namespace RoR2
                 foreach (var b in hostBodies) Body(b);
                 foreach (var m in hostMasters) Master(m);
                 Projectile("CommandoGrenadeProjectile");
+                Projectile("Fireball");
                 foreach (var e in new[] { "OmniExplosionVFX", "OmniExplosionVFXQuick", "OmniExplosionVFXCommandoGrenade" }) Effect(e);
                 foreach (var obj in cache.Values.OfType<GameObject>().ToList())
                 {
@@ -474,6 +540,7 @@ namespace RoR2
                 foreach (var i in hostItems.Concat(hostDlc1Items)) pack.itemDefs.Add(Item(i));
                 foreach (var e in hostEquipment.Concat(hostDlc1Equipment)) pack.equipmentDefs.Add(Equipment(e));
                 foreach (var s in hostScenes) pack.sceneDefs.Add(EnsureScene(s));
+                pack.gameEndingDefs.Add(RoR2Content.GameEndings.StandardLoss);
                 foreach (var d in cache.Values.OfType<BuffDef>()) pack.buffDefs.Add(d);
                 foreach (var d in cache.Values.OfType<ItemDef>()) pack.itemDefs.Add(d);
                 foreach (var d in cache.Values.OfType<EquipmentDef>()) pack.equipmentDefs.Add(d);
@@ -542,6 +609,11 @@ namespace RoR2
             public static ItemDef Crowbar = HostContent.Item("Crowbar");
             public static ItemDef Bear = HostContent.Item("Bear");
             public static ItemDef TeleportWhenOob = HostContent.Item("TeleportWhenOob");
+        }
+
+        public static class GameEndings
+        {
+            public static GameEndingDef StandardLoss = HostContent.GameEnding("StandardLoss", false);
         }
 
         public static class Equipment

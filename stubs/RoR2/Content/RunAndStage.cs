@@ -401,7 +401,7 @@ namespace RoR2
                 user.userProfile.CopyLoadout(master.loadout);
             }
             userMasters[networkUser] = master;
-            master.loadout?.ApplyTo(master.SpawnBody(position, rotation));
+            master.SpawnBody(position, rotation);
             EnsureCameraAndHud(user);
             return master;
         }
@@ -456,6 +456,13 @@ namespace RoR2
                 teleporter.transform.position = new Vector3(0f, 0f, 60f);
                 teleporter.AddComponent<TeleporterInteraction>();
             }
+            if (scene && scene.cachedName == "shipgraveyard")
+                for (int i = 0; i < 6; i++)                                    // the vulture eggs in their nests, neutral
+                {
+                    var egg = Instantiate(BodyCatalog.FindBodyPrefab("VultureEggBody"), Quaternion.AngleAxis(i * 60f, Vector3.up) * new Vector3(0f, 0f, 20f), Quaternion.identity);
+                    egg.GetComponent<TeamComponent>().teamIndex = TeamIndex.Neutral;
+                    NetworkServer.Spawn(egg);
+                }
             Stage.RaiseStart(stage);
         }
 
@@ -474,7 +481,16 @@ namespace RoR2
                 if (!masters.Contains(m) && !prefabs.Contains(m.gameObject) && m.transform.root.gameObject.activeSelf) Destroy(m.gameObject);
             if (Stage.instance) Destroy(Stage.instance.gameObject);
             EnterStage(nextScene);
-            foreach (var m in masters) m.loadout?.ApplyTo(m.SpawnBody(playerSpawnPosition, Quaternion.identity));
+            foreach (var m in masters) m.SpawnBody(playerSpawnPosition, Quaternion.identity);
+        }
+
+        // The run is lost once every player is dead with no extra life pending and no player master prevents it.
+        void FixedUpdate()
+        {
+            if (isGameOverServer || !NetworkServer.active) return;
+            var players = PlayerCharacterMasterController.instances.Select(p => p.master).Where(m => m).ToList();
+            if (players.Count > 0 && players.All(m => m.IsDeadAndOutOfLivesServer() && !m.preventGameOver))
+                BeginGameOver(RoR2Content.GameEndings.StandardLoss);
         }
 
         public void BeginGameOver(GameEndingDef gameEndingDef)

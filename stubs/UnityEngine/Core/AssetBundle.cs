@@ -10,11 +10,16 @@
 // A TextAsset entry may carry its content: { "name": "cfg", "type": "TextAsset", "text": "..." }.
 // A child is a plain string (an empty child object) or an object like an asset entry. "type" defaults to "GameObject".
 // GameObject entries and children may set their local pose: "position": [x,y,z], "rotation": [x,y,z] (Euler degrees),
-// "scale": [x,y,z] (all optional).
+// "scale": [x,y,z] (all optional); "mesh": the name of a Mesh entry of the bundle for their MeshFilter or
+// SkinnedMeshRenderer, "bones": names of objects in the same asset for their SkinnedMeshRenderer, and "childLocator":
+// names of objects under them that their ChildLocator names (pairs of the name and that object).
+// A Mesh entry may carry geometry: "vertices": [[x,y,z], ...], "triangles": [i, ...], "boneWeights": [bone index per
+// vertex, weight 1].
 // LoadAsset<T>(name) matches the name case-insensitively, also against a path's file name without extension.
-// GameObject assets are built once per bundle as prefab assets (outside the scene); other assets are a blank instance of
-// the asked type (or of the entry's type when that is more derived) carrying the name. Unknown names give a blank asset of
-// the asked type (logged). A file that is not JSON is treated as a bundle with no entries.
+// GameObject assets are built once per bundle as prefab assets (outside the scene); asked for a component type, they give
+// that component if the object has it, else null. Other assets are a blank instance of the asked type (or of the entry's
+// type when that is more derived) carrying the name. A name the bundle lacks gives null, as in the engine. A file that is
+// not JSON is treated as a bundle with no entries.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -120,12 +125,7 @@ namespace UnityEngine
         public Object LoadAsset(string name, Type type)
         {
             var e = Find(name);
-            if (e == null)
-            {
-                Debug.LogWarning("AssetBundle " + this.name + ": no asset '" + name + "', giving a blank " + type.Name);
-                return Build(null, name, type);
-            }
-            return Build(e, EntryName(e), type);
+            return e == null ? null : Build(e, EntryName(e), type);
         }
 
         public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { asset = LoadAsset<T>(name) };
@@ -176,13 +176,15 @@ namespace UnityEngine
                 string key = "go:" + name;
                 if (!built.TryGetValue(key, out var o) || IsNull(o))
                 {
-                    var go = BuildObject(e, name);
+                    var links = new List<(GameObject, Dictionary<string, object>)>();
+                    var go = BuildObject(e, name, links);
+                    foreach (var (lg, le) in links) Link(go, lg, le);
                     go.MakePrefabAsset();
                     built[key] = o = go;
                 }
                 var g = (GameObject)o;
                 if (asked == typeof(GameObject) || asked == typeof(Object)) return g;
-                return g.GetComponent(asked) ?? (asked.IsAbstract ? null : g.AddComponent(asked));
+                return g.GetComponent(asked);
             }
             Type t = asked;
             if (et != null && asked.IsAssignableFrom(et) && !et.IsAbstract) t = et;
@@ -195,6 +197,7 @@ namespace UnityEngine
             if (!built.TryGetValue(k2, out var a) || IsNull(a))
             {
                 a = e != null && e.TryGetValue("text", out var txt) && txt is string str && typeof(TextAsset).IsAssignableFrom(t) ? new TextAsset(str) { name = name } : CreateBlank(t, name);
+                if (a is Mesh mesh && e != null) Geometry(mesh, e);
                 if (a != null) built[k2] = a;
             }
             return a;
@@ -232,10 +235,49 @@ namespace UnityEngine
             return o;
         }
 
-        static GameObject BuildObject(Dictionary<string, object> e, string name)
+        // A Mesh entry's vertices, triangles and one bone per vertex.
+        static void Geometry(Mesh mesh, Dictionary<string, object> e)
+        {
+            if (e.TryGetValue("vertices", out var v) && v is List<object> vl)
+                mesh.vertices = vl.OfType<List<object>>().Select(p => new Vector3(F(p[0]), F(p[1]), F(p[2]))).ToArray();
+            if (e.TryGetValue("triangles", out var t) && t is List<object> tl) mesh.triangles = tl.Select(i => (int)F(i)).ToArray();
+            if (e.TryGetValue("boneWeights", out var w) && w is List<object> wl)
+                mesh.boneWeights = wl.Select(i => new BoneWeight { boneIndex0 = (int)F(i), weight0 = 1f }).ToArray();
+        }
+
+        // An object's "mesh", "bones" and "childLocator", once the whole asset exists.
+        void Link(GameObject root, GameObject go, Dictionary<string, object> e)
+        {
+            Transform Named(GameObject under, object n) => under.GetComponentsInChildren<Transform>(true).FirstOrDefault(x => x.name == n as string);
+            var smr = go.GetComponent<SkinnedMeshRenderer>();
+            if (e.TryGetValue("mesh", out var m) && m is string meshName)
+            {
+                var mesh = LoadAsset<Mesh>(meshName);
+                if (smr) smr.sharedMesh = mesh;
+                var mf = go.GetComponent<MeshFilter>();
+                if (mf) mf.sharedMesh = mesh;
+            }
+            if (smr && e.TryGetValue("bones", out var b) && b is List<object> bl) smr.bones = bl.Select(n => Named(root, n)).ToArray();
+            var locatorType = ResolveType("ChildLocator");
+            if (locatorType == null || !e.TryGetValue("childLocator", out var c) || !(c is List<object> cl)) return;
+            var pairType = locatorType.GetNestedType("NameTransformPair");
+            var pairs = Array.CreateInstance(pairType, cl.Count);
+            for (int i = 0; i < cl.Count; i++)
+            {
+                var pair = Activator.CreateInstance(pairType);
+                pairType.GetField("name").SetValue(pair, cl[i] as string);
+                pairType.GetField("transform").SetValue(pair, Named(go, cl[i]));
+                pairs.SetValue(pair, i);
+            }
+            var locator = go.GetComponent(locatorType) ?? go.AddComponent(locatorType);
+            locatorType.GetField("transformPairs").SetValue(locator, pairs);
+        }
+
+        static GameObject BuildObject(Dictionary<string, object> e, string name, List<(GameObject, Dictionary<string, object>)> links)
         {
             var go = new GameObject(name);
             if (e == null) return go;
+            if (e.ContainsKey("mesh") || e.ContainsKey("bones") || e.ContainsKey("childLocator")) links.Add((go, e));
             if (e.TryGetValue("components", out var comps) && comps is List<object> cl)
             {
                 foreach (var cn in cl.OfType<string>())
@@ -252,14 +294,14 @@ namespace UnityEngine
             {
                 foreach (var c in children)
                 {
-                    GameObject cg = c is string s ? new GameObject(s) : c is Dictionary<string, object> d ? BuildObject(d, EntryName(d)) : null;
+                    GameObject cg = c is string s ? new GameObject(s) : c is Dictionary<string, object> d ? BuildObject(d, EntryName(d), links) : null;
                     if (cg != null) cg.transform.SetParent(go.transform, false);
                 }
             }
             return go;
         }
 
-        static float F(object o) => o is double d ? (float)d : 0f;
+        static float F(object o) => o is double d ? (float)d : o is long l ? l : o is int i ? i : 0f;
 
         static readonly Dictionary<string, Type> typeCache = new Dictionary<string, Type>();
 

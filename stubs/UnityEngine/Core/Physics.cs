@@ -505,7 +505,7 @@ namespace UnityEngine
             float bottom = 0f;
             var col = GetComponent<Collider>();
             if (col != null && !col.isTrigger && col.enabled) bottom = transform.position.y - col.bounds.min.y;
-            if (Physics.groundEnabled && p.y - bottom < 0f && transform.position.y - bottom >= -0.001f)
+            if (Physics.groundEnabled && p.y - bottom < 0f && transform.position.y >= -0.001f)   // a spinning body's bottom moves: its centre decides
             {
                 p.y = bottom;
                 if (vel.y < 0f) vel.y = 0f;
