@@ -73,6 +73,7 @@ namespace EvriNia.Tests
         [Fact]
         public void S9_DeathRevertsTheFormFallsAndCollapses()
         {
+            Run.Begin("golemplains", DifficultyIndex.Normal);                          // a run not yet over
             var p = Sk.Spawn(f, "skin:1");
             f.Play("press:special", "wait:1.5");                                    // transformed: the Chunin skin awakens black
             var visual = Sk.Visual(f, p);
@@ -81,6 +82,8 @@ namespace EvriNia.Tests
             f.Step(0.1f);
             Assert.Contains("SasukeDeath", Sk.States(f, "Body"));
             Assert.Contains("YoungSasukeBody", f.Game.Deaths);
+            f.Step(0.1f);
+            Assert.True(Run.instance.isGameOverServer && !Run.instance.gameOverEnding.isWin);   // the only player is down for good: the run is lost
             Assert.Equal(new[] { "ChuninCostume" }, Sk.Costumes(visual));
             Assert.Contains(f.Game.LogLines, l => l.Contains("CML2_REVERT reason=death-or-replaced"));
             f.Step(2f);

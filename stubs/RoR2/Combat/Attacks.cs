@@ -658,7 +658,7 @@ namespace RoR2
                 if (d < minDistanceFilter || d > maxDistanceFilter) continue;
                 float a = d > 0f ? Vector3.Angle(dir, to) : 0f;
                 if (a < minAngleFilter || a > maxAngleFilter) continue;
-                if (filterByLoS && d > 0f && Physics.Raycast(searchOrigin, to / d, d, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;
+                if (filterByLoS && d > 0.01f && Physics.Raycast(searchOrigin, to / d, d - 0.01f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) continue;   // the ground under the hurt box does not hide it
                 candidates.Add((hb, d, a));
             }
             IEnumerable<(HurtBox hb, float d, float a)> ordered = candidates;
