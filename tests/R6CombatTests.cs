@@ -46,6 +46,12 @@ namespace EvriNia.Tests
             f.Play("hold:primary:1");
             Assert.Equal(20f * p.damage, R6.Dealt(f), 2);
             Assert.Contains("FullPowerPunchAttack", f.Game.States.Select(s => s.state));
+            Assert.Contains("LemurianBody (by R6AvatarBody)", f.Game.Deaths);   // a lethal strike launches the Lemurian alone
+            var golem = f.SpawnTarget("GolemMaster", 1.5f);               // 480 HP: the strike leaves it standing, pushed away
+            f.Play("wait:4", "hold:primary:3");                           // past the 4.5 s cooldown
+            Assert.Equal(20f * p.damage, R6.Dealt(f, "GolemBody"), 2);
+            Assert.True(golem.healthComponent.alive);
+            Assert.True(golem.transform.position.z > 2f, golem.transform.position.ToString());
         }
 
         [Fact]

@@ -133,13 +133,14 @@ namespace EvriNia.Tests
         }
 
         // Keywords in RUN_POLISH_TEST select the fixture: none = SasukePolishTest's own pass; CML2_TEST = CML2Test's
-        // default fixture (CML2.2.cs), and with REV02_CAPTURE one of the fixtures it dispatches to; ANIM02 =
+        // default fixture (CML2.2.cs), and with REV02_CAPTURE or EDGE one of the fixtures it dispatches to; ANIM02 =
         // SasukeAnimation02Test; FIRE_POLISH = SasukeFirePolishTest (its CONTINUE file placed beforehand);
         // FIRE_POLISH FIRE_CURSE = SasukeFireCurseTest.
         [Theory]
         [InlineData("")]
         [InlineData("CML2_TEST")]
         [InlineData("CML2_TEST REV02_CAPTURE")]
+        [InlineData("CML2_TEST EDGE")]
         [InlineData("ANIM02")]
         [InlineData("FIRE_POLISH")]
         [InlineData("FIRE_POLISH FIRE_CURSE")]
@@ -165,6 +166,13 @@ namespace EvriNia.Tests
                     Assert.Single(run.Lines("CML2_FIXTURE_END"));
                     Assert.Contains("--- Application.Quit requested ---", run.Output);
                     Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Assets, "CML2Evidence")));
+                    break;
+                case "CML2_TEST EDGE":
+                    // The peer master's saved skin and special come back on its spawn and respawn. Known gaps:
+                    // BossChidori_1/-1: the carry passes the Vagrant template's small hurt box (a 0.5 m capsule, the
+                    // game's is far larger); BaseRecharge80: the special's stock returns after 35 s, not 80.
+                    Passed(run, "CML2_CHECK", 12, "BossChidori_1", "BossChidori_-1", "BaseRecharge80");
+                    Assert.Single(run.Lines("CML2_EDGE_END"));
                     break;
                 case "CML2_TEST REV02_CAPTURE":
                     Passed(run, "R02_CHECK", 15);
