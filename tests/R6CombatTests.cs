@@ -1,4 +1,5 @@
-// R6 avatar jobs R1-R5 and R7: punches, melee combos and the guard, each on a still Lemurian in reach.
+// R6 avatar jobs R1-R5 and R7: punches, melee combos and the guard, each on a Lemurian in reach (still, but for the guard's,
+// whose AI spits and bites; R3 also on a tougher Golem).
 using System.Linq;
 using RoR2;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for the host game's monster/ally AI (BaseAI choosing an enemy and an AISkillDriver and writing the body's inputs) and MasterSummon (spawning a master with its body for a summoner).
+// Stand-in for the host game's monster/ally AI (BaseAI choosing an enemy and an AISkillDriver and writing the body's inputs) and MasterSummon (spawning a master on the network with its body for a summoner).
 using System;
 using System.Collections.Generic;
 using UnityEngine;

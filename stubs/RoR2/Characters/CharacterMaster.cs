@@ -1,4 +1,4 @@
-// Stand-in for the host game's CharacterMaster (the controller that spawns, links and respawns its body), MinionOwnership and PlayerCharacterMasterController.
+// Stand-in for the host game's CharacterMaster (the controller that spawns its body with its loadout, links and respawns it), MinionOwnership and PlayerCharacterMasterController.
 using System;
 using System.Collections;
 using System.Collections.Generic;

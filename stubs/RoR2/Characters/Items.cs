@@ -1,4 +1,4 @@
-// Stand-in for the host game's items, equipment and buffs: definitions, indices, the inventory and the equipment slot.
+// Stand-in for the host game's items, equipment and buffs: definitions, indices, the inventory and the equipment slot (which carries out Goobo Jr only).
 using System;
 using System.Collections.Generic;
 using System.Linq;
