@@ -173,6 +173,7 @@ namespace EvriNia.Tests
                     // game's is far larger); BaseRecharge80: the special's stock returns after 35 s, not 80.
                     Passed(run, "CML2_CHECK", 12, "BossChidori_1", "BossChidori_-1", "BaseRecharge80");
                     Assert.Single(run.Lines("CML2_EDGE_END"));
+                    Assert.Matches(new Regex(@"CML2_BOSS_READY pos=\([-0-9.]+, [1-9][0-9]\."), run.Output);   // the Vagrant floats where it was summoned
                     break;
                 case "CML2_TEST REV02_CAPTURE":
                     Passed(run, "R02_CHECK", 15);
