@@ -1,4 +1,5 @@
-// R6 avatar jobs R1-R5 and R7: punches, melee combos and the guard, each on a still Lemurian in reach.
+// R6 avatar jobs R1-R5 and R7: punches, melee combos and the guard, each on a Lemurian in reach (still, but for the guard's,
+// whose AI spits and bites; R3 also on a tougher Golem).
 using System.Linq;
 using RoR2;
 using UnityEngine;
@@ -46,6 +47,12 @@ namespace EvriNia.Tests
             f.Play("hold:primary:1");
             Assert.Equal(20f * p.damage, R6.Dealt(f), 2);
             Assert.Contains("FullPowerPunchAttack", f.Game.States.Select(s => s.state));
+            Assert.Contains("LemurianBody (by R6AvatarBody)", f.Game.Deaths);   // a lethal strike launches the Lemurian alone
+            var golem = f.SpawnTarget("GolemMaster", 1.5f);               // 480 HP: the strike leaves it standing, pushed away
+            f.Play("wait:4", "hold:primary:3");                           // past the 4.5 s cooldown
+            Assert.Equal(20f * p.damage, R6.Dealt(f, "GolemBody"), 2);
+            Assert.True(golem.healthComponent.alive);
+            Assert.True(golem.transform.position.z > 2f, golem.transform.position.ToString());
         }
 
         [Fact]
@@ -79,32 +86,21 @@ namespace EvriNia.Tests
             Assert.True(hits[1].damage > 4f * p.damage);              // the finisher lands on the pulverized armour
         }
 
-        static DamageInfo Hit(CharacterBody from, float damage, GameObject inflictor = null) =>
-            new DamageInfo { attacker = from.gameObject, inflictor = inflictor ? inflictor : from.gameObject, damage = damage, position = from.corePosition, procCoefficient = 1f };
-
         [Fact]
-        public void R7_GuardParriesInItsWindowAndCountersThenBlocksSixtyPercent()
+        public void R7_GuardReflectsTheLemuriansFireballCountersAndThenBlocksItsBiteBySixtyPercent()
         {
             var p = R6.Spawn(f, "loadout:secondary=1");
-            var t = f.SpawnTarget(distance: 2f);
-            var stun = t.gameObject.AddComponent<SetStateOnHurt>();   // as the host's Lemurian has
-            stun.targetStateMachine = EntityStateMachine.FindByCustomName(t.gameObject, "Body");
-            stun.canBeHitStunned = false;
-            f.Play("down:secondary", "wait:0.08");
+            f.Play("down:secondary", "wait:0.04");
             float hp = p.healthComponent.health;
-            var stone = Object.Instantiate(Enumerable.Range(0, ProjectileCatalog.projectilePrefabCount)
-                .Select(ProjectileCatalog.GetProjectilePrefab).First(g => g.name == "R6StoneProjectile"), t.corePosition, Quaternion.identity);
-            var parried = Hit(t, 30f, stone);                          // a projectile's hit in the window
-            p.healthComponent.TakeDamage(parried);
-            Object.DestroyImmediate(stone);
-            Assert.True(parried.rejected);
-            Assert.Equal(hp, p.healthComponent.health);
-            Assert.Contains("R6StoneProjectile", f.Game.Projectiles);  // reflected back at the thrower
-            f.Step(0.6f);                                              // after the hitstop, the counter comes 0.25 s later: 4x and a stun
+            var t = f.SpawnTarget(distance: 6f, ai: true);             // its AI spits a fireball at once, then comes to bite
+            f.Step(0.2f);
+            Assert.Equal(hp, p.healthComponent.health);               // parried in the window
+            Assert.Equal(new[] { "Fireball", "Fireball" }, f.Game.Projectiles);   // and sent back at the thrower
+            f.Step(0.4f);                                              // after the hitstop, the counter comes 0.25 s later: 4x and a stun
             Assert.Contains(f.Game.Damage, d => d.attacker == R6.Body && d.damage == 4f * p.damage);
             Assert.Contains(f.Game.States, s => s.body == "LemurianBody" && s.state == "StunState");
-            p.healthComponent.TakeDamage(Hit(t, 30f));                 // past the window: 60% blocked
-            Assert.Equal(hp - 12f, p.healthComponent.health, 2);
+            f.Step(3f);                                                // past the window the bite (2x its damage) is 60% blocked
+            Assert.Contains(f.Game.Damage, d => d.attacker == "LemurianBody" && d.victim == R6.Body && System.Math.Abs(d.damage - 0.4f * 2f * t.damage) < 0.01f);
             f.Play("press:primary", "wait:0.3");                       // a jab while guarding leaves the guard up
             Assert.True(R6.Get<bool>(R6.Comp(f, p, "R6Guard"), "guarding"));
             f.Play("up:secondary", "wait:0.08");

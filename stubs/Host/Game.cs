@@ -398,6 +398,7 @@ namespace Host
             PerBody("damage taken", Damage, d => Label(d.victimBody, d.victim), g => $"{g.Sum(d => d.damage):0.#} in {g.Count()} hits ({Counted(g.Select(d => Label(d.attackerBody, d.attacker)))})");
             PerBody("buffs", Buffs, b => Label(b.of, b.body), g => Counted(g.Select(b => b.buff)));
             w.WriteLine("deaths: " + Counted(Deaths.Select(d => Label(d.victimBody, d.victim) + (d.by != null ? " (by " + Label(d.byBody, d.by) + ")" : ""))));
+            if (Run.instance && Run.instance.isGameOverServer) w.WriteLine("run over: " + Run.instance.gameOverEnding.cachedName);
             w.WriteLine("unlocks: " + Counted(Unlocks));
             w.WriteLine("effects: " + Counted(Effects));
             w.WriteLine("projectiles: " + Counted(Projectiles));

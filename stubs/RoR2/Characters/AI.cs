@@ -1,4 +1,4 @@
-// Stand-in for the host game's monster/ally AI (BaseAI choosing an enemy and an AISkillDriver and writing the body's inputs) and MasterSummon (spawning a master with its body for a summoner).
+// Stand-in for the host game's monster/ally AI (BaseAI choosing an enemy and an AISkillDriver and writing the body's inputs) and MasterSummon (spawning a master on the network with its body for a summoner).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -408,6 +408,7 @@ namespace RoR2
             }
             if (loadout != null) master.SetLoadoutServer(loadout);
             try { preSpawnSetupCallback?.Invoke(master); } catch (Exception e) { EngineLoop.LogException(e); }
+            if (UnityEngine.Networking.NetworkServer.active) UnityEngine.Networking.NetworkServer.Spawn(masterObject);
             var body = master.SpawnBody(position, rotation);
             if (body && summonerBody && summonerBody.master)
             {
