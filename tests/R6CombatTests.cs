@@ -47,7 +47,7 @@ namespace EvriNia.Tests
             f.Play("hold:primary:1");
             Assert.Equal(20f * p.damage, R6.Dealt(f), 2);
             Assert.Contains("FullPowerPunchAttack", f.Game.States.Select(s => s.state));
-            Assert.Contains("LemurianBody (by R6AvatarBody)", f.Game.Deaths);   // a lethal strike launches the Lemurian alone
+            Assert.Contains(("LemurianBody", R6.Body), f.Game.Deaths.Select(d => (d.victim, d.by)));   // a lethal strike launches the Lemurian alone
             var golem = f.SpawnTarget("GolemMaster", 1.5f);               // 480 HP: the strike leaves it standing, pushed away
             f.Play("wait:4", "hold:primary:3");                           // past the 4.5 s cooldown
             Assert.Equal(20f * p.damage, R6.Dealt(f, "GolemBody"), 2);
@@ -93,6 +93,9 @@ namespace EvriNia.Tests
             f.Play("down:secondary", "wait:0.04");
             float hp = p.healthComponent.health;
             var t = f.SpawnTarget(distance: 6f, ai: true);             // its AI spits a fireball at once, then comes to bite
+            t.baseMaxHealth = 480f;                                    // tougher: it stands through its own fireball sent back and the counter
+            t.RecalculateStats();
+            t.healthComponent.health = t.maxHealth;
             f.Step(0.2f);
             Assert.Equal(hp, p.healthComponent.health);               // parried in the window
             Assert.Equal(new[] { "Fireball", "Fireball" }, f.Game.Projectiles);   // and sent back at the thrower

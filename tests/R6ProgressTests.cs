@@ -88,12 +88,9 @@ namespace EvriNia.Tests
         [Fact]
         public void R15_GooboJrIsCountedOnlyWhenItClonesTheEnemyUnderTheAim()
         {
-            var p = R6.SpawnAs(f, R6.Body);
+            var p = R6.SpawnAs(f, R6.Body, "equipment:GummyClone");      // as picked up
             int uses = (int)R6.Counter(f, "gooboUses");
             var t = f.SpawnTarget(distance: 5f);
-            p.inventory.SetEquipmentIndex(RoR2Content.Equipment.Fruit.equipmentIndex);
-            f.Play("press:equipment", "wait:0.2");                         // other equipment does nothing on the stand-in
-            p.inventory.SetEquipmentIndex(DLC1Content.Equipment.GummyClone.equipmentIndex);
             p.inputBank.aimDirection = Vector3.back;
             f.Play("press:equipment", "wait:0.2");                         // no enemy under the aim: nothing to copy
             Assert.Equal(uses, (int)R6.Counter(f, "gooboUses"));

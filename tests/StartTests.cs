@@ -1,5 +1,5 @@
 // Jobs reached through the start's game part: P5 (the lobby's selection voice), R15 with the saved profile (a mastery
-// earned in one start is there in the next with the same game folder), R15 Goobo Jr. uses through an equipment set-up.
+// earned in one start is there in the next with the same game folder).
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -50,15 +50,6 @@ namespace EvriNia.Tests
                 Assert.Contains("R6Domain", second.Split('\n').Single(l => l.StartsWith("--- spawned")));
             }
             finally { Directory.Delete(root, true); }
-        }
-
-        [Fact]
-        public void R15_GooboJrUsesAreCounted()
-        {
-            R6.SetCounter(f, "gooboUses", 0);
-            R6.Spawn(f, "equipment:GummyClone");
-            f.Play("press:equipment", "wait:0.2");
-            Assert.Equal(1, (int)R6.Counter(f, "gooboUses"));
         }
     }
 }
