@@ -11,7 +11,6 @@ namespace UnityEngine
     public enum RenderingPath { UsePlayerSettings = -1, VertexLit = 0, Forward = 1, DeferredLighting = 2, DeferredShading = 3 }
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3, Rectangle = 3, Disc = 4 }
     public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
     public enum LightmapBakeType { Realtime = 4, Baked = 2, Mixed = 1 }
 
     public class Camera : Behaviour
@@ -39,15 +38,6 @@ namespace UnityEngine
 
         public static Camera main => Cameras().FirstOrDefault(c => Live(c) && c.gameObject.tag == "MainCamera");
         public static Camera current { get; private set; }
-        public static Camera[] allCameras => Cameras().Where(Live).ToArray();
-        public static int allCamerasCount => Cameras().Count(Live);
-        public static int GetAllCameras(Camera[] cams)
-        {
-            var live = allCameras;
-            int n = Math.Min(live.Length, cams.Length);
-            Array.Copy(live, cams, n);
-            return n;
-        }
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
@@ -57,65 +47,19 @@ namespace UnityEngine
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public RenderTexture targetTexture { get; set; }
-        public int targetDisplay { get; set; }
-        public float depth { get; set; }
-        public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
         public bool allowHDR { get; set; } = true;
         public bool allowMSAA { get; set; } = true;
-        public bool allowDynamicResolution { get; set; }
         public bool useOcclusionCulling { get; set; } = true;
         public RenderingPath renderingPath { get; set; } = RenderingPath.UsePlayerSettings;
         public RenderingPath actualRenderingPath => renderingPath == RenderingPath.UsePlayerSettings ? RenderingPath.Forward : renderingPath;
         public DepthTextureMode depthTextureMode { get; set; }
-        public OpaqueSortMode opaqueSortMode { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public float stereoSeparation { get; set; } = 0.022f;
-        public bool stereoEnabled => false;
         public float[] layerCullDistances { get; set; } = new float[32];
-        public bool layerCullSpherical { get; set; }
-        public Matrix4x4 projectionMatrix { get; set; }
-        public Matrix4x4 worldToCameraMatrix { get; set; }
-        public Matrix4x4 cameraToWorldMatrix => transform.localToWorldMatrix * Matrix4x4.Scale(new Vector3(1f, 1f, -1f));
         public int renderedCount { get; private set; }
 
-        private float? aspectOverride;
-        public float aspect { get => aspectOverride ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => aspectOverride = value; }
-        public void ResetAspect() => aspectOverride = null;
-        public void ResetProjectionMatrix() { }
-        public void ResetWorldToCameraMatrix() { }
-        public void ResetReplacementShader() { }
-        public void SetReplacementShader(Shader shader, string replacementTag) { }
-
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Math.Max(1, (int)(Screen.width * rect.width));
-        public int pixelHeight => targetTexture != null ? targetTexture.height : Math.Max(1, (int)(Screen.height * rect.height));
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
-        public Rect pixelRect { get => new Rect(0f, 0f, pixelWidth, pixelHeight); set { } }
-        public float velocity => 0f;
-
         private readonly List<(CameraEvent, CommandBuffer)> buffers = new List<(CameraEvent, CommandBuffer)>();
-        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Add((evt, buffer));
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Remove((evt, buffer));
-        public void RemoveCommandBuffers(CameraEvent evt) => buffers.RemoveAll(b => b.Item1 == evt);
-        public void RemoveAllCommandBuffers() => buffers.Clear();
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.Where(b => b.Item1 == evt).Select(b => b.Item2).ToArray();
-        public int commandBufferCount => buffers.Count;
-
-        public void CopyFrom(Camera other)
-        {
-            fieldOfView = other.fieldOfView; nearClipPlane = other.nearClipPlane; farClipPlane = other.farClipPlane;
-            cullingMask = other.cullingMask; clearFlags = other.clearFlags; backgroundColor = other.backgroundColor;
-            targetTexture = other.targetTexture; depth = other.depth; orthographic = other.orthographic;
-            orthographicSize = other.orthographicSize; allowHDR = other.allowHDR; allowMSAA = other.allowMSAA;
-            renderingPath = other.renderingPath; depthTextureMode = other.depthTextureMode; rect = other.rect;
-            aspectOverride = other.aspectOverride;
-            if (transform != null && other.transform != null)
-            {
-                transform.position = other.transform.position;
-                transform.rotation = other.transform.rotation;
-            }
-        }
 
         public void Render()
         {
@@ -134,70 +78,6 @@ namespace UnityEngine
             onPostRender?.Invoke(this);
             current = null;
         }
-
-        public void RenderWithShader(Shader shader, string replacementTag) => Render();
-        public bool RenderToCubemap(Cubemap cubemap) => true;
-
-        private Vector3 ToLocal(Vector3 world)
-        {
-            var t = transform;
-            return Quaternion.Inverse(t.rotation) * (world - t.position);
-        }
-
-        private Vector3 FromLocal(Vector3 local)
-        {
-            var t = transform;
-            return t.position + t.rotation * local;
-        }
-
-        private float TanHalf => (float)Math.Tan(fieldOfView * Mathf.Deg2Rad * 0.5f);
-
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            Vector3 l = ToLocal(position);
-            float hx, hy;
-            if (orthographic)
-            {
-                hy = orthographicSize;
-                hx = hy * aspect;
-                return new Vector3(l.x / hx * 0.5f + 0.5f, l.y / hy * 0.5f + 0.5f, l.z);
-            }
-            float z = Math.Abs(l.z) < 1e-6f ? 1e-6f : l.z;
-            hy = z * TanHalf;
-            hx = hy * aspect;
-            return new Vector3(l.x / hx * 0.5f + 0.5f, l.y / hy * 0.5f + 0.5f, l.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float z = position.z;
-            float hy = orthographic ? orthographicSize : z * TanHalf;
-            float hx = hy * aspect;
-            return FromLocal(new Vector3((position.x * 2f - 1f) * hx, (position.y * 2f - 1f) * hy, z));
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z);
-        public Vector3 ViewportToScreenPoint(Vector3 position) => new Vector3(position.x * pixelWidth, position.y * pixelHeight, position.z);
-
-        public Ray ViewportPointToRay(Vector3 pos)
-        {
-            if (orthographic)
-            {
-                Vector3 o = ViewportToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
-                return new Ray(o, transform.forward);
-            }
-            Vector3 near = ViewportToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
-            return new Ray(near, near - transform.position);
-        }
-
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewportPoint(pos));
     }
 
     public class Light : Behaviour
@@ -215,18 +95,10 @@ namespace UnityEngine
         public float shadowNormalBias { get; set; } = 0.4f;
         public float shadowNearPlane { get; set; } = 0.2f;
         public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; }
         public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
-        public Texture cookie { get; set; }
         public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
         public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
         public int renderingLayerMask { get; set; } = 1;
         public Vector2 areaSize { get; set; } = Vector2.one;
-    }
-
-    public sealed class Flare : Object
-    {
     }
 }

@@ -19,13 +19,11 @@ namespace UnityEngine
 
         public float startWidth
         {
-            get => widthCurveValue.length > 0 ? widthCurveValue[0].value * widthMul : widthMul;
             set => SetWidthKey(true, value);
         }
 
         public float endWidth
         {
-            get => widthCurveValue.length > 0 ? widthCurveValue[widthCurveValue.length - 1].value * widthMul : widthMul;
             set => SetWidthKey(false, value);
         }
 
@@ -46,13 +44,11 @@ namespace UnityEngine
 
         public Color startColor
         {
-            get => gradientValue.Evaluate(0f);
             set => SetColorKey(true, value);
         }
 
         public Color endColor
         {
-            get => gradientValue.Evaluate(1f);
             set => SetColorKey(false, value);
         }
 
@@ -83,11 +79,6 @@ namespace UnityEngine
             }
         }
 
-        [Obsolete] public int numPositions { get => positionCount; set => positionCount = value; }
-        [Obsolete] public void SetVertexCount(int count) => positionCount = count;
-        [Obsolete] public void SetWidth(float start, float end) { startWidth = start; endWidth = end; }
-        [Obsolete] public void SetColors(Color start, Color end) { startColor = start; endColor = end; }
-
         public void SetPosition(int index, Vector3 position)
         {
             if (index < 0 || index >= points.Length) throw new ArgumentOutOfRangeException(nameof(index));
@@ -96,38 +87,13 @@ namespace UnityEngine
 
         public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
 
-        public void SetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, points.Length);
-            Array.Copy(positions, points, n);
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, points.Length);
-            Array.Copy(points, positions, n);
-            return n;
-        }
-
-        public void Simplify(float tolerance) { }
-
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
         public int numCapVertices { get; set; }
         public int numCornerVertices { get; set; }
-        public bool generateLightingData { get; set; }
-        public float shadowBias { get; set; }
         public Vector2 textureScale { get; set; } = Vector2.one;
-
-        public void BakeMesh(Mesh mesh, bool useTransform = false) => BakeMesh(mesh, Camera.main, useTransform);
-
-        public void BakeMesh(Mesh mesh, Camera camera, bool useTransform = false)
-        {
-            mesh.Clear();
-            mesh.vertices = (Vector3[])points.Clone();
-        }
     }
 
     public class TrailRenderer : LineRendererBase
@@ -173,47 +139,9 @@ namespace UnityEngine
 
         public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
         public float minVertexDistance { get; set; } = 0.1f;
-        public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
-        public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }
-        public bool generateLightingData { get; set; }
-        public float shadowBias { get; set; }
         public Vector2 textureScale { get; set; } = Vector2.one;
-        public int positionCount => trail.Count;
-
-        public Vector3 GetPosition(int index) => trail[index];
-        public int GetPositions(Vector3[] positions)
-        {
-            int n = Math.Min(positions.Length, trail.Count);
-            trail.CopyTo(0, positions, 0, n);
-            return n;
-        }
-
-        public void SetPosition(int index, Vector3 position) => trail[index] = position;
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < Math.Min(positions.Length, trail.Count); i++) trail[i] = positions[i];
-        }
-
-        public void AddPosition(Vector3 position)
-        {
-            trail.Add(position);
-            trailTimes.Add(Time.time);
-        }
-
-        public void AddPositions(Vector3[] positions)
-        {
-            foreach (var p in positions) AddPosition(p);
-        }
-
-        public void Clear()
-        {
-            trail.Clear();
-            trailTimes.Clear();
-        }
 
     }
 }

@@ -9,32 +9,15 @@ namespace UnityEngine
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     public enum ParticleSystemStopAction { None = 0, Disable = 1, Destroy = 2, Callback = 3 }
     public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
-    public enum ParticleSystemRingBufferMode { Disabled = 0, PauseUntilReplaced = 1, LoopUntilReplaced = 2 }
-    public enum ParticleSystemEmitterVelocityMode { Transform = 0, Rigidbody = 1, Custom = 2 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
     public enum ParticleSystemShapeType { Sphere = 0, SphereShell = 1, Hemisphere = 2, HemisphereShell = 3, Cone = 4, Box = 5, Mesh = 6, ConeShell = 7, ConeVolume = 8, ConeVolumeShell = 9, Circle = 10, CircleEdge = 11, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
-    public enum ParticleSystemShapeMultiModeValue { Random = 0, Loop = 1, PingPong = 2, BurstSpread = 3 }
-    public enum ParticleSystemMeshShapeType { Vertex = 0, Edge = 1, Triangle = 2 }
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
-    public enum ParticleSystemRenderSpace { View = 0, World = 1, Local = 2, Facing = 3, Velocity = 4 }
-    public enum ParticleSystemSortMode { None = 0, Distance = 1, OldestInFront = 2, YoungestInFront = 3, Depth = 4 }
-    public enum ParticleSystemInheritVelocityMode { Initial = 0, Current = 1 }
     public enum ParticleSystemNoiseQuality { Low = 0, Medium = 1, High = 2 }
-    public enum ParticleSystemCollisionType { Planes = 0, World = 1 }
-    public enum ParticleSystemCollisionMode { Collision3D = 0, Collision2D = 1 }
-    public enum ParticleSystemCollisionQuality { High = 0, Medium = 1, Low = 2 }
-    public enum ParticleSystemOverlapAction { Ignore = 0, Kill = 1, Callback = 2 }
     public enum ParticleSystemAnimationMode { Grid = 0, Sprites = 1 }
-    public enum ParticleSystemAnimationTimeMode { Lifetime = 0, Speed = 1, FPS = 2 }
     public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
     public enum ParticleSystemAnimationRowMode { Custom = 0, Random = 1, MeshIndex = 2 }
     public enum ParticleSystemTrailMode { PerParticle = 0, Ribbon = 1 }
-    public enum ParticleSystemTrailTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum ParticleSystemSubEmitterType { Birth = 0, Collision = 1, Death = 2, Trigger = 3, Manual = 4 }
-    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritEverything = 31, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16 }
-    [Flags] public enum UVChannelFlags { UV0 = 1, UV1 = 2, UV2 = 4, UV3 = 8 }
-    public enum ParticleSystemVertexStream { Position = 0, Normal = 1, Tangent = 2, Color = 3, UV = 4, UV2 = 5, UV3 = 6, UV4 = 7, AnimBlend = 8, AnimFrame = 9, Center = 10, VertexID = 11, SizeX = 12, SizeXY = 13, SizeXYZ = 14, Rotation = 15, Rotation3D = 16, RotationSpeed = 17, RotationSpeed3D = 18, Velocity = 19, Speed = 20, AgePercent = 21, InvStartLifetime = 22 }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
@@ -55,7 +38,6 @@ namespace UnityEngine
             public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) { mode = ParticleSystemCurveMode.TwoCurves; constantMin = 0f; constantMax = 0f; curveMin = min; curveMax = max; curveMultiplier = multiplier; }
 
             public float constant { get => constantMax; set => constantMax = value; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
             public float Evaluate(float time) => Evaluate(time, 1f);
 
             public float Evaluate(float time, float lerpFactor)
@@ -128,10 +110,6 @@ namespace UnityEngine
                 repeatInterval = _repeatInterval;
                 probability = 1f;
             }
-
-            public short minCount { get => (short)count.constantMin; set => count.constantMin = value; }
-            public short maxCount { get => (short)count.constantMax; set => count.constantMax = value; }
-            public int cycles => cycleCount;
         }
 
         public struct Particle
@@ -147,35 +125,18 @@ namespace UnityEngine
             public Vector3 startSize3D;
             public Vector3 rotation3D;
             public Vector3 angularVelocity3D;
-
-            public Vector3 totalVelocity => velocity + animatedVelocity;
             public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public float rotation { get => rotation3D.z; set => rotation3D = new Vector3(0f, 0f, value); }
             public float angularVelocity { get => angularVelocity3D.z; set => angularVelocity3D = new Vector3(0f, 0f, value); }
-            [Obsolete] public float lifetime { get => remainingLifetime; set => remainingLifetime = value; }
-            [Obsolete] public Color32 color { get => startColor; set => startColor = value; }
             [Obsolete] public float size { get => startSize; set => startSize = value; }
 
             private float Age01 => startLifetime > 0f ? 1f - remainingLifetime / startLifetime : 1f;
-
-            public Color32 GetCurrentColor(ParticleSystem system)
-            {
-                Color c = startColor;
-                if (system != null && system.colorLifeD.enabled) c *= system.colorLifeD.color.Evaluate(Age01, (randomSeed % 1000) / 1000f);
-                return c;
-            }
 
             public float GetCurrentSize(ParticleSystem system)
             {
                 float s = startSize;
                 if (system != null && system.sizeLifeD.enabled) s *= system.sizeLifeD.size.Evaluate(Age01);
                 return s;
-            }
-
-            public Vector3 GetCurrentSize3D(ParticleSystem system)
-            {
-                float k = startSize > 0f ? GetCurrentSize(system) / startSize : 1f;
-                return startSize3D * k;
             }
         }
 
@@ -184,53 +145,17 @@ namespace UnityEngine
             internal Particle p;
             internal bool hasPosition, hasVelocity, hasLifetime, hasSize, hasSize3D, hasColor, hasRotation, hasRotation3D, hasAngular, hasAngular3D, hasSeed, hasAxis;
 
-            public Particle particle
-            {
-                get => p;
-                set
-                {
-                    p = value;
-                    hasPosition = hasVelocity = hasLifetime = hasSize3D = hasColor = hasRotation3D = hasAngular3D = hasSeed = hasAxis = true;
-                }
-            }
-
             public Vector3 position { get => p.position; set { p.position = value; hasPosition = true; } }
             public bool applyShapeToPosition { get; set; }
             public Vector3 velocity { get => p.velocity; set { p.velocity = value; hasVelocity = true; } }
             public float startLifetime { get => p.startLifetime; set { p.startLifetime = value; hasLifetime = true; } }
             public float startSize { get => p.startSize; set { p.startSize = value; hasSize = true; } }
-            public Vector3 startSize3D { get => p.startSize3D; set { p.startSize3D = value; hasSize3D = true; } }
-            public Vector3 axisOfRotation { get => p.axisOfRotation; set { p.axisOfRotation = value; hasAxis = true; } }
             public float rotation { get => p.rotation; set { p.rotation = value; hasRotation = true; } }
-            public Vector3 rotation3D { get => p.rotation3D; set { p.rotation3D = value; hasRotation3D = true; } }
-            public float angularVelocity { get => p.angularVelocity; set { p.angularVelocity = value; hasAngular = true; } }
-            public Vector3 angularVelocity3D { get => p.angularVelocity3D; set { p.angularVelocity3D = value; hasAngular3D = true; } }
             public Color32 startColor { get => p.startColor; set { p.startColor = value; hasColor = true; } }
-            public uint randomSeed { get => p.randomSeed; set { p.randomSeed = value; hasSeed = true; } }
-            public void ResetPosition() => hasPosition = false;
-            public void ResetVelocity() => hasVelocity = false;
-            public void ResetStartLifetime() => hasLifetime = false;
-            public void ResetStartSize() => hasSize = hasSize3D = false;
-            public void ResetStartColor() => hasColor = false;
-            public void ResetRotation() => hasRotation = hasRotation3D = false;
-            public void ResetAngularVelocity() => hasAngular = hasAngular3D = false;
-            public void ResetAxisOfRotation() => hasAxis = false;
-            public void ResetRandomSeed() => hasSeed = false;
         }
 
         public partial struct EmissionModule
         {
-            public int burstCount
-            {
-                get => ps.bursts.Count;
-                set
-                {
-                    while (ps.bursts.Count < value) ps.bursts.Add(new Burst(0f, 30));
-                    while (ps.bursts.Count > value) ps.bursts.RemoveAt(ps.bursts.Count - 1);
-                }
-            }
-
-            [Obsolete] public MinMaxCurve rate { get => rateOverTime; set => rateOverTime = value; }
             public void SetBursts(Burst[] bursts) => SetBursts(bursts, bursts.Length);
 
             public void SetBursts(Burst[] bursts, int size)
@@ -238,80 +163,22 @@ namespace UnityEngine
                 ps.bursts.Clear();
                 for (int i = 0; i < size && i < bursts.Length; i++) ps.bursts.Add(bursts[i]);
             }
-
-            public int GetBursts(Burst[] bursts)
-            {
-                int n = Math.Min(bursts.Length, ps.bursts.Count);
-                ps.bursts.CopyTo(0, bursts, 0, n);
-                return n;
-            }
-
-            public void SetBurst(int index, Burst burst)
-            {
-                while (ps.bursts.Count <= index) ps.bursts.Add(new Burst(0f, 30));
-                ps.bursts[index] = burst;
-            }
-
-            public Burst GetBurst(int index) => ps.bursts[index];
         }
 
         public partial struct MainModule
         {
-            [Obsolete] public float startLifetimeConstant { get => startLifetime.constant; set => startLifetime = value; }
         }
 
         public partial struct ShapeModule
         {
             public Vector3 box { get => scale; set => scale = value; }
-            public int meshScale => 1;
         }
 
         public partial struct TextureSheetAnimationModule
         {
-            public int spriteCount => ps.sheetSprites.Count;
-            public void AddSprite(Sprite sprite) => ps.sheetSprites.Add(sprite);
-            public void RemoveSprite(int index) => ps.sheetSprites.RemoveAt(index);
-            public void SetSprite(int index, Sprite sprite) => ps.sheetSprites[index] = sprite;
-            public Sprite GetSprite(int index) => ps.sheetSprites[index];
-        }
-
-        public struct SubEmittersModule
-        {
-            internal readonly ParticleSystem ps;
-            internal SubEmittersModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.subEmittersEnabled; set => ps.subEmittersEnabled = value; }
-            public int subEmittersCount => ps.subSystems.Count;
-
-            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties)
-            {
-                ps.subSystems.Add(subEmitter);
-                ps.subTypes.Add(type);
-                ps.subProps.Add(properties);
-            }
-
-            public void AddSubEmitter(ParticleSystem subEmitter, ParticleSystemSubEmitterType type, ParticleSystemSubEmitterProperties properties, float emitProbability) => AddSubEmitter(subEmitter, type, properties);
-
-            public void RemoveSubEmitter(int index)
-            {
-                ps.subSystems.RemoveAt(index);
-                ps.subTypes.RemoveAt(index);
-                ps.subProps.RemoveAt(index);
-            }
-
-            public void SetSubEmitterSystem(int index, ParticleSystem subEmitter) => ps.subSystems[index] = subEmitter;
-            public ParticleSystem GetSubEmitterSystem(int index) => ps.subSystems[index];
-            public ParticleSystemSubEmitterType GetSubEmitterType(int index) => ps.subTypes[index];
-            public void SetSubEmitterType(int index, ParticleSystemSubEmitterType type) => ps.subTypes[index] = type;
-            public ParticleSystemSubEmitterProperties GetSubEmitterProperties(int index) => ps.subProps[index];
-            public void SetSubEmitterProperties(int index, ParticleSystemSubEmitterProperties properties) => ps.subProps[index] = properties;
         }
 
         internal List<Burst> bursts = new List<Burst>();
-        internal List<Sprite> sheetSprites = new List<Sprite>();
-        internal bool subEmittersEnabled;
-        internal List<ParticleSystem> subSystems = new List<ParticleSystem>();
-        internal List<ParticleSystemSubEmitterType> subTypes = new List<ParticleSystemSubEmitterType>();
-        internal List<ParticleSystemSubEmitterProperties> subProps = new List<ParticleSystemSubEmitterProperties>();
         internal List<Particle> particles = new List<Particle>();
         internal bool playing;
         internal bool emittingFlag;
@@ -339,31 +206,9 @@ namespace UnityEngine
                 EngineLoop.onUpdate += UpdateAll;
             }
         }
-
-        public SubEmittersModule subEmitters => new SubEmittersModule(this);
-
-        public bool isPlaying => playing && !paused;
-        public bool isEmitting => playing && emittingFlag && !paused;
-        public bool isStopped => !playing && !paused;
-        public bool isPaused => paused;
         public int particleCount => particles.Count;
         public float time { get => playTime; set => playTime = value; }
-        public float totalTime => playTime;
-        public uint randomSeed { get; set; }
-        public bool useAutoRandomSeed { get; set; } = true;
-        public bool proceduralSimulationSupported => true;
-        public bool has3DParticleRotations => rotLifeD.separateAxes || mainD.startRotation3D;
-        public bool hasNonUniformScale => mainD.startSize3D;
-        [Obsolete] public bool enableEmission { get => emissionD.enabled; set => emissionD.enabled = value; }
-        [Obsolete] public float emissionRate { get => emissionD.rateOverTime.constant; set => emissionD.rateOverTime = value; }
-        [Obsolete] public float startLifetime { get => mainD.startLifetime.constant; set => mainD.startLifetime = value; }
-        [Obsolete] public float startSize { get => mainD.startSize.constant; set => mainD.startSize = value; }
-        [Obsolete] public float startSpeed { get => mainD.startSpeed.constant; set => mainD.startSpeed = value; }
-        [Obsolete] public Color startColor { get => mainD.startColor.color; set => mainD.startColor = value; }
-        [Obsolete] public bool loop { get => mainD.loop; set => mainD.loop = value; }
         [Obsolete] public float duration => mainD.duration;
-        [Obsolete] public int maxParticles { get => mainD.maxParticles; set => mainD.maxParticles = value; }
-        [Obsolete] public float playbackSpeed { get => mainD.simulationSpeed; set => mainD.simulationSpeed = value; }
 
         private void EnsureFresh()
         {
@@ -439,59 +284,11 @@ namespace UnityEngine
             }
         }
 
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            foreach (var p in Family(withChildren))
-            {
-                p.EnsureFresh();
-                p.paused = true;
-            }
-        }
-
         public void Clear() => Clear(true);
 
         public void Clear(bool withChildren)
         {
             foreach (var p in Family(withChildren)) p.particles.Clear();
-        }
-
-        public bool IsAlive() => IsAlive(true);
-
-        public bool IsAlive(bool withChildren)
-        {
-            foreach (var p in Family(withChildren))
-            {
-                if (!IsNull(p) && (p.particles.Count > 0 || (p.playing && p.emittingFlag))) return true;
-            }
-            return false;
-        }
-
-        public void Simulate(float t) => Simulate(t, true, true, true);
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-
-        public void Simulate(float t, bool withChildren, bool restart, bool fixedTimeStep)
-        {
-            foreach (var p in Family(withChildren))
-            {
-                p.EnsureFresh();
-                if (restart)
-                {
-                    p.particles.Clear();
-                    p.playTime = 0f;
-                    p.burstFired = 0;
-                    p.emitAccumulator = 0f;
-                }
-                bool wasPlaying = p.playing;
-                p.playing = true;
-                p.emittingFlag = true;
-                float step = 0.02f;
-                for (float done = 0f; done < t; done += step) p.Advance(Math.Min(step, t - done));
-                p.paused = true;
-                p.playing = wasPlaying || p.playing;
-            }
         }
 
         public void Emit(int count)
@@ -510,11 +307,6 @@ namespace UnityEngine
         public void Emit(Vector3 position, Vector3 velocity, float size, float lifetime, Color32 color)
         {
             Emit(new EmitParams { position = position, velocity = velocity, startSize = size, startLifetime = lifetime, startColor = color }, 1);
-        }
-
-        public void TriggerSubEmitter(int subEmitterIndex)
-        {
-            if (subEmitterIndex >= 0 && subEmitterIndex < subSystems.Count && !IsNull(subSystems[subEmitterIndex])) subSystems[subEmitterIndex].Emit(1);
         }
 
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
@@ -720,75 +512,28 @@ namespace UnityEngine
                 }
             }
         }
-
-        public static void SetMaximumPreMappedBufferCounts(int vertexBuffersCount, int indexBuffersCount) { }
     }
 
     public class ParticleSystemRenderer : Renderer
     {
         private readonly List<Mesh> meshes = new List<Mesh>();
-        private readonly List<ParticleSystemVertexStream> streams = new List<ParticleSystemVertexStream> { ParticleSystemVertexStream.Position, ParticleSystemVertexStream.Normal, ParticleSystemVertexStream.Color, ParticleSystemVertexStream.UV };
 
         public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
-        public ParticleSystemRenderSpace alignment { get; set; }
-        public ParticleSystemSortMode sortMode { get; set; }
-        public float sortingFudge { get; set; }
         public float lengthScale { get; set; } = 2f;
         public float velocityScale { get; set; }
-        public float cameraVelocityScale { get; set; }
         public float normalDirection { get; set; } = 1f;
-        public float shadowBias { get; set; }
-        public float minParticleSize { get; set; }
         public float maxParticleSize { get; set; } = 0.5f;
-        public Vector3 pivot { get; set; }
-        public Vector3 flip { get; set; }
         public bool allowRoll { get; set; } = true;
         public bool enableGPUInstancing { get; set; } = true;
         public bool applyActiveColorSpace { get; set; } = true;
-        public SpriteMaskInteraction maskInteraction { get; set; }
-        public Material trailMaterial { get; set; }
-        public int activeVertexStreamsCount => streams.Count;
-        public int meshCount => meshes.Count;
 
         public Mesh mesh
         {
-            get => meshes.Count > 0 ? meshes[0] : null;
             set
             {
                 meshes.Clear();
                 if (value != null) meshes.Add(value);
             }
         }
-
-        public void SetMeshes(Mesh[] m) => SetMeshes(m, m.Length);
-
-        public void SetMeshes(Mesh[] m, int size)
-        {
-            meshes.Clear();
-            for (int i = 0; i < size && i < m.Length; i++) meshes.Add(m[i]);
-        }
-
-        public int GetMeshes(Mesh[] m)
-        {
-            int n = Math.Min(m.Length, meshes.Count);
-            meshes.CopyTo(0, m, 0, n);
-            return n;
-        }
-
-        public void SetActiveVertexStreams(List<ParticleSystemVertexStream> s)
-        {
-            streams.Clear();
-            streams.AddRange(s);
-        }
-
-        public void GetActiveVertexStreams(List<ParticleSystemVertexStream> s)
-        {
-            s.Clear();
-            s.AddRange(streams);
-        }
-
-        public void BakeMesh(Mesh mesh, bool useTransform = false) => mesh.Clear();
-        public void BakeMesh(Mesh mesh, Camera camera, bool useTransform = false) => mesh.Clear();
-        public void BakeTrailsMesh(Mesh mesh, bool useTransform = false) => mesh.Clear();
     }
 }

@@ -6,7 +6,6 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4, Bones4 = 4 }
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
@@ -19,26 +18,15 @@ namespace UnityEngine
         internal bool enabledValue = true;
 
         public bool enabled { get => enabledValue; set => enabledValue = value; }
-        public bool isVisible => enabledValue && gameObject != null && gameObject.activeInHierarchy && !forceRenderingOff;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public bool staticShadowCaster { get; set; }
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
         public string sortingLayerName { get; set; } = "Default";
-        public int rendererPriority { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
         public int lightmapIndex { get; set; } = -1;
-        public Vector4 lightmapScaleOffset { get; set; }
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public Transform probeAnchor { get; set; }
-        public GameObject lightProbeProxyVolumeOverride { get; set; }
-        public Matrix4x4 localToWorldMatrix => transform != null ? transform.localToWorldMatrix : Matrix4x4.identity;
-        public Matrix4x4 worldToLocalMatrix => transform != null ? transform.worldToLocalMatrix : Matrix4x4.identity;
 
         public Bounds bounds
         {
@@ -72,14 +60,6 @@ namespace UnityEngine
             r.SetMinMax(lo, hi);
             return r;
         }
-
-        public Bounds localBounds
-        {
-            get => LocalBoundsForWorld(out _) ?? new Bounds();
-            set => SetLocalBounds(value);
-        }
-
-        internal virtual void SetLocalBounds(Bounds b) { }
 
         public Material sharedMaterial
         {
@@ -129,13 +109,6 @@ namespace UnityEngine
             sharedMats[i] = copy;
         }
 
-        public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(sharedMats); }
-        public void GetMaterials(List<Material> m) { m.Clear(); m.AddRange(materials); }
-        public void SetSharedMaterials(List<Material> m) { sharedMaterials = m.ToArray(); }
-        public void SetMaterials(List<Material> m) { sharedMaterials = m.ToArray(); }
-
-        public bool HasPropertyBlock() => propertyBlock != null && !propertyBlock.isEmpty;
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             propertyBlock = properties == null ? null : properties.Copy();
@@ -150,8 +123,6 @@ namespace UnityEngine
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
-
-        public void ResetBounds() { hasBounds = false; }
     }
 
     public class MeshRenderer : Renderer
@@ -162,9 +133,6 @@ namespace UnityEngine
             var mf = GetComponent<MeshFilter>();
             return mf != null && !IsNull(mf.sharedMesh) ? mf.sharedMesh.bounds : (Bounds?)null;
         }
-
-        public Mesh additionalVertexStreams { get; set; }
-        public int subMeshStartIndex { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer
@@ -172,13 +140,12 @@ namespace UnityEngine
         internal Mesh sharedMeshValue;
         internal Transform[] bonesValue = new Transform[0];
         internal Transform rootBoneValue;
-        internal List<float> blendWeights = new List<float>();
 
         public Mesh sharedMesh { get => sharedMeshValue; set => sharedMeshValue = value; }
         public Transform[] bones { get => (Transform[])bonesValue.Clone(); set => bonesValue = value == null ? new Transform[0] : (Transform[])value.Clone(); }
         public Transform rootBone { get => rootBoneValue; set => rootBoneValue = value; }
         internal Bounds? localBoundsValue;
-        public new Bounds localBounds
+        public Bounds localBounds
         {
             get => localBoundsValue ?? (IsNull(sharedMeshValue) ? new Bounds() : sharedMeshValue.bounds);
             set => localBoundsValue = value;
@@ -193,7 +160,6 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
         public SkinQuality quality { get; set; }
-        public bool forceMatrixRecalculationPerRender { get; set; }
 
         public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
@@ -203,15 +169,6 @@ namespace UnityEngine
             mesh.Clear();
             if (sharedMeshValue is null) return;
             mesh.CopyFrom(sharedMeshValue);
-        }
-
-        public float GetBlendShapeWeight(int index) => index >= 0 && index < blendWeights.Count ? blendWeights[index] : 0f;
-
-        public void SetBlendShapeWeight(int index, float value)
-        {
-            if (index < 0) return;
-            while (blendWeights.Count <= index) blendWeights.Add(0f);
-            blendWeights[index] = value;
         }
     }
 
@@ -235,7 +192,6 @@ namespace UnityEngine
                 }
                 return sharedMeshValue;
             }
-            set => sharedMeshValue = value;
         }
     }
 
@@ -244,19 +200,6 @@ namespace UnityEngine
     {
         public float weight0, weight1, weight2, weight3;
         public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
-    }
-
-    public struct SubMeshDescriptor
-    {
-        public int indexStart;
-        public int indexCount;
-        public MeshTopology topology;
-        public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles)
-        {
-            this.indexStart = indexStart;
-            this.indexCount = indexCount;
-            this.topology = topology;
-        }
     }
 
     public sealed class Mesh : Object
@@ -297,20 +240,12 @@ namespace UnityEngine
         }
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
         public int vertexCount => verts.Length;
-        public int blendShapeCount => blendShapes.Count;
-        public int vertexBufferCount => 1;
 
         public Vector3[] vertices { get => (Vector3[])verts.Clone(); set => verts = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = value == null ? new Vector3[0] : (Vector3[])value.Clone(); }
-        public Vector4[] tangents { get => (Vector4[])tans.Clone(); set => tans = value == null ? new Vector4[0] : (Vector4[])value.Clone(); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = value == null ? new Color[0] : (Color[])value.Clone(); }
-        public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => cols = value == null ? new Color[0] : value.Select(c => (Color)c).ToArray(); }
         public Vector2[] uv { get => GetUV(0); set => uvChannels[0] = value == null ? null : (Vector2[])value.Clone(); }
-        public Vector2[] uv2 { get => GetUV(1); set => uvChannels[1] = value == null ? null : (Vector2[])value.Clone(); }
-        public Vector2[] uv3 { get => GetUV(2); set => uvChannels[2] = value == null ? null : (Vector2[])value.Clone(); }
-        public Vector2[] uv4 { get => GetUV(3); set => uvChannels[3] = value == null ? null : (Vector2[])value.Clone(); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])bindPoses.Clone(); set => bindPoses = value == null ? new Matrix4x4[0] : (Matrix4x4[])value.Clone(); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = value == null ? new BoneWeight[0] : (BoneWeight[])value.Clone(); }
         public Bounds bounds { get => boundsValue; set => boundsValue = value; }
@@ -356,11 +291,6 @@ namespace UnityEngine
             boundsValue = new Bounds();
         }
 
-        public void ClearBlendShapes() => blendShapes.Clear();
-        public string GetBlendShapeName(int index) => blendShapes[index];
-        public int GetBlendShapeIndex(string name) => blendShapes.IndexOf(name);
-        public void AddBlendShapeFrame(string name, float weight, Vector3[] dv, Vector3[] dn, Vector3[] dt) { if (!blendShapes.Contains(name)) blendShapes.Add(name); }
-
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { boundsValue = new Bounds(); return; }
@@ -387,33 +317,16 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             norms = n;
         }
-
-        public void RecalculateTangents() { tans = new Vector4[verts.Length]; }
-        public void Optimize() { }
-        public void OptimizeReorderVertexBuffer() { }
-        public void OptimizeIndexBuffers() { }
         public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetNormals(Vector3[] inNormals) => normals = inNormals;
-        public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tangents = inTangents;
-        public void SetColors(List<Color> inColors) => colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
         public void SetUVs(int channel, List<Vector2> uvs) => uvChannels[channel] = uvs.ToArray();
         public void SetUVs(int channel, Vector2[] uvs) => uvChannels[channel] = (Vector2[])uvs.Clone();
         public void SetUVs(int channel, List<Vector3> uvs) => uvChannels[channel] = uvs.Select(v => (Vector2)v).ToArray();
         public void SetUVs(int channel, List<Vector4> uvs) => uvChannels[channel] = uvs.Select(v => (Vector2)v).ToArray();
-        public void GetVertices(List<Vector3> list) { list.Clear(); list.AddRange(verts); }
-        public void GetNormals(List<Vector3> list) { list.Clear(); list.AddRange(norms); }
-        public void GetColors(List<Color> list) { list.Clear(); list.AddRange(cols); }
-        public void GetUVs(int channel, List<Vector2> list) { list.Clear(); if (uvChannels[channel] != null) list.AddRange(uvChannels[channel]); }
         public void GetTriangles(List<int> list, int submesh) { list.Clear(); list.AddRange(GetTriangles(submesh)); }
 
         public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
@@ -432,48 +345,12 @@ namespace UnityEngine
         }
 
         public int[] GetTriangles(int submesh) => submesh < subMeshes.Count ? (int[])subMeshes[submesh].Clone() : new int[0];
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public uint GetIndexCount(int submesh) => (uint)(submesh < subMeshes.Count ? subMeshes[submesh].Length : 0);
-        public MeshTopology GetTopology(int submesh) => topologies[submesh];
-        public SubMeshDescriptor GetSubMesh(int index) => new SubMeshDescriptor(0, subMeshes[index].Length, topologies[index]);
-
-        public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true);
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true);
-
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
-        {
-            var v = new List<Vector3>();
-            var t = new List<int>();
-            foreach (var ci in combine)
-            {
-                if (ci.mesh is null) continue;
-                int off = v.Count;
-                foreach (var p in ci.mesh.verts) v.Add(useMatrices ? ci.transform.MultiplyPoint3x4(p) : p);
-                foreach (var i in ci.mesh.GetTriangles(ci.subMeshIndex)) t.Add(i + off);
-            }
-            Clear();
-            verts = v.ToArray();
-            triangles = t.ToArray();
-        }
-    }
-
-    public struct CombineInstance
-    {
-        public Mesh mesh;
-        public int subMeshIndex;
-        public Matrix4x4 transform;
-        public Vector4 lightmapScaleOffset;
-        public Vector4 realtimeLightmapScaleOffset;
     }
 
     public sealed class Shader : Object
     {
         private static readonly Dictionary<string, Shader> found = new Dictionary<string, Shader>();
         private static readonly Dictionary<string, int> ids = new Dictionary<string, int>();
-        private static readonly Dictionary<int, float> globalFloats = new Dictionary<int, float>();
-        private static readonly Dictionary<int, Vector4> globalVectors = new Dictionary<int, Vector4>();
-        private static readonly Dictionary<int, Texture> globalTextures = new Dictionary<int, Texture>();
-        private static readonly HashSet<string> globalKeywords = new HashSet<string>();
 
         public static Func<string, Shader> resolver;
 
@@ -482,9 +359,7 @@ namespace UnityEngine
 
         public int maximumLOD { get; set; } = 600;
         public static int globalMaximumLOD { get; set; } = 600;
-        public bool isSupported => true;
         public int renderQueue { get; set; } = 2000;
-        public int passCount => 1;
 
         public static Shader Find(string name)
         {
@@ -506,36 +381,6 @@ namespace UnityEngine
             }
             return id;
         }
-
-        internal static string IDToName(int id)
-        {
-            foreach (var kv in ids) if (kv.Value == id) return kv.Key;
-            return null;
-        }
-
-        public int FindPropertyIndex(string propertyName) => -1;
-        public int GetPropertyCount() => 0;
-
-        public static void SetGlobalFloat(string name, float value) => globalFloats[PropertyToID(name)] = value;
-        public static void SetGlobalFloat(int id, float value) => globalFloats[id] = value;
-        public static float GetGlobalFloat(string name) => globalFloats.TryGetValue(PropertyToID(name), out var v) ? v : 0f;
-        public static float GetGlobalFloat(int id) => globalFloats.TryGetValue(id, out var v) ? v : 0f;
-        public static void SetGlobalInt(string name, int value) => SetGlobalFloat(name, value);
-        public static void SetGlobalInt(int id, int value) => SetGlobalFloat(id, value);
-        public static void SetGlobalVector(string name, Vector4 value) => globalVectors[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int id, Vector4 value) => globalVectors[id] = value;
-        public static Vector4 GetGlobalVector(string name) => globalVectors.TryGetValue(PropertyToID(name), out var v) ? v : Vector4.zero;
-        public static void SetGlobalColor(string name, Color value) => globalVectors[PropertyToID(name)] = value;
-        public static void SetGlobalColor(int id, Color value) => globalVectors[id] = value;
-        public static Color GetGlobalColor(string name) => globalVectors.TryGetValue(PropertyToID(name), out var v) ? (Color)v : Color.clear;
-        public static void SetGlobalTexture(string name, Texture value) => globalTextures[PropertyToID(name)] = value;
-        public static void SetGlobalTexture(int id, Texture value) => globalTextures[id] = value;
-        public static Texture GetGlobalTexture(string name) => globalTextures.TryGetValue(PropertyToID(name), out var v) ? v : null;
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) { }
-        public static void EnableKeyword(string keyword) => globalKeywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => globalKeywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => globalKeywords.Contains(keyword);
-        public static void WarmupAllShaders() { }
     }
 
     public class Material : Object
@@ -606,35 +451,18 @@ namespace UnityEngine
 
         public Shader shader { get => shaderValue; set => shaderValue = value; }
         public int renderQueue { get => renderQueueValue >= 0 ? renderQueueValue : shaderValue != null ? shaderValue.renderQueue : 2000; set => renderQueueValue = value; }
-        public int rawRenderQueue => renderQueueValue;
         public bool enableInstancing { get; set; }
         public bool doubleSidedGI { get; set; }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public int passCount => 1;
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
-        public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
-
-        public string[] shaderKeywords
-        {
-            get => keywords.ToArray();
-            set => keywords = new HashSet<string>(value ?? new string[0]);
-        }
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void SetKeyword(string keyword, bool value) { if (value) keywords.Add(keyword); else keywords.Remove(keyword); }
 
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
         public bool HasProperty(int id) => floats.ContainsKey(id) || vectors.ContainsKey(id) || textures.ContainsKey(id) || matrices.ContainsKey(id) || shaderValue != null;
-        public bool HasFloat(string name) => floats.ContainsKey(Shader.PropertyToID(name));
-        public bool HasColor(string name) => vectors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasVector(string name) => vectors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasTexture(string name) => textures.ContainsKey(Shader.PropertyToID(name));
-        public bool HasInt(string name) => floats.ContainsKey(Shader.PropertyToID(name));
 
         public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int id, float value) => floats[id] = value;
@@ -642,68 +470,14 @@ namespace UnityEngine
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetInt(int id, int value) => SetFloat(id, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int id) => (int)GetFloat(id);
-        public void SetInteger(string name, int value) => SetFloat(name, value);
-        public void SetInteger(int id, int value) => SetFloat(id, value);
-        public int GetInteger(string name) => (int)GetFloat(name);
-        public int GetInteger(int id) => (int)GetFloat(id);
         public void SetColor(string name, Color value) => vectors[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => vectors[id] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => vectors.TryGetValue(id, out var v) ? (Color)v : (shaderValue != null ? Color.white : Color.clear);
-        public void SetVector(string name, Vector4 value) => vectors[Shader.PropertyToID(name)] = value;
-        public void SetVector(int id, Vector4 value) => vectors[id] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int id) => vectors.TryGetValue(id, out var v) ? v : Vector4.zero;
         public void SetTexture(string name, Texture value) => textures[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => textures[id] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => textures.TryGetValue(id, out var v) ? v : null;
-        public void SetTextureOffset(string name, Vector2 value) => texOffsets[Shader.PropertyToID(name)] = value;
-        public void SetTextureOffset(int id, Vector2 value) => texOffsets[id] = value;
-        public Vector2 GetTextureOffset(string name) => texOffsets.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.zero;
-        public Vector2 GetTextureOffset(int id) => texOffsets.TryGetValue(id, out var v) ? v : Vector2.zero;
-        public void SetTextureScale(string name, Vector2 value) => texScales[Shader.PropertyToID(name)] = value;
-        public void SetTextureScale(int id, Vector2 value) => texScales[id] = value;
-        public Vector2 GetTextureScale(string name) => texScales.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Vector2.one;
-        public Vector2 GetTextureScale(int id) => texScales.TryGetValue(id, out var v) ? v : Vector2.one;
-        public void SetMatrix(string name, Matrix4x4 value) => matrices[Shader.PropertyToID(name)] = value;
-        public void SetMatrix(int id, Matrix4x4 value) => matrices[id] = value;
-        public Matrix4x4 GetMatrix(string name) => matrices.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Matrix4x4.identity;
-        public void SetFloatArray(string name, float[] values) => floatArrays[Shader.PropertyToID(name)] = (float[])values.Clone();
-        public void SetFloatArray(string name, List<float> values) => floatArrays[Shader.PropertyToID(name)] = values.ToArray();
-        public float[] GetFloatArray(string name) => floatArrays.TryGetValue(Shader.PropertyToID(name), out var v) ? v : null;
-        public void SetVectorArray(string name, Vector4[] values) => vectorArrays[Shader.PropertyToID(name)] = (Vector4[])values.Clone();
-        public void SetVectorArray(string name, List<Vector4> values) => vectorArrays[Shader.PropertyToID(name)] = values.ToArray();
-        public void SetColorArray(string name, Color[] values) => vectorArrays[Shader.PropertyToID(name)] = values.Select(c => (Vector4)c).ToArray();
-        public void SetBuffer(string name, object buffer) { }
-
-        public string[] GetTexturePropertyNames() => textures.Keys.Select(Shader.IDToName).Where(n => n != null).ToArray();
-        public int[] GetTexturePropertyNameIDs() => textures.Keys.ToArray();
-
-        public void SetOverrideTag(string tag, string val) => tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        public void SetShaderPassEnabled(string passName, bool enabled) { if (enabled) disabledPasses.Remove(passName); else disabledPasses.Add(passName); }
-        public bool GetShaderPassEnabled(string passName) => !disabledPasses.Contains(passName);
-        public bool SetPass(int pass) => true;
-        public int FindPass(string passName) => -1;
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            var s = shaderValue;
-            CopyAll(mat);
-            shaderValue = s;
-        }
-
-        public void Lerp(Material start, Material end, float t)
-        {
-            foreach (var k in start.floats.Keys.Union(end.floats.Keys))
-                floats[k] = Mathf.Lerp(start.GetFloat(k), end.GetFloat(k), t);
-            foreach (var k in start.vectors.Keys.Union(end.vectors.Keys))
-                vectors[k] = Vector4.Lerp(start.GetVector(k), end.GetVector(k), t);
-        }
     }
 
     [Flags]
@@ -722,8 +496,6 @@ namespace UnityEngine
         private readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
         private readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
         private readonly Dictionary<int, Matrix4x4> matrices = new Dictionary<int, Matrix4x4>();
-
-        public bool isEmpty => floats.Count == 0 && vectors.Count == 0 && textures.Count == 0 && matrices.Count == 0;
 
         internal MaterialPropertyBlock Copy()
         {
@@ -744,37 +516,9 @@ namespace UnityEngine
         {
             floats.Clear(); vectors.Clear(); textures.Clear(); matrices.Clear();
         }
-
-        public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => floats[id] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int id, int value) => SetFloat(id, value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int id) => (int)GetFloat(id);
         public void SetColor(string name, Color value) => vectors[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => vectors[id] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int id) => vectors.TryGetValue(id, out var v) ? (Color)v : Color.clear;
         public void SetVector(string name, Vector4 value) => vectors[Shader.PropertyToID(name)] = value;
         public void SetVector(int id, Vector4 value) => vectors[id] = value;
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public Vector4 GetVector(int id) => vectors.TryGetValue(id, out var v) ? v : Vector4.zero;
-        public void SetTexture(string name, Texture value) => textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int id, Texture value) => textures[id] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int id) => textures.TryGetValue(id, out var v) ? v : null;
-        public void SetMatrix(string name, Matrix4x4 value) => matrices[Shader.PropertyToID(name)] = value;
-        public void SetMatrix(int id, Matrix4x4 value) => matrices[id] = value;
-        public Matrix4x4 GetMatrix(string name) => matrices.TryGetValue(Shader.PropertyToID(name), out var v) ? v : Matrix4x4.identity;
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => floats.ContainsKey(id) || vectors.ContainsKey(id) || textures.ContainsKey(id) || matrices.ContainsKey(id);
-        public bool HasFloat(string name) => floats.ContainsKey(Shader.PropertyToID(name));
-        public bool HasColor(string name) => vectors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasVector(string name) => vectors.ContainsKey(Shader.PropertyToID(name));
-        public bool HasTexture(string name) => textures.ContainsKey(Shader.PropertyToID(name));
-        public void SetFloatArray(string name, float[] values) { }
-        public void SetVectorArray(string name, Vector4[] values) { }
     }
 }

@@ -18,8 +18,6 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Shadowmap = 3, RGB565 = 4, ARGB4444 = 5, ARGB1555 = 6, Default = 7, ARGB2101010 = 8, DefaultHDR = 9, ARGB64 = 10, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, ARGBInt = 17, RGInt = 18, RInt = 19, BGRA32 = 20, RGB111110Float = 22, RG32 = 23, RGBAUShort = 24, RG16 = 25 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
     public enum SpriteMeshType { FullRect = 0, Tight = 1 }
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
-    public enum SpriteMaskInteraction { None = 0, VisibleInsideMask = 1, VisibleOutsideMask = 2 }
 
     public class Texture : Object
     {
@@ -31,16 +29,9 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
         public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeW { get => wrapMode; set => wrapMode = value; }
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
-        public Vector2 texelSize => new Vector2(w > 0 ? 1f / w : 0f, h > 0 ? 1f / h : 0f);
         public Rendering.TextureDimension dimension { get; set; } = Rendering.TextureDimension.Tex2D;
-        public virtual bool isReadable => true;
         public uint updateCount { get; internal set; }
-        public void IncrementUpdateCount() => updateCount++;
-        public IntPtr GetNativeTexturePtr() => IntPtr.Zero;
     }
 
     public class Texture2D : Texture
@@ -63,9 +54,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; private set; }
         public bool linear { get; }
-        public override int mipmapCount => mip ? 1 + (int)Math.Floor(Math.Log(Math.Max(1, Math.Max(w, h)), 2)) : 1;
-        public bool alphaIsTransparency { get; set; }
-        public int requestedMipmapLevel { get; set; }
 
         private static Texture2D Solid(string name, Color c)
         {
@@ -75,12 +63,9 @@ namespace UnityEngine
             return t;
         }
 
-        private static Texture2D white, black, gray, red, normal;
+        private static Texture2D white, black;
         public static Texture2D whiteTexture => white ??= Solid("UnityWhite", Color.white);
         public static Texture2D blackTexture => black ??= Solid("UnityBlack", new Color(0f, 0f, 0f, 0f));
-        public static Texture2D grayTexture => gray ??= Solid("UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
-        public static Texture2D redTexture => red ??= Solid("UnityRed", Color.red);
-        public static Texture2D normalTexture => normal ??= Solid("UnityNormalMap", new Color(0.5f, 0.5f, 1f, 0.5f));
 
         private Color[] Pixels => pixels ??= new Color[Math.Max(0, w * h)];
 
@@ -175,9 +160,6 @@ namespace UnityEngine
             return Resize(width, height);
         }
 
-        public bool Reinitialize(int width, int height) => Resize(width, height);
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) => Resize(width, height, format, hasMipMap);
-
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, false);
 
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
@@ -198,10 +180,6 @@ namespace UnityEngine
                 }
         }
 
-        public void LoadRawTextureData(byte[] data) { }
-        public byte[] GetRawTextureData() => new byte[w * h * 4];
-        public void Compress(bool highQuality) { }
-
         internal override Object CloneShallow()
         {
             var c = (Texture2D)base.CloneShallow();
@@ -213,11 +191,6 @@ namespace UnityEngine
     internal interface Texture2DSource
     {
         Color Sample(int x, int y);
-    }
-
-    public class Cubemap : Texture
-    {
-        public Cubemap(int width, TextureFormat format, bool mipChain) { w = width; h = width; }
     }
 
     public class RenderTexture : Texture, Texture2DSource
@@ -246,19 +219,11 @@ namespace UnityEngine
         public RenderTextureFormat format { get; set; }
         public bool sRGB { get; }
         public int antiAliasing { get; set; } = 1;
-        public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
-        public bool enableRandomWrite { get; set; }
         public int volumeDepth { get; set; } = 1;
-        public bool isPowerOfTwo { get; set; }
 
         public bool Create() { created = true; return true; }
         public void Release() { created = false; contents = null; }
-        public bool IsCreated() => created;
-        public void DiscardContents() { contents = null; }
-        public void DiscardContents(bool discardColor, bool discardDepth) { contents = null; }
-        public void MarkRestoreExpected() { }
-        public void GenerateMips() { }
 
         Color Texture2DSource.Sample(int x, int y)
         {
@@ -289,17 +254,10 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Vector4 border { get; private set; }
-        public bool packed => false;
-        public Texture2D associatedAlphaSplitTexture => null;
         public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0f), new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0.2f));
-        public Vector2[] vertices => new[] { Vector2.zero, new Vector2(rect.width, 0f) / pixelsPerUnit, new Vector2(0f, rect.height) / pixelsPerUnit, new Vector2(rect.width, rect.height) / pixelsPerUnit };
-        public ushort[] triangles => new ushort[] { 0, 2, 1, 2, 3, 1 };
-        public Vector2[] uv => new[] { Vector2.zero, Vector2.right, Vector2.up, Vector2.one };
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
@@ -322,22 +280,8 @@ namespace UnityEngine
         }
     }
 
-    public sealed class SpriteRenderer : Renderer
-    {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
-        public bool flipX { get; set; }
-        public bool flipY { get; set; }
-        public SpriteDrawMode drawMode { get; set; }
-        public Vector2 size { get; set; } = Vector2.one;
-        public SpriteMaskInteraction maskInteraction { get; set; }
-        public float adaptiveModeThreshold { get; set; } = 0.5f;
-    }
-
     public static class Graphics
     {
-        public static RenderTexture activeColorBuffer => RenderTexture.active;
-
         public static void Blit(Texture source, RenderTexture dest) => Copy(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material mat) => Copy(source, dest);
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Copy(source, dest);
@@ -365,37 +309,14 @@ namespace UnityEngine
                 dest.contents = null;
             }
         }
-
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (src is Texture2D s && dst is Texture2D d && s.pixels != null && s.width == d.width && s.height == d.height) d.pixels = (Color[])s.pixels.Clone();
-        }
-
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex) { }
-        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera, int submeshIndex, MaterialPropertyBlock properties) { }
-        public static void DrawMeshNow(Mesh mesh, Vector3 position, Quaternion rotation) { }
-        public static void DrawMeshNow(Mesh mesh, Matrix4x4 matrix) { }
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices) { }
-        public static void DrawTexture(Rect screenRect, Texture texture) { }
-        public static void DrawTexture(Rect screenRect, Texture texture, Material mat) { }
-        public static void SetRenderTarget(RenderTexture rt) => RenderTexture.active = rt;
-        public static void ExecuteCommandBuffer(Rendering.CommandBuffer buffer) { }
     }
 
     public static class ImageConversion
     {
-        public static bool EnableLegacyPngGammaRuntimeLoadBehavior { get; set; }
-
         public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.pixels);
 
         public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Png.Encode(tex.width, tex.height, tex.pixels);
-        public static byte[] EncodeToTGA(this Texture2D tex) => Png.EncodeTga(tex.width, tex.height, tex.pixels);
-        public static byte[] EncodeToEXR(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.pixels);
 
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
 
@@ -430,16 +351,6 @@ namespace UnityEngine
         }
 
         public static void CaptureScreenshot(string filename, StereoScreenCaptureMode stereoCaptureMode) => CaptureScreenshot(filename, 1);
-
-        public static Texture2D CaptureScreenshotAsTexture() => CaptureScreenshotAsTexture(1);
-
-        public static Texture2D CaptureScreenshotAsTexture(int superSize)
-        {
-            int s = Math.Max(1, superSize);
-            var t = new Texture2D(Screen.width * s, Screen.height * s, TextureFormat.RGBA32, false);
-            t.SetPixels(Enumerable.Repeat(Color.black, t.width * t.height).ToArray());
-            return t;
-        }
 
         public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
     }
@@ -554,22 +465,6 @@ namespace UnityEngine
                 Chunk(png, "IEND", new byte[0]);
                 return png.ToArray();
             }
-        }
-
-        public static byte[] EncodeTga(int width, int height, Color[] pixels)
-        {
-            var data = new byte[18 + width * height * 4];
-            data[2] = 2;
-            data[12] = (byte)width; data[13] = (byte)(width >> 8);
-            data[14] = (byte)height; data[15] = (byte)(height >> 8);
-            data[16] = 32; data[17] = 8;
-            for (int i = 0; i < width * height; i++)
-            {
-                Color c = pixels != null && i < pixels.Length ? pixels[i] : Color.black;
-                int o = 18 + i * 4;
-                data[o] = B(c.b); data[o + 1] = B(c.g); data[o + 2] = B(c.r); data[o + 3] = B(c.a);
-            }
-            return data;
         }
 
         public static bool ReadSize(byte[] d, out int w, out int h)
