@@ -1,4 +1,4 @@
-// Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, GUIUtility, Event): state holders; controls answer defaults and draw nothing.
+// Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUIContent, GUISkin, GUIUtility): state holders; controls answer defaults and draw nothing.
 using System;
 using System.Collections.Generic;
 
@@ -26,8 +26,6 @@ namespace UnityEngine
         public int vertical => top + bottom;
 
         public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
 
         public override string ToString() => "RectOffset (l:" + left + " r:" + right + " t:" + top + " b:" + bottom + ")";
     }
@@ -134,46 +132,7 @@ namespace UnityEngine
 
         public RectOffset overflow { get; set; } = new RectOffset();
 
-        public float lineHeight => (fontSize > 0 ? fontSize : 13) * 1.2f;
-
-        public bool isHeightDependantOnWidth => wordWrap && fixedHeight == 0f;
-
         float Size => fontSize > 0 ? fontSize : 13;
-
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string t = content?.text ?? "";
-            float w = fixedWidth > 0f ? fixedWidth : t.Length * Size * 0.55f + padding.horizontal;
-            float h = fixedHeight > 0f ? fixedHeight : lineHeight + padding.vertical;
-            return new Vector2(w, h);
-        }
-
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0f) return fixedHeight;
-            float oneLine = CalcSize(content).x;
-            int lines = wordWrap && width > 0f ? Mathf.Max(1, Mathf.CeilToInt(oneLine / width)) : 1;
-            return lines * lineHeight + padding.vertical;
-        }
-
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            minWidth = maxWidth = CalcSize(content).x;
-        }
-
-        public Vector2 CalcScreenSize(Vector2 contentSize) => contentSize + new Vector2(padding.horizontal, padding.vertical);
-
-        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        {
-        }
-
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        {
-        }
-
-        public void Draw(Rect position, GUIContent content, int controlID, bool on = false)
-        {
-        }
 
         public static implicit operator GUIStyle(string str) => GUI.skin.GetStyle(str);
 
@@ -291,8 +250,6 @@ namespace UnityEngine
             return s;
         }
 
-        public Font font { get; set; }
-
         public GUIStyle box { get; set; }
 
         public GUIStyle label { get; set; }
@@ -351,139 +308,9 @@ namespace UnityEngine
         public GUIStyle GetStyle(string styleName) => FindStyle(styleName) ?? GUIStyle.none;
     }
 
-    public enum EventType
-    {
-        MouseDown = 0,
-        MouseUp = 1,
-        MouseMove = 2,
-        MouseDrag = 3,
-        KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
-        Repaint = 7,
-        Layout = 8,
-        DragUpdated = 9,
-        DragPerform = 10,
-        DragExited = 15,
-        Ignore = 11,
-        Used = 12,
-        ValidateCommand = 13,
-        ExecuteCommand = 14,
-        ContextClick = 16,
-        MouseEnterWindow = 20,
-        MouseLeaveWindow = 21
-    }
-
-    [Flags]
-    public enum EventModifiers
-    {
-        None = 0,
-        Shift = 1,
-        Control = 2,
-        Alt = 4,
-        Command = 8,
-        Numeric = 16,
-        CapsLock = 32,
-        FunctionKey = 64
-    }
-
-    public sealed class Event
-    {
-        static Event s_Current;
-
-        public static Event current
-        {
-            get => s_Current ??= new Event { type = EventType.Repaint };
-            set => s_Current = value;
-        }
-
-        public Event()
-        {
-        }
-
-        public Event(Event other)
-        {
-            type = other.type;
-            keyCode = other.keyCode;
-            character = other.character;
-            mousePosition = other.mousePosition;
-            delta = other.delta;
-            button = other.button;
-            modifiers = other.modifiers;
-            clickCount = other.clickCount;
-            commandName = other.commandName;
-        }
-
-        public EventType type { get; set; }
-
-        public EventType rawType => type;
-
-        public KeyCode keyCode { get; set; }
-
-        public char character { get; set; }
-
-        public Vector2 mousePosition { get; set; }
-
-        public Vector2 delta { get; set; }
-
-        public int button { get; set; }
-
-        public int clickCount { get; set; }
-
-        public string commandName { get; set; } = "";
-
-        public EventModifiers modifiers { get; set; }
-
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-
-        public bool command => (modifiers & EventModifiers.Command) != 0;
-
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
-
-        public void Use() => type = EventType.Used;
-
-        public EventType GetTypeForControl(int controlID) => type;
-
-        public static Event KeyboardEvent(string key) => new Event { type = EventType.KeyDown };
-    }
-
-    public class GUILayoutOption
-    {
-        internal readonly string kind;
-        internal readonly object value;
-
-        internal GUILayoutOption(string kind, object value)
-        {
-            this.kind = kind;
-            this.value = value;
-        }
-    }
-
     public class GUIUtility
     {
-        public static int hotControl { get; set; }
-
-        public static int keyboardControl { get; set; }
-
         public static string systemCopyBuffer { get; set; } = "";
-
-        public static bool hasModalWindow => false;
-
-        static int s_NextControlId = 1;
-
-        public static int GetControlID(FocusType focus) => s_NextControlId++;
-
-        public static int GetControlID(int hint, FocusType focus) => s_NextControlId++;
-
-        public static int GetControlID(FocusType focus, Rect position) => s_NextControlId++;
-
-        public static int GetControlID(int hint, FocusType focus, Rect position) => s_NextControlId++;
 
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
@@ -491,39 +318,11 @@ namespace UnityEngine
             Matrix4x4 back = Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
             GUI.matrix = m * back * GUI.matrix;
         }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            Matrix4x4 m = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.identity, new Vector3(scale.x, scale.y, 1f));
-            Matrix4x4 back = Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
-            GUI.matrix = m * back * GUI.matrix;
-        }
-
-        public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => guiPoint;
-
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => screenPoint;
-
-        public static Rect GUIToScreenRect(Rect guiRect) => guiRect;
-
-        public static Rect ScreenToGUIRect(Rect screenRect) => screenRect;
-
-        public static void ExitGUI()
-        {
-        }
-    }
-
-    public enum FocusType
-    {
-        Native,
-        Keyboard,
-        Passive
     }
 
     public class GUI
     {
         static GUISkin s_Skin;
-
-        public delegate void WindowFunction(int id);
 
         public static GUISkin skin
         {
@@ -545,22 +344,12 @@ namespace UnityEngine
 
         public static bool enabled { get; set; } = true;
 
-        public static bool changed { get; set; }
-
-        public static int depth { get; set; }
-
         public static string tooltip { get; set; } = "";
 
         // Every Label/Box/Button text drawn, for tests that check what an OnGUI would show; cleared by ClearDrawn.
         public static readonly List<string> drawnText = new List<string>();
 
         public static int drawTextureCount { get; private set; }
-
-        public static void ClearDrawn()
-        {
-            drawnText.Clear();
-            drawTextureCount = 0;
-        }
 
         internal static void Record(string text)
         {
@@ -592,74 +381,6 @@ namespace UnityEngine
 
         public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(content);
 
-        public static bool Button(Rect position, string text)
-        {
-            Record(text);
-            return false;
-        }
-
-        public static bool Button(Rect position, Texture image) => false;
-
-        public static bool Button(Rect position, GUIContent content)
-        {
-            Record(content);
-            return false;
-        }
-
-        public static bool Button(Rect position, string text, GUIStyle style)
-        {
-            Record(text);
-            return false;
-        }
-
-        public static bool Button(Rect position, GUIContent content, GUIStyle style)
-        {
-            Record(content);
-            return false;
-        }
-
-        public static bool RepeatButton(Rect position, string text) => false;
-
-        public static bool RepeatButton(Rect position, string text, GUIStyle style) => false;
-
-        public static bool Toggle(Rect position, bool value, string text) => value;
-
-        public static bool Toggle(Rect position, bool value, GUIContent content) => value;
-
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => value;
-
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style) => value;
-
-        public static int Toolbar(Rect position, int selected, string[] texts) => selected;
-
-        public static int Toolbar(Rect position, int selected, string[] texts, GUIStyle style) => selected;
-
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount) => selected;
-
-        public static string TextField(Rect position, string text) => text;
-
-        public static string TextField(Rect position, string text, int maxLength) => text;
-
-        public static string TextField(Rect position, string text, GUIStyle style) => text;
-
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => text;
-
-        public static string TextArea(Rect position, string text) => text;
-
-        public static string TextArea(Rect position, string text, GUIStyle style) => text;
-
-        public static string PasswordField(Rect position, string password, char maskChar) => password;
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) => value;
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) => value;
-
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) => value;
-
-        public static float HorizontalScrollbar(Rect position, float value, float size, float leftValue, float rightValue) => value;
-
-        public static float VerticalScrollbar(Rect position, float value, float size, float topValue, float bottomValue) => value;
-
         public static void DrawTexture(Rect position, Texture image) => drawTextureCount++;
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => drawTextureCount++;
@@ -669,265 +390,5 @@ namespace UnityEngine
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => drawTextureCount++;
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => drawTextureCount++;
-
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => drawTextureCount++;
-
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => drawTextureCount++;
-
-        public static void BeginGroup(Rect position)
-        {
-        }
-
-        public static void BeginGroup(Rect position, string text)
-        {
-        }
-
-        public static void BeginGroup(Rect position, GUIStyle style)
-        {
-        }
-
-        public static void EndGroup()
-        {
-        }
-
-        public static void BeginClip(Rect position)
-        {
-        }
-
-        public static void EndClip()
-        {
-        }
-
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) => scrollPosition;
-
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) => scrollPosition;
-
-        public static void EndScrollView()
-        {
-        }
-
-        public static void EndScrollView(bool handleScrollWheel)
-        {
-        }
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => clientRect;
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => clientRect;
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => clientRect;
-
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => clientRect;
-
-        public static void DragWindow()
-        {
-        }
-
-        public static void DragWindow(Rect position)
-        {
-        }
-
-        public static void FocusWindow(int windowID)
-        {
-        }
-
-        public static void BringWindowToFront(int windowID)
-        {
-        }
-
-        public static void SetNextControlName(string name)
-        {
-        }
-
-        public static string GetNameOfFocusedControl() => "";
-
-        public static void FocusControl(string name)
-        {
-        }
-
-        public static void UnfocusWindow()
-        {
-        }
-    }
-
-    public class GUILayout
-    {
-        public static GUILayoutOption Width(float width) => new GUILayoutOption("Width", width);
-
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("Height", height);
-
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("MinWidth", minWidth);
-
-        public static GUILayoutOption MaxWidth(float maxWidth) => new GUILayoutOption("MaxWidth", maxWidth);
-
-        public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption("MinHeight", minHeight);
-
-        public static GUILayoutOption MaxHeight(float maxHeight) => new GUILayoutOption("MaxHeight", maxHeight);
-
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("ExpandWidth", expand);
-
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("ExpandHeight", expand);
-
-        public static void Label(string text, params GUILayoutOption[] options) => GUI.Record(text);
-
-        public static void Label(Texture image, params GUILayoutOption[] options) => GUI.Record("");
-
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Record(content);
-
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
-
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(content);
-
-        public static void Box(string text, params GUILayoutOption[] options) => GUI.Record(text);
-
-        public static void Box(GUIContent content, params GUILayoutOption[] options) => GUI.Record(content);
-
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
-
-        public static bool Button(string text, params GUILayoutOption[] options)
-        {
-            GUI.Record(text);
-            return false;
-        }
-
-        public static bool Button(Texture image, params GUILayoutOption[] options) => false;
-
-        public static bool Button(GUIContent content, params GUILayoutOption[] options)
-        {
-            GUI.Record(content);
-            return false;
-        }
-
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-            GUI.Record(text);
-            return false;
-        }
-
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-        {
-            GUI.Record(content);
-            return false;
-        }
-
-        public static bool RepeatButton(string text, params GUILayoutOption[] options) => false;
-
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-
-        public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options) => value;
-
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => value;
-
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) => selected;
-
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => selected;
-
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
-
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => text;
-
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
-
-        public static string TextArea(string text, params GUILayoutOption[] options) => text;
-
-        public static string TextArea(string text, GUIStyle style, params GUILayoutOption[] options) => text;
-
-        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options) => password;
-
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-
-        public static float VerticalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-
-        public static float HorizontalScrollbar(float value, float size, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-
-        public static void Space(float pixels)
-        {
-        }
-
-        public static void FlexibleSpace()
-        {
-        }
-
-        public static void BeginHorizontal(params GUILayoutOption[] options)
-        {
-        }
-
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options)
-        {
-        }
-
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-        }
-
-        public static void EndHorizontal()
-        {
-        }
-
-        public static void BeginVertical(params GUILayoutOption[] options)
-        {
-        }
-
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options)
-        {
-        }
-
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options)
-        {
-        }
-
-        public static void EndVertical()
-        {
-        }
-
-        public static void BeginArea(Rect screenRect)
-        {
-        }
-
-        public static void BeginArea(Rect screenRect, string text)
-        {
-        }
-
-        public static void BeginArea(Rect screenRect, GUIStyle style)
-        {
-        }
-
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style)
-        {
-        }
-
-        public static void EndArea()
-        {
-        }
-
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
-
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
-
-        public static void EndScrollView()
-        {
-        }
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => screenRect;
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, GUIContent content, params GUILayoutOption[] options) => screenRect;
-
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => screenRect;
-    }
-
-    public class GUILayoutUtility
-    {
-        public static Rect GetLastRect() => new Rect(0f, 0f, 1f, 1f);
-
-        public static Rect GetRect(float width, float height) => new Rect(0f, 0f, width, height);
-
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0f, 0f, width, height);
-
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-        {
-            var s = (style ?? GUIStyle.none).CalcSize(content);
-            return new Rect(0f, 0f, s.x, s.y);
-        }
     }
 }
