@@ -70,7 +70,6 @@ namespace UnityEngine
 
             public Color color { get => colorMax; set => colorMax = value; }
             public Gradient gradient { get => gradientMax; set => gradientMax = value; }
-            public Color Evaluate(float time) => Evaluate(time, 1f);
 
             public Color Evaluate(float time, float lerpFactor)
             {
@@ -303,14 +302,7 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) SpawnOne(emitParams);
         }
 
-        [Obsolete]
-        public void Emit(Vector3 position, Vector3 velocity, float size, float lifetime, Color32 color)
-        {
-            Emit(new EmitParams { position = position, velocity = velocity, startSize = size, startLifetime = lifetime, startColor = color }, 1);
-        }
-
         public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length, 0);
-        public int GetParticles(Particle[] particles, int size) => GetParticles(particles, size, 0);
 
         public int GetParticles(Particle[] dest, int size, int offset)
         {
@@ -318,8 +310,6 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) dest[i] = particles[offset + i];
             return n;
         }
-
-        public void SetParticles(Particle[] src) => SetParticles(src, src.Length, 0);
         public void SetParticles(Particle[] src, int size) => SetParticles(src, size, 0);
 
         public void SetParticles(Particle[] src, int size, int offset)

@@ -129,8 +129,6 @@ namespace UnityEngine.Playables
         public void Destroy() { if (data != null) { data.valid = false; data.nodes.Clear(); data.outputs.Clear(); } }
         public void SetTimeUpdateMode(DirectorUpdateMode value) { if (data != null) data.mode = value; }
 
-        public void Evaluate() => Evaluate(0f);
-
         public void Evaluate(float deltaTime)
         {
             if (!IsValid()) return;
@@ -164,13 +162,6 @@ namespace UnityEngine.Playables
             if (n == null || inputIndex < 0) return;
             if (inputIndex >= n.inputs.Count) n.SetInputCount(inputIndex + 1);
             n.weights[inputIndex] = weight;
-        }
-
-        public static void SetInputWeight<U, V>(this U playable, V input, float weight) where U : struct, IPlayable where V : struct, IPlayable
-        {
-            var n = N(playable);
-            int i = n == null ? -1 : n.inputs.IndexOf(input.GetHandle().node);
-            if (i >= 0) n.weights[i] = weight;
         }
 
         public static float GetInputWeight<U>(this U playable, int inputIndex) where U : struct, IPlayable

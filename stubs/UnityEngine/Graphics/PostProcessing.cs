@@ -93,18 +93,6 @@ namespace UnityEngine.Rendering.PostProcessing
         public List<PostProcessEffectSettings> settings = new List<PostProcessEffectSettings>();
         public bool isDirty = true;
 
-        public T AddSettings<T>() where T : PostProcessEffectSettings => (T)AddSettings(typeof(T));
-
-        public PostProcessEffectSettings AddSettings(Type type)
-        {
-            if (HasSettings(type)) throw new InvalidOperationException("Effect already exists in the stack");
-            var s = (PostProcessEffectSettings)CreateInstance(type);
-            s.name = type.Name;
-            settings.Add(s);
-            isDirty = true;
-            return s;
-        }
-
         public PostProcessEffectSettings AddSettings(PostProcessEffectSettings effect)
         {
             if (HasSettings(effect.GetType())) throw new InvalidOperationException("Effect already exists in the stack");
@@ -112,7 +100,6 @@ namespace UnityEngine.Rendering.PostProcessing
             isDirty = true;
             return effect;
         }
-        public bool HasSettings<T>() where T : PostProcessEffectSettings => HasSettings(typeof(T));
         public bool HasSettings(Type type) => settings.Any(s => s != null && s.GetType() == type);
     }
 

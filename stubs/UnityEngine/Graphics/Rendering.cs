@@ -114,15 +114,11 @@ namespace UnityEngine
             propertyBlock = properties == null ? null : properties.Copy();
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
-
         public void GetPropertyBlock(MaterialPropertyBlock dest)
         {
             dest.Clear();
             if (propertyBlock != null) dest.CopyFrom(propertyBlock);
         }
-
-        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
     }
 
     public class MeshRenderer : Renderer
@@ -160,8 +156,6 @@ namespace UnityEngine
         public bool updateWhenOffscreen { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
         public SkinQuality quality { get; set; }
-
-        public void BakeMesh(Mesh mesh) => BakeMesh(mesh, false);
 
         public void BakeMesh(Mesh mesh, bool useScale)
         {
@@ -320,21 +314,10 @@ namespace UnityEngine
         public void MarkDynamic() { }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
         public void SetUVs(int channel, List<Vector2> uvs) => uvChannels[channel] = uvs.ToArray();
-        public void SetUVs(int channel, Vector2[] uvs) => uvChannels[channel] = (Vector2[])uvs.Clone();
-        public void SetUVs(int channel, List<Vector3> uvs) => uvChannels[channel] = uvs.Select(v => (Vector2)v).ToArray();
-        public void SetUVs(int channel, List<Vector4> uvs) => uvChannels[channel] = uvs.Select(v => (Vector2)v).ToArray();
-        public void GetTriangles(List<int> list, int submesh) { list.Clear(); list.AddRange(GetTriangles(submesh)); }
-
-        public void SetTriangles(int[] tris, int submesh) => SetTriangles(tris, submesh, true);
         public void SetTriangles(int[] tris, int submesh, bool calculateBounds) => SetIndices(tris, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetTriangles(List<int> tris, int submesh) => SetTriangles(tris.ToArray(), submesh, true);
-        public void SetTriangles(List<int> tris, int submesh, bool calculateBounds) => SetTriangles(tris.ToArray(), submesh, calculateBounds);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh) => SetIndices(indices.ToArray(), topology, submesh, true);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
@@ -465,17 +448,13 @@ namespace UnityEngine
         public bool HasProperty(int id) => floats.ContainsKey(id) || vectors.ContainsKey(id) || textures.ContainsKey(id) || matrices.ContainsKey(id) || shaderValue != null;
 
         public void SetFloat(string name, float value) => floats[Shader.PropertyToID(name)] = value;
-        public void SetFloat(int id, float value) => floats[id] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int id, int value) => SetFloat(id, value);
         public void SetColor(string name, Color value) => vectors[Shader.PropertyToID(name)] = value;
-        public void SetColor(int id, Color value) => vectors[id] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => vectors.TryGetValue(id, out var v) ? (Color)v : (shaderValue != null ? Color.white : Color.clear);
         public void SetTexture(string name, Texture value) => textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int id, Texture value) => textures[id] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => textures.TryGetValue(id, out var v) ? v : null;
     }
@@ -519,6 +498,5 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => vectors[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => vectors[id] = value;
         public void SetVector(string name, Vector4 value) => vectors[Shader.PropertyToID(name)] = value;
-        public void SetVector(int id, Vector4 value) => vectors[id] = value;
     }
 }

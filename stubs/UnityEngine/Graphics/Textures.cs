@@ -69,23 +69,12 @@ namespace UnityEngine
 
         private Color[] Pixels => pixels ??= new Color[Math.Max(0, w * h)];
 
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (w == 0 || h == 0) return;
-            x = Wrap(x, w); y = Wrap(y, h);
-            Pixels[y * w + x] = color;
-        }
-
-        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
-
         public Color GetPixel(int x, int y)
         {
             if (w == 0 || h == 0) return Color.clear;
             x = Wrap(x, w); y = Wrap(y, h);
             return pixels == null ? new Color(0f, 0f, 0f, 0f) : pixels[y * w + x];
         }
-
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
 
         private int Wrap(int v, int size)
         {
@@ -104,46 +93,17 @@ namespace UnityEngine
             return Color.LerpUnclamped(a, b, fy);
         }
 
-        public Color GetPixelBilinear(float u, float v, int mipLevel) => GetPixelBilinear(u, v);
-
         public Color[] GetPixels() => (Color[])Pixels.Clone();
-        public Color[] GetPixels(int miplevel) => GetPixels();
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight, int miplevel) => GetPixels(x, y, blockWidth, blockHeight);
         public Color32[] GetPixels32() => Pixels.Select(c => (Color32)c).ToArray();
-        public Color32[] GetPixels32(int miplevel) => GetPixels32();
 
         public void SetPixels(Color[] colors)
         {
             var p = Pixels;
             Array.Copy(colors, p, Math.Min(colors.Length, p.Length));
         }
-
-        public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel) => SetPixels(x, y, blockWidth, blockHeight, colors);
         public void SetPixels32(Color32[] colors) => SetPixels(colors.Select(c => (Color)c).ToArray());
-        public void SetPixels32(Color32[] colors, int miplevel) => SetPixels32(colors);
-        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors) => SetPixels(x, y, blockWidth, blockHeight, colors.Select(c => (Color)c).ToArray());
 
         public void Apply() => updateCount++;
-        public void Apply(bool updateMipmaps) => updateCount++;
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => updateCount++;
 
         public bool Resize(int width, int height)
@@ -230,10 +190,6 @@ namespace UnityEngine
             if (contents == null || x < 0 || y < 0 || x >= w || y >= h) return Color.black;
             return contents[y * w + x];
         }
-
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite, int antiAliasing = 1)
         {
             var rt = new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing };
@@ -283,10 +239,6 @@ namespace UnityEngine
     public static class Graphics
     {
         public static void Blit(Texture source, RenderTexture dest) => Copy(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat) => Copy(source, dest);
-        public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Copy(source, dest);
-        public static void Blit(Texture source, Material mat) { }
-        public static void Blit(Texture source, Material mat, int pass) { }
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) => Copy(source, dest);
 
         private static void Copy(Texture source, RenderTexture dest)
@@ -314,8 +266,6 @@ namespace UnityEngine
     public static class ImageConversion
     {
         public static byte[] EncodeToPNG(this Texture2D tex) => Png.Encode(tex.width, tex.height, tex.pixels);
-
-        public static byte[] EncodeToJPG(this Texture2D tex) => EncodeToJPG(tex, 75);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Png.Encode(tex.width, tex.height, tex.pixels);
 
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
@@ -335,8 +285,6 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        public enum StereoScreenCaptureMode { LeftEye = 1, RightEye = 2, BothEyes = 3 }
-
         public static readonly System.Collections.Generic.List<string> captured = new System.Collections.Generic.List<string>();
 
         public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
@@ -349,8 +297,6 @@ namespace UnityEngine
             File.WriteAllBytes(filename, Png.Encode(Screen.width * s, Screen.height * s, null));
             captured.Add(filename);
         }
-
-        public static void CaptureScreenshot(string filename, StereoScreenCaptureMode stereoCaptureMode) => CaptureScreenshot(filename, 1);
 
         public static void CaptureScreenshotIntoRenderTexture(RenderTexture renderTexture) { }
     }
