@@ -359,17 +359,7 @@ namespace UnityEngine
 
         internal static void Record(GUIContent content) => Record(content?.text);
 
-        public static void Label(Rect position, string text) => Record(text);
-
-        public static void Label(Rect position, Texture image) => Record("");
-
-        public static void Label(Rect position, GUIContent content) => Record(content);
-
         public static void Label(Rect position, string text, GUIStyle style) => Record(text);
-
-        public static void Label(Rect position, Texture image, GUIStyle style) => Record("");
-
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(content);
 
         public static void Box(Rect position, string text) => Record(text);
 
@@ -383,12 +373,6 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image) => drawTextureCount++;
 
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => drawTextureCount++;
-
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => drawTextureCount++;
-
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => drawTextureCount++;
-
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect, Color color, float borderWidth, float borderRadius) => drawTextureCount++;
     }
 }

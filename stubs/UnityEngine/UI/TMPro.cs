@@ -196,10 +196,6 @@ namespace TMPro
 
         public Vector2 GetPreferredValues() => GetPreferredValues(m_text, 0f, 0f);
 
-        public Vector2 GetPreferredValues(float width, float height) => GetPreferredValues(m_text, width, height);
-
-        public Vector2 GetPreferredValues(string text) => GetPreferredValues(text, 0f, 0f);
-
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             string[] lines = (text ?? "").Split('\n');
