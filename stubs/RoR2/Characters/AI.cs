@@ -75,7 +75,6 @@ namespace RoR2.CharacterAI
 
             public CharacterBody characterBody { get; private set; }
             public HealthComponent healthComponent { get; private set; }
-            public bool hasLoS => true;
 
             public bool GetBullseyePosition(out Vector3 position)
             {
@@ -86,7 +85,6 @@ namespace RoR2.CharacterAI
             }
 
             public void Reset() => gameObject = null;
-            public bool TestLOSNow() => _gameObject;
         }
 
         public struct SkillDriverEvaluation
@@ -144,8 +142,6 @@ namespace RoR2.CharacterAI
         public Target leader => _leader ??= new Target(this);
         public Target customTarget => _customTarget ??= new Target(this);
         public Target buddy => _buddy ??= new Target(this);
-        public bool hasEffectiveAuthority => true;
-        public bool isHealthLow => bodyHealthComponent && bodyHealthComponent.isHealthLow;
 
         void Awake()
         {
@@ -181,8 +177,6 @@ namespace RoR2.CharacterAI
             body = null;
             bodyInputBank = null;
         }
-
-        public virtual void OnBodyLost(CharacterBody characterBody) => OnBodyDeath(characterBody);
 
         void FixedUpdate() => ManagedFixedUpdate(Time.fixedDeltaTime);
 
@@ -225,9 +219,6 @@ namespace RoR2.CharacterAI
         {
             if (!currentEnemy.gameObject) currentEnemy.gameObject = FindEnemy()?.gameObject;
         }
-
-        public void SetGoalPosition(Vector3? goal) { }
-        public void SetGoalPosition(Target goal) { }
 
         CharacterBody FindEnemy()
         {

@@ -8,8 +8,6 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum HullClassification { Human, Golem, BeetleQueen, Count }
-
     public class CharacterBody : MonoBehaviour
     {
         [Flags]
@@ -57,7 +55,6 @@ namespace RoR2
         public Texture portraitIcon;
         public Color bodyColor = Color.clear;
         public BodyFlags bodyFlags;
-        public HullClassification hullClassification;
         public bool isChampion;
         public bool hideCrosshair;
         public GameObject _defaultCrosshairPrefab;
@@ -99,7 +96,6 @@ namespace RoR2
 
         // ---- computed stats ----
         public float level { get; set; } = 1f;
-        public float experience { get; set; }
         public float maxHealth { get; set; }
         public float maxBarrier { get; set; }
         public float barrierDecayRate { get; set; }
@@ -114,16 +110,9 @@ namespace RoR2
         public float attackSpeed { get; set; }
         public float crit { get; set; }
         public float critMultiplier { get; set; } = 2f;
-        public float bleedChance { get; set; }
         public float armor { get; set; }
         public float visionDistance { get; set; } = float.PositiveInfinity;
         public float cursePenalty { get; set; } = 1f;
-        public float oneShotProtectionFraction { get; set; }
-        public bool hasOneShotProtection { get; set; }
-        public bool isGlass { get; set; }
-        public float critHeal { get; set; }
-        public int extraSecondaryFromSkill { get; set; }
-        public int extraSpecialFromSkill { get; set; }
         [NonSerialized] public bool statsDirty = true;
 
         // ---- state ----
@@ -131,8 +120,6 @@ namespace RoR2
         readonly Dictionary<BuffDef, int> buffCounts = new Dictionary<BuffDef, int>();
         [NonSerialized] public int activeBuffsListCount;
         [NonSerialized] public BuffIndex[] activeBuffsList = new BuffIndex[0];
-        [NonSerialized] public float outOfCombatStopwatch;
-        [NonSerialized] public float outOfDangerStopwatch;
         [NonSerialized] public float aimTimer;
         [NonSerialized] public float spreadBloomInternal;
         [NonSerialized] public int multiKillCount;
@@ -165,8 +152,6 @@ namespace RoR2
         public static event Action<CharacterBody> onBodyInventoryChangedGlobal;
         public static event Action<CharacterBody> onRecalculateStatsModifiers;
         public event Action onInventoryChanged;
-        public event Action<GenericSkill> onSkillActivatedServer;
-        public event Action<GenericSkill> onSkillActivatedAuthority;
         public event Action onRecalculateStats;
         public event Action<CharacterBody, BuffIndex> onBuffAdded;
 
@@ -198,14 +183,7 @@ namespace RoR2
         public bool isPlayerControlled => master && master.playerCharacterMasterController;
         public bool isBoss => master && master.isBoss;
         public bool isElite => eliteBuffCount > 0;
-        public bool isFlying => characterMotor ? characterMotor.isFlying : !rigidbody || !rigidbody.useGravity;
         public bool hasEffectiveAuthority => true;
-        public bool hasAuthority => true;
-        public bool isServer => true;
-        public bool isLocalPlayer => isPlayerControlled;
-        public TeamIndex teamIndex => teamComponent ? teamComponent.teamIndex : TeamIndex.None;
-        public bool outOfCombat => outOfCombatStopwatch >= 5f;
-        public bool outOfDanger => outOfDangerStopwatch >= 7f;
         public bool shouldAim => aimTimer > 0f && !isSprinting;
         public bool hasCloakBuff => HasBuffNamed("Cloak");
         public float spreadBloomAngle => spreadBloomCurve != null ? spreadBloomCurve.Evaluate(spreadBloomInternal) : spreadBloomInternal * 4f;
@@ -247,9 +225,6 @@ namespace RoR2
                 return sphere ? sphere.radius : bestFitRadius;
             }
         }
-
-        public Transform modelTransform => modelLocator ? modelLocator.modelTransform : null;
-        public CharacterModel characterModel => modelTransform ? modelTransform.GetComponent<CharacterModel>() : null;
 
         internal float FootOffset()
         {
@@ -340,8 +315,6 @@ namespace RoR2
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            outOfCombatStopwatch += dt;
-            outOfDangerStopwatch += dt;
             if (aimTimer > 0f) aimTimer -= dt;
             if (spreadBloomInternal > 0f)
                 spreadBloomInternal = Mathf.Max(0f, spreadBloomInternal - dt / Mathf.Max(0.01f, spreadBloomDecayTime));
@@ -515,18 +488,6 @@ namespace RoR2
         }
 
         public void RemoveBuff(BuffIndex buffType) => RemoveBuff(Def(buffType));
-        public void RemoveOldestTimedBuff(BuffIndex buffIndex) => RemoveOldestTimedBuff(Def(buffIndex));
-
-        public void RemoveOldestTimedBuff(BuffDef buffDef)
-        {
-            int best = -1;
-            for (int i = 0; i < timedBuffs.Count; i++)
-                if (timedBuffs[i].Is(buffDef) && (best < 0 || timedBuffs[i].timer < timedBuffs[best].timer)) best = i;
-            if (best < 0) return;
-            timedBuffs.RemoveAt(best);
-            RemoveBuff(buffDef);
-        }
-
         public void AddTimedBuff(BuffDef buffDef, float duration)
         {
             if (buffDef == null) return;
@@ -544,23 +505,6 @@ namespace RoR2
             AddBuff(buffDef);
         }
 
-        public void AddTimedBuff(BuffDef buffDef, float duration, int maxStacks)
-        {
-            if (buffDef == null) return;
-            if (GetBuffCount(buffDef) < maxStacks)
-            {
-                AddTimedBuff(buffDef, duration);
-                return;
-            }
-            TimedBuff oldest = null;
-            foreach (var t in timedBuffs)
-                if (t.Is(buffDef) && (oldest == null || t.timer < oldest.timer)) oldest = t;
-            if (oldest != null) { oldest.timer = duration; oldest.totalDuration = duration; }
-        }
-
-        public void AddTimedBuff(BuffIndex buffType, float duration) => AddTimedBuff(Def(buffType), duration);
-        public void AddTimedBuffAuthority(BuffIndex buffType, float duration) => AddTimedBuff(buffType, duration);
-
         public void ClearTimedBuffs(BuffDef buffDef)
         {
             if (buffDef == null) return;
@@ -572,31 +516,10 @@ namespace RoR2
             }
         }
 
-        public void ClearTimedBuffs(BuffIndex buffType) => ClearTimedBuffs(Def(buffType));
-
-        public void ExtendTimedBuffIfPresent(BuffDef buffDef, float extension)
-        {
-            foreach (var t in timedBuffs) if (t.Is(buffDef)) t.timer += extension;
-        }
-
         // ---- combat and misc ----
         public void SetAimTimer(float duration) => aimTimer = duration;
 
         public void AddSpreadBloom(float value) => spreadBloomInternal = Mathf.Clamp01(spreadBloomInternal + value);
-
-        public void OnSkillActivated(GenericSkill skill)
-        {
-            if (skill && skill.isCombatSkill) outOfCombatStopwatch = 0f;
-            try { onSkillActivatedServer?.Invoke(skill); } catch (Exception e) { EngineLoop.LogException(e); }
-            try { onSkillActivatedAuthority?.Invoke(skill); } catch (Exception e) { EngineLoop.LogException(e); }
-        }
-
-        internal void OnTakeDamageServer(DamageInfo damageInfo)
-        {
-            outOfDangerStopwatch = 0f;
-        }
-
-        internal void OnDealtDamage() => outOfCombatStopwatch = 0f;
 
         public void OnDeathStart()
         {
@@ -608,10 +531,6 @@ namespace RoR2
             var s = Language.GetString(baseNameToken);
             return string.IsNullOrEmpty(s) ? name : s;
         }
-
-        public string GetSubtitle() => Language.GetString(subtitleNameToken);
-        public string GetUserName() => GetDisplayName();
-        public Sprite GetPortraitSprite() => null;
 
         public T AddItemBehavior<T>(int stack) where T : ItemBehavior
         {
@@ -632,9 +551,6 @@ namespace RoR2
             return null;
         }
 
-        public float GetNormalizedThreatValue() => 1f;
-        public Vector3 GetWorldAimDirection() => inputBank ? inputBank.aimDirection : transform.forward;
-        public void SetBodyStateToPreferredInitialState() { }
         // Puts the loadout's variants into the skill slots and takes its skin, as a spawn with this loadout does.
         public void SetLoadoutServer(Loadout loadout)
         {
@@ -653,7 +569,6 @@ namespace RoR2
             var skins = model ? model.GetComponent<ModelSkinController>() : null;
             if (skins && skins.currentSkinIndex >= 0) skins.ApplySkin((int)skinIndex);
         }
-        public void HandleOnKillEffectsServer(DamageReport damageReport) { }
     }
 
 }

@@ -56,13 +56,7 @@ namespace RoR2
 
         public PlayerCharacterMasterController playerCharacterMasterController => GetComponent<PlayerCharacterMasterController>();
         public MinionOwnership minionOwnership => GetComponent<MinionOwnership>();
-        public RoR2.CharacterAI.BaseAI[] aiComponents => GetComponents<RoR2.CharacterAI.BaseAI>();
-        public GameObject bodyInstanceObject => bodyInstanceObjectRef;
         public bool hasBody => bodyInstanceObjectRef;
-        public bool hasEffectiveAuthority => true;
-        public new bool isServer => true;
-        public new bool hasAuthority => true;
-        public int seekerUniqueID => GetInstanceID();
         public bool IsDeadAndOutOfLivesServer() => (!GetBody() || !GetBody().healthComponent || !GetBody().healthComponent.alive) && !IsExtraLifePendingServer();
         public bool IsExtraLifePendingServer() => extraLifePending;
 
@@ -217,49 +211,13 @@ namespace RoR2
             var body = GetBody();
             if (body) body.SetLoadoutServer(loadout);
         }
-
-        public void GiveMoney(uint amount) => money += amount;
-        public void GiveExperience(ulong amount) { if (TeamManager.instance) TeamManager.instance.GiveTeamExperience(teamIndex, amount); }
-        public void TransformBody(string bodyName)
-        {
-            var prefab = BodyCatalog.FindBodyPrefab(bodyName);
-            if (!prefab) return;
-            var old = GetBody();
-            bodyPrefab = prefab;
-            if (old) Respawn(old.footPosition, old.transform.rotation);
-        }
-
-        public static CharacterMaster FindMaster(GameObject bodyObject)
-        {
-            var b = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            return b ? b.master : null;
-        }
     }
 
     public class MinionOwnership : MonoBehaviour
     {
-        public class MinionGroup
-        {
-            public readonly List<MinionOwnership> members = new List<MinionOwnership>();
-            public int memberCount => members.Count;
-            public NetworkInstanceId ownerId;
-
-            static readonly List<MinionGroup> groups = new List<MinionGroup>();
-
-            public static void SetMinionOwner(MinionOwnership minion, CharacterMaster owner) { }
-            public static IEnumerable<MinionOwnership> GetMembers(CharacterMaster owner)
-            {
-                foreach (var m in UnityEngine.Object.FindObjectsOfType<MinionOwnership>()) if (m.ownerMaster == owner) yield return m;
-            }
-        }
-
         [NonSerialized] public CharacterMaster ownerMaster;
-        public MinionGroup group { get; private set; }
-        public static event Action<MinionOwnership> onMinionGroupChangedGlobal;
         public static event Action<MinionOwnership> onMinionOwnerChangedGlobal;
         public event Action<CharacterMaster> onOwnerChanged;
-
-        public NetworkInstanceId ownerMasterId => ownerMaster ? ownerMaster.netId : NetworkInstanceId.Invalid;
 
         public void SetOwner(CharacterMaster newOwnerMaster)
         {
@@ -293,15 +251,6 @@ namespace RoR2
         }
 
         public NetworkUser networkUser => networkUserObjectRef ? networkUserObjectRef.GetComponent<NetworkUser>() : null;
-
-        public GameObject networkUserObject
-        {
-            get => networkUserObjectRef;
-            set => networkUserObjectRef = value;
-        }
-
-        public bool isConnected => networkUserObjectRef;
-        public bool hasEffectiveAuthority => true;
 
         void Awake() => cachedMaster = GetComponent<CharacterMaster>();
 
@@ -376,7 +325,5 @@ namespace RoR2
             }
             if (body.isSprinting && bodyInputs.moveVector.sqrMagnitude < 0.01f) body.isSprinting = false;
         }
-
-        public string GetDisplayName() => networkUser ? networkUser.userName : master ? master.name : "";
     }
 }

@@ -84,8 +84,6 @@ namespace RoR2
         public static DamageTypeCombo GenericUtility => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Utility);
         public static DamageTypeCombo GenericSpecial => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, DamageSource.Special);
 
-        public bool IsDamageSourceSkillBased => (damageSource & DamageSource.SkillMask) != 0;
-
         public static implicit operator DamageTypeCombo(DamageType damageType) => new DamageTypeCombo(damageType, DamageTypeExtended.Generic, DamageSource.NoneSpecified);
         public static implicit operator DamageTypeCombo(DamageTypeExtended damageTypeExtended) => new DamageTypeCombo(DamageType.Generic, damageTypeExtended, DamageSource.NoneSpecified);
         public static implicit operator DamageTypeCombo(DamageSource damageSource) => new DamageTypeCombo(DamageType.Generic, DamageTypeExtended.Generic, damageSource);
@@ -139,12 +137,6 @@ namespace RoR2
         public HurtBox inflictedHurtbox;
 
         public DamageInfo() { }
-
-        public void ModifyDamageInfo(HurtBox.DamageModifier damageModifier)
-        {
-            if (damageModifier == HurtBox.DamageModifier.Weak) damageType |= DamageType.WeakPointHit;
-            else if (damageModifier == HurtBox.DamageModifier.Barrier) damageType |= DamageType.Silent;
-        }
     }
 
     public class DamageReport
@@ -168,10 +160,6 @@ namespace RoR2
         public readonly bool victimIsElite;
         public readonly bool victimIsBoss;
         public readonly bool victimIsChampion;
-
-        public bool isFallDamage => (damageInfo.damageType.damageType & DamageType.FallDamage) != 0;
-        public DamageTypeCombo damageType => damageInfo.damageType;
-        public bool isFriendlyFire => attackerTeamIndex == victimTeamIndex && attackerTeamIndex != TeamIndex.None && attacker && victim && attacker != victim.gameObject;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim, float damageDealt, float combinedHealthBeforeDamage)
         {
@@ -209,19 +197,6 @@ namespace RoR2
                 else attackerTeamIndex = TeamComponent.GetObjectTeam(attacker);
             }
         }
-    }
-
-    public class DotController : MonoBehaviour
-    {
-        public class DotStack
-        {
-            public DotIndex dotIndex = DotIndex.None;
-            public float timer;
-            public float damage;
-            public GameObject attackerObject;
-        }
-
-        public static void InflictDot(GameObject victimObject, GameObject attackerObject, DotIndex dotIndex, float duration = 8f, float damageMultiplier = 1f, uint? maxStacksFromAttacker = null) { }
     }
 
     public struct PhysForceInfo

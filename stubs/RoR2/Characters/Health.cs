@@ -18,8 +18,6 @@ namespace RoR2
         [NonSerialized] public float adaptiveArmorValue;
         [NonSerialized] public bool isDefaultGodMode;
         [NonSerialized] public GameObject lastHitAttacker;
-        [NonSerialized] public float lastHitTime = float.NegativeInfinity;
-        [NonSerialized] public float lastHealTime = float.NegativeInfinity;
         [NonSerialized] public DamageTypeCombo killingDamageType;
         [NonSerialized] public bool recentlyTookDamage;
         CharacterBody cachedBody;
@@ -28,11 +26,8 @@ namespace RoR2
 
         public static event Action<HealthComponent, float, ProcChainMask> onCharacterHealServer;
         public static readonly List<HealthComponent> instancesList = new List<HealthComponent>();
-        public static IReadOnlyList<HealthComponent> readOnlyInstancesList => instancesList;
 
         public float Networkhealth { get => health; set => health = value; }
-        public float Networkshield { get => shield; set => shield = value; }
-        public float Networkbarrier { get => barrier; set => barrier = value; }
 
         public CharacterBody body
         {
@@ -43,18 +38,10 @@ namespace RoR2
         public bool alive => health > 0f;
         public float fullHealth => body ? body.maxHealth : 0f;
         public float fullShield => body ? body.maxShield : 0f;
-        public float fullBarrier => body ? body.maxBarrier : 0f;
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
-        public float missingCombinedHealth => fullCombinedHealth - combinedHealth;
-        public bool isHealthLow => fullCombinedHealth > 0f && combinedHealthFraction < 0.25f;
         public bool isInFrozenState { get; set; }
-        public bool hasVoidShields => false;
-        public float timeSinceLastHit => Time.fixedTime - lastHitTime;
-        public float timeSinceLastHeal => Time.fixedTime - lastHealTime;
-        public bool isHealthDangerous => false;
-        public bool isHealthWarning => false;
 
         void Awake()
         {
@@ -128,9 +115,6 @@ namespace RoR2
             if (damageInfo.force != Vector3.zero) TakeDamageForce(damageInfo, false, false);
 
             lastHitAttacker = damageInfo.attacker;
-            lastHitTime = Time.fixedTime;
-            if (b) b.OnTakeDamageServer(damageInfo);
-            if (attackerBody) attackerBody.OnDealtDamage();
 
             var report = new DamageReport(damageInfo, this, damage, before);
             GlobalEventManager.ServerDamageDealt(report);
@@ -190,23 +174,11 @@ namespace RoR2
             float before = health;
             health = Mathf.Min(fullHealth, health + amount);
             float healed = health - before;
-            if (nonRegen) lastHealTime = Time.fixedTime;
             if (nonRegen && healed > 0f) onCharacterHealServer?.Invoke(this, healed, procChainMask);
             return healed;
         }
 
         public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask, true);
-
-        public void AddBarrier(float value)
-        {
-            if (alive) barrier = Mathf.Min(fullBarrier > 0f ? fullBarrier : fullCombinedHealth, barrier + value);
-        }
-
-        public void AddBarrierAuthority(float value) => AddBarrier(value);
-        public void RechargeShieldFull() => shield = fullShield;
-        public void RechargeShield(float value) => shield = Mathf.Min(fullShield, shield + value);
-        public void ForceShieldRegen() => shieldRechargeTimer = 7f;
-        public void ResetHealth() { health = fullHealth; shield = fullShield; deathHandled = false; }
 
         // Health to restore after a respawn or a revive: brings the body back to full.
         internal void FillFromStats()
@@ -260,14 +232,6 @@ namespace RoR2
             }
             TakeDamageForce(forceInfo.force, true, forceInfo.disableAirControlUntilCollision);
         }
-
-        public void UpdateLastHitTime(float damageValue, Vector3 damagePosition, bool damageIsSilent, GameObject attacker)
-        {
-            lastHitAttacker = attacker;
-            lastHitTime = Time.fixedTime;
-        }
-
-        public float GetNormalizedHealth() => fullHealth > 0f ? health / fullHealth : 0f;
     }
 
     public interface IOnKilledServerReceiver
@@ -278,11 +242,6 @@ namespace RoR2
     public interface IOnTakeDamageServerReceiver
     {
         void OnTakeDamageServer(DamageReport damageReport);
-    }
-
-    public interface IOnIncomingDamageServerReceiver
-    {
-        void OnIncomingDamageServer(DamageInfo damageInfo);
     }
 
     public struct DamageDealtMessage
@@ -318,7 +277,6 @@ namespace RoR2
         public static event Action<DamageDealtMessage> onClientDamageNotified;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageReport, float> onServerCharacterExecuted;
-        public static event Action<CharacterBody, int> onCharacterLevelUp;
         public static event Action<TeamIndex> onTeamLevelUp;
         public static event Action<DamageInfo, GameObject> onHitEnemyServer;
         public static event Action<DamageInfo, GameObject> onHitAllServer;
@@ -386,8 +344,6 @@ namespace RoR2
                 try { d(damageInfo, hitObject); } catch (Exception e) { EngineLoop.LogException(e); }
             }
         }
-
-        internal static void RaiseLevelUp(CharacterBody body, int level) => onCharacterLevelUp?.Invoke(body, level);
 
         static void Raise(Action<DamageReport> ev, DamageReport report)
         {

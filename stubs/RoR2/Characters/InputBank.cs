@@ -11,7 +11,6 @@ public class InputBankTest : MonoBehaviour
         public bool wasDown;
         public bool hasPressBeenClaimed;
 
-        public bool justReleased => !down && wasDown;
         public bool justPressed => down && !wasDown;
 
         public void PushState(bool newState)
@@ -57,10 +56,7 @@ public class InputBankTest : MonoBehaviour
     public Vector3 aimOrigin
     {
         get => body ? body.aimOrigin : transform.position;
-        set { }
     }
-
-    public Vector3 rawAimDirection => _aimDirection;
 
     void Awake()
     {
@@ -69,13 +65,4 @@ public class InputBankTest : MonoBehaviour
     }
 
     public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
-
-    public bool CheckAnyButtonDown() =>
-        skill1.down || skill2.down || skill3.down || skill4.down || interact.down || jump.down || sprint.down || activateEquipment.down || ping.down;
-
-    public bool GetAimRaycast(float maxDistance, out RaycastHit hitInfo)
-    {
-        var ray = GetAimRay();
-        return Physics.Raycast(ray, out hitInfo, maxDistance);
-    }
 }

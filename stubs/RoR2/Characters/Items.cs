@@ -55,12 +55,8 @@ namespace RoR2
         public ItemTier tier
         {
             get => _itemTierDef ? _itemTierDef.tier : deprecatedTier;
-            set { deprecatedTier = value; }
         }
 #pragma warning restore 612, 618
-
-        public bool ContainsTag(ItemTag tag) => tags != null && Array.IndexOf(tags, tag) >= 0;
-        public bool DoesNotContainTag(ItemTag tag) => !ContainsTag(tag);
     }
 
     public class EquipmentDef : ScriptableObject
@@ -76,7 +72,6 @@ namespace RoR2
         public string loreToken = "";
         public Sprite pickupIconSprite;
         public UnlockableDef unlockableDef;
-        public ColorCatalog.ColorIndex colorIndex;
         public bool canDrop = true;
         public bool enigmaCompatible = true;
         public bool isLunar;
@@ -99,7 +94,6 @@ namespace RoR2
         public bool isHidden;
         public bool ignoreGrowthNectar;
         public NetworkSoundEventDef startSfx;
-        public bool isElite => eliteDef != null;
     }
 
     public class EliteDef : ScriptableObject
@@ -111,20 +105,11 @@ namespace RoR2
         public float damageBoostCoefficient = 1f;
     }
 
-    public static class ColorCatalog
-    {
-        public enum ColorIndex { None, Tier1Item, Tier2Item, Tier3Item, LunarItem, Equipment, Interaction, Teleporter, Money, Blood, Unaffordable, Unlockable, LunarCoin, BossItem, Error, EasyDifficulty, NormalDifficulty, HardDifficulty, Tier1ItemDark, Tier2ItemDark, Tier3ItemDark, LunarItemDark, BossItemDark, WIP, Artifact, VoidItem, VoidItemDark, VoidCoin, Count }
-
-        public static Color GetColor(ColorIndex colorIndex) => Color.white;
-        public static string GetColorHexString(ColorIndex colorIndex) => "FFFFFF";
-    }
-
     public class Inventory : MonoBehaviour
     {
         readonly Dictionary<ItemIndex, int> counts = new Dictionary<ItemIndex, int>();
         [NonSerialized] public List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
         public EquipmentIndex currentEquipmentIndex { get; private set; } = EquipmentIndex.None;
-        public EquipmentIndex alternateEquipmentIndex { get; private set; } = EquipmentIndex.None;
         public byte activeEquipmentSlot;
         public uint infusionBonus;
 
@@ -133,21 +118,8 @@ namespace RoR2
         public event Action<EquipmentIndex, uint> onEquipmentExternalRestockServer;
         public static event Action<Inventory, ItemIndex, int> onServerItemGiven;
 
-        public EquipmentDef currentEquipmentDef => EquipmentCatalog.GetEquipmentDef(currentEquipmentIndex);
-        public int currentEquipmentState => 0;
-
         public int GetItemCount(ItemIndex itemIndex) => counts.TryGetValue(itemIndex, out var c) ? c : 0;
         public int GetItemCount(ItemDef itemDef) => itemDef ? GetItemCount(itemDef.itemIndex) : 0;
-        public int GetTotalItemCountOfTier(ItemTier tier)
-        {
-            int n = 0;
-            foreach (var kv in counts)
-            {
-                var def = ItemCatalog.GetItemDef(kv.Key);
-                if (def && def.tier == tier) n += kv.Value;
-            }
-            return n;
-        }
 
         public void GiveItem(ItemIndex itemIndex, int count = 1)
         {
@@ -163,9 +135,6 @@ namespace RoR2
         {
             if (itemDef) GiveItem(itemDef.itemIndex, count);
         }
-
-        public void GiveItemString(string itemString) => GiveItem(ItemCatalog.FindItemIndex(itemString));
-        public void GiveItemString(string itemString, int count) => GiveItem(ItemCatalog.FindItemIndex(itemString), count);
 
         public void RemoveItem(ItemIndex itemIndex, int count = 1)
         {
@@ -186,9 +155,6 @@ namespace RoR2
         {
             if (itemDef) RemoveItem(itemDef.itemIndex, count);
         }
-
-        public void ResetItem(ItemIndex itemIndex) => RemoveItem(itemIndex, GetItemCount(itemIndex));
-        public void ResetItem(ItemDef itemDef) { if (itemDef) ResetItem(itemDef.itemIndex); }
 
         public void CopyItemsFrom(Inventory other) => CopyItemsFrom(other, _ => true);
 
@@ -211,30 +177,12 @@ namespace RoR2
             if (other) SetEquipmentIndex(other.currentEquipmentIndex);
         }
 
-        public void AddItemsFrom(Inventory other) => AddItemsFrom(other, _ => true);
-
-        public void AddItemsFrom(Inventory other, Func<ItemIndex, bool> filter)
-        {
-            if (!other) return;
-            foreach (var i in other.itemAcquisitionOrder.ToArray())
-                if (filter(i)) GiveItem(i, other.GetItemCount(i));
-        }
-
         public void SetEquipmentIndex(EquipmentIndex newEquipmentIndex)
         {
             if (currentEquipmentIndex == newEquipmentIndex) return;
             currentEquipmentIndex = newEquipmentIndex;
             HandleInventoryChanged();
         }
-
-        public void SetEquipmentIndexForSlot(EquipmentIndex newEquipmentIndex, uint slot)
-        {
-            if (slot == 0) SetEquipmentIndex(newEquipmentIndex);
-            else { alternateEquipmentIndex = newEquipmentIndex; HandleInventoryChanged(); }
-        }
-
-        public EquipmentIndex GetEquipmentIndex() => currentEquipmentIndex;
-        public int GetEquipmentSlotCount() => alternateEquipmentIndex == EquipmentIndex.None ? 1 : 2;
 
         public void HandleInventoryChanged()
         {
@@ -257,7 +205,6 @@ namespace RoR2
 
         Inventory inventory => characterBody ? characterBody.inventory : null;
         public EquipmentIndex equipmentIndex => inventory ? inventory.currentEquipmentIndex : EquipmentIndex.None;
-        public bool stateMachineActive => true;
 
         void Awake()
         {
