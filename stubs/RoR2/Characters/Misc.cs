@@ -12,8 +12,6 @@ namespace RoR2
         public EntityStateMachine[] idleStateMachine = Array.Empty<EntityStateMachine>();
         [NonSerialized] public float deathTime = float.NegativeInfinity;
 
-        public bool isDead => !float.IsNegativeInfinity(deathTime);
-
         public void OnDeath()
         {
             deathTime = Time.fixedTime;
@@ -49,12 +47,6 @@ namespace RoR2
         public bool canBeStunned = true;
         public bool canBeFrozen = true;
         public bool canBeShocked = true;
-
-        public static void SetStunOnObject(GameObject target, float duration)
-        {
-            var s = target ? target.GetComponent<SetStateOnHurt>() : null;
-            if (s) s.SetStun(duration);
-        }
 
         bool Ready(out CharacterBody body)
         {
@@ -131,24 +123,7 @@ namespace RoR2
         public bool hidePassenger = true;
         public CharacterBody currentPassengerBody;
         public InputBankTest currentPassengerInputBank;
-        public event Action<GameObject> onPassengerEnter;
         public event Action<GameObject> onPassengerExit;
-
-        public bool hasPassenger => currentPassengerBody;
-
-        public void AssignPassenger(GameObject bodyObject)
-        {
-            currentPassengerBody = bodyObject ? bodyObject.GetComponent<CharacterBody>() : null;
-            currentPassengerInputBank = bodyObject ? bodyObject.GetComponent<InputBankTest>() : null;
-            if (currentPassengerBody) currentPassengerBody.currentVehicleObject = gameObject;
-            onPassengerEnter?.Invoke(bodyObject);
-        }
-
-        public void EjectPassenger(GameObject bodyObject)
-        {
-            if (!currentPassengerBody || currentPassengerBody.gameObject != bodyObject) return;
-            EjectPassenger();
-        }
 
         public void EjectPassenger()
         {
@@ -179,14 +154,6 @@ namespace RoR2
             if (motor && motor.Motor) motor.Motor.SetPosition(position);
             else body.transform.position = position;
             if (motor) motor.velocity = Vector3.zero;
-        }
-
-        public static void TeleportGameObject(GameObject gameObject, Vector3 newPosition)
-        {
-            if (!gameObject) return;
-            var body = gameObject.GetComponent<CharacterBody>();
-            if (body) TeleportBody(body, newPosition);
-            else gameObject.transform.position = newPosition;
         }
 
         public static Vector3? FindSafeTeleportDestination(Vector3 characterFootPosition, CharacterBody characterBodyOrPrefabComponent, Xoroshiro128Plus rng)

@@ -110,8 +110,6 @@ namespace RoR2
             var tf = gameObject.GetComponent<TeamFilter>();
             return tf ? tf.teamIndex : TeamIndex.None;
         }
-
-        public static bool AreTeamsFriendly(TeamIndex a, TeamIndex b) => a == b && a != TeamIndex.None;
     }
 
     public class TeamFilter : MonoBehaviour
@@ -119,7 +117,6 @@ namespace RoR2
         [SerializeField] TeamIndex teamIndexInternal = TeamIndex.None;
         public TeamIndex defaultTeam = TeamIndex.None;
         public TeamIndex teamIndex { get => teamIndexInternal; set => teamIndexInternal = value; }
-        public TeamIndex NetworkteamIndexInternal { get => teamIndexInternal; set => teamIndexInternal = value; }
 
         void Awake()
         {
@@ -130,7 +127,6 @@ namespace RoR2
     public class TeamManager : MonoBehaviour
     {
         static TeamManager _instance;
-        readonly ulong[] teamExperience = new ulong[(int)TeamIndex.Count];
         readonly uint[] teamLevels = { 1, 1, 1, 1, 1 };
 
         public static TeamManager instance
@@ -145,27 +141,6 @@ namespace RoR2
         void OnDestroy() { if (_instance == this) _instance = null; }
 
         public uint GetTeamLevel(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamLevels[(int)teamIndex] : 0u;
-        public ulong GetTeamExperience(TeamIndex teamIndex) => teamIndex >= 0 && teamIndex < TeamIndex.Count ? teamExperience[(int)teamIndex] : 0ul;
-
-        public void SetTeamLevel(TeamIndex teamIndex, uint level)
-        {
-            if (teamIndex < 0 || teamIndex >= TeamIndex.Count || level == 0) return;
-            teamLevels[(int)teamIndex] = level;
-            foreach (var tc in TeamComponent.GetTeamMembers(teamIndex))
-            {
-                var b = tc ? tc.GetComponent<CharacterBody>() : null;
-                if (b) b.MarkAllStatsDirty();
-            }
-        }
-
-        public void GiveTeamExperience(TeamIndex teamIndex, ulong experience)
-        {
-            if (teamIndex < 0 || teamIndex >= TeamIndex.Count) return;
-            teamExperience[(int)teamIndex] += experience;
-        }
-
-        public static bool IsTeamEnemy(TeamIndex teamA, TeamIndex teamB) => teamA != teamB;
-        public static float GetExperienceForLevel(uint level) => (level - 1) * 20f;
     }
 
     public static class FriendlyFireManager
@@ -180,9 +155,6 @@ namespace RoR2
             var victimTeam = victim.body && victim.body.teamComponent ? victim.body.teamComponent.teamIndex : TeamComponent.GetObjectTeam(victim.gameObject);
             return friendlyFireMode != FriendlyFireMode.Off || attackerTeamIndex != victimTeam || attackerTeamIndex == TeamIndex.None;
         }
-
-        public static bool ShouldSplashHitProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
-        public static bool ShouldSeekingProceed(HealthComponent victim, TeamIndex attackerTeamIndex) => ShouldDirectHitProceed(victim, attackerTeamIndex);
     }
 
     public class HurtBox : MonoBehaviour
@@ -196,17 +168,6 @@ namespace RoR2
         public HurtBoxGroup hurtBoxGroup;
         public short indexInGroup = -1;
         [NonSerialized] public TeamIndex teamIndexOverride = TeamIndex.None;
-        Collider cachedCollider;
-
-        public static readonly List<HurtBox> bullseyesList = new List<HurtBox>();
-        public static IReadOnlyList<HurtBox> readOnlyBullseyesList => bullseyesList;
-        public static readonly List<HurtBox> sniperTargetsList = new List<HurtBox>();
-        public static IReadOnlyList<HurtBox> readOnlySniperTargetsList => sniperTargetsList;
-
-        public Collider collider
-        {
-            get { if (!cachedCollider) cachedCollider = GetComponent<Collider>(); return cachedCollider; }
-        }
 
         public TeamIndex teamIndex
         {
@@ -220,22 +181,6 @@ namespace RoR2
             }
             set => teamIndexOverride = value;
         }
-
-        public Vector3 randomVolumePoint => collider ? collider.bounds.center : transform.position;
-
-        void OnEnable()
-        {
-            if (isBullseye && !bullseyesList.Contains(this)) bullseyesList.Add(this);
-            if (isSniperTarget && !sniperTargetsList.Contains(this)) sniperTargetsList.Add(this);
-        }
-
-        void OnDisable()
-        {
-            bullseyesList.Remove(this);
-            sniperTargetsList.Remove(this);
-        }
-
-        public static HurtBox FindEntityObject(GameObject go) => go ? go.GetComponent<HurtBox>() : null;
     }
 
     public class HurtBoxGroup : MonoBehaviour
@@ -243,19 +188,6 @@ namespace RoR2
         public HurtBox[] hurtBoxes = Array.Empty<HurtBox>();
         public HurtBox mainHurtBox;
         public int bullseyeCount;
-        int deactivatorCount;
-
-        public int hurtBoxesDeactivatorCounter
-        {
-            get => deactivatorCount;
-            set
-            {
-                bool was = deactivatorCount <= 0;
-                deactivatorCount = value;
-                bool now = deactivatorCount <= 0;
-                if (was != now) SetHurtboxesActive(now);
-            }
-        }
 
         public void SetHurtboxesActive(bool active)
         {
