@@ -15,16 +15,6 @@ namespace KinematicCharacterController
         public Vector3 OuterGroundNormal;
         public Collider GroundCollider;
         public Vector3 GroundPoint;
-
-        public void CopyFrom(CharacterTransientGroundingReport transientGroundingReport)
-        {
-            FoundAnyGround = transientGroundingReport.FoundAnyGround;
-            IsStableOnGround = transientGroundingReport.IsStableOnGround;
-            SnappingPrevented = transientGroundingReport.SnappingPrevented;
-            GroundNormal = transientGroundingReport.GroundNormal;
-            InnerGroundNormal = transientGroundingReport.InnerGroundNormal;
-            OuterGroundNormal = transientGroundingReport.OuterGroundNormal;
-        }
     }
 
     public struct CharacterTransientGroundingReport
@@ -56,9 +46,6 @@ namespace KinematicCharacterController
         void AfterCharacterUpdate(float deltaTime);
         bool IsColliderValidForCollisions(Collider coll);
         void OnGroundHit(Collider hitCollider, Vector3 hitNormal, Vector3 hitPoint, ref HitStabilityReport hitStabilityReport);
-        void OnMovementHit(Collider hitCollider, Vector3 hitNormal, Vector3 hitPoint, ref HitStabilityReport hitStabilityReport);
-        void ProcessHitStabilityReport(Collider hitCollider, Vector3 hitNormal, Vector3 hitPoint, Vector3 atCharacterPosition, Quaternion atCharacterRotation, ref HitStabilityReport hitStabilityReport);
-        void OnDiscreteCollisionDetected(Collider hitCollider);
     }
 
     public abstract class BaseCharacterController : MonoBehaviour, ICharacterController
@@ -84,9 +71,6 @@ namespace KinematicCharacterController
         public virtual void AfterCharacterUpdate(float deltaTime) { }
         public virtual bool IsColliderValidForCollisions(Collider coll) => true;
         public virtual void OnGroundHit(Collider hitCollider, Vector3 hitNormal, Vector3 hitPoint, ref HitStabilityReport hitStabilityReport) { }
-        public virtual void OnMovementHit(Collider hitCollider, Vector3 hitNormal, Vector3 hitPoint, ref HitStabilityReport hitStabilityReport) { }
-        public virtual void ProcessHitStabilityReport(Collider hitCollider, Vector3 hitNormal, Vector3 hitPoint, Vector3 atCharacterPosition, Quaternion atCharacterRotation, ref HitStabilityReport hitStabilityReport) { }
-        public virtual void OnDiscreteCollisionDetected(Collider hitCollider) { }
     }
 
     public class KinematicCharacterMotor : MonoBehaviour
@@ -117,20 +101,6 @@ namespace KinematicCharacterController
         bool hasTransient;
         float mustUngroundTimer;
         bool mustUnground;
-        Vector3? pendingMove;
-        Quaternion? pendingRotate;
-
-        public Vector3 TransientPosition => hasTransient ? transientPosition : transform.position;
-        public Quaternion TransientRotation => hasTransient ? transientRotation : transform.rotation;
-        public Vector3 InterpolatedPosition => transform.position;
-        public Quaternion InterpolatedRotation => transform.rotation;
-        public Vector3 CharacterUp => TransientRotation * Vector3.up;
-        public Vector3 CharacterForward => TransientRotation * Vector3.forward;
-        public Vector3 CharacterRight => TransientRotation * Vector3.right;
-        public Vector3 Velocity => BaseVelocity + AttachedRigidbodyVelocity;
-        public Vector3 CharacterTransformToCapsuleCenter => new Vector3(0f, CapsuleYOffset, 0f);
-        public Vector3 CharacterTransformToCapsuleBottom => new Vector3(0f, CapsuleYOffset - CapsuleHeight * 0.5f, 0f);
-        public Vector3 CharacterTransformToCapsuleTop => new Vector3(0f, CapsuleYOffset + CapsuleHeight * 0.5f, 0f);
 
         void Awake()
         {
@@ -156,25 +126,7 @@ namespace KinematicCharacterController
             InitialSimulationPosition = position;
             InitialTickPosition = position;
             hasTransient = true;
-            pendingMove = null;
         }
-
-        public void SetRotation(Quaternion rotation, bool bypassInterpolation = true)
-        {
-            transform.rotation = rotation;
-            transientRotation = rotation;
-            InitialSimulationRotation = rotation;
-            pendingRotate = null;
-        }
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation, bool bypassInterpolation = true)
-        {
-            SetPosition(position, bypassInterpolation);
-            SetRotation(rotation, bypassInterpolation);
-        }
-
-        public void MoveCharacter(Vector3 toPosition) => pendingMove = toPosition;
-        public void RotateCharacter(Quaternion toRotation) => pendingRotate = toRotation;
 
         public void ForceUnground(float time = 0.1f)
         {
@@ -183,25 +135,6 @@ namespace KinematicCharacterController
             GroundingStatus.IsStableOnGround = false;
             GroundingStatus.FoundAnyGround = false;
         }
-
-        public bool MustUnground() => mustUnground || mustUngroundTimer > 0f;
-
-        public void SetCapsuleDimensions(float radius, float height, float yOffset)
-        {
-            CapsuleRadius = radius;
-            CapsuleHeight = height;
-            CapsuleYOffset = yOffset;
-            if (Capsule)
-            {
-                Capsule.radius = radius;
-                Capsule.height = height;
-                Capsule.center = new Vector3(0f, yOffset, 0f);
-            }
-        }
-
-        public void SetCapsuleCollisionsActivation(bool collisionsActive) { if (Capsule) Capsule.enabled = collisionsActive; }
-        public void SetMovementCollisionsSolvingActivation(bool movementCollisionsSolvingActive) { }
-        public void SetGroundSolvingActivation(bool stabilitySolvingActive) { }
 
         // The ground under the feet: the higher of the flat plane and the first world collider a ray cast down from the feet
         // plus the step height meets.
@@ -276,9 +209,6 @@ namespace KinematicCharacterController
             CharacterController?.BeforeCharacterUpdate(deltaTime);
             pos = transform.position;
 
-            if (pendingMove.HasValue) { pos = pendingMove.Value; pendingMove = null; }
-            if (pendingRotate.HasValue) { rot = pendingRotate.Value; pendingRotate = null; }
-
             float foot = FootOffset();
             float ground = GroundHeightBelow(pos);
             bool wasGrounded = GroundingStatus.IsStableOnGround;
@@ -347,12 +277,6 @@ namespace KinematicCharacterController
             LastMovementIterationFoundAnyGround = grounded;
         }
     }
-
-    public class KinematicCharacterSystem : MonoBehaviour
-    {
-        public static void EnsureCreation() { }
-        public static bool AutoSimulation = true;
-    }
 }
 
 namespace RoR2
@@ -378,15 +302,7 @@ namespace RoR2
         public bool CheckShouldUseFlight() => channeledFlightGranterCount > 0;
     }
 
-    public interface IPhysMotor
-    {
-        float mass { get; }
-        Vector3 velocity { get; set; }
-        Vector3 velocityAuthority { get; set; }
-        void ApplyForceImpulse(in PhysForceInfo forceInfo);
-    }
-
-    public class CharacterMotor : BaseCharacterController, IPhysMotor
+    public class CharacterMotor : BaseCharacterController
     {
         public struct HitGroundInfo
         {
@@ -396,14 +312,7 @@ namespace RoR2
             public GameObject ownerBodyObject;
         }
 
-        public struct MovementHitInfo
-        {
-            public Vector3 velocity;
-            public Collider hitCollider;
-        }
-
         public delegate void HitGroundDelegate(ref HitGroundInfo hitGroundInfo);
-        public delegate void MovementHitDelegate(ref MovementHitInfo movementHitInfo);
 
         public float walkSpeedPenaltyCoefficient = 1f;
         public CharacterDirection characterDirection;
@@ -433,7 +342,6 @@ namespace RoR2
 
         public event HitGroundDelegate onHitGroundServer;
         public event HitGroundDelegate onHitGroundAuthority;
-        public event MovementHitDelegate onMovementHit;
 
         public CharacterBody body
         {
@@ -442,17 +350,8 @@ namespace RoR2
 
         public bool hasEffectiveAuthority => true;
         public bool isGrounded => Motor ? Motor.GroundingStatus.IsStableOnGround : netIsGrounded;
-        public Vector3 estimatedGroundNormal => isGrounded ? Vector3.up : Vector3.zero;
         public float walkSpeed => (body ? body.moveSpeed : 7f) * walkSpeedPenaltyCoefficient;
         public float acceleration => body ? body.acceleration : 80f;
-        public float Mass => mass;
-        float IPhysMotor.mass => mass;
-        public Vector3 velocityAuthority { get => velocity; set => velocity = value; }
-        Vector3 IPhysMotor.velocity { get => velocity; set => velocity = value; }
-        public Vector3 previousPosition => lastPositionForTracking;
-        public Vector3 capsuleCenter => transform.position;
-        public float capsuleHeight => Motor && Motor.Capsule ? Motor.Capsule.height : 2f;
-        public float capsuleRadius => Motor && Motor.Capsule ? Motor.Capsule.radius : 0.5f;
 
         public CharacterGravityParameters gravityParameters
         {
@@ -460,22 +359,14 @@ namespace RoR2
             set => _gravityParameters = value;
         }
 
-        public CharacterFlightParameters flightParameters
-        {
-            get => _flightParameters;
-            set => _flightParameters = value;
-        }
-
         public bool useGravity
         {
             get => useGravityOverride && _gravityParameters.CheckShouldUseGravity();
-            set => useGravityOverride = value;
         }
 
         public bool isFlying
         {
             get => flyingOverride || _flightParameters.CheckShouldUseFlight();
-            set => flyingOverride = value;
         }
 
         void Awake()
@@ -608,8 +499,6 @@ namespace RoR2
             velocity = new Vector3(dir.x * b.moveSpeed * horizontalMultiplier, power, dir.z * b.moveSpeed * horizontalMultiplier);
             if (Motor) Motor.ForceUnground(0.1f);
         }
-
-        public void AddDisplacement(Vector3 displacement) => rootMotion += displacement;
     }
 
     public class CharacterDirection : MonoBehaviour
@@ -647,8 +536,6 @@ namespace RoR2
             }
         }
 
-        public Vector3 animatorForward => forward;
-
         void Start()
         {
             if (targetTransform) _yaw = targetTransform.eulerAngles.y;
@@ -673,7 +560,7 @@ namespace RoR2
         }
     }
 
-    public class RigidbodyMotor : MonoBehaviour, IPhysMotor
+    public class RigidbodyMotor : MonoBehaviour
     {
         public Rigidbody rigid;
         public Vector3 centerOfMassOffset;
@@ -686,15 +573,6 @@ namespace RoR2
         [NonSerialized] public Vector3 moveVector;
         [NonSerialized] public float mass = 1f;
         CharacterBody body;
-
-        public Vector3 velocity
-        {
-            get => rigid ? rigid.velocity : Vector3.zero;
-            set { if (rigid) rigid.velocity = value; }
-        }
-
-        public Vector3 velocityAuthority { get => velocity; set => velocity = value; }
-        float IPhysMotor.mass => mass;
 
         void Awake()
         {
@@ -713,11 +591,6 @@ namespace RoR2
         public void ApplyForce(Vector3 force, bool alwaysApply = false, bool disableAirControlUntilCollision = false)
         {
             if (rigid) rigid.AddForce(force, ForceMode.Impulse);
-        }
-
-        public void ApplyForceImpulse(in PhysForceInfo forceInfo)
-        {
-            if (rigid) rigid.AddForce(forceInfo.force, forceInfo.massIsOne ? ForceMode.VelocityChange : ForceMode.Impulse);
         }
     }
 }
