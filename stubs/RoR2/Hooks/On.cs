@@ -183,34 +183,6 @@ namespace On.RoR2.CharacterAI
     }
 }
 
-namespace On.EntityStates.TitanMonster
-{
-    public static class FireMegaLaser
-    {
-        public delegate void orig_FixedUpdate(global::EntityStates.TitanMonster.FireMegaLaser self);
-        public delegate void hook_FixedUpdate(orig_FixedUpdate orig, global::EntityStates.TitanMonster.FireMegaLaser self);
-        public static event hook_FixedUpdate FixedUpdate;
-        public static void Invoke_FixedUpdate(orig_FixedUpdate original, global::EntityStates.TitanMonster.FireMegaLaser self)
-        {
-            HookChain.Chain<hook_FixedUpdate, orig_FixedUpdate>(FixedUpdate, original, (hook, next) => (a0) => hook(next, a0))(self);
-        }
-    }
-}
-
-namespace On.EntityStates.GolemMonster
-{
-    public static class ChargeLaser
-    {
-        public delegate void orig_OnEnter(global::EntityStates.GolemMonster.ChargeLaser self);
-        public delegate void hook_OnEnter(orig_OnEnter orig, global::EntityStates.GolemMonster.ChargeLaser self);
-        public static event hook_OnEnter OnEnter;
-        public static void Invoke_OnEnter(orig_OnEnter original, global::EntityStates.GolemMonster.ChargeLaser self)
-        {
-            HookChain.Chain<hook_OnEnter, orig_OnEnter>(OnEnter, original, (hook, next) => (a0) => hook(next, a0))(self);
-        }
-    }
-}
-
 namespace On.RoR2
 {
     public static class CharacterBody
