@@ -11,7 +11,6 @@ namespace RoR2
     {
         public int intVal;
         public LayerMask mask => (LayerMask)(intVal >= 0 ? 1 << intVal : 0);
-        public LayerMask collisionMask => (LayerMask)~0;
 
         LayerIndex(int value) { intVal = value; }
 
@@ -83,30 +82,12 @@ namespace RoR2
                 if (t != teamIndex) mask.AddTeam(t);
             return mask;
         }
-
-        public static TeamMask GetUnprotectedTeams(TeamIndex teamIndex) => GetEnemyTeams(teamIndex);
-    }
-
-    public enum ProcType
-    {
-        Behemoth,
-        BounceNearby,
-        ChainLightning,
-        Missile,
-        Thorns,
-        AACannon,
-        FractureOnHit,
-        Count
     }
 
     public struct ProcChainMask
     {
         public uint mask;
 
-        public void AddProc(ProcType procType) => mask |= 1u << (int)procType;
-        public void RemoveProc(ProcType procType) => mask &= ~(1u << (int)procType);
-        public bool HasProc(ProcType procType) => (mask & (1u << (int)procType)) != 0;
-        public void AddWhitelistProc(ProcType procType) => AddProc(procType);
         public override string ToString() => mask.ToString();
     }
 
@@ -171,7 +152,6 @@ namespace RoR2
             public Collider collider;
             public HurtBox hitHurtBox;
             public GameObject entityObject;
-            public SurfaceDef surfaceDefinition;
             public bool isSniperHit;
             public float damageModifier;
         }
@@ -444,13 +424,6 @@ namespace RoR2
             }
             return best.Values.OrderBy(h => h.distanceSqr).ToArray();
         }
-
-        public BlastAttack CollectHits(out Result result)
-        {
-            var points = CollectHits();
-            result = new Result { hitCount = points.Length, hitPoints = points };
-            return this;
-        }
     }
 
     public class HitBox : MonoBehaviour
@@ -550,12 +523,6 @@ namespace RoR2
             }
             return count > 0;
         }
-
-        public void ResetIgnoredHealthComponents()
-        {
-            ignoredHealthComponentList.Clear();
-            retriggerTimes.Clear();
-        }
     }
 
     public class SphereSearch
@@ -565,25 +532,15 @@ namespace RoR2
         public LayerMask mask;
         public QueryTriggerInteraction queryTriggerInteraction;
         List<HurtBox> candidates = new List<HurtBox>();
-        List<Collider> colliders = new List<Collider>();
 
         public SphereSearch RefreshCandidates()
         {
             candidates.Clear();
-            colliders.Clear();
             foreach (var col in Physics.OverlapSphere(origin, radius, ~0, QueryTriggerInteraction.Collide))
             {
-                colliders.Add(col);
                 var hb = AttackUtil.HurtBoxOf(col);
                 if (hb) candidates.Add(hb);
             }
-            return this;
-        }
-
-        public SphereSearch ClearCandidates()
-        {
-            candidates.Clear();
-            colliders.Clear();
             return this;
         }
 
@@ -600,23 +557,7 @@ namespace RoR2
             return this;
         }
 
-        public SphereSearch FilterCandidatesByColliderEntities()
-        {
-            return this;
-        }
-
-        public SphereSearch OrderCandidatesByDistance()
-        {
-            var o = origin;
-            candidates = candidates.OrderBy(h => (h.transform.position - o).sqrMagnitude).ToList();
-            return this;
-        }
-
         public HurtBox[] GetHurtBoxes() => candidates.ToArray();
-
-        public void GetHurtBoxes(List<HurtBox> dest) => dest.AddRange(candidates);
-
-        public void GetColliders(List<Collider> dest) => dest.AddRange(colliders);
     }
 
     public class BullseyeSearch
@@ -681,11 +622,5 @@ namespace RoR2
         }
 
         public IEnumerable<HurtBox> GetResults() => results;
-    }
-
-    public class SurfaceDef : ScriptableObject
-    {
-        public GameObject impactEffectPrefab;
-        public string impactSoundString = "";
     }
 }

@@ -10,13 +10,6 @@ namespace EntityStates
     public class BaseCharacterMain : BaseState
     {
         public bool useRootMotion;
-        public bool hasCharacterMotor => characterMotor;
-        public bool hasCharacterDirection => characterDirection;
-        public bool hasCharacterBody => characterBody;
-        public bool hasInputBank => inputBank;
-        public bool hasModelAnimator => modelAnimator;
-        public bool hasRailMotor => false;
-        public bool hasRootMotionMotor => false;
         public Animator modelAnimator { get; private set; }
 
         public override void OnEnter()
@@ -118,8 +111,6 @@ namespace EntityStates
             skill.ExecuteIfReady();
         }
 
-        protected virtual bool CanExecuteSkill(GenericSkill skillSlot) => true;
-
         public override void OnExit()
         {
             base.OnExit();
@@ -134,8 +125,6 @@ namespace EntityStates
         public static float minTimeToKeepBodyForNetworkMessages = 0.5f;
         public static GameObject voidDeathEffect;
         protected Transform cachedModelTransform { get; private set; }
-        protected bool isBrittle { get; private set; }
-        protected bool isVoidDeath { get; private set; }
         protected bool isPlayerDeath { get; private set; }
         public virtual bool shouldAutoDestroy => true;
         bool bodyMarkedForDestruction;
@@ -197,26 +186,6 @@ namespace EntityStates
         public override void OnExit()
         {
             base.OnExit();
-        }
-
-        public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;
-    }
-
-    public class GenericCharacterSpawnState : BaseState
-    {
-        public float duration = 1f;
-        public string spawnSoundString = "";
-
-        public override void OnEnter()
-        {
-            base.OnEnter();
-            if (!string.IsNullOrEmpty(spawnSoundString)) Util.PlaySound(spawnSoundString, gameObject);
-        }
-
-        public override void FixedUpdate()
-        {
-            base.FixedUpdate();
-            if (fixedAge >= duration && isAuthority) outer.SetNextStateToMain();
         }
 
         public override InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Death;

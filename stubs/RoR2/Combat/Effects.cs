@@ -20,17 +20,10 @@ namespace RoR2
         public short modelChildIndex = -1;
         public bool forceUnpooled;
         public NetworkSoundEventIndex networkSoundEventIndex = NetworkSoundEventIndex.Invalid;
-        public SurfaceDef surfaceDef;
-        GameObject networkedObject;
-        HurtBox hurtBox;
         GameObject childLocatorObject;
         short childIndex = -1;
 
-        public void SetNetworkedObjectReference(GameObject networkedObject) { this.networkedObject = networkedObject; rootObject = networkedObject; }
-        public GameObject ResolveNetworkedObjectReference() => networkedObject ? networkedObject : rootObject;
-        public void SetHurtBoxReference(HurtBox hurtBox) { this.hurtBox = hurtBox; rootObject = hurtBox ? hurtBox.gameObject : null; }
-        public void SetHurtBoxReference(GameObject gameObject) => SetHurtBoxReference(gameObject ? gameObject.GetComponent<HurtBox>() : null);
-        public GameObject ResolveHurtBoxReference() => hurtBox ? hurtBox.gameObject : rootObject;
+        public GameObject ResolveNetworkedObjectReference() => rootObject;
 
         public void SetChildLocatorTransformReference(GameObject rootObject, int childIndex)
         {
@@ -65,8 +58,7 @@ namespace RoR2
             genericFloat = 0f;
             genericUInt = 0;
             genericBool = false;
-            rootObject = networkedObject = childLocatorObject = null;
-            hurtBox = null;
+            rootObject = childLocatorObject = null;
             modelChildIndex = childIndex = -1;
         }
     }
@@ -138,8 +130,6 @@ namespace RoR2
         public bool resetAgeOnDisable;
         float age;
 
-        public float Remaining => Mathf.Max(0f, duration - age);
-
         void FixedUpdate()
         {
             age += Time.fixedDeltaTime;
@@ -164,26 +154,6 @@ namespace RoR2
         }
     }
 
-    public class ScaleParticleSystemDuration : MonoBehaviour
-    {
-        public float initialDuration = 1f;
-        public float newDuration = 1f;
-        public ParticleSystem[] particleSystems = Array.Empty<ParticleSystem>();
-
-        void Awake() => UpdateDuration();
-
-        public void UpdateDuration()
-        {
-            float scale = initialDuration > 0f ? newDuration / initialDuration : 1f;
-            foreach (var ps in particleSystems)
-            {
-                if (!ps) continue;
-                var main = ps.main;
-                main.simulationSpeed = 1f / Mathf.Max(scale, 0.0001f);
-            }
-        }
-    }
-
     public class ApplyTorqueOnStart : MonoBehaviour
     {
         public Vector3 localTorque;
@@ -199,18 +169,11 @@ namespace RoR2
         }
     }
 
-    public class DetachParticleOnDestroyAndEndEmission : MonoBehaviour
-    {
-        public ParticleSystem particleSystem;
-    }
-
     public struct Wave
     {
         public float amplitude;
         public float frequency;
         public float cycleOffset;
-
-        public float Evaluate(float t) => Mathf.Sin(Mathf.PI * 2f * (frequency * t + cycleOffset)) * amplitude;
     }
 
     public class ShakeEmitter : MonoBehaviour
@@ -232,19 +195,6 @@ namespace RoR2
         {
             age += Time.fixedDeltaTime;
             if (age >= duration) enabled = false;
-        }
-
-        public static ShakeEmitter CreateSimpleShakeEmitter(Vector3 position, Wave wave, float duration, float radius, bool amplitudeTimeDecay)
-        {
-            var go = new GameObject("ShakeEmitter");
-            var shake = go.AddComponent<ShakeEmitter>();
-            shake.wave = wave;
-            shake.duration = duration;
-            shake.radius = radius;
-            shake.amplitudeTimeDecay = amplitudeTimeDecay;
-            go.transform.position = position;
-            go.AddComponent<DestroyOnTimer>().duration = duration;
-            return shake;
         }
     }
 
@@ -289,19 +239,9 @@ namespace RoR2
             if (def != null) SpawnEffect(def.prefab, effectData, transmit);
         }
 
-        public static void SimpleEffect(GameObject effectPrefab, Vector3 position, Quaternion rotation, bool transmit)
-        {
-            SpawnEffect(effectPrefab, new EffectData { origin = position, rotation = rotation }, transmit);
-        }
-
         public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, bool transmit)
         {
             SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal == Vector3.zero ? Quaternion.identity : Util.QuaternionSafeLookRotation(normal) }, transmit);
-        }
-
-        public static void SimpleImpactEffect(GameObject effectPrefab, Vector3 hitPos, Vector3 normal, Color color, bool transmit)
-        {
-            SpawnEffect(effectPrefab, new EffectData { origin = hitPos, rotation = normal == Vector3.zero ? Quaternion.identity : Util.QuaternionSafeLookRotation(normal), color = color }, transmit);
         }
 
         public static void SimpleMuzzleFlash(GameObject effectPrefab, GameObject obj, string muzzleName, bool transmit)
@@ -322,8 +262,6 @@ namespace RoR2
             var name = NetworkSoundEventCatalog.GetEventNameFromNetworkIndex(soundEventIndex);
             if (!string.IsNullOrEmpty(name)) PointSoundManager.EmitSoundLocal(AkSoundEngine.GetIDFromString(name), position);
         }
-
-        public static EffectIndex GetEffectIndex(GameObject effectPrefab) => EffectCatalog.FindEffectIndexFromPrefab(effectPrefab);
     }
 
     public static partial class Util
@@ -342,8 +280,6 @@ namespace RoR2
         }
 
         public static uint PlayAttackSpeedSound(string soundString, GameObject gameObject, float attackSpeedStat) => PlaySound(soundString, gameObject, "attackSpeed", attackSpeedStat);
-
-        public static uint PlayScaledSound(string soundString, GameObject gameObject, float playbackRate) => PlaySound(soundString, gameObject, "attackSpeed", playbackRate);
 
         public static Quaternion QuaternionSafeLookRotation(Vector3 forward)
         {
@@ -367,28 +303,6 @@ namespace RoR2
         }
 
         public static bool CheckRoll(float percentChance, CharacterMaster effectOriginMaster) => CheckRoll(percentChance, 0f, effectOriginMaster);
-
-        public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) => outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);
-
-        public static Vector3 GetCorePosition(GameObject bodyObject)
-        {
-            if (!bodyObject) return Vector3.zero;
-            var body = bodyObject.GetComponent<CharacterBody>();
-            return body ? body.corePosition : bodyObject.transform.position;
-        }
-
-        public static Vector3 GetCorePosition(CharacterBody characterBody) => characterBody ? characterBody.corePosition : Vector3.zero;
-
-        public static string GetBestBodyName(GameObject bodyObject)
-        {
-            if (!bodyObject) return "???";
-            var body = bodyObject.GetComponent<CharacterBody>();
-            if (!body) return bodyObject.name;
-            var name = Language.GetString(body.baseNameToken);
-            return string.IsNullOrEmpty(name) ? bodyObject.name : name;
-        }
-
-        public static float ConvertAmplificationPercentageIntoReductionPercentage(float amplificationPercentage) => (1f - 100f / (100f + amplificationPercentage)) * 100f;
 
         public static Vector3 ApplySpread(Vector3 aimDirection, float minSpread, float maxSpread, float spreadYawScale, float spreadPitchScale, float bonusYaw = 0f, float bonusPitch = 0f)
         {

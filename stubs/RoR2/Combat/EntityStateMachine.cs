@@ -1,7 +1,6 @@
 // Stand-in for the host game's EntityStateMachine: runs one EntityState at a time, with queued next states and interrupt priorities.
 using System;
 using EntityStates;
-using RoR2.Projectile;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -13,7 +12,6 @@ namespace RoR2
         public CharacterBody characterBody;
         public CharacterMotor characterMotor;
         public CharacterDirection characterDirection;
-        public Rigidbody rigidbody;
         public RigidbodyMotor rigidbodyMotor;
         public InputBankTest inputBank;
         public ModelLocator modelLocator;
@@ -22,7 +20,6 @@ namespace RoR2
         public SkillLocator skillLocator;
         public SfxLocator sfxLocator;
         public CameraTargetParams cameraTargetParams;
-        public ProjectileController projectileController;
 
         public CommonComponentCache(GameObject gameObject)
         {
@@ -30,7 +27,6 @@ namespace RoR2
             characterBody = gameObject.GetComponent<CharacterBody>();
             characterMotor = gameObject.GetComponent<CharacterMotor>();
             characterDirection = gameObject.GetComponent<CharacterDirection>();
-            rigidbody = gameObject.GetComponent<Rigidbody>();
             rigidbodyMotor = gameObject.GetComponent<RigidbodyMotor>();
             inputBank = gameObject.GetComponent<InputBankTest>();
             modelLocator = gameObject.GetComponent<ModelLocator>();
@@ -39,7 +35,6 @@ namespace RoR2
             skillLocator = gameObject.GetComponent<SkillLocator>();
             sfxLocator = gameObject.GetComponent<SfxLocator>();
             cameraTargetParams = gameObject.GetComponent<CameraTargetParams>();
-            projectileController = gameObject.GetComponent<ProjectileController>();
         }
     }
 
@@ -53,7 +48,6 @@ namespace RoR2
         [NonSerialized] public bool destroying;
         [NonSerialized] public CommonComponentCache commonComponents;
         [NonSerialized] public NetworkIdentity networkIdentity;
-        public NetworkStateMachine networker;
         bool cached;
 
         void EnsureCache()
@@ -113,8 +107,6 @@ namespace RoR2
         public bool IsInMainState() => state != null && state.GetType() == mainStateType.stateType;
 
         public bool HasPendingState() => nextState != null;
-
-        public bool IsInInitialState() => state is Uninitialized || (state != null && state.GetType() == initialStateType.stateType);
 
         // Stand-in extra: raised for every state a machine enters (before its OnEnter), for the start's account and tests.
         public static event Action<EntityStateMachine, EntityState> onStateEnteredGlobal;
@@ -180,11 +172,6 @@ namespace RoR2
                 if (machine.customName == customName) return machine;
             return null;
         }
-    }
-
-    public class NetworkStateMachine : NetworkBehaviour
-    {
-        public EntityStateMachine[] stateMachines = Array.Empty<EntityStateMachine>();
     }
 
     public class SfxLocator : MonoBehaviour

@@ -44,7 +44,6 @@ namespace EntityStates
         public Type stateType
         {
             get => string.IsNullOrEmpty(_typeName) ? null : FindType(_typeName);
-            set => _typeName = value?.AssemblyQualifiedName ?? "";
         }
 
         static Type FindType(string name)
@@ -94,15 +93,11 @@ namespace EntityStates
         public InputBankTest inputBank => commonComponents.inputBank;
         public SkillLocator skillLocator => commonComponents.skillLocator;
         public ModelLocator modelLocator => commonComponents.modelLocator;
-        public Rigidbody rigidbody => commonComponents.rigidbody;
         public RigidbodyMotor rigidbodyMotor => commonComponents.rigidbodyMotor;
         public TeamComponent teamComponent => commonComponents.teamComponent;
-        public RoR2.Projectile.ProjectileController projectileController => commonComponents.projectileController;
         public SfxLocator sfxLocator => commonComponents.sfxLocator;
         public CameraTargetParams cameraTargetParams => commonComponents.cameraTargetParams;
         public bool isAuthority => Util.HasEffectiveAuthority(outer ? outer.networkIdentity : null);
-        protected bool isLocalPlayer => isAuthority;
-        public bool isGrounded => characterMotor && characterMotor.isGrounded;
 
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
@@ -123,8 +118,6 @@ namespace EntityStates
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
 
         public T GetComponent<T>() where T : Component => outer ? outer.GetComponent<T>() : null;
-        public Component GetComponent(Type type) => outer ? outer.GetComponent(type) : null;
-        public Component GetComponent(string type) => outer ? outer.GetComponent(type) : null;
 
         public Transform GetModelTransform() => modelLocator ? modelLocator.modelTransform : null;
 
@@ -147,9 +140,6 @@ namespace EntityStates
         }
 
         public TeamIndex GetTeam() => teamComponent ? teamComponent.teamIndex : TeamIndex.None;
-
-        public bool HasBuff(BuffDef buffDef) => characterBody && characterBody.HasBuff(buffDef);
-        public bool HasBuff(BuffIndex buffIndex) => characterBody && characterBody.HasBuff(buffIndex);
 
         public virtual Ray GetAimRay()
         {
@@ -282,19 +272,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState, ISkillState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-
-        public bool IsKeyDownAuthority()
-        {
-            if (!inputBank || activatorSkillSlot == null || !skillLocator) return false;
-            switch (skillLocator.FindSkillSlot(activatorSkillSlot))
-            {
-                case SkillSlot.Primary: return inputBank.skill1.down;
-                case SkillSlot.Secondary: return inputBank.skill2.down;
-                case SkillSlot.Utility: return inputBank.skill3.down;
-                case SkillSlot.Special: return inputBank.skill4.down;
-                default: return false;
-            }
-        }
     }
 
     public class Idle : EntityState
@@ -317,8 +294,6 @@ namespace EntityStates
     public class StunState : BaseState
     {
         public float stunDuration = 0.35f;
-        static GameObject _stunVfxPrefab;
-        public static GameObject stunVfxPrefab { get => _stunVfxPrefab ? _stunVfxPrefab : _stunVfxPrefab = HostStateAssets.Effect("StunVfx"); set => _stunVfxPrefab = value; }
 
         public override void OnEnter()
         {

@@ -170,9 +170,6 @@ namespace RoR2.Projectile
             set => _owner = value;
         }
 
-        public CharacterBody ownerBody => _owner ? _owner.GetComponent<CharacterBody>() : null;
-        public NetworkInstanceId Networkowner => default;
-
         void Awake()
         {
             teamFilter = GetComponent<TeamFilter>();
@@ -468,13 +465,6 @@ namespace RoR2.Projectile
 
     public class ProjectileImpactExplosion : ProjectileExplosion, IProjectileImpactBehavior
     {
-        public enum TransformSpace
-        {
-            World,
-            Local,
-            Normal
-        }
-
         static readonly MethodInfo detonateMethod = typeof(ProjectileImpactExplosion).GetMethod("Detonate", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null);
 
         public GameObject impactEffect;
@@ -490,7 +480,6 @@ namespace RoR2.Projectile
         public float lifetime;
         public float lifetimeAfterImpact;
         public float lifetimeRandomOffset;
-        public TransformSpace transformSpace;
         public bool explodeOnLifeTimeExpiration;
         float stopwatch;
         float stopwatchAfterImpact;
@@ -662,44 +651,5 @@ namespace RoR2.Projectile
         {
             if (stuck && stuckTransform) transform.position = stuckTransform.TransformPoint(localPosition);
         }
-
-        public bool Detach()
-        {
-            if (!stuck) return false;
-            stuck = false;
-            victim = null;
-            stuckTransform = null;
-            if (body)
-            {
-                body.isKinematic = false;
-                body.detectCollisions = true;
-            }
-            return true;
-        }
-    }
-
-    public class ProjectileSteerTowardTarget : MonoBehaviour
-    {
-        public bool yAxisOnly;
-        public float rotationSpeed = 90f;
-        ProjectileTargetComponent targetComponent;
-
-        void Start() => targetComponent = GetComponent<ProjectileTargetComponent>();
-
-        void FixedUpdate()
-        {
-            if (!targetComponent || !targetComponent.target) return;
-            var to = targetComponent.target.position - transform.position;
-            if (yAxisOnly) to.y = 0f;
-            if (to == Vector3.zero) return;
-            transform.rotation = Quaternion.RotateTowards(transform.rotation, Util.QuaternionSafeLookRotation(to), rotationSpeed * Time.fixedDeltaTime);
-        }
-    }
-
-    public class ProjectileNetworkTransform : MonoBehaviour
-    {
-        public float positionTransmitInterval = 0.033f;
-        public float interpolationFactor = 1f;
-        public bool allowClientsideCollision;
     }
 }

@@ -158,13 +158,6 @@ namespace RoR2.Skills
         public int catalogIndex = -1;
 
         public SkillDef defaultSkillDef => variants != null && defaultVariantIndex < variants.Length ? variants[defaultVariantIndex].skillDef : null;
-
-        public int GetVariantIndex(string skillName)
-        {
-            for (int i = 0; i < variants.Length; i++)
-                if (variants[i].skillDef && variants[i].skillDef.skillName == skillName) return i;
-            return -1;
-        }
     }
 }
 
@@ -243,20 +236,13 @@ namespace RoR2
             set => _stateMachine = value;
         }
 
-        public string skillNameToken => skillDef ? skillDef.GetCurrentNameToken(this) : "";
-        public string skillDescriptionToken => skillDef ? skillDef.GetCurrentDescriptionToken(this) : "";
         public Sprite icon => skillDef ? skillDef.GetCurrentIcon(this) : null;
         public float baseRechargeInterval => skillDef ? skillDef.GetRechargeInterval(this) : 0f;
         public int rechargeStock => skillDef ? skillDef.GetRechargeStock(this) : 1;
         public bool isCombatSkill => skillDef && skillDef.isCombatSkill;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
         public bool beginSkillCooldownOnSkillEnd => skillDef && skillDef.beginSkillCooldownOnSkillEnd;
-        public bool canceledFromSprinting => skillDef && skillDef.canceledFromSprinting;
-        public bool forceSprintDuringState => skillDef && skillDef.forceSprintDuringState;
-        public bool cancelSprintingOnActivation => skillDef && skillDef.cancelSprintingOnActivation;
-        public bool isCooldownBasedSkill => baseRechargeInterval > 0f;
         public SerializableEntityStateType activationState => skillDef ? skillDef.activationState : default;
-        public InterruptPriority interruptPriority => skillDef ? skillDef.interruptPriority : InterruptPriority.Any;
         public float cooldownRemaining => stock >= maxStock || finalRechargeInterval <= 0f ? 0f : finalRechargeInterval - rechargeStopwatch;
 
         void Awake()
@@ -357,13 +343,6 @@ namespace RoR2
                 }
         }
 
-        public bool HasSkillOverrideOfPriority(SkillOverridePriority priority)
-        {
-            foreach (var o in overrides)
-                if (o.priority == priority) return true;
-            return false;
-        }
-
         public void RecalculateMaxStock()
         {
             maxStock = (skillDef ? skillDef.GetMaxStock(this) : 1) + bonusStockFromBody;
@@ -401,35 +380,11 @@ namespace RoR2
             if (stock >= maxStock) rechargeStopwatch = 0f;
         }
 
-        public void AddOneStock()
-        {
-            stock++;
-            if (stock >= maxStock && (!skillDef || skillDef.dontAllowPastMaxStocks)) stock = Mathf.Min(stock, maxStock);
-        }
-
-        public void RemoveAllStocks()
-        {
-            stock = 0;
-            rechargeStopwatch = 0f;
-        }
-
-        public void DeductStock(int count)
-        {
-            stock = Mathf.Max(0, stock - count);
-        }
-
-        public void ApplyAmmoPack()
-        {
-            if (stock < maxStock) { stock += rechargeStock; if (stock > maxStock) stock = maxStock; }
-        }
-
         public void Reset()
         {
             rechargeStopwatch = 0f;
             stock = maxStock;
         }
-
-        public void ResetCooldownTimer() => rechargeStopwatch = 0f;
 
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
 
@@ -447,8 +402,6 @@ namespace RoR2
             if (!skillDef) return;
             skillDef.OnExecute(this);
         }
-
-        public int GetSkillFamilyIndex() => _skillFamily ? _skillFamily.catalogIndex : -1;
     }
 
     public class SkillLocator : MonoBehaviour
@@ -479,8 +432,6 @@ namespace RoR2
             }
         }
 
-        public int skillSlotCount => allSkills.Length;
-
         public GenericSkill GetSkill(SkillSlot skillSlot)
         {
             switch (skillSlot)
@@ -493,14 +444,6 @@ namespace RoR2
             }
         }
 
-        public GenericSkill GetSkill(int index)
-        {
-            var all = allSkills;
-            return index >= 0 && index < all.Length ? all[index] : null;
-        }
-
-        public int GetSkillSlotIndex(GenericSkill skillSlot) => Array.IndexOf(allSkills, skillSlot);
-
         public SkillSlot FindSkillSlot(GenericSkill skillComponent)
         {
             if (!skillComponent) return SkillSlot.None;
@@ -509,37 +452,6 @@ namespace RoR2
             if (skillComponent == utility) return SkillSlot.Utility;
             if (skillComponent == special) return SkillSlot.Special;
             return SkillSlot.None;
-        }
-
-        public GenericSkill FindSkill(string skillName)
-        {
-            foreach (var s in allSkills)
-                if (s.skillName == skillName) return s;
-            return null;
-        }
-
-        public GenericSkill FindSkillByFamilyName(string skillFamilyName)
-        {
-            foreach (var s in allSkills)
-                if (s.skillFamily && s.skillFamily.name == skillFamilyName) return s;
-            return null;
-        }
-
-        public GenericSkill FindSkillByDef(SkillDef skillDef)
-        {
-            foreach (var s in allSkills)
-                if (s.skillDef == skillDef) return s;
-            return null;
-        }
-
-        public void ResetSkills()
-        {
-            foreach (var s in allSkills) s.Reset();
-        }
-
-        public void ApplyAmmoPack()
-        {
-            foreach (var s in allSkills) s.ApplyAmmoPack();
         }
     }
 }
