@@ -3,7 +3,6 @@
 using System;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace EntityStates
 {
