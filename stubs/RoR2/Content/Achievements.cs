@@ -1,4 +1,4 @@
-// Stand-in for RoR2's achievements, unlockables, survivors, user profiles, local users, loadouts and stats.
+// Stand-in for RoR2's achievements, unlockables, survivors, user profiles, local users and loadouts.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -39,8 +39,6 @@ namespace RoR2
         public Color primaryColor;
         public float desiredSortPosition;
         public bool hidden;
-        public bool CheckRequiredExpansionEnabled() => true;
-        public bool CheckUserHasRequiredEntitlement(LocalUser localUser) => true;
     }
 
     public struct AchievementIndex
@@ -51,25 +49,16 @@ namespace RoR2
     public class AchievementDef
     {
         public AchievementIndex index;
-        public ServerAchievementIndex serverIndex;
         public string identifier;
         public string unlockableRewardIdentifier;
         public string prerequisiteAchievementIdentifier;
         public string nameToken;
         public string descriptionToken;
         public Sprite achievedIcon;
-        public Sprite unachievedIcon;
         public Type type;
         public Type serverTrackerType;
         public uint lunarCoinReward;
         public string[] childAchievementIdentifiers = new string[0];
-        public Sprite GetAchievedIcon() => achievedIcon;
-        public Sprite GetUnachievedIcon() => unachievedIcon;
-    }
-
-    public struct ServerAchievementIndex
-    {
-        public int intValue;
     }
 
     public static class AchievementManager
@@ -77,8 +66,6 @@ namespace RoR2
         private static readonly List<AchievementDef> defs = new List<AchievementDef>();
         private static readonly Dictionary<LocalUser, UserAchievementManager> managers = new Dictionary<LocalUser, UserAchievementManager>();
         public static event Action onAchievementsRegistered;
-        public static int achievementCount => defs.Count;
-        public static ReadOnlyCollection<string> readOnlyAchievementIdentifiers => defs.Select(d => d.identifier).ToList().AsReadOnly();
         public static IEnumerable<AchievementDef> allAchievementDefs => defs;
 
         // Finds every [RegisterAchievement] class in the loaded assemblies and makes its AchievementDef.
@@ -127,8 +114,6 @@ namespace RoR2
         }
 
         public static AchievementDef GetAchievementDef(string achievementIdentifier) => defs.FirstOrDefault(d => d.identifier == achievementIdentifier);
-        public static AchievementDef GetAchievementDef(AchievementIndex index) =>
-            index.intValue >= 0 && index.intValue < defs.Count ? defs[index.intValue] : null;
         public static AchievementDef GetAchievementDefFromUnlockable(string unlockableRewardIdentifier) =>
             defs.FirstOrDefault(d => d.unlockableRewardIdentifier == unlockableRewardIdentifier);
         public static UserAchievementManager GetUserAchievementManager(LocalUser user) =>
@@ -139,12 +124,6 @@ namespace RoR2
             var m = new UserAchievementManager(user);
             managers[user] = m;
             m.Refresh();
-        }
-
-        internal static void OnLocalUserRemoved(LocalUser user)
-        {
-            if (managers.TryGetValue(user, out var m)) m.Dispose();
-            managers.Remove(user);
         }
 
         internal static void Tick()
@@ -158,7 +137,6 @@ namespace RoR2
     {
         public readonly LocalUser localUser;
         private readonly List<BaseAchievement> achievements = new List<BaseAchievement>();
-        public IReadOnlyList<BaseAchievement> installed => achievements;
         public UserProfile userProfile => localUser.userProfile;
 
         public UserAchievementManager(LocalUser user) { localUser = user; }
@@ -216,13 +194,6 @@ namespace RoR2
             }
             achievements.Clear();
         }
-
-        public void GrantAchievement(AchievementDef def)
-        {
-            var a = achievements.FirstOrDefault(x => x.achievementDef == def);
-            if (a != null) a.Grant();
-            else if (userProfile != null && !userProfile.HasAchievement(def.identifier)) userProfile.AddAchievement(def.identifier, true);
-        }
     }
 
     public class UserProfile
@@ -242,7 +213,6 @@ namespace RoR2
         public readonly List<string> achievementsList = new List<string>();
         public readonly List<UnlockableDef> unlockables = new List<UnlockableDef>();
         public readonly List<string> unlockableNames = new List<string>();
-        public readonly Stats.StatSheet statSheet = new Stats.StatSheet();
         public readonly Loadout loadout = new Loadout();
         public SurvivorDef survivorPreference;
 
@@ -268,12 +238,6 @@ namespace RoR2
 
         public bool HasUnlockable(UnlockableDef unlockableDef) =>
             !unlockableDef || unlockables.Contains(unlockableDef) || unlockableNames.Contains(unlockableDef.cachedName);
-        public bool HasUnlockable(string unlockableName)
-        {
-            if (string.IsNullOrEmpty(unlockableName) || unlockableNames.Contains(unlockableName)) return true;
-            var def = UnlockableCatalog.GetUnlockableDef(unlockableName);
-            return def && unlockables.Contains(def);
-        }
 
         public void GrantUnlockable(UnlockableDef unlockableDef)
         {
@@ -303,11 +267,6 @@ namespace RoR2
         }
 
         public bool HasAchievement(string achievementName) => achievementsList.Contains(achievementName);
-        public bool CanSeeAchievement(string achievementName)
-        {
-            var def = AchievementManager.GetAchievementDef(achievementName);
-            return def != null && (string.IsNullOrEmpty(def.prerequisiteAchievementIdentifier) || HasAchievement(def.prerequisiteAchievementIdentifier));
-        }
 
         public void AddAchievement(string achievementName, bool isExternal)
         {
@@ -368,9 +327,6 @@ namespace RoR2
             }
             return profile;
         }
-
-        public void SetSurvivorPreference(SurvivorDef survivorDef) => survivorPreference = survivorDef;
-        public SurvivorDef GetSurvivorPreference() => survivorPreference;
     }
 
     public class Loadout
@@ -411,10 +367,6 @@ namespace RoR2
                 foreach (var kv in skins) dest.skins[kv.Key] = kv.Value;
             }
 
-            public bool ValueEquals(BodyLoadoutManager other) =>
-                skins.Count == other.skins.Count && skins.All(kv => other.skins.TryGetValue(kv.Key, out var v) && v == kv.Value) &&
-                skills.Count == other.skills.Count && skills.All(kv => other.skills.TryGetValue(kv.Key, out var d) && d.Count == kv.Value.Count && kv.Value.All(x => d.TryGetValue(x.Key, out var y) && y == x.Value));
-
             // Locked variants and skins fall back to the defaults, as the game does.
             public void EnforceUnlockables(UserProfile profile)
             {
@@ -444,14 +396,6 @@ namespace RoR2
         public readonly BodyLoadoutManager bodyLoadoutManager = new BodyLoadoutManager();
 
         public void Copy(Loadout dest) => bodyLoadoutManager.Copy(dest.bodyLoadoutManager);
-
-        public Loadout Clone()
-        {
-            var l = new Loadout();
-            Copy(l);
-            return l;
-        }
-        public bool ValueEquals(Loadout other) => other != null && bodyLoadoutManager.ValueEquals(other.bodyLoadoutManager);
         public void EnforceUnlockables(UserProfile profile) => bodyLoadoutManager.EnforceUnlockables(profile);
         public void Clear()
         {
@@ -508,11 +452,8 @@ namespace RoR2
         public event Action<NetworkUser> onNetworkUserLost;
 
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
-        public PlayerCharacterMasterController cachedMasterController => cachedMaster ? cachedMaster.playerCharacterMasterController : null;
-        public GameObject cachedMasterObject => cachedMaster ? cachedMaster.gameObject : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
         public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
-        public bool isUIFocused => false;
 
         private CharacterBody lastBody;
         private CharacterMaster lastMaster;
@@ -545,14 +486,11 @@ namespace RoR2
         private static readonly List<LocalUser> users = new List<LocalUser>();
         public static readonly ReadOnlyCollection<LocalUser> readOnlyLocalUsersList = users.AsReadOnly();
         public static event Action<LocalUser> onUserSignIn;
-        public static event Action<LocalUser> onUserSignOut;
         public static event Action onLocalUsersUpdated;
         public static bool isAnyUserSignedIn => users.Count > 0;
         private static bool wired;
 
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
-        public static LocalUser FindLocalUser(int localUserId) => users.FirstOrDefault(u => u.id == localUserId);
-        public static LocalUser FindLocalUserByPlayerName(string playerName) => users.FirstOrDefault(u => u.userProfile?.name == playerName);
 
         public static void AddMainUser(UserProfile userProfile) => AddUser(userProfile);
 
@@ -571,17 +509,6 @@ namespace RoR2
             onUserSignIn?.Invoke(user);
             onLocalUsersUpdated?.Invoke();
             return user;
-        }
-
-        public static void ClearUsers()
-        {
-            foreach (var u in users.ToList())
-            {
-                AchievementManager.OnLocalUserRemoved(u);
-                onUserSignOut?.Invoke(u);
-            }
-            users.Clear();
-            onLocalUsersUpdated?.Invoke();
         }
 
         private static void Poll()
@@ -632,17 +559,12 @@ namespace RoR2.Achievements
         public UserProfile userProfile => owner?.userProfile;
         public NetworkUser networkUser => localUser?.currentNetworkUser;
         public bool meetsBodyRequirement => bodyMet;
-        public bool isUserAlive => localUser != null && localUser.cachedBody && localUser.cachedBody.healthComponent && localUser.cachedBody.healthComponent.alive;
-        protected virtual bool wantsBodyCallbacks => false;
-        public BaseServerAchievement serverAchievementTracker => serverTracker;
 
         public virtual void OnInstall() { }
         public virtual void OnUninstall() { }
-        public virtual float ProgressForAchievement() => 0f;
         public virtual BodyIndex LookUpRequiredBodyIndex() => BodyIndex.None;
         public virtual void OnBodyRequirementMet() { }
         public virtual void OnBodyRequirementBroken() { }
-        protected virtual void OnBodyChanged() { }
         public virtual void OnGranted() { }
 
         internal void UpdateBodyRequirement()
@@ -681,7 +603,6 @@ namespace RoR2.Achievements
             {
                 if (achievementDef?.serverTrackerType == null) return;
                 var tracker = (BaseServerAchievement)Activator.CreateInstance(achievementDef.serverTrackerType, true);
-                tracker.clientAchievement = this;
                 tracker.achievementDef = achievementDef;
                 tracker.networkUser = networkUser;
                 serverTracker = tracker;
@@ -700,99 +621,8 @@ namespace RoR2.Achievements
     {
         public NetworkUser networkUser;
         public AchievementDef achievementDef;
-        internal BaseAchievement clientAchievement;
-
-        public ServerAchievementTrackingMask serverAchievementTrackingMask;
 
         public virtual void OnInstall() { }
         public virtual void OnUninstall() { }
-
-        public CharacterBody GetCurrentBody() => networkUser ? networkUser.GetCurrentBody() : clientAchievement?.localUser?.cachedBody;
-
-        public void Grant()
-        {
-            var client = clientAchievement;
-            if (client == null) return;
-            // one host: the server grant reaches the client achievement directly
-            client.Grant();
-        }
-
-        protected void ServerTryGrant() => Grant();
-        public bool IsCurrentBody(GameObject gameObject) => gameObject && GetCurrentBody() && GetCurrentBody().gameObject == gameObject;
-        public bool IsCurrentBody(CharacterBody body) => body && body == GetCurrentBody();
-    }
-
-    public class ServerAchievementTrackingMask
-    {
-    }
-}
-
-namespace RoR2.Stats
-{
-    public enum StatRecordType
-    {
-        Sum,
-        Max,
-        Newest,
-    }
-
-    public enum StatDataType
-    {
-        ULong,
-        Double,
-    }
-
-    public class StatDef
-    {
-        private static readonly List<StatDef> all = new List<StatDef>();
-        public readonly string name;
-        public readonly StatRecordType recordType;
-        public readonly StatDataType dataType;
-        public readonly int index;
-
-        private StatDef(string name, StatRecordType recordType, StatDataType dataType)
-        {
-            this.name = name;
-            this.recordType = recordType;
-            this.dataType = dataType;
-            index = all.Count;
-            all.Add(this);
-        }
-
-        public static StatDef Register(string name, StatRecordType recordType, StatDataType dataType, double pointValue, object displayValueFormatter = null) =>
-            Find(name) ?? new StatDef(name, recordType, dataType);
-        public static StatDef Find(string statName) => all.FirstOrDefault(s => s.name == statName);
-
-        public static readonly StatDef totalGamesPlayed = Register("totalGamesPlayed", StatRecordType.Sum, StatDataType.ULong, 0);
-        public static readonly StatDef totalKills = Register("totalKills", StatRecordType.Sum, StatDataType.ULong, 0);
-        public static readonly StatDef totalDeaths = Register("totalDeaths", StatRecordType.Sum, StatDataType.ULong, 0);
-        public static readonly StatDef totalDamageDealt = Register("totalDamageDealt", StatRecordType.Sum, StatDataType.ULong, 0);
-        public static readonly StatDef totalStagesCompleted = Register("totalStagesCompleted", StatRecordType.Sum, StatDataType.ULong, 0);
-        public static readonly StatDef highestStagesCompleted = Register("highestStagesCompleted", StatRecordType.Max, StatDataType.ULong, 0);
-    }
-
-    public class StatSheet
-    {
-        private readonly Dictionary<string, double> values = new Dictionary<string, double>();
-
-        public ulong GetStatValueULong(StatDef statDef) => (ulong)GetStatValueDouble(statDef);
-        public double GetStatValueDouble(StatDef statDef) => statDef != null && values.TryGetValue(statDef.name, out var v) ? v : 0;
-        public string GetStatValueString(StatDef statDef) => GetStatValueDouble(statDef).ToString(System.Globalization.CultureInfo.InvariantCulture);
-        public void PushStatValue(StatDef statDef, ulong statValue) => Push(statDef, statValue);
-        public void PushStatValue(StatDef statDef, double statValue) => Push(statDef, statValue);
-        public void SetStatValueFromString(StatDef statDef, string value) => values[statDef.name] = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
-
-        private void Push(StatDef statDef, double v)
-        {
-            if (statDef == null) return;
-            var old = GetStatValueDouble(statDef);
-            values[statDef.name] = statDef.recordType == StatRecordType.Sum ? old + v : statDef.recordType == StatRecordType.Max ? Math.Max(old, v) : v;
-        }
-
-        public static void Copy(StatSheet src, StatSheet dest)
-        {
-            dest.values.Clear();
-            foreach (var kv in src.values) dest.values[kv.Key] = kv.Value;
-        }
     }
 }

@@ -31,7 +31,6 @@ namespace RoR2
     public enum EffectIndex { Invalid = -1 }
     public enum UnlockableIndex { None = -1 }
     public enum NetworkSoundEventIndex { Invalid = -1 }
-    public enum EntityStateIndex { Invalid = -1 }
     public enum SceneIndex { Invalid = -1 }
     public enum GameEndingIndex { Invalid = -1 }
 
@@ -107,10 +106,7 @@ namespace RoR2
         private static readonly Dictionary<string, BodyIndex> byName = new Dictionary<string, BodyIndex>();
         public static event Action<GameObject[]> getAdditionalEntries;
         public static ResourceAvailability availability;
-
-        public static int bodyCount => prefabs.Length;
         public static IEnumerable<GameObject> allBodyPrefabs => prefabs;
-        public static IEnumerable<CharacterBody> allBodyPrefabBodyBodyComponents => bodies;
 
         internal static void Load(IEnumerable<GameObject> items)
         {
@@ -135,17 +131,11 @@ namespace RoR2
             if (body.bodyIndex != BodyIndex.None && (int)body.bodyIndex < prefabs.Length) return body.bodyIndex;
             return FindBodyIndex(body.gameObject.name.Replace("(Clone)", ""));
         }
-        public static BodyIndex FindBodyIndexCaseInsensitive(string bodyName)
-        {
-            foreach (var kv in byName) if (string.Equals(kv.Key, bodyName, StringComparison.OrdinalIgnoreCase)) return kv.Value;
-            return BodyIndex.None;
-        }
         public static GameObject FindBodyPrefab(string bodyName)
         {
             var i = FindBodyIndex(bodyName);
             return i == BodyIndex.None ? null : prefabs[(int)i];
         }
-        public static GameObject FindBodyPrefab(CharacterBody body) => GetBodyPrefab(FindBodyIndex(body));
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) =>
             (int)bodyIndex >= 0 && (int)bodyIndex < prefabs.Length ? prefabs[(int)bodyIndex] : null;
         public static CharacterBody GetBodyPrefabBodyComponent(BodyIndex bodyIndex) =>
@@ -167,20 +157,12 @@ namespace RoR2
 
     public struct ResourceAvailability
     {
-        private bool isAvailable;
         private Action onAvailable;
-        public bool available => isAvailable;
         public void MakeAvailable()
         {
-            isAvailable = true;
             var a = onAvailable;
             onAvailable = null;
             a?.Invoke();
-        }
-        public void CallWhenAvailable(Action callback)
-        {
-            if (isAvailable) callback?.Invoke();
-            else onAvailable += callback;
         }
     }
 
@@ -191,7 +173,6 @@ namespace RoR2
             public static readonly MasterIndex none = new MasterIndex(-1);
             private readonly int i;
             public MasterIndex(int i) { this.i = i; }
-            public bool isValid => i >= 0;
             public static explicit operator int(MasterIndex m) => m.i;
             public static explicit operator MasterIndex(int i) => new MasterIndex(i);
             public static bool operator ==(MasterIndex a, MasterIndex b) => a.i == b.i;
@@ -203,10 +184,7 @@ namespace RoR2
         }
 
         private static GameObject[] prefabs = new GameObject[0];
-        public static IEnumerable<CharacterMaster> allMasters => prefabs.Select(p => p.GetComponent<CharacterMaster>());
         public static IEnumerable<GameObject> masterPrefabs => prefabs;
-        public static IEnumerable<CharacterMaster> allAiMasters =>
-            prefabs.Where(p => p.GetComponent<RoR2.CharacterAI.BaseAI>()).Select(p => p.GetComponent<CharacterMaster>());
 
         internal static void Load(IEnumerable<GameObject> items)
         {
@@ -228,16 +206,6 @@ namespace RoR2
         public static GameObject FindMasterPrefab(string masterName) => GetMasterPrefab(FindMasterIndex(masterName));
         public static GameObject GetMasterPrefab(MasterIndex masterIndex) =>
             (int)masterIndex >= 0 && (int)masterIndex < prefabs.Length ? prefabs[(int)masterIndex] : null;
-        public static MasterIndex FindAiMasterIndexForBody(BodyIndex bodyIndex)
-        {
-            var body = BodyCatalog.GetBodyPrefab(bodyIndex);
-            for (int i = 0; i < prefabs.Length; i++)
-            {
-                var m = prefabs[i].GetComponent<CharacterMaster>();
-                if (m && body && m.bodyPrefab == body && prefabs[i].GetComponent<RoR2.CharacterAI.BaseAI>()) return new MasterIndex(i);
-            }
-            return MasterIndex.none;
-        }
     }
 
     public static class SurvivorCatalog
@@ -245,8 +213,6 @@ namespace RoR2
         private static SurvivorDef[] defs = new SurvivorDef[0];
         public static IEnumerable<SurvivorDef> allSurvivorDefs => defs;
         public static IEnumerable<SurvivorDef> orderedSurvivorDefs => defs.OrderBy(d => d.desiredSortPosition);
-        public static int survivorCount => defs.Length;
-        public static int survivorMaxCount => defs.Length;
 
         internal static void Load(IEnumerable<SurvivorDef> items)
         {
@@ -260,25 +226,11 @@ namespace RoR2
 
         public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) =>
             (int)survivorIndex >= 0 && (int)survivorIndex < defs.Length ? defs[(int)survivorIndex] : null;
-        public static SurvivorDef FindSurvivorDef(string survivorName) =>
-            defs.FirstOrDefault(d => d.cachedName == survivorName || d.name == survivorName);
-        public static SurvivorIndex FindSurvivorIndex(string survivorName) =>
-            FindSurvivorDef(survivorName)?.survivorIndex ?? SurvivorIndex.None;
         public static SurvivorDef FindSurvivorDefFromBody(GameObject body)
         {
             if (!body) return null;
             var n = body.name.Replace("(Clone)", "");
             return defs.FirstOrDefault(d => d.bodyPrefab && (d.bodyPrefab == body || d.bodyPrefab.name == n));
-        }
-        public static BodyIndex GetBodyIndexFromSurvivorIndex(SurvivorIndex survivorIndex)
-        {
-            var d = GetSurvivorDef(survivorIndex);
-            return d && d.bodyPrefab ? BodyCatalog.FindBodyIndex(d.bodyPrefab) : BodyIndex.None;
-        }
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex)
-        {
-            var d = FindSurvivorDefFromBody(BodyCatalog.GetBodyPrefab(bodyIndex));
-            return d ? d.survivorIndex : SurvivorIndex.None;
         }
     }
 
@@ -287,8 +239,6 @@ namespace RoR2
         private static SkillDef[] skills = new SkillDef[0];
         private static SkillFamily[] families = new SkillFamily[0];
         public static IEnumerable<SkillDef> allSkillDefs => skills;
-        public static IEnumerable<SkillFamily> allSkillFamilies => families;
-        public static int skillCount => skills.Length;
         public static ResourceAvailability skillsDefined;
 
         internal static void Load(IEnumerable<SkillDef> skillDefs, IEnumerable<SkillFamily> skillFamilies)
@@ -304,51 +254,22 @@ namespace RoR2
             for (int i = 0; i < families.Length; i++) Catalogs.SetMember(families[i], "catalogIndex", i);
             skillsDefined.MakeAvailable();
         }
-
-        public static SkillDef GetSkillDef(int skillDefIndex) =>
-            skillDefIndex >= 0 && skillDefIndex < skills.Length ? skills[skillDefIndex] : null;
-        public static string GetSkillName(int skillDefIndex) => GetSkillDef(skillDefIndex)?.skillName;
-        public static int FindSkillIndexByName(string skillName)
-        {
-            for (int i = 0; i < skills.Length; i++) if (skills[i].skillName == skillName || skills[i].name == skillName) return i;
-            return -1;
-        }
-        public static SkillFamily GetSkillFamily(int skillFamilyIndex) =>
-            skillFamilyIndex >= 0 && skillFamilyIndex < families.Length ? families[skillFamilyIndex] : null;
-        public static int FindSkillFamilyIndex(SkillFamily family) => Array.IndexOf(families, family);
-        public static string GetSkillFamilyName(int skillFamilyIndex) => GetSkillFamily(skillFamilyIndex)?.name;
     }
 
     public static class EntityStateCatalog
     {
         private static Type[] types = new Type[0];
-        public static IEnumerable<Type> stateTypes => types;
-        public static int stateCount => types.Length;
 
         internal static void Load(IEnumerable<Type> items)
         {
             types = items.Where(t => t != null).Distinct().ToArray();
         }
-
-        public static EntityStateIndex GetStateIndex(Type entityStateType)
-        {
-            int i = Array.IndexOf(types, entityStateType);
-            return (EntityStateIndex)i;
-        }
-        public static Type GetStateType(EntityStateIndex entityStateIndex) =>
-            (int)entityStateIndex >= 0 && (int)entityStateIndex < types.Length ? types[(int)entityStateIndex] : null;
-        public static EntityState InstantiateState(Type stateType) =>
-            stateType != null && typeof(EntityState).IsAssignableFrom(stateType) ? (EntityState)Activator.CreateInstance(stateType) : null;
-        public static EntityState InstantiateState(EntityStateIndex entityStateIndex) => InstantiateState(GetStateType(entityStateIndex));
-        public static EntityState InstantiateState(SerializableEntityStateType serializableStateType) => InstantiateState(serializableStateType.stateType);
-        public static bool IsRegistered(Type stateType) => Array.IndexOf(types, stateType) >= 0;
     }
 
     public static class BuffCatalog
     {
         private static BuffDef[] defs = new BuffDef[0];
         public static BuffDef[] buffDefs => defs;
-        public static int buffCount => defs.Length;
 
         internal static void Load(IEnumerable<BuffDef> items)
         {
@@ -368,9 +289,6 @@ namespace RoR2
     public static class ItemCatalog
     {
         private static ItemDef[] defs = new ItemDef[0];
-        public static int itemCount => defs.Length;
-        public static IEnumerable<ItemDef> allItemDefs => defs;
-        public static IEnumerable<ItemIndex> allItems => Enumerable.Range(0, defs.Length).Select(i => (ItemIndex)i);
         public static ResourceAvailability availability;
 
         internal static void Load(IEnumerable<ItemDef> items)
@@ -392,9 +310,6 @@ namespace RoR2
     public static class EquipmentCatalog
     {
         private static EquipmentDef[] defs = new EquipmentDef[0];
-        public static int equipmentCount => defs.Length;
-        public static IEnumerable<EquipmentDef> allEquipmentDefs => defs;
-        public static IEnumerable<EquipmentIndex> allEquipment => Enumerable.Range(0, defs.Length).Select(i => (EquipmentIndex)i);
 
         internal static void Load(IEnumerable<EquipmentDef> items)
         {
@@ -414,7 +329,6 @@ namespace RoR2
     public static class UnlockableCatalog
     {
         private static UnlockableDef[] defs = new UnlockableDef[0];
-        public static int unlockableCount => defs.Length;
         public static IEnumerable<UnlockableDef> allUnlockableDefs => defs;
 
         internal static void Load(IEnumerable<UnlockableDef> items)
@@ -431,8 +345,6 @@ namespace RoR2
 
         public static UnlockableDef GetUnlockableDef(string name) =>
             string.IsNullOrEmpty(name) ? null : defs.FirstOrDefault(d => d.cachedName == name) ?? defs.FirstOrDefault(d => d.name == name);
-        public static UnlockableDef GetUnlockableDef(UnlockableIndex index) =>
-            (int)index >= 0 && (int)index < defs.Length ? defs[(int)index] : null;
     }
 
     public class EffectDef
@@ -458,7 +370,6 @@ namespace RoR2
     public static class EffectCatalog
     {
         private static EffectDef[] defs = new EffectDef[0];
-        public static int effectCount => defs.Length;
 
         internal static void Load(IEnumerable<EffectDef> items)
         {
@@ -502,17 +413,11 @@ namespace RoR2
 
         public static GameObject GetProjectilePrefab(int projectileIndex) =>
             projectileIndex >= 0 && projectileIndex < prefabs.Length ? prefabs[projectileIndex] : null;
-        public static ProjectileController GetProjectilePrefabProjectileControllerComponent(int projectileIndex) =>
-            GetProjectilePrefab(projectileIndex)?.GetComponent<ProjectileController>();
-        public static int GetProjectileIndex(GameObject projectileObject) =>
-            projectileObject ? FindProjectileIndex(projectileObject.name.Replace("(Clone)", "")) : -1;
-        public static int GetProjectileIndex(ProjectileController controller) => controller ? GetProjectileIndex(controller.gameObject) : -1;
         public static int FindProjectileIndex(string projectileName)
         {
             for (int i = 0; i < prefabs.Length; i++) if (prefabs[i].name == projectileName) return i;
             return -1;
         }
-        public static string GetProjectileName(int projectileIndex) => GetProjectilePrefab(projectileIndex)?.name;
     }
 
     public class NetworkSoundEventDef : ScriptableObject
@@ -531,16 +436,9 @@ namespace RoR2
             defs = items.Where(d => d != null).Distinct().ToArray();
             for (int i = 0; i < defs.Length; i++) defs[i].index = (NetworkSoundEventIndex)i;
         }
-
-        public static NetworkSoundEventIndex FindNetworkSoundEventIndex(string eventName)
-        {
-            for (int i = 0; i < defs.Length; i++) if (defs[i].eventName == eventName) return (NetworkSoundEventIndex)i;
-            return NetworkSoundEventIndex.Invalid;
-        }
         public static NetworkSoundEventDef GetNetworkSoundEventDef(NetworkSoundEventIndex index) =>
             (int)index >= 0 && (int)index < defs.Length ? defs[(int)index] : null;
         public static string GetEventNameFromNetworkIndex(NetworkSoundEventIndex index) => GetNetworkSoundEventDef(index)?.eventName;
-        public static uint GetAkIdFromNetworkSoundEventIndex(NetworkSoundEventIndex index) => GetNetworkSoundEventDef(index)?.akId ?? 0;
     }
 
     public class GameEndingDef : ScriptableObject
@@ -567,7 +465,6 @@ namespace RoR2
                 if (string.IsNullOrEmpty(defs[i].cachedName)) defs[i].cachedName = defs[i].name;
             }
         }
-        public static GameEndingDef GetGameEndingDef(GameEndingIndex i) => (int)i >= 0 && (int)i < defs.Length ? defs[(int)i] : null;
         public static GameEndingDef FindGameEndingDef(string name) => defs.FirstOrDefault(d => d.cachedName == name || d.name == name);
     }
 }

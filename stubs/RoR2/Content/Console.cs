@@ -17,10 +17,6 @@ namespace RoR2
             public string commandName;
             public int Count => userArgs?.Count ?? 0;
             public string this[int i] => userArgs[i];
-            public string GetArgString(int i) => userArgs[i];
-            public int GetArgInt(int i) => int.Parse(userArgs[i], CultureInfo.InvariantCulture);
-            public float GetArgFloat(int i) => float.Parse(userArgs[i], CultureInfo.InvariantCulture);
-            public bool GetArgBool(int i) => userArgs[i] == "1" || userArgs[i].Equals("true", StringComparison.OrdinalIgnoreCase);
             public void CheckArgumentCount(int count)
             {
                 if (Count < count) throw new ArgumentException($"{commandName} needs {count} argument(s)");
@@ -74,8 +70,6 @@ namespace RoR2
         {
             if (conVar?.name != null) conVars[conVar.name] = conVar;
         }
-
-        public static void RegisterConCommand(string name, Action<ConCommandArgs> action) => commands[name] = action;
 
         public BaseConVar FindConVar(string name) => name != null && conVars.TryGetValue(name, out var v) ? v : null;
 
@@ -150,19 +144,6 @@ namespace RoR2
             else SceneCatalog.mostRecentSceneDef = def;
         }
     }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ConCommandAttribute : Attribute
-    {
-        public string commandName;
-        public ConVarFlags flags;
-        public string helpText = "";
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class ConVarProviderAttribute : Attribute
-    {
-    }
 }
 
 namespace RoR2.ConVar
@@ -191,12 +172,6 @@ namespace RoR2.ConVar
             this.flags = flags;
             this.defaultValue = defaultValue;
             this.helpText = helpText;
-        }
-
-        public void AttemptSetString(string newValue)
-        {
-            try { SetString(newValue); }
-            catch (Exception) { }
         }
 
         public abstract void SetString(string newValue);
@@ -243,7 +218,6 @@ namespace RoR2.ConVar
         {
             SetString(defaultValue);
         }
-        public void SetBool(bool newValue) => value = newValue;
         public override void SetString(string newValue) => value = newValue == "1" || newValue.Equals("true", StringComparison.OrdinalIgnoreCase);
         public override string GetString() => value ? "1" : "0";
     }

@@ -11,8 +11,6 @@ namespace RoR2.ContentManagement
     public class NamedAssetCollection<TAsset> : IEnumerable<TAsset>
     {
         private readonly List<TAsset> assets = new List<TAsset>();
-
-        public int Count => assets.Count;
         public int Length => assets.Count;
         public TAsset this[int i] => assets[i];
 
@@ -37,27 +35,17 @@ namespace RoR2.ContentManagement
         {
             if (asset != null && !assets.Contains(asset)) assets.Add(asset);
         }
-
-        public void AddRange(IEnumerable<TAsset> items)
-        {
-            foreach (var a in items) Add(a);
-        }
-
-        public void Clear() => assets.Clear();
-        public bool Contains(TAsset asset) => assets.Contains(asset);
         public TAsset Find(string name) => assets.FirstOrDefault(a => NameOf(a) == name);
         public bool Find(string name, out TAsset result)
         {
             result = Find(name);
             return result != null;
         }
-        public TAsset[] ToArray() => assets.ToArray();
         public void CopyFrom(NamedAssetCollection<TAsset> other)
         {
             assets.Clear();
             assets.AddRange(other.assets);
         }
-        public void CopyTo(TAsset[] array, int index) => assets.CopyTo(array, index);
         public IEnumerator<TAsset> GetEnumerator() => assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => assets.GetEnumerator();
     }
@@ -110,7 +98,6 @@ namespace RoR2.ContentManagement
     {
         private readonly ContentPack src;
         public ReadOnlyContentPack(ContentPack src) { this.src = src; }
-        public string identifier => src.identifier;
         public ContentPack contentPack => src;
     }
 
@@ -175,19 +162,6 @@ namespace RoR2.ContentManagement
         private static readonly List<ContentPack> packs = new List<ContentPack>();
         public static IEnumerable<ReadOnlyContentPack> allLoadedContentPacks => packs.Select(p => new ReadOnlyContentPack(p));
         public static bool loaded { get; private set; }
-
-        public static GameObject[] bodyPrefabs => packs.SelectMany(p => p.bodyPrefabs).ToArray();
-        public static GameObject[] masterPrefabs => packs.SelectMany(p => p.masterPrefabs).ToArray();
-        public static GameObject[] projectilePrefabs => packs.SelectMany(p => p.projectilePrefabs).ToArray();
-        public static SurvivorDef[] survivorDefs => packs.SelectMany(p => p.survivorDefs).ToArray();
-        public static SkillDef[] skillDefs => packs.SelectMany(p => p.skillDefs).ToArray();
-        public static SkillFamily[] skillFamilies => packs.SelectMany(p => p.skillFamilies).ToArray();
-        public static BuffDef[] buffDefs => packs.SelectMany(p => p.buffDefs).ToArray();
-        public static ItemDef[] itemDefs => packs.SelectMany(p => p.itemDefs).ToArray();
-        public static EquipmentDef[] equipmentDefs => packs.SelectMany(p => p.equipmentDefs).ToArray();
-        public static UnlockableDef[] unlockableDefs => packs.SelectMany(p => p.unlockableDefs).ToArray();
-        public static EffectDef[] effectDefs => packs.SelectMany(p => p.effectDefs).ToArray();
-        public static Type[] entityStateTypes => packs.SelectMany(p => p.entityStateTypes).ToArray();
 
         // Runs an enumerator to its end, stepping into nested enumerators it yields.
         public static void RunToEnd(IEnumerator e)

@@ -17,12 +17,6 @@ namespace RoR2
     public static class LegacyResourcesAPI
     {
         public static T Load<T>(string path) where T : UnityEngine.Object => HostContent.Resolve(path, typeof(T)) as T;
-        public static UnityEngine.Object Load(string path, Type type) => HostContent.Resolve(path, type) as UnityEngine.Object;
-        public static T[] LoadAll<T>(string path) where T : UnityEngine.Object => new T[0];
-
-        public static UnityEngine.ResourceManagement.AsyncOperations.AsyncOperationHandle<T> LoadAsync<T>(string path) where T : UnityEngine.Object =>
-            UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<T>(path);
-        public static void LoadAsync<T>(string path, Action<T> onComplete) where T : UnityEngine.Object => onComplete?.Invoke(Load<T>(path));
     }
 
     public static class HostContent
@@ -52,10 +46,6 @@ namespace RoR2
         public static readonly string[] hostDlc1Items = { "EquipmentMagazineVoid", "ExtraLifeVoid", "ExtraLifeVoidConsumed" };
         public static readonly string[] hostEquipment = { "Fruit", "Blackhole" };
         public static readonly string[] hostDlc1Equipment = { "GummyClone" };
-
-        // Runs when RoR2.dll is first used, so the host's assets resolve even before the content load.
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void OnModuleLoad() => RegisterResolvers();
 
         // Registers the resolvers of the engine stand-in (Addressables, Resources) once.
         public static void RegisterResolvers()
@@ -623,12 +613,6 @@ namespace RoR2
         {
             public static GameEndingDef StandardLoss = HostContent.GameEnding("StandardLoss", false);
         }
-
-        public static class Equipment
-        {
-            public static EquipmentDef Fruit = HostContent.Equipment("Fruit");
-            public static EquipmentDef Blackhole = HostContent.Equipment("Blackhole");
-        }
     }
 
     public static class DLC1Content
@@ -644,13 +628,5 @@ namespace RoR2
         {
             public static EquipmentDef GummyClone = HostContent.Equipment("GummyClone");
         }
-    }
-}
-
-namespace System.Runtime.CompilerServices
-{
-    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
-    internal sealed class ModuleInitializerAttribute : Attribute
-    {
     }
 }

@@ -10,17 +10,13 @@ namespace RoR2
     {
         private static readonly Dictionary<string, Language> languages = new Dictionary<string, Language>();
         private readonly Dictionary<string, string> strings = new Dictionary<string, string>();
-        public static event Action onCurrentLanguageChanged;
 
         public readonly string name;
         public string selfName;
         public string iconPath;
-        public bool stringsLoaded => true;
 
         public static Language english => FindOrCreate("en");
         public static Language currentLanguage { get; private set; } = english;
-        public static string currentLanguageName => currentLanguage.name;
-        public static IEnumerable<Language> GetAllLanguages() => languages.Values;
 
         private Language(string name)
         {
@@ -28,20 +24,11 @@ namespace RoR2
             selfName = name;
         }
 
-        public static Language FindLanguageByName(string languageName) =>
-            languageName != null && languages.TryGetValue(languageName, out var l) ? l : null;
-
         private static Language FindOrCreate(string languageName)
         {
             if (string.IsNullOrEmpty(languageName)) languageName = "en";
             if (!languages.TryGetValue(languageName, out var l)) languages[languageName] = l = new Language(languageName);
             return l;
-        }
-
-        public static void SetCurrentLanguage(string newCurrentLanguageName)
-        {
-            currentLanguage = FindOrCreate(newCurrentLanguageName);
-            onCurrentLanguageChanged?.Invoke();
         }
 
         // For R2API's LanguageAPI: adds or replaces a token in one language.
@@ -52,8 +39,6 @@ namespace RoR2
             if (token != null) strings[token] = localizedString;
         }
 
-        public bool TokenIsRegistered(string token) => token != null && strings.ContainsKey(token);
-
         public string GetLocalizedStringByToken(string token)
         {
             if (token == null) return "";
@@ -62,13 +47,8 @@ namespace RoR2
             return token;
         }
 
-        public string GetLocalizedFormattedStringByToken(string token, params object[] args) =>
-            string.Format(CultureInfo.InvariantCulture, GetLocalizedStringByToken(token), args);
-
         public static string GetString(string token) => currentLanguage.GetLocalizedStringByToken(token);
         public static string GetString(string token, string language) => FindOrCreate(language).GetLocalizedStringByToken(token);
-        public static string GetStringFormatted(string token, params object[] args) => currentLanguage.GetLocalizedFormattedStringByToken(token, args);
-        public static bool IsTokenInvalid(string token) => !currentLanguage.TokenIsRegistered(token) && !english.TokenIsRegistered(token);
         public static IEnumerable<string> GetTokens(string language) => FindOrCreate(language).strings.Keys.ToList();
 
         public override string ToString() => name;

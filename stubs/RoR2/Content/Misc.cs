@@ -1,4 +1,4 @@
-// Stand-in for RoR2's chat, pause screen, infinite-tower run, lobby preview displays, and director core.
+// Stand-in for RoR2's chat, infinite-tower run, lobby preview displays, and director core.
 using System;
 using System.Collections.Generic;
 using RoR2.UI;
@@ -44,8 +44,6 @@ namespace RoR2
 
         public static void AddMessage(ChatMessageBase message) => AddMessage(message.ConstructChatString());
         public static void SendBroadcastChat(ChatMessageBase message) => AddMessage(message);
-        public static void SendBroadcastChat(ChatMessageBase message, int recipientConnectionId) => AddMessage(message);
-        public static void Clear() => log.Clear();
     }
 
     public class InfiniteTowerRun : Run
@@ -62,8 +60,6 @@ namespace RoR2
     public class GenericDisplayNameProvider : MonoBehaviour
     {
         public string displayToken;
-        public string GetDisplayName() => Language.GetString(displayToken);
-        public void SetDisplayToken(string newToken) => displayToken = newToken;
     }
 
     public class DirectorCore : MonoBehaviour
@@ -74,46 +70,5 @@ namespace RoR2
         {
             if (instance == this) instance = null;
         }
-    }
-}
-
-namespace RoR2.UI
-{
-    public class PauseScreenController : MonoBehaviour
-    {
-        public static readonly List<PauseScreenController> instancesList = new List<PauseScreenController>();
-        public GameObject settingsPanelInstance;
-
-        protected void Awake() => instancesList.Add(this);
-        protected void OnDestroy() => instancesList.Remove(this);
-
-        public static GameObject InstantiatePauseScreen(bool shouldPause)
-        {
-            var go = new GameObject("PauseScreen", typeof(RectTransform));
-            go.AddComponent<PauseScreenController>();
-            if (shouldPause && !PauseManager.pauseScreenInstance) PauseManager.TogglePauseScreen();
-            return go;
-        }
-
-        public void OpenSettingsMenu()
-        {
-            if (!settingsPanelInstance)
-            {
-                settingsPanelInstance = new GameObject("SettingsPanel", typeof(RectTransform));
-                settingsPanelInstance.transform.SetParent(transform, false);
-            }
-        }
-
-        public void DestroyPauseScreen(bool shouldResume)
-        {
-            if (shouldResume && PauseManager.isPaused) PauseManager.TogglePauseScreen();
-            Destroy(gameObject);
-        }
-    }
-
-    public static class MPEventSystemManager
-    {
-        public static MPEventSystem combinedEventSystem => LocalUserManager.GetFirstLocalUser()?.eventSystem;
-        public static MPEventSystem primaryEventSystem => combinedEventSystem;
     }
 }

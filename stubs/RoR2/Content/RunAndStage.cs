@@ -21,12 +21,9 @@ namespace RoR2
         public static event Action onShutDown;
         public static bool loadFinished { get; private set; }
         public static bool isInSinglePlayer => true;
-        public static bool isInMultiPlayer => false;
-        public static bool isInLocalMultiPlayer => false;
         public static bool isModded = true;
         public static readonly Stopwatch stopwatch = Stopwatch.StartNew();
         public static Xoroshiro128Plus rng = new Xoroshiro128Plus(0UL);
-        public static float timeSinceStart => (float)stopwatch.Elapsed.TotalSeconds;
         private static bool wired;
 
         // The stand-in's start of the game: content, achievements, the local user, then onLoad.
@@ -118,24 +115,10 @@ namespace RoR2
                 return r;
             }
         }
-
-        public uint nextUint => (uint)nextUlong;
-        public int nextInt => (int)nextUlong;
-        public bool nextBool => (nextUlong & 1UL) == 1UL;
         public float nextNormalizedFloat => (nextUlong >> 40) / (float)(1UL << 24);
         public float RangeFloat(float minInclusive, float maxExclusive) => minInclusive + (maxExclusive - minInclusive) * nextNormalizedFloat;
         public int RangeInt(int minInclusive, int maxExclusive) =>
             maxExclusive <= minInclusive ? minInclusive : minInclusive + (int)(nextUlong % (ulong)(maxExclusive - minInclusive));
-        public T NextElementUniform<T>(T[] array) => array[RangeInt(0, array.Length)];
-        public T NextElementUniform<T>(List<T> list) => list[RangeInt(0, list.Count)];
-        public Vector3 onUnitSphere
-        {
-            get
-            {
-                float z = RangeFloat(-1f, 1f), a = RangeFloat(0f, 2f * Mathf.PI), r = Mathf.Sqrt(1f - z * z);
-                return new Vector3(r * Mathf.Cos(a), r * Mathf.Sin(a), z);
-            }
-        }
     }
 
     public enum SceneType
@@ -152,7 +135,6 @@ namespace RoR2
     {
         public SceneIndex sceneDefIndex = SceneIndex.Invalid;
         public string cachedName;
-        public string baseSceneNameOverride;
         public SceneType sceneType = SceneType.Stage;
         public int stageOrder;
         public string nameToken;
@@ -165,7 +147,6 @@ namespace RoR2
         public bool isFinalStage;
         public Texture previewTexture;
         public SceneDef[] destinations = new SceneDef[0];
-        public string baseSceneName => string.IsNullOrEmpty(baseSceneNameOverride) ? cachedName : baseSceneNameOverride;
     }
 
     public static class SceneCatalog
@@ -173,9 +154,6 @@ namespace RoR2
         private static SceneDef[] defs = new SceneDef[0];
         private static SceneDef current;
         public static event Action<SceneDef> onMostRecentSceneDefChanged;
-        public static IEnumerable<SceneDef> allSceneDefs => defs;
-        public static IEnumerable<SceneDef> allStageSceneDefs => defs.Where(d => d.sceneType == SceneType.Stage);
-        public static int sceneDefCount => defs.Length;
 
         public static SceneDef mostRecentSceneDef
         {
@@ -196,13 +174,7 @@ namespace RoR2
                 if (string.IsNullOrEmpty(defs[i].cachedName)) defs[i].cachedName = defs[i].name;
             }
         }
-
-        public static SceneDef GetSceneDef(SceneIndex sceneIndex) =>
-            (int)sceneIndex >= 0 && (int)sceneIndex < defs.Length ? defs[(int)sceneIndex] : null;
         public static SceneDef FindSceneDef(string sceneName) => defs.FirstOrDefault(d => d.cachedName == sceneName);
-        public static SceneIndex FindSceneIndex(string sceneName) => FindSceneDef(sceneName)?.sceneDefIndex ?? SceneIndex.Invalid;
-        public static SceneDef GetSceneDefForCurrentScene() => current;
-        public static SceneDef GetSceneDefFromSceneName(string sceneName) => FindSceneDef(sceneName);
     }
 
     public enum DifficultyIndex
@@ -241,8 +213,6 @@ namespace RoR2
             this.serverTag = serverTag;
             this.countsAsHardMode = countsAsHardMode;
         }
-
-        public Sprite GetIconSprite() => iconSprite;
     }
 
     public static class DifficultyCatalog
@@ -259,15 +229,8 @@ namespace RoR2
             for (int i = 1; i <= 8; i++)
                 defs.Add(new DifficultyDef(3f, "ECLIPSE_" + i + "_NAME", null, "ECLIPSE_" + i + "_DESCRIPTION", Color.magenta, "e" + i, true));
         }
-
-        public static int difficultyCount => defs.Count;
         public static DifficultyDef GetDifficultyDef(DifficultyIndex difficultyIndex) =>
             (int)difficultyIndex >= 0 && (int)difficultyIndex < defs.Count ? defs[(int)difficultyIndex] : null;
-        public static DifficultyIndex AddDifficulty(DifficultyDef def)
-        {
-            defs.Add(def);
-            return (DifficultyIndex)(defs.Count - 1);
-        }
     }
 
     public class RuleBook
@@ -332,22 +295,10 @@ namespace RoR2
         public float compensatedDifficultyCoefficient = 1f;
         public float ambientLevel = 1f;
         public int ambientLevelFloor = 1;
-        public int livingPlayerCount => LocalUserManager.readOnlyLocalUsersList.Count(u => u.cachedBody && u.cachedBody.healthComponent && u.cachedBody.healthComponent.alive);
-        public int participatingPlayerCount => LocalUserManager.readOnlyLocalUsersList.Count;
         public float time => GetRunStopwatch();
-        public float fixedTime => Time.fixedTime - startFixedTime;
-        public bool isRunStopwatchPaused => runStopwatch.isPaused;
-        public DifficultyDef selectedDifficultyDef => DifficultyCatalog.GetDifficultyDef(selectedDifficulty);
         private float startFixedTime;
 
         public float GetRunStopwatch() => runStopwatch.isPaused ? runStopwatch.offsetFromFixedTime : Time.fixedTime - startFixedTime + runStopwatch.offsetFromFixedTime;
-        public void SetRunStopwatchPaused(bool paused)
-        {
-            if (paused == runStopwatch.isPaused) return;
-            if (paused) runStopwatch.offsetFromFixedTime = GetRunStopwatch();
-            else runStopwatch.offsetFromFixedTime -= Time.fixedTime - startFixedTime;
-            runStopwatch.isPaused = paused;
-        }
 
         // The stand-in's start of a run on a stage: one host that is both server and client.
         public static Run Begin(string sceneName, DifficultyIndex difficulty, ulong seed = 1UL)
@@ -513,13 +464,6 @@ namespace RoR2
             onClientGameOverGlobal?.Invoke(this, RunReport.Generate(this, gameEndingDef));
         }
 
-        public bool IsUnlockableUnlocked(UnlockableDef unlockableDef) =>
-            !unlockableDef || LocalUserManager.readOnlyLocalUsersList.Any(u => u.userProfile != null && u.userProfile.HasUnlockable(unlockableDef));
-        public bool IsUnlockableUnlocked(string unlockableName) => IsUnlockableUnlocked(UnlockableCatalog.GetUnlockableDef(unlockableName));
-        public bool DoesEveryoneHaveThisUnlockableUnlocked(UnlockableDef unlockableDef) => IsUnlockableUnlocked(unlockableDef);
-        public int GetDifficultyScaledCost(int baseCost) => (int)(baseCost * Mathf.Pow(difficultyCoefficient, 1.25f));
-        public bool IsExpansionEnabled(object expansionDef) => true;
-
         protected void OnDestroy()
         {
             if (instance != this) return;
@@ -571,8 +515,6 @@ namespace RoR2
             onServerStageComplete?.Invoke(stage);
         }
 
-        public void BeginAdvanceStage(SceneDef destinationStage) => Run.instance?.AdvanceStage(destinationStage);
-
         // The stand-in's stage change: clears the stage and enters the next one (or the same scene again).
         public static void Advance(SceneDef next = null) => Run.instance?.AdvanceStage(next);
     }
@@ -604,8 +546,6 @@ namespace RoR2
         {
             if (instance == this) instance = null;
         }
-
-        public void StartLaunch() => StartRun();
 
         public void StartRun()
         {

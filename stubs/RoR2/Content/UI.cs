@@ -15,7 +15,6 @@ namespace RoR2.UI
     {
         public LocalUser localUser;
         public int cursorOpenerCount;
-        public bool isCursorVisible => cursorOpenerCount > 0;
 
         public static MPEventSystem Create(LocalUser user)
         {
@@ -122,7 +121,6 @@ namespace RoR2.UI
     public class HealthBar : MonoBehaviour
     {
         public HealthComponent source;
-        public float fillFraction => source ? source.combinedHealthFraction : 0f;
     }
 
     public class SkillIcon : MonoBehaviour
@@ -242,24 +240,6 @@ namespace RoR2.UI
             if (nu && currentSurvivorDef) nu.SetBodyPreference(BodyCatalog.FindBodyIndex(currentSurvivorDef.bodyPrefab));
         }
     }
-
-    public class LanguageTextMeshController : MonoBehaviour
-    {
-        public string token;
-        public TextMeshProUGUI textMeshPro;
-        protected void Start()
-        {
-            if (textMeshPro) textMeshPro.text = Language.GetString(token);
-        }
-    }
-
-    public class HGTextMeshProUGUI : TextMeshProUGUI
-    {
-    }
-
-    public class HGButton : Button
-    {
-    }
 }
 
 namespace RoR2.UI.MainMenu
@@ -273,43 +253,14 @@ namespace RoR2.UI.MainMenu
             if (instance == this) instance = null;
         }
     }
-
-    public class BaseMainMenuScreen : MonoBehaviour
-    {
-    }
 }
 
 namespace RoR2.HudOverlay
 {
-    public class OverlayController
-    {
-        public GameObject prefab;
-        public readonly List<GameObject> instancesList = new List<GameObject>();
-    }
-
     public struct OverlayCreationParams
     {
         public GameObject prefab;
         public string childLocatorEntry;
-    }
-
-    public static class HudOverlayManager
-    {
-        private static readonly Dictionary<GameObject, List<OverlayController>> overlays = new Dictionary<GameObject, List<OverlayController>>();
-
-        public static OverlayController AddOverlay(GameObject target, OverlayCreationParams p)
-        {
-            var c = new OverlayController { prefab = p.prefab };
-            if (!overlays.TryGetValue(target, out var list)) overlays[target] = list = new List<OverlayController>();
-            list.Add(c);
-            return c;
-        }
-
-        public static void RemoveOverlay(OverlayController controller)
-        {
-            foreach (var list in overlays.Values) list.Remove(controller);
-            foreach (var i in controller.instancesList) if (i) UnityEngine.Object.Destroy(i);
-        }
     }
 }
 

@@ -27,13 +27,8 @@ namespace RoR2
         public uint lunarCoins;
         public bool isParticipating = true;
 
-        public new bool isLocalPlayer => localUser != null;
-        public bool isSplitScreenPlayer => false;
+        public bool isLocalPlayer => localUser != null;
         public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
-        public PlayerCharacterMasterController masterController => masterObject ? masterObject.GetComponent<PlayerCharacterMasterController>() : null;
-        public CameraRigController cameraRigController => localUser?.cameraRigController;
-        public UserProfile userProfile => localUser?.userProfile;
-        public string GetNetworkPlayerName() => userName;
 
         protected void Awake()
         {
@@ -66,20 +61,12 @@ namespace RoR2
             onPostNetworkUserStart?.Invoke(this);
         }
 
-        public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
-
         public void SetBodyPreference(BodyIndex newBodyIndexPreference)
         {
             bodyIndexPreference = newBodyIndexPreference;
             onNetworkUserBodyPreferenceChanged?.Invoke(this);
         }
-
-        public void CallCmdSetBodyPreference(BodyIndex newBodyIndexPreference) => SetBodyPreference(newBodyIndexPreference);
         public bool HasUnlockable(UnlockableDef unlockableDef) => !unlockableDef || unlockables.Contains(unlockableDef);
-        public void ServerHandleUnlock(UnlockableDef unlockableDef)
-        {
-            if (unlockableDef && !unlockables.Contains(unlockableDef)) unlockables.Add(unlockableDef);
-        }
     }
 
     public struct CameraState
@@ -87,13 +74,6 @@ namespace RoR2
         public Vector3 position;
         public Quaternion rotation;
         public float fov;
-
-        public static CameraState Lerp(ref CameraState a, ref CameraState b, float t) => new CameraState
-        {
-            position = Vector3.LerpUnclamped(a.position, b.position, t),
-            rotation = Quaternion.SlerpUnclamped(a.rotation, b.rotation, t),
-            fov = Mathf.LerpUnclamped(a.fov, b.fov, t),
-        };
     }
 
     public interface ICameraStateProvider
@@ -142,11 +122,6 @@ namespace RoR2
             }
         }
 
-        public Vector3 rawScreenShakeDisplacement => Vector3.zero;
-        public bool hasOverride => cameraStateProvider != null;
-        public bool isControlAllowed => cameraStateProvider == null || cameraStateProvider.IsUserControlAllowed(this);
-        public bool isHudAllowed => cameraStateProvider == null || cameraStateProvider.IsHudAllowed(this);
-
         protected void Awake()
         {
             instances.Add(this);
@@ -155,9 +130,6 @@ namespace RoR2
         }
 
         protected void OnDestroy() => instances.Remove(this);
-
-        public void SetOverrideCam(ICameraStateProvider newCameraStateProvider, float lerpDuration = 1f) => cameraStateProvider = newCameraStateProvider;
-        public bool IsOverrideCam(ICameraStateProvider provider) => cameraStateProvider == provider;
 
         protected void LateUpdate()
         {
@@ -244,21 +216,6 @@ namespace RoR2
             public float priority;
         }
 
-        public enum AimType
-        {
-            Standard,
-            FirstPerson,
-            Aura,
-            Sprinting,
-            OverTheShoulder,
-        }
-
-        public struct AimRequest : IDisposable
-        {
-            public AimType aimType;
-            public void Dispose() { }
-        }
-
         private class Override
         {
             public CameraParamsOverrideRequest request;
@@ -292,40 +249,12 @@ namespace RoR2
             currentCameraParamsData = top != null ? top.request.cameraParamsData : cameraParams ? cameraParams.data : CharacterCameraParamsData.basic;
             return default;
         }
-
-        public AimRequest RequestAimType(AimType aimType) => new AimRequest { aimType = aimType };
     }
 
     public class CombatSquad : MonoBehaviour
     {
         private readonly List<CharacterMaster> members = new List<CharacterMaster>();
-        private readonly HashSet<NetworkInstanceId> memberHistory = new HashSet<NetworkInstanceId>();
         public event Action onDefeatedServer;
-        public event Action<CharacterMaster> onMemberAddedServer;
-        public bool defeatedServer { get; private set; }
-        public ReadOnlyCollection<CharacterMaster> readOnlyMembersList => members.AsReadOnly();
-        public int memberCount => members.Count;
-
-        public void AddMember(CharacterMaster memberMaster)
-        {
-            if (!memberMaster || members.Contains(memberMaster)) return;
-            members.Add(memberMaster);
-            memberHistory.Add(memberMaster.netId);
-            onMemberAddedServer?.Invoke(memberMaster);
-        }
-
-        public void RemoveMember(CharacterMaster memberMaster)
-        {
-            members.Remove(memberMaster);
-            if (members.Count == 0 && !defeatedServer)
-            {
-                defeatedServer = true;
-                onDefeatedServer?.Invoke();
-            }
-        }
-
-        public bool ContainsMember(CharacterMaster master) => members.Contains(master);
-        public bool HasContainedMember(NetworkInstanceId id) => memberHistory.Contains(id);
     }
 
     public class BossGroup : MonoBehaviour
@@ -363,28 +292,12 @@ namespace RoR2
 
     public class TeleporterInteraction : MonoBehaviour
     {
-        public enum ActivationState
-        {
-            Idle,
-            IdleToCharging,
-            Charging,
-            Charged,
-            Finished,
-        }
-
         public static TeleporterInteraction instance { get; private set; }
         public static event Action<TeleporterInteraction> onTeleporterBeginChargingGlobal;
-        public static event Action<TeleporterInteraction> onTeleporterChargedGlobal;
-        public static event Action<TeleporterInteraction> onTeleporterFinishGlobal;
 
         public BossGroup bossGroup;
         public CombatDirector bossDirector;
-        public ActivationState activationState;
-        public float chargeFraction;
         public float holdoutZoneRadius = 60f;
-        public bool isIdle => activationState == ActivationState.Idle;
-        public bool isCharging => activationState == ActivationState.Charging;
-        public bool isCharged => activationState >= ActivationState.Charged;
 
         protected void Awake()
         {
@@ -398,25 +311,6 @@ namespace RoR2
         protected void OnDestroy()
         {
             if (instance == this) instance = null;
-        }
-
-        public void BeginCharging()
-        {
-            activationState = ActivationState.Charging;
-            onTeleporterBeginChargingGlobal?.Invoke(this);
-        }
-
-        public void FinishCharging()
-        {
-            chargeFraction = 1f;
-            activationState = ActivationState.Charged;
-            onTeleporterChargedGlobal?.Invoke(this);
-        }
-
-        public void Finish()
-        {
-            activationState = ActivationState.Finished;
-            onTeleporterFinishGlobal?.Invoke(this);
         }
     }
 
@@ -533,10 +427,8 @@ namespace RoR2
         public InteractorUnityEvent onPurchase = new InteractorUnityEvent();
 
         public void SetAvailable(bool newAvailable) => available = newAvailable;
-        public string GetDisplayName() => Language.GetString(displayNameToken);
         public string GetContextString(Interactor activator) => Language.GetString(contextToken);
         public Interactability GetInteractability(Interactor activator) => available ? Interactability.Available : Interactability.Disabled;
-        public bool CanBeAffordedByInteractor(Interactor activator) => true;
         public void OnInteractionBegin(Interactor activator)
         {
             if (!available) return;
@@ -562,8 +454,6 @@ namespace RoR2
 
         public TriggerType triggerType;
         public ZoneType zoneType;
-
-        public bool IsOutOfBoundsMapZone() => zoneType == ZoneType.OutOfBounds;
 
         protected void OnTriggerEnter(Collider other)
         {
@@ -602,37 +492,6 @@ namespace RoR2
         protected void OnDestroy()
         {
             if (Instance == this) Instance = null;
-        }
-    }
-
-    public class PauseManager : MonoBehaviour
-    {
-        public static GameObject pauseScreenInstance;
-        public static bool isPaused { get; private set; }
-        public static event Action onPauseStartGlobal;
-        public static event Action onPauseEndGlobal;
-        private static float oldTimeScale = 1f;
-
-        public static void TogglePauseScreen() => On.RoR2.PauseManager.Invoke_TogglePauseScreen(TogglePauseScreenCore);
-
-        private static void TogglePauseScreenCore()
-        {
-            if (pauseScreenInstance)
-            {
-                Destroy(pauseScreenInstance);
-                pauseScreenInstance = null;
-                isPaused = false;
-                Time.timeScale = oldTimeScale;
-                onPauseEndGlobal?.Invoke();
-            }
-            else
-            {
-                pauseScreenInstance = new GameObject("PauseScreen");
-                isPaused = true;
-                oldTimeScale = Time.timeScale;
-                Time.timeScale = 0f;
-                onPauseStartGlobal?.Invoke();
-            }
         }
     }
 }
