@@ -36,11 +36,7 @@ namespace UnityEngine
         readonly List<Dictionary<string, object>> entries = new List<Dictionary<string, object>>();
         readonly Dictionary<string, Object> built = new Dictionary<string, Object>(StringComparer.OrdinalIgnoreCase);
 
-        public bool isStreamedSceneAssetBundle => false;
-
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
-
-        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
 
         public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
         {
@@ -52,17 +48,6 @@ namespace UnityEngine
             var b = FromText(File.ReadAllText(path, Encoding.UTF8));
             b.name = Path.GetFileName(path);
             return b;
-        }
-
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest { assetBundle = LoadFromFile(path) };
-
-        public static AssetBundle LoadFromMemory(byte[] binary) => FromText(Encoding.UTF8.GetString(binary));
-
-        public static AssetBundleCreateRequest LoadFromMemoryAsync(byte[] binary) => new AssetBundleCreateRequest { assetBundle = LoadFromMemory(binary) };
-
-        public static AssetBundle LoadFromStream(Stream stream)
-        {
-            using (var r = new StreamReader(stream, Encoding.UTF8)) return FromText(r.ReadToEnd());
         }
 
         static AssetBundle FromText(string text)
@@ -84,11 +69,6 @@ namespace UnityEngine
         }
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.Where(b => !IsNull(b)).ToArray();
-
-        public static void UnloadAllAssetBundles(bool unloadAllObjects)
-        {
-            foreach (var b in loaded.ToArray()) b.Unload(unloadAllObjects);
-        }
 
         static string Key(string n)
         {
@@ -114,13 +94,7 @@ namespace UnityEngine
 
         public bool Contains(string name) => Find(name) != null;
 
-        public string[] GetAllAssetNames() => entries.Select(EntryName).ToArray();
-
-        public string[] GetAllScenePaths() => new string[0];
-
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
 
         public Object LoadAsset(string name, Type type)
         {
@@ -128,15 +102,7 @@ namespace UnityEngine
             return e == null ? null : Build(e, EntryName(e), type);
         }
 
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => new AssetBundleRequest { asset = LoadAsset<T>(name) };
-
-        public AssetBundleRequest LoadAssetAsync(string name) => new AssetBundleRequest { asset = LoadAsset(name) };
-
-        public AssetBundleRequest LoadAssetAsync(string name, Type type) => new AssetBundleRequest { asset = LoadAsset(name, type) };
-
         public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
-
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
 
         public Object[] LoadAllAssets(Type type)
         {
@@ -150,21 +116,6 @@ namespace UnityEngine
                 if (o != null) r.Add(o);
             }
             return r.ToArray();
-        }
-
-        public AssetBundleRequest LoadAllAssetsAsync<T>() where T : Object => new AssetBundleRequest { allAssets = LoadAllAssets<T>() };
-
-        public AssetBundleRequest LoadAllAssetsAsync() => new AssetBundleRequest { allAssets = LoadAllAssets() };
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            if (unloadAllLoadedObjects)
-            {
-                foreach (var o in built.Values) DestroyImmediate(o);
-            }
-            built.Clear();
-            loaded.Remove(this);
-            DestroyNow();
         }
 
         Object Build(Dictionary<string, object> e, string name, Type asked)
@@ -348,73 +299,12 @@ namespace UnityEngine
         }
     }
 
-    public class AssetBundleRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-        public Object[] allAssets { get; internal set; } = new Object[0];
-    }
-
-    public class AssetBundleCreateRequest : AsyncOperation
-    {
-        public AssetBundle assetBundle { get; internal set; }
-    }
-
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
-
     public static class Resources
     {
         // Set by the game's stand-in: (path, asked type) -> asset or null.
         public static Func<string, Type, object> resolver;
 
-        public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-
-        public static Object Load(string path) => Load(path, typeof(Object));
-
-        public static Object Load(string path, Type systemTypeInstance)
-        {
-            object r = resolver?.Invoke(path, systemTypeInstance);
-            if (r is GameObject g && typeof(Component).IsAssignableFrom(systemTypeInstance)) return g.GetComponent(systemTypeInstance);
-            return r as Object;
-        }
-
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => new ResourceRequest { asset = Load<T>(path) };
-
-        public static ResourceRequest LoadAsync(string path, Type type) => new ResourceRequest { asset = Load(path, type) };
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            object r = resolver?.Invoke(path, typeof(T[]));
-            if (r is T[] arr) return arr;
-            var one = Load<T>(path);
-            return one != null ? new[] { one } : new T[0];
-        }
-
-        public static Object[] LoadAll(string path) => LoadAll<Object>(path);
-
-        public static Object[] LoadAll(string path, Type type)
-        {
-            object r = resolver?.Invoke(path, type.MakeArrayType());
-            if (r is Array a) return a.Cast<Object>().ToArray();
-            var one = Load(path, type);
-            return one != null ? new[] { one } : new Object[0];
-        }
-
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfTypeAll<T>();
-
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfTypeAll(type);
-
-        public static T GetBuiltinResource<T>(string path) where T : Object => (T)GetBuiltinResource(typeof(T), path);
-
-        public static Object GetBuiltinResource(Type type, string path) => Load(path, type) ?? AssetBundle.CreateBlank(type, Path.GetFileNameWithoutExtension(path));
-
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
     }
 
     // Tiny JSON reader: objects -> Dictionary<string, object>, arrays -> List<object>, numbers -> double.

@@ -148,16 +148,10 @@ namespace UnityEngine
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> previous = new HashSet<KeyCode>();
-        static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-        static readonly HashSet<string> buttons = new HashSet<string>();
-        static readonly HashSet<string> previousButtons = new HashSet<string>();
 
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool mousePresent => true;
         public static string inputString { get; set; } = "";
-        public static bool simulateMouseWithTouches { get; set; }
-        public static int touchCount => 0;
 
         public static void SetKey(KeyCode key, bool down)
         {
@@ -165,20 +159,10 @@ namespace UnityEngine
             else held.Remove(key);
         }
 
-        public static void SetAxis(string axisName, float value) => axes[axisName] = value;
-
-        public static void SetButton(string buttonName, bool down)
-        {
-            if (down) buttons.Add(buttonName);
-            else buttons.Remove(buttonName);
-        }
-
         internal static void EndFrame()
         {
             previous.Clear();
             previous.UnionWith(held);
-            previousButtons.Clear();
-            previousButtons.UnionWith(buttons);
             mouseScrollDelta = Vector2.zero;
         }
 
@@ -186,9 +170,6 @@ namespace UnityEngine
         {
             held.Clear();
             previous.Clear();
-            axes.Clear();
-            buttons.Clear();
-            previousButtons.Clear();
             mousePosition = Vector3.zero;
             mouseScrollDelta = Vector2.zero;
         }
@@ -196,67 +177,13 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => held.Contains(key) && !previous.Contains(key);
         public static bool GetKeyUp(KeyCode key) => !held.Contains(key) && previous.Contains(key);
-        public static bool GetKey(string name) => GetKey(KeyFromName(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(KeyFromName(name));
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool GetButton(string name) => buttons.Contains(name);
-        public static bool GetButtonDown(string name) => buttons.Contains(name) && !previousButtons.Contains(name);
-        public static bool GetButtonUp(string name) => !buttons.Contains(name) && previousButtons.Contains(name);
-        public static float GetAxis(string name) => axes.TryGetValue(name, out var v) ? v : 0f;
-        public static float GetAxisRaw(string name) => GetAxis(name);
-        public static bool anyKey => held.Count > 0 || buttons.Count > 0;
-        public static bool anyKeyDown
-        {
-            get
-            {
-                foreach (var k in held)
-                {
-                    if (!previous.Contains(k)) return true;
-                }
-                return false;
-            }
-        }
 
         public static void ResetInputAxes()
         {
             held.Clear();
-            axes.Clear();
-            buttons.Clear();
-        }
-
-        static KeyCode KeyFromName(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return KeyCode.None;
-            string n = name.Trim().ToLowerInvariant();
-            switch (n)
-            {
-                case "space": return KeyCode.Space;
-                case "return": case "enter": return KeyCode.Return;
-                case "escape": case "esc": return KeyCode.Escape;
-                case "tab": return KeyCode.Tab;
-                case "backspace": return KeyCode.Backspace;
-                case "up": return KeyCode.UpArrow;
-                case "down": return KeyCode.DownArrow;
-                case "left": return KeyCode.LeftArrow;
-                case "right": return KeyCode.RightArrow;
-                case "left shift": return KeyCode.LeftShift;
-                case "right shift": return KeyCode.RightShift;
-                case "left ctrl": return KeyCode.LeftControl;
-                case "right ctrl": return KeyCode.RightControl;
-                case "left alt": return KeyCode.LeftAlt;
-                case "right alt": return KeyCode.RightAlt;
-                case "[enter]": return KeyCode.KeypadEnter;
-            }
-            if (n.Length == 1 && n[0] >= 'a' && n[0] <= 'z') return (KeyCode)n[0];
-            if (n.Length == 1 && n[0] >= '0' && n[0] <= '9') return KeyCode.Alpha0 + (n[0] - '0');
-            if (n.StartsWith("[") && n.Length == 3 && char.IsDigit(n[1])) return KeyCode.Keypad0 + (n[1] - '0');
-            if (n.StartsWith("mouse ") && int.TryParse(n.Substring(6), out int mb)) return KeyCode.Mouse0 + mb;
-            if (n.StartsWith("f") && int.TryParse(n.Substring(1), out int f) && f >= 1 && f <= 15) return KeyCode.F1 + (f - 1);
-            if (Enum.TryParse(name, true, out KeyCode k)) return k;
-            throw new ArgumentException("Input Key named: " + name + " is unknown");
         }
     }
 }

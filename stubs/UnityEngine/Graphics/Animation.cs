@@ -9,47 +9,23 @@ namespace UnityEngine
     public enum AnimatorCullingMode { AlwaysAnimate = 0, CullUpdateTransforms = 1, CullCompletely = 2 }
     public enum AnimatorUpdateMode { Normal = 0, AnimatePhysics = 1, UnscaledTime = 2 }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum AvatarMaskBodyPart { Root = 0, Body = 1, Head = 2, LeftLeg = 3, RightLeg = 4, LeftArm = 5, RightArm = 6, LeftFingers = 7, RightFingers = 8, LeftFootIK = 9, RightFootIK = 10, LeftHandIK = 11, RightHandIK = 12, LastBodyPart = 13 }
-    public enum AnimationBlendMode { Blend = 0, Additive = 1 }
     public enum PlayMode { StopSameLayer = 0, StopAll = 4 }
-    public enum QueueMode { CompleteOthers = 0, PlayNow = 2 }
     public enum AnimationCullingType { AlwaysAnimate = 0, BasedOnRenderers = 1 }
-
-    public enum HumanBodyBones
-    {
-        Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw,
-        LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
-        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
-        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
-        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
-        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
-        RightLittleProximal, RightLittleIntermediate, RightLittleDistal,
-        UpperChest, LastBone
-    }
 
     public struct AnimatorStateInfo
     {
         internal int fullHash, shortHash, tag;
-        internal float normTime, len, spd, spdMul;
+        internal float normTime, len;
         internal bool looping;
-
-        public int fullPathHash => fullHash;
         public int shortNameHash => shortHash;
         [Obsolete] public int nameHash => shortHash;
-        public int tagHash => tag;
         public float normalizedTime => normTime;
         public float length => len;
-        public float speed => spd;
-        public float speedMultiplier => spdMul;
-        public bool loop => looping;
         public bool IsName(string name)
         {
             int h = Animator.StringToHash(name);
             return h == fullHash || h == shortHash;
         }
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == this.tag;
     }
 
     public struct AnimatorTransitionInfo
@@ -57,24 +33,9 @@ namespace UnityEngine
         internal int full, user, nameH;
         internal float norm, dur;
         internal bool any;
-
-        public int fullPathHash => full;
         public int nameHash => nameH;
-        public int userNameHash => user;
         public float normalizedTime => norm;
         public float duration => dur;
-        public bool anyState => any;
-        public DurationUnit durationUnit => DurationUnit.Fixed;
-        public bool IsName(string name) => Animator.StringToHash(name) == nameH || Animator.StringToHash(name) == full;
-        public bool IsUserName(string name) => Animator.StringToHash(name) == user;
-    }
-
-    public enum DurationUnit { Fixed = 0, Normalized = 1 }
-
-    public struct AnimatorClipInfo
-    {
-        public AnimationClip clip { get; internal set; }
-        public float weight { get; internal set; }
     }
 
     public class AnimatorControllerParameter
@@ -98,83 +59,10 @@ namespace UnityEngine
         public virtual AnimationClip[] animationClips { get => (AnimationClip[])clips.Clone(); set => clips = value ?? new AnimationClip[0]; }
     }
 
-    public class AnimatorOverrideController : RuntimeAnimatorController
-    {
-        private RuntimeAnimatorController baseController;
-        private readonly Dictionary<AnimationClip, AnimationClip> overrides = new Dictionary<AnimationClip, AnimationClip>();
-
-        public AnimatorOverrideController() { }
-        public AnimatorOverrideController(RuntimeAnimatorController controller) { runtimeAnimatorController = controller; }
-
-        public RuntimeAnimatorController runtimeAnimatorController
-        {
-            get => baseController;
-            set
-            {
-                baseController = value;
-                if (value != null)
-                {
-                    layerNames = value.layerNames;
-                    statesByLayer = value.statesByLayer;
-                    parameterList = value.parameterList;
-                    loopingStates = value.loopingStates;
-                }
-            }
-        }
-
-        public override AnimationClip[] animationClips
-        {
-            get => (baseController?.animationClips ?? new AnimationClip[0]).Select(c => c != null && overrides.TryGetValue(c, out var o) && o != null ? o : c).ToArray();
-            set => base.animationClips = value;
-        }
-
-        public int overridesCount => baseController?.animationClips.Length ?? 0;
-
-        public AnimationClip this[string name]
-        {
-            get
-            {
-                var c = baseController?.animationClips.FirstOrDefault(x => x != null && x.name == name);
-                return c == null ? null : this[c];
-            }
-            set
-            {
-                var c = baseController?.animationClips.FirstOrDefault(x => x != null && x.name == name);
-                if (c != null) overrides[c] = value;
-            }
-        }
-
-        public AnimationClip this[AnimationClip clip]
-        {
-            get => clip != null && overrides.TryGetValue(clip, out var o) ? o : clip;
-            set { if (clip != null) overrides[clip] = value; }
-        }
-
-        public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> list)
-        {
-            list.Clear();
-            foreach (var c in baseController?.animationClips ?? new AnimationClip[0])
-                list.Add(new KeyValuePair<AnimationClip, AnimationClip>(c, overrides.TryGetValue(c, out var o) ? o : null));
-        }
-
-        public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> list)
-        {
-            foreach (var kv in list) if (kv.Key != null) overrides[kv.Key] = kv.Value;
-        }
-    }
-
-    public class Avatar : Object
-    {
-        public bool isValid { get; set; } = true;
-        public bool isHuman { get; set; }
-        public Dictionary<HumanBodyBones, string> boneNames = new Dictionary<HumanBodyBones, string>();
-    }
-
     public sealed class AvatarMask : Object
     {
         private readonly List<string> paths = new List<string>();
         private readonly List<bool> active = new List<bool>();
-        private readonly bool[] parts = Enumerable.Repeat(true, (int)AvatarMaskBodyPart.LastBodyPart).ToArray();
 
         public int transformCount
         {
@@ -187,31 +75,19 @@ namespace UnityEngine
         }
 
         public void SetTransformPath(int index, string path) { transformCount = Math.Max(transformCount, index + 1); paths[index] = path; }
-        public string GetTransformPath(int index) => paths[index];
         public void SetTransformActive(int index, bool value) { transformCount = Math.Max(transformCount, index + 1); active[index] = value; }
-        public bool GetTransformActive(int index) => active[index];
-        public void AddTransformPath(Transform transform) => AddTransformPath(transform, true);
-        public void AddTransformPath(Transform transform, bool recursive) { paths.Add(transform.name); active.Add(true); }
-        public void SetHumanoidBodyPartActive(AvatarMaskBodyPart index, bool value) => parts[(int)index] = value;
-        public bool GetHumanoidBodyPartActive(AvatarMaskBodyPart index) => parts[(int)index];
     }
 
     public sealed class AnimationEvent
     {
         public string stringParameter { get; set; } = "";
-        public float floatParameter { get; set; }
-        public int intParameter { get; set; }
         public Object objectReferenceParameter { get; set; }
         public string functionName { get; set; } = "";
         public float time { get; set; }
-        public SendMessageOptions messageOptions { get; set; }
-        public bool isFiredByLegacy => false;
-        public bool isFiredByAnimator => true;
     }
 
     public sealed class AnimationClip : Object
     {
-        private readonly List<AnimationEvent> eventList = new List<AnimationEvent>();
         internal readonly Dictionary<string, AnimationCurve> curves = new Dictionary<string, AnimationCurve>();
         private float explicitLength = -1f;
 
@@ -232,28 +108,7 @@ namespace UnityEngine
         public float frameRate { get; set; } = 60f;
         public bool legacy { get; set; }
         public WrapMode wrapMode { get; set; }
-        public bool isLooping { get; set; }
-        public bool humanMotion { get; set; }
         public bool empty => curves.Count == 0;
-        public bool hasGenericRootTransform => false;
-        public bool hasMotionCurves => false;
-        public bool hasRootCurves => false;
-        public Bounds localBounds { get; set; }
-        public float apparentSpeed => 1f;
-        public float averageSpeed => 0f;
-        public float averageDuration => length;
-
-        public AnimationEvent[] events
-        {
-            get => eventList.ToArray();
-            set
-            {
-                eventList.Clear();
-                if (value != null) eventList.AddRange(value);
-            }
-        }
-
-        public void AddEvent(AnimationEvent evt) => eventList.Add(evt);
 
         public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
         {
@@ -261,8 +116,6 @@ namespace UnityEngine
             if (curve == null) curves.Remove(key);
             else curves[key] = curve;
         }
-
-        public void ClearCurves() => curves.Clear();
         public void EnsureQuaternionContinuity() { }
         public void SampleAnimation(GameObject go, float time) { if (go != null) Animation.Pose(Animation.Bind(go.transform, this), time, 1f); }
     }
@@ -275,12 +128,8 @@ namespace UnityEngine
         public float weight { get; set; }
         public WrapMode wrapMode { get; set; }
         public float time { get; set; }
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         public float speed { get; set; } = 1f;
-        public float normalizedSpeed { get => length > 0f ? speed / length : 0f; set => speed = value * length; }
         public float length => clip != null ? clip.length : 0f;
-        public int layer { get; set; }
-        public AnimationBlendMode blendMode { get; set; }
 
         public static implicit operator bool(AnimationState state) => state != null;
     }
@@ -384,10 +233,7 @@ namespace UnityEngine
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
         public WrapMode wrapMode { get; set; }
-        public bool animatePhysics { get; set; }
         public AnimationCullingType cullingType { get; set; }
-        public Bounds localBounds { get; set; }
-        public bool isPlaying => states.Any(s => s.enabled);
 
         public AnimationState this[string name] => states.FirstOrDefault(s => s.name == name);
 
@@ -396,13 +242,7 @@ namespace UnityEngine
             RemoveClip(newName);
             states.Add(new AnimationState { clip = clip, name = newName, wrapMode = clip != null ? clip.wrapMode : WrapMode.Default });
         }
-
-        public void AddClip(AnimationClip clip, string newName, int firstFrame, int lastFrame) => AddClip(clip, newName);
-        public void AddClip(AnimationClip clip, string newName, int firstFrame, int lastFrame, bool addLoopFrame) => AddClip(clip, newName);
         public void RemoveClip(string clipName) => states.RemoveAll(s => s.name == clipName);
-        public void RemoveClip(AnimationClip clip) => states.RemoveAll(s => s.clip == clip);
-        public int GetClipCount() => states.Count;
-        public AnimationClip GetClip(string name) => this[name]?.clip;
 
         private AnimationState Ensure(string name)
         {
@@ -429,17 +269,9 @@ namespace UnityEngine
             s.time = 0f;
             return true;
         }
-
-        public void CrossFade(string animation) => Play(animation);
         public void CrossFade(string animation, float fadeLength) => Play(animation);
-        public void CrossFade(string animation, float fadeLength, PlayMode mode) => Play(animation, mode);
-        public void Blend(string animation, float targetWeight = 1f, float fadeLength = 0.3f) { var s = Ensure(animation); if (s != null) { s.enabled = true; s.weight = targetWeight; } }
-        public AnimationState PlayQueued(string animation, QueueMode queue = QueueMode.CompleteOthers, PlayMode mode = PlayMode.StopSameLayer) { Play(animation, mode); return this[animation]; }
-        public AnimationState CrossFadeQueued(string animation, float fadeLength = 0.3f, QueueMode queue = QueueMode.CompleteOthers, PlayMode mode = PlayMode.StopSameLayer) => PlayQueued(animation, queue, mode);
         public void Stop() { foreach (var s in states) { s.enabled = false; s.time = 0f; } }
         public void Stop(string name) { var s = this[name]; if (s != null) { s.enabled = false; s.time = 0f; } }
-        public void Rewind() { foreach (var s in states) s.time = 0f; }
-        public void Rewind(string name) { var s = this[name]; if (s != null) s.time = 0f; }
         public bool IsPlaying(string name) => this[name]?.enabled ?? false;
         // Poses the bound transforms from every playing state at its time, wrapped by its wrap mode.
         public void Sample()
@@ -451,7 +283,6 @@ namespace UnityEngine
                 Pose(Bound(s.clip), t, s.weight);
             }
         }
-        public void SyncLayer(int layer) { }
 
         public IEnumerator<AnimationState> GetEnumerator() => states.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => states.GetEnumerator();
@@ -528,43 +359,14 @@ namespace UnityEngine
                 Rebind();
             }
         }
-
-        public Avatar avatar { get; set; }
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
         public bool fireEvents { get; set; } = true;
         public bool logWarnings { get; set; } = true;
-        public bool keepAnimatorControllerStateOnDisable { get; set; }
-        public bool keepAnimatorStateOnDisable { get => keepAnimatorControllerStateOnDisable; set => keepAnimatorControllerStateOnDisable = value; }
-        public bool stabilizeFeet { get; set; }
-        public bool layersAffectMassCenter { get; set; }
-        public float feetPivotActive { get; set; }
-        public bool hasBoundPlayables => playableGraph.IsValid();
-        public bool isHuman => avatar != null && avatar.isHuman;
-        public bool hasRootMotion => false;
-        public bool isInitialized => controller != null;
-        public bool isOptimizable => false;
-        public float humanScale => 1f;
-        public bool hasTransformHierarchy => true;
-        public float leftFeetBottomHeight => 0f;
-        public float rightFeetBottomHeight => 0f;
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
-        public Vector3 velocity => Vector3.zero;
-        public Vector3 angularVelocity => Vector3.zero;
-        public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
-        public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }
-        public Vector3 bodyPosition { get => transform.position; set { } }
-        public Quaternion bodyRotation { get => transform.rotation; set { } }
-        public Vector3 pivotPosition => transform.position;
-        public float playbackTime { get; set; }
-        public float recorderStartTime { get; set; }
-        public float recorderStopTime { get; set; }
         public PlayableGraph playableGraph { get; internal set; }
         public int layerCount => controller != null ? controller.layerNames.Length : 0;
-        public int parameterCount => parameters.Length;
         public AnimatorControllerParameter[] parameters => controller != null ? controller.parameterList.ToArray() : new AnimatorControllerParameter[0];
 
         private LayerState Layer(int i)
@@ -612,9 +414,6 @@ namespace UnityEngine
                     l.state = Remember(i, states[0]);
             }
         }
-
-        public void WriteDefaultValues() { }
-        public void ApplyBuiltinRootMotion() { }
 
         public void Update(float deltaTime) => Advance(deltaTime);
 
@@ -715,8 +514,6 @@ namespace UnityEngine
         public void Play(int stateNameHash) => Play(stateNameHash, -1, float.NegativeInfinity);
         public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, float.NegativeInfinity);
         public void Play(int stateNameHash, int layer, float normalizedTime) => PlayHash(ResolveHash(layer, stateNameHash), layer, normalizedTime);
-        public void PlayInFixedTime(string stateName, int layer = -1, float fixedTime = float.NegativeInfinity) => Play(stateName, layer, fixedTime);
-        public void PlayInFixedTime(int stateNameHash, int layer = -1, float fixedTime = float.NegativeInfinity) => Play(stateNameHash, layer, fixedTime);
 
         private void PlayHash(int full, int layer, float normalizedTime)
         {
@@ -726,17 +523,8 @@ namespace UnityEngine
             l.inTransition = false;
             l.next = 0;
         }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration) => CrossFade(stateName, normalizedTransitionDuration, -1, float.NegativeInfinity, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer) => CrossFade(stateName, normalizedTransitionDuration, layer, float.NegativeInfinity, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset) => CrossFade(stateName, normalizedTransitionDuration, layer, normalizedTimeOffset, 0f);
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset, float normalizedTransitionTime) => Fade(Remember(layer, stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f, float normalizedTransitionTime = 0f) => Fade(ResolveHash(layer, stateHashName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration) => CrossFadeInFixedTime(stateName, fixedTransitionDuration, -1, 0f, 0f);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer) => CrossFadeInFixedTime(stateName, fixedTransitionDuration, layer, 0f, 0f);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset) => CrossFadeInFixedTime(stateName, fixedTransitionDuration, layer, fixedTimeOffset, 0f);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer, float fixedTimeOffset, float normalizedTransitionTime) => Fade(Remember(layer, stateName), fixedTransitionDuration, layer, fixedTimeOffset);
-        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f) => Fade(ResolveHash(layer, stateHashName), fixedTransitionDuration, layer, fixedTimeOffset);
 
         private void Fade(int full, float duration, int layer, float offset)
         {
@@ -758,9 +546,7 @@ namespace UnityEngine
             fullHash = full,
             shortHash = full == 0 ? 0 : ShortOf(layer, full),
             normTime = time / StateLength(full),
-            len = StateLength(full),
-            spd = 1f,
-            spdMul = 1f
+            len = StateLength(full)
         };
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
@@ -783,44 +569,8 @@ namespace UnityEngine
         }
 
         public bool IsInTransition(int layerIndex) => Layer(layerIndex).inTransition;
-
-        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
-        public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.Clear();
-        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
-        public int GetCurrentAnimatorClipInfoCount(int layerIndex) => 0;
-
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
-        public float GetFloat(int id) => floats.TryGetValue(id, out var v) ? v : 0f;
         public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => floats[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
-
-        public void SetFloat(int id, float value, float dampTime, float deltaTime)
-        {
-            float cur = GetFloat(id);
-            floats[id] = dampTime <= 0f ? value : Mathf.Lerp(cur, value, deltaTime / dampTime);
-        }
-
-        public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => bools.TryGetValue(id, out var v) && v;
-        public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => bools[id] = value;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => ints.TryGetValue(id, out var v) ? v : 0;
-        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => ints[id] = value;
-        public void SetTrigger(string name) => triggers.Add(StringToHash(name));
-        public void SetTrigger(int id) => triggers.Add(id);
-        public void ResetTrigger(string name) => triggers.Remove(StringToHash(name));
-        public void ResetTrigger(int id) => triggers.Remove(id);
-        public bool IsParameterControlledByCurve(string name) => false;
-        public bool IsParameterControlledByCurve(int id) => false;
-
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
-        {
-            string n = avatar != null && avatar.boneNames.TryGetValue(humanBoneId, out var bn) ? bn : humanBoneId.ToString();
-            return Find(transform, n);
-        }
 
         private static Transform Find(Transform t, string name)
         {
@@ -833,38 +583,5 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public void SetLookAtPosition(Vector3 lookAtPosition) { }
-        public void SetLookAtWeight(float weight, float bodyWeight = 0f, float headWeight = 1f, float eyesWeight = 0f, float clampWeight = 0.5f) { }
-        public void SetIKPosition(AvatarIKGoal goal, Vector3 goalPosition) { }
-        public void SetIKRotation(AvatarIKGoal goal, Quaternion goalRotation) { }
-        public void SetIKPositionWeight(AvatarIKGoal goal, float value) { }
-        public void SetIKRotationWeight(AvatarIKGoal goal, float value) { }
-        public Vector3 GetIKPosition(AvatarIKGoal goal) => transform.position;
-        public Quaternion GetIKRotation(AvatarIKGoal goal) => transform.rotation;
-        public void SetBoneLocalRotation(HumanBodyBones humanBoneId, Quaternion rotation) { var t = GetBoneTransform(humanBoneId); if (t != null) t.localRotation = rotation; }
-        public void StartPlayback() { }
-        public void StopPlayback() { }
-        public void StartRecording(int frameCount) { }
-        public void StopRecording() { }
-        public void MatchTarget(Vector3 matchPosition, Quaternion matchRotation, AvatarTarget targetBodyPart, MatchTargetWeightMask weightMask, float startNormalizedTime, float targetNormalizedTime = 1f) { }
-        public void InterruptMatchTarget(bool completeMatch = true) { }
-    }
-
-    public enum AvatarIKGoal { LeftFoot = 0, RightFoot = 1, LeftHand = 2, RightHand = 3 }
-    public enum AvatarTarget { Root = 0, Body = 1, LeftFoot = 2, RightFoot = 3, LeftHand = 4, RightHand = 5 }
-
-    public struct MatchTargetWeightMask
-    {
-        public Vector3 positionXYZWeight { get; set; }
-        public float rotationWeight { get; set; }
-        public MatchTargetWeightMask(Vector3 positionXYZWeight, float rotationWeight) { this.positionXYZWeight = positionXYZWeight; this.rotationWeight = rotationWeight; }
-    }
-
-    public class StateMachineBehaviour : ScriptableObject
-    {
-        public virtual void OnStateEnter(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateUpdate(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
-        public virtual void OnStateExit(Animator animator, AnimatorStateInfo stateInfo, int layerIndex) { }
     }
 }

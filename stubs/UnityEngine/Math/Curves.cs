@@ -102,27 +102,6 @@ namespace UnityEngine
             return list.IndexOf(key);
         }
 
-        public int MoveKey(int index, Keyframe key)
-        {
-            list.RemoveAt(index);
-            list.Add(key);
-            Sort();
-            return list.IndexOf(key);
-        }
-
-        public void RemoveKey(int index) => list.RemoveAt(index);
-        public void ClearKeys() => list.Clear();
-
-        public void SmoothTangents(int index, float weight)
-        {
-            if (index <= 0 || index >= list.Count - 1) return;
-            Keyframe p = list[index - 1], n = list[index + 1], k = list[index];
-            float slope = (n.value - p.value) / Math.Max(1e-6f, n.time - p.time);
-            k.inTangent = slope;
-            k.outTangent = slope;
-            list[index] = k;
-        }
-
         public float Evaluate(float time)
         {
             int n = list.Count;
