@@ -66,20 +66,6 @@ namespace On.RoR2.UI
 
 namespace On.RoR2
 {
-    public static class PauseManager
-    {
-        public delegate void orig_TogglePauseScreen();
-        public delegate void hook_TogglePauseScreen(orig_TogglePauseScreen orig);
-        public static event hook_TogglePauseScreen TogglePauseScreen;
-        public static void Invoke_TogglePauseScreen(orig_TogglePauseScreen original)
-        {
-            HookChain.Chain<hook_TogglePauseScreen, orig_TogglePauseScreen>(TogglePauseScreen, original, (hook, next) => () => hook(next))();
-        }
-    }
-}
-
-namespace On.RoR2
-{
     public static class MapZone
     {
         public delegate void orig_TryZoneStart(global::RoR2.MapZone self, global::UnityEngine.Collider collider);

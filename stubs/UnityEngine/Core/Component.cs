@@ -33,7 +33,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => gameObjectRef.GetComponent(type);
 
-        public Component GetComponent(string type) => gameObjectRef.GetComponent(type);
 
         public T[] GetComponents<T>() => gameObjectRef.GetComponents<T>();
 

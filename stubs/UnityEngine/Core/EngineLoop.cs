@@ -435,7 +435,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime => unscaledDeltaTimeValue == 0f ? fixedDeltaTime : unscaledDeltaTimeValue;
         public static float realtimeSinceStartup => unscaledTimeValue;
 
-        public static double realtimeSinceStartupAsDouble => unscaledTimeValue;
         public static float timeScale { get; set; } = 1f;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
 

@@ -156,7 +156,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)components.FirstOrDefault(c => c is T && !IsNull(c));
 
-        public Component GetComponent(string type) => components.FirstOrDefault(c => c.GetType().Name == type && !IsNull(c));
 
         public T[] GetComponents<T>() => components.Where(c => c is T && !IsNull(c)).Cast<T>().ToArray();
 

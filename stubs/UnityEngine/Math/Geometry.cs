@@ -21,8 +21,6 @@ namespace UnityEngine
         public float height { get => m_Height; set => m_Height = value; }
         public Vector2 position { get => new Vector2(m_XMin, m_YMin); set { m_XMin = value.x; m_YMin = value.y; } }
         public Vector2 size { get => new Vector2(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
-        public float xMin { get => Math.Min(m_XMin, m_XMin + m_Width); }
-        public float yMin { get => Math.Min(m_YMin, m_YMin + m_Height); }
         public float yMax { get => Math.Max(m_YMin, m_YMin + m_Height); set => m_Height = value - m_YMin; }
 
         public static bool operator ==(Rect a, Rect b) => a.Equals(b);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Vector2, Vector3, Vector4, Vector2Int and Vector3Int: real vector maths.
+// Stand-in for UnityEngine's Vector2, Vector3 and Vector4: real vector maths.
 using System;
 using System.Globalization;
 
@@ -311,13 +311,5 @@ namespace UnityEngine
             formatProvider ??= CultureInfo.InvariantCulture.NumberFormat;
             return "(" + x.ToString(format, formatProvider) + ", " + y.ToString(format, formatProvider) + ", " + z.ToString(format, formatProvider) + ", " + w.ToString(format, formatProvider) + ")";
         }
-    }
-
-    // Only the type is still named (RectMask2D.softness).
-    [Serializable]
-    public struct Vector2Int
-    {
-        public int x;
-        public int y;
     }
 }
