@@ -301,7 +301,8 @@ namespace RoR2
         public float GetRunStopwatch() => runStopwatch.isPaused ? runStopwatch.offsetFromFixedTime : Time.fixedTime - startFixedTime + runStopwatch.offsetFromFixedTime;
 
         // The stand-in's start of a run on a stage: one host that is both server and client.
-        public static Run Begin(string sceneName, DifficultyIndex difficulty, ulong seed = 1UL)
+        // beforeStage: what the run sets up before its first stage begins (the players' masters, as the game makes them).
+        public static Run Begin(string sceneName, DifficultyIndex difficulty, ulong seed = 1UL, Action<Run> beforeStage = null)
         {
             if (instance) DestroyImmediate(instance.gameObject);
             NetworkServer.active = true;
@@ -322,12 +323,13 @@ namespace RoR2
             run.startFixedTime = Time.fixedTime;
             run.difficultyCoefficient = run.compensatedDifficultyCoefficient = 1f;
             onRunStartGlobal?.Invoke(run);
+            beforeStage?.Invoke(run);
             run.EnterStage(SceneCatalog.FindSceneDef(sceneName) ?? HostContent.EnsureScene(sceneName));
             return run;
         }
 
-        // Spawns the local player's master and body (master template + PlayerCharacterMasterController).
-        public CharacterMaster SpawnLocalPlayer(GameObject bodyPrefab, Vector3 position, Quaternion rotation, LocalUser user = null)
+        // Spawns the local player's master (master template + PlayerCharacterMasterController) and, with spawnBody, its body.
+        public CharacterMaster SpawnLocalPlayer(GameObject bodyPrefab, Vector3 position, Quaternion rotation, LocalUser user = null, bool spawnBody = true)
         {
             user = user ?? LocalUserManager.GetFirstLocalUser();
             var networkUser = user.currentNetworkUser;
@@ -353,6 +355,7 @@ namespace RoR2
                 user.userProfile.CopyLoadout(master.loadout);
             }
             userMasters[networkUser] = master;
+            if (!spawnBody) return master;
             master.SpawnBody(position, rotation);
             EnsureCameraAndHud(user);
             return master;
@@ -549,11 +552,17 @@ namespace RoR2
 
         public void StartRun()
         {
-            var run = Run.Begin(sceneName, difficulty);
             var user = LocalUserManager.GetFirstLocalUser();
             var networkUser = user?.currentNetworkUser;
             var body = networkUser ? BodyCatalog.GetBodyPrefab(networkUser.bodyIndexPreference) : null;
-            if (body) run.SpawnLocalPlayer(body, run.playerSpawnPosition, Quaternion.identity, user);
+            CharacterMaster master = null;
+            // the player's master exists before the first stage begins; its body spawns on that stage
+            var run = Run.Begin(sceneName, difficulty, beforeStage: r => { if (body) master = r.SpawnLocalPlayer(body, r.playerSpawnPosition, Quaternion.identity, user, false); });
+            if (master)
+            {
+                master.SpawnBody(run.playerSpawnPosition, Quaternion.identity);
+                Run.EnsureCameraAndHud(user);
+            }
             Destroy(gameObject);
         }
     }
