@@ -535,9 +535,7 @@ namespace RoR2
                 foreach (var i in hostItems.Concat(hostDlc1Items)) pack.itemDefs.Add(Item(i));
                 foreach (var e in hostEquipment.Concat(hostDlc1Equipment)) pack.equipmentDefs.Add(Equipment(e));
                 foreach (var s in hostScenes) pack.sceneDefs.Add(EnsureScene(s));
-                var mainEnding = Def<GameEndingDef>("MainEnding");  // the run won
-                mainEnding.isWin = true;
-                pack.gameEndingDefs.Add(mainEnding);
+                pack.gameEndingDefs.Add(GameEnding("MainEnding", true));   // the run won
                 pack.gameEndingDefs.Add(RoR2Content.GameEndings.StandardLoss);
                 foreach (var d in cache.Values.OfType<BuffDef>()) pack.buffDefs.Add(d);
                 foreach (var d in cache.Values.OfType<ItemDef>()) pack.itemDefs.Add(d);
