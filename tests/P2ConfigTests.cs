@@ -1,7 +1,6 @@
 // P2 config file: local.henry.YoungSasuke.cfg holds every bound section with its defaults, and a value edited in it
 // is used on the next start (a second start of the Host in a copy of the game folder).
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -38,19 +37,8 @@ namespace EvriNia.Tests
             var root2 = f.Root + "-second";
             Directory.CreateDirectory(Path.Combine(root2, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(root2, "BepInEx", "config", "local.henry.YoungSasuke.cfg"), SetValue(text, "Prototype Chidori", "Cooldown", "7"));
-            var host = typeof(Host.Game).Assembly.Location;
-            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", $"\"{host}\" --root \"{root2}\"")
-            {
-                RedirectStandardOutput = true,
-                RedirectStandardError = true,
-            };
-            using var process = Process.Start(psi);
-            var output = process.StandardOutput.ReadToEndAsync();
-            var errors = process.StandardError.ReadToEnd();
-            Assert.True(process.WaitForExit(60000));
+            var lines = StartTests.Start(root2).Split('\n');
             Directory.Delete(root2, true);
-            var lines = output.Result.Split('\n');
-            Assert.True(process.ExitCode == 0, output.Result + errors);
             Assert.Contains(lines, l => l.Contains("Chidori") && l.Contains("cooldown 7s"));
         }
     }

@@ -1,9 +1,8 @@
 // R20 VR hands: started as a VR user (--vr: VRMod and the VRAPI plug-in loaded, VR and motion controls on), the R6
 // avatar's set-up registers its two hand prefabs with MotionControls, and the dominant hand's held gear copy follows the
 // gear drawn with the secondary. The mod binds its VR state at Awake and the shared fixture boots without VR, so the
-// start runs as a child process in a game folder of its own.
+// start runs as a child process in a game folder of its own (no target).
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -15,16 +14,9 @@ namespace EvriNia.Tests
         public void R20_VrUserGetsTheAvatarsHandsHoldingTheDrawnGear()
         {
             var root = Path.Combine(Path.GetTempPath(), "evrinia-vr-" + Guid.NewGuid().ToString("N"));
-            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var a in new[] { typeof(Host.Game).Assembly.Location, "--root", root, "--vr", "R6AvatarBody", "hold:secondary:1", "wait:0.5" }) psi.ArgumentList.Add(a);
-            using var process = Process.Start(psi);
-            var output = process.StandardOutput.ReadToEndAsync();
-            var errors = process.StandardError.ReadToEnd();
-            Assert.True(process.WaitForExit(60000));
-            var text = output.Result + errors;
+            var text = StartTests.Start(root, "--vr", "R6AvatarBody", "hold:secondary:1", "wait:0.5");
             var cfg = File.ReadAllText(Path.Combine(root, "BepInEx", "config", "local.henry.YoungSasuke.cfg"));
             Directory.Delete(root, true);
-            Assert.True(process.ExitCode == 0, text);
             var vr = cfg.Substring(cfg.IndexOf("[VR]", StringComparison.Ordinal));
             foreach (var key in new[] { "HandSize = 0.12", "GearSize = 0.2", "ArmLength = 2", "SwingPunch = true", "SwingSpeed = 2.5" }) Assert.Contains(key, vr);
             Assert.Contains("[R6][VR] R6 전용 VR 손 등록 완료", text);

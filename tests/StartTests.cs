@@ -23,15 +23,15 @@ namespace EvriNia.Tests
             Assert.Contains("Play_YSR02_voice_local", f.Game.Sounds);
         }
 
-        // The start as its own process in the game folder root; its printed output.
-        static string Start(string root, params string[] args)
+        // The start as its own process in the game folder root (no target); its printed output.
+        internal static string Start(string root, params string[] args)
         {
             var start = new ProcessStartInfo(System.Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             foreach (var a in new[] { typeof(Host.Game).Assembly.Location, "--root", root, "--target", "none" }.Concat(args)) start.ArgumentList.Add(a);
             using var process = Process.Start(start);
             var stderr = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
+            Assert.True(process.WaitForExit(60000));
             Assert.True(process.ExitCode == 0, output + stderr.Result);
             return output;
         }
