@@ -92,7 +92,7 @@ namespace EvriNia.Tests
             var p = R6.Spawn(f, "loadout:secondary=1");
             f.Play("down:secondary", "wait:0.04");
             float hp = p.healthComponent.health;
-            var t = f.SpawnTarget(distance: 6f, ai: true);             // its AI spits a fireball at once, then comes to bite
+            var t = f.SpawnTarget(distance: 1.5f, ai: true);           // its AI spits a fireball at once, then bites
             t.baseMaxHealth = 480f;                                    // tougher: it stands through its own fireball sent back and the counter
             t.RecalculateStats();
             t.healthComponent.health = t.maxHealth;
@@ -101,6 +101,7 @@ namespace EvriNia.Tests
             Assert.Equal(new[] { "Fireball", "Fireball" }, f.Game.Projectiles);   // and sent back at the thrower
             f.Step(0.4f);                                              // after the hitstop, the counter comes 0.25 s later: 4x and a stun
             Assert.Contains(f.Game.Damage, d => d.attacker == R6.Body && d.damage == 4f * p.damage);
+            Assert.Equal(2, f.Game.Damage.Count(d => d.attacker == R6.Body && d.victim == "LemurianBody"));   // its fireball, sent back from 1 m ahead, hit it first
             Assert.Contains(f.Game.States, s => s.body == "LemurianBody" && s.state == "StunState");
             f.Step(3f);                                                // past the window the bite (2x its damage) is 60% blocked
             Assert.Contains(f.Game.Damage, d => d.attacker == "LemurianBody" && d.victim == R6.Body && System.Math.Abs(d.damage - 0.4f * 2f * t.damage) < 0.01f);

@@ -92,7 +92,6 @@ namespace EvriNia.Tests
         [Fact]
         public void R14_DeathShattersSoundsAndTheRespawnPassiveReassemblesWithTheLoadout()
         {
-            Run.Begin("golemplains", DifficultyIndex.Normal);                // a run not yet over
             var p = R6.Spawn(f, "loadout:primary=3");
             var master = p.master;
             var platform = Application.platform;
@@ -108,13 +107,12 @@ namespace EvriNia.Tests
             Assert.True(again && again.healthComponent.alive);
             Assert.Equal(0.5f, again.healthComponent.combinedHealthFraction, 1);
             Assert.Contains(f.Game.Buffs, b => b.of == again && b.buff == "HiddenInvincibility");   // booked per body, from its spawn on
-            Assert.NotEqual(f.Game.Label(p), f.Game.Label(again));
-            Assert.EndsWith(" (player)", f.Game.Label(p));                 // the gone body is still the player's
             Assert.Equal("R6ClassicSword", again.skillLocator.primary.skillDef.skillName);   // the chosen loadout comes back
             Assert.False(GameObject.Find("R6Piece0"));                   // the pieces were gathered back in 0.5 s
             again.healthComponent.Suicide();                               // once per stage: the next death is final
             f.Step(3.5f);
             Assert.False(master.GetBody());
+            Assert.True(Run.instance.isGameOverServer && !Run.instance.gameOverEnding.isWin);   // and the run is lost
         }
     
         [Fact]

@@ -89,10 +89,11 @@ namespace EvriNia.Tests
         [Fact]
         public void S9_DeathRevertsTheFormFallsAndCollapses()
         {
-            Run.Begin("golemplains", DifficultyIndex.Normal);                          // a run not yet over
             var p = Sk.Spawn(f, "skin:1");
             f.Play("press:special", "wait:1.5");                                    // transformed: the Chunin skin awakens black
             var visual = Sk.Visual(f, p);
+            var twin = f.SpawnTarget("YoungSasukeMonsterMaster", 2f);                // its doppelganger fights on, from the same prefab
+            f.Step(0.5f);
             Assert.Equal(new[] { "AwakenedBlackCostume" }, Sk.Costumes(visual));
             p.healthComponent.Suicide();
             f.Step(0.1f);
@@ -105,6 +106,9 @@ namespace EvriNia.Tests
             f.Step(2f);
             Assert.True(p);                                                          // kept so the collapse is seen
             Assert.Equal("Death_Collapse", Current(visual));
+            var own = Sk.Get<Animation>(visual, "player");                            // each body plays its own clips
+            Assert.True(own.IsPlaying("Death_Collapse"));
+            Assert.False(Sk.Get<Animation>(Sk.Visual(f, twin), "player").IsPlaying("Death_Collapse"));
         }
 
         static TextMeshProUGUI Label(CharacterBody p, string buff, string label)

@@ -221,13 +221,11 @@ namespace Host
             if (Target) Destroy(Target.gameObject);
             Run.End();
             RoR2.Console.instance.SubmitCmd(null, "host 0");
-            var lobby = new GameObject("CharacterSelect").AddComponent<RoR2.UI.CharacterSelectController>();
-            lobby.SelectSurvivor(def.survivorIndex);
+            UnityEngine.Object.FindObjectOfType<RoR2.UI.CharacterSelectController>().SelectSurvivor(def.survivorIndex);
             EngineLoop.Step();
             PreGameController.instance.sceneName = stage;
             PreGameController.instance.difficulty = Difficulty;
             PreGameController.instance.StartRun();
-            Destroy(lobby.gameObject);
             PlayerMaster = User.cachedMaster;
             AwaitControl();
             foreach (var option in options.Where(o => o.StartsWith("item:") || o.StartsWith("equipment:"))) Give(option);
@@ -425,7 +423,7 @@ namespace Host
                     {
                         var s = family.variants[i].skillDef;
                         var unlock = family.variants[i].unlockableDef;
-                        w.WriteLine($"    [{i}] {(s ? Language.GetString(s.skillNameToken) : "none")} ({s?.skillNameToken}, {s?.skillName}, cooldown {s?.baseRechargeInterval:0.##}s){(unlock ? " [locked: " + unlock.cachedName + "]" : "")}");
+                        w.WriteLine($"    [{i}] {(s ? Language.GetString(s.skillNameToken) : "none")} ({s?.skillNameToken}, {s?.skillName}, cooldown {s?.baseRechargeInterval:0.##}s){(unlock && !User.userProfile.HasUnlockable(unlock) ? " [locked: " + unlock.cachedName + "]" : "")}");
                     }
                 }
             }

@@ -168,6 +168,7 @@ namespace RoR2
                 StartCoroutine(RespawnLater(2f, deathFootPosition, Quaternion.LookRotation(new Vector3(deathAimVector.x, 0f, deathAimVector.z).sqrMagnitude > 0f ? new Vector3(deathAimVector.x, 0f, deathAimVector.z) : Vector3.forward)));
                 return;
             }
+            preventGameOver = false;
             if (destroyOnBodyDeath && !playerCharacterMasterController) Destroy(gameObject, 1f);
         }
 

@@ -178,7 +178,6 @@ namespace RoR2.Projectile
 
         void Start()
         {
-            lastPosition = transform.position;
             var ghostSource = ghostPrefab ? ghostPrefab : ghostAssetOrDirectReference?.directRef;
             if (ghostSource)
             {

@@ -104,7 +104,8 @@ namespace RoR2
             Log("\"" + concommandName + "\" is not a recognized ConCommand or ConVar.");
         }
 
-        // "host N": hosts a game: the local network user and the lobby.
+        // "host N": hosts a game: the local network user and the lobby with its character select screen (a child of the
+        // lobby's controller, so it goes when the run starts).
         private static void Host(ConCommandArgs args)
         {
             foreach (var user in LocalUserManager.readOnlyLocalUsersList)
@@ -116,7 +117,12 @@ namespace RoR2
                 }
             UnityEngine.Networking.NetworkServer.active = true;
             UnityEngine.Networking.NetworkClient.active = true;
-            if (!PreGameController.instance && !Run.instance) new GameObject("PreGameController").AddComponent<PreGameController>();
+            if (PreGameController.instance || Run.instance) return;
+            var lobby = new GameObject("PreGameController").AddComponent<PreGameController>();
+            var select = new GameObject("CharacterSelect").AddComponent<RoR2.UI.CharacterSelectController>();
+            select.transform.SetParent(lobby.transform, false);
+            select.loadoutHeaderButton = new GameObject("LoadoutHeaderButton").AddComponent<UnityEngine.UI.Button>().gameObject;
+            select.loadoutHeaderButton.transform.SetParent(select.transform, false);
         }
 
         // "set_scene NAME": title/lobby screens or a stage.

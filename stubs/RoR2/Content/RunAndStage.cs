@@ -437,13 +437,14 @@ namespace RoR2
             stageClearCount++;
             nextStageScene = null;
             Stage.RaiseEnd(Stage.instance);
-            // the scene is unloaded: its bodies and stage objects go, the masters stay and respawn their bodies
+            // the scene is unloaded: its bodies, projectiles and stage objects go, the masters stay and respawn their bodies
             var masters = userMasters.Values.Where(m => m).ToList();
             var prefabs = new HashSet<GameObject>(BodyCatalog.allBodyPrefabs.Concat(MasterCatalog.masterPrefabs));
             foreach (var body in FindObjectsOfType<CharacterBody>())
                 if (!prefabs.Contains(body.gameObject) && body.transform.root.gameObject.activeSelf) DestroyImmediate(body.gameObject);
             foreach (var m in FindObjectsOfType<CharacterMaster>())
                 if (!masters.Contains(m) && !prefabs.Contains(m.gameObject) && m.transform.root.gameObject.activeSelf) Destroy(m.gameObject);
+            foreach (var projectile in FindObjectsOfType<RoR2.Projectile.ProjectileController>()) DestroyImmediate(projectile.gameObject);
             if (Stage.instance) Destroy(Stage.instance.gameObject);
             EnterStage(nextScene);
             foreach (var m in masters) m.SpawnBody(playerSpawnPosition, Quaternion.identity);

@@ -229,7 +229,6 @@ namespace RoR2.UI
     public class CharacterSelectController : MonoBehaviour
     {
         public GameObject loadoutHeaderButton;
-        public GameObject skillsHeaderButton;
         public SurvivorDef currentSurvivorDef;
         public LocalUser localUser => LocalUserManager.GetFirstLocalUser();
 

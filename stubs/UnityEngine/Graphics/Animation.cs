@@ -120,6 +120,7 @@ namespace UnityEngine
         public void SampleAnimation(GameObject go, float time) { if (go != null) Animation.Pose(Animation.Bind(go.transform, this), time, 1f); }
     }
 
+    [Serializable]   // copied per instance by Instantiate, as the engine gives each Animation its own states
     public sealed class AnimationState
     {
         public AnimationClip clip { get; internal set; }
