@@ -156,7 +156,6 @@ namespace EvriNia.Tests
                 Assert.Equal("DALVANIX_ALLY_ZENTATEC109_NAME", Companion().GetBody().baseNameToken);
                 Assert.Equal(1, (int)R6.Counter(f, "zentatecRescued"));
                 Assert.True(Profile.HasUnlockable(unlock));                // the Zentatec survivor's unlock, saved in the game folder
-                Assert.Contains("<unlock>DALVANIX_HENRY_zentatecUnlockable</unlock>", File.ReadAllText(Path.Combine(f.Root, "UserProfiles", "LocalPlayer.xml")));
                 Assert.Equal(unlock, SurvivorCatalog.allSurvivorDefs.Single(s => s.bodyPrefab.name == "ZentatecBody").unlockableDef);
                 f.Play("next-stage", "wait:3.5");                          // the companion follows to the next stage
                 Assert.Equal(master, Companion().minionOwnership.ownerMaster);

@@ -16,12 +16,12 @@ namespace EvriNia.Tests
         // The default special: an invulnerable 1.2 s opening, then the form.
         Component Transform(CharacterBody p)
         {
-            var c = Sk.Comp(f, p, "CML2Controller");
+            var c = R6.Comp(f, p, "CML2Controller");
             f.Play("press:special", "wait:0.3");
-            Assert.True(Sk.Get<bool>(c, "Opening"));
+            Assert.True(R6.Get<bool>(c, "Opening"));
             Assert.True(p.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
             f.Play("wait:1.2");
-            Assert.True(Sk.Get<bool>(c, "Transformed"));
+            Assert.True(R6.Get<bool>(c, "Transformed"));
             return c;
         }
 
@@ -44,14 +44,14 @@ namespace EvriNia.Tests
             Sk.Target(f, 1.5f);
             f.Play("hold:primary:2.1", "wait:0.3");                                  // a held chain takes 2.2 s
             Assert.Equal(new[] { "CML2Melee", "CML2Melee", "CML2Melee", "CML2Melee" }, Sk.States(f, "Weapon").Where(s => s.StartsWith("CML2")));
-            var coefficient = Sk.Type(f, "CML2Melee").GetMethod("Coefficient");
+            var coefficient = R6.Type(f, "CML2Melee").GetMethod("Coefficient");
             var expected = Enumerable.Range(0, 4).Select(i => (float)coefficient.Invoke(null, new object[] { i }) * p.damage);
             Assert.Equal(expected.Select(x => System.Math.Round(x, 2)), Sk.Hits(f).Select(x => System.Math.Round(x, 2)));
             Assert.Contains("Play_YSR02_swing_cml2", f.Game.Sounds);
             Assert.Contains("Play_YSR02_contact_finisher", f.Game.Sounds);
 
-            f.Step(Sk.Get<float>(c, "Remaining") + 0.5f);                          // the 45 s run out
-            Assert.False(Sk.Get<bool>(c, "Transformed"));
+            f.Step(R6.Get<float>(c, "Remaining") + 0.5f);                          // the 45 s run out
+            Assert.False(R6.Get<bool>(c, "Transformed"));
             Assert.False(p.HasBuff(Sk.Buff("YoungSasukeCML2")));
             Assert.Equal("SasukeLionsBarrage", p.skillLocator.primary.skillDef.skillName);
             Assert.Equal(new[] { "OriginalCostume" }, Sk.Costumes(visual));
@@ -81,9 +81,9 @@ namespace EvriNia.Tests
             var p = Sk.Spawn(f);
             var c = Transform(p);
             f.Play("jump", "wait:0.3", "jump", "wait:0.2");
-            Assert.False(Sk.Get<bool>(c, "ActiveFlight"));                           // the two jumps are ordinary
+            Assert.False(R6.Get<bool>(c, "ActiveFlight"));                           // the two jumps are ordinary
             f.Play("jump");
-            Assert.True(Sk.Get<bool>(c, "ActiveFlight"));                            // a press after all jumps flies
+            Assert.True(R6.Get<bool>(c, "ActiveFlight"));                            // a press after all jumps flies
             float y = p.transform.position.y;
             Sk.Hold(f, 1f, KeyCode.Space);
             Assert.InRange(p.transform.position.y - y, 4f, 10f);                     // Jump ascends
@@ -91,7 +91,7 @@ namespace EvriNia.Tests
             y = p.transform.position.y;
             f.Step(1f);
             Assert.Equal(y, p.transform.position.y, 0);                              // no input: hover, no fall
-            Assert.True(Sk.Get<bool>(c, "ActiveFlight"));
+            Assert.True(R6.Get<bool>(c, "ActiveFlight"));
             f.Play("aim:0,-1,1", "move:0,1", "wait:0.5", "move:0,0");                // looking down, forward dives
             Assert.True(p.transform.position.y < y - 1f);
         }
@@ -109,7 +109,7 @@ namespace EvriNia.Tests
                 Assert.NotSame(p, next);
                 Assert.Equal(0, next.skillLocator.special.stock);                    // not a fresh stock
                 Assert.InRange(next.skillLocator.special.rechargeStopwatch, 0.3f, 0.6f); // the recharge starts afresh
-                Assert.False(Sk.Get<bool>(Sk.Comp(f, next, "CML2Controller"), "Transformed"));
+                Assert.False(R6.Get<bool>(R6.Comp(f, next, "CML2Controller"), "Transformed"));
                 Assert.Equal("SasukeLionsBarrage", next.skillLocator.primary.skillDef.skillName);
             }
             finally { Run.End(); }                                                   // the other tests start on the first stage
@@ -129,11 +129,11 @@ namespace EvriNia.Tests
             WalkToTheWall(f, p);
             try
             {
-                var run = Sk.Comp(f, p, "WallRun");
+                var run = R6.Comp(f, p, "WallRun");
                 Input.SetKey(KeyCode.Space, true);
                 Input.SetKey(KeyCode.D, true);
                 f.Step(0.3f);
-                Assert.True(Sk.Get<bool>(run, "Running"));
+                Assert.True(R6.Get<bool>(run, "Running"));
                 Assert.Contains(f.Game.LogLines, l => l.Contains("WALLRUN attach normal=(-1.00, 0.00, 0.00)"));
                 Assert.Equal(Vector3.forward * 10f, p.characterMotor.velocity);     // the aim (ahead) along the wall at WallSpeed
                 float z = p.transform.position.z;
@@ -143,7 +143,7 @@ namespace EvriNia.Tests
                 Input.SetKey(KeyCode.D, false);
                 Input.SetKey(KeyCode.A, true);                                       // back + Jump
                 f.Step(0.04f);
-                Assert.False(Sk.Get<bool>(run, "Running"));
+                Assert.False(R6.Get<bool>(run, "Running"));
                 Assert.True(p.characterMotor.velocity.x < -5f);
                 Assert.Contains(f.Game.LogLines, l => l.Contains("WALLRUN detach reason=kick"));
             }
@@ -164,8 +164,8 @@ namespace EvriNia.Tests
             WalkToTheWall(f, p);
             f.Play("jump");
             Sk.Hold(f, 0.6f, KeyCode.Space, KeyCode.D);                              // held 0.3 s in the air: flight
-            Assert.True(Sk.Get<bool>(c, "ActiveFlight"));
-            Assert.False(Sk.Get<bool>(Sk.Comp(f, p, "WallRun"), "Running"));
+            Assert.True(R6.Get<bool>(c, "ActiveFlight"));
+            Assert.False(R6.Get<bool>(R6.Comp(f, p, "WallRun"), "Running"));
         }
     }
 }

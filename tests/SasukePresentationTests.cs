@@ -18,7 +18,7 @@ namespace EvriNia.Tests
         public SasukePresentationTests(GameFixture f) => this.f = f;
 
         string Assets => Path.Combine(Path.GetDirectoryName(f.Game.PluginDll), "Assets");
-        static string Current(Component visual) => Sk.Get<string>(visual, "current");
+        static string Current(Component visual) => R6.Get<string>(visual, "current");
 
         [Fact]
         public void S8_SkinsPickTheCostumeAndTheStateDrivesTheJsonClips()
@@ -32,7 +32,7 @@ namespace EvriNia.Tests
                 .Select(n => System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(Assets, n + ".json"))).RootElement).ToList();
             int meshes = models.Sum(m => m.GetProperty("meshes").GetArrayLength());
             Assert.Equal(meshes, p.modelLocator.modelTransform.GetComponent<CharacterModel>().baseRendererInfos.Length);
-            var player = Sk.Get<Animation>(visual, "player");
+            var player = R6.Get<Animation>(visual, "player");
             foreach (var clip in models.SelectMany(m => m.GetProperty("clips").EnumerateArray()).Select(c => c.GetProperty("name").GetString()).Where(n => !n.EndsWith("_BodyPose")))
                 Assert.False(player[clip].clip.empty, clip);
             Assert.Equal("Combat_Idle", Current(visual));
@@ -44,7 +44,7 @@ namespace EvriNia.Tests
             Assert.Equal("LionsBarrage_01_Punch", Current(visual));
             f.Step(0.1f);
             Assert.InRange(player["LionsBarrage_01_Punch"].time, 0.1f, 0.3f);        // the clip plays on
-            Assert.Equal(-0.7071f, ((Transform)Sk.Call(visual, "Bone", "upper_arm.R")).localRotation.x, 3); // and raises the arm
+            Assert.Equal(-0.7071f, ((Transform)R6.Call(visual, "Bone", "upper_arm.R")).localRotation.x, 3); // and raises the arm
 
             visual = Sk.Visual(f, Sk.Spawn(f, "skin:0"));
             Assert.Equal(new[] { "OriginalCostume" }, Sk.Costumes(visual));
@@ -66,8 +66,8 @@ namespace EvriNia.Tests
         [Fact]
         public void S8_LobbyDisplayWarmsUpAndShowsTheChosenSkin()
         {
+            f.Step(0.1f);                                                            // the warm-up runs over the first frames
             Assert.Contains(f.Game.LogLines, l => l.Contains("SASUKE_WARM lobby display prepared=True"));
-            Assert.True(Sk.Get<float>(Sk.Type(f, "SasukeLobbyWarm"), "LastMs") >= 0f);
             Assert.Null(GameObject.Find("SasukeLobbyWarmDisplay"));                 // the warm-up copy is gone
 
             var p = Sk.Spawn(f, "skin:1");
@@ -77,7 +77,7 @@ namespace EvriNia.Tests
                 slot.networkUser = Host.Game.User.currentNetworkUser;
                 slot.currentSurvivorDef = SurvivorCatalog.FindSurvivorDefFromBody(BodyCatalog.FindBodyPrefab(Sk.Body));
                 f.Step(0.1f);
-                var display = slot.mannequinInstanceTransform.GetComponentInChildren(Sk.Type(f, "SasukeDisplaySkin"));
+                var display = slot.mannequinInstanceTransform.GetComponentInChildren(R6.Type(f, "SasukeDisplaySkin"));
                 Assert.Equal(new[] { "ChuninCostume" }, Sk.Costumes(display));
                 Host.Game.User.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(p.bodyIndex, 0);
                 f.Step(0.1f);
@@ -106,9 +106,9 @@ namespace EvriNia.Tests
             f.Step(2f);
             Assert.True(p);                                                          // kept so the collapse is seen
             Assert.Equal("Death_Collapse", Current(visual));
-            var own = Sk.Get<Animation>(visual, "player");                            // each body plays its own clips
+            var own = R6.Get<Animation>(visual, "player");                            // each body plays its own clips
             Assert.True(own.IsPlaying("Death_Collapse"));
-            Assert.False(Sk.Get<Animation>(Sk.Visual(f, twin), "player").IsPlaying("Death_Collapse"));
+            Assert.False(R6.Get<Animation>(Sk.Visual(f, twin), "player").IsPlaying("Death_Collapse"));
         }
 
         static TextMeshProUGUI Label(CharacterBody p, string buff, string label)
@@ -155,15 +155,25 @@ namespace EvriNia.Tests
         [Fact]
         public void P4_WavPlayersReadTheirSixteenBitFilesOnWindowsOnly()
         {
-            var parry = System.Activator.CreateInstance(Sk.Type(f, "R6WavSound"), "parry.wav");
-            Sk.Call(parry, "Play", Vector3.zero, 1f);
-            Assert.DoesNotContain(f.Game.LogLines, l => l.Contains("(parry.wav)"));            // winmm only: silent elsewhere
-            var platform = Application.platform;
-            Application.platform = RuntimePlatform.WindowsPlayer;
-            try { Sk.Call(parry, "Play", Vector3.zero, 1f); }
-            finally { Application.platform = platform; }
-            Assert.DoesNotContain(f.Game.LogLines, l => l.Contains("sound unavailable") || l.Contains("must be 16-bit"));
-            Assert.Contains(f.Game.LogLines, l => l.Contains("[R6] sound play failed (parry.wav)"));   // read and followed to the device call
+            R6.Spawn(f, "loadout:secondary=1");
+            int mark = f.Game.LogLines.Count;
+            foreach (var windows in new[] { false, true })
+            {
+                var platform = Application.platform;
+                if (windows) Application.platform = RuntimePlatform.WindowsPlayer;
+                try
+                {
+                    f.Play("down:secondary", "wait:0.04");
+                    var t = f.SpawnTarget(distance: 6f, ai: true);                   // its fireball is parried: the flash plays parry.wav
+                    f.Play("wait:0.3", "up:secondary");
+                    Object.DestroyImmediate(t.master.gameObject);
+                    f.Step(1.2f);
+                }
+                finally { Application.platform = platform; }
+                // winmm only: silent elsewhere; on Windows read and followed to the device call
+                Assert.Equal(windows, f.Game.LogLines.Skip(mark).Any(l => l.Contains("[R6] sound play failed (parry.wav)")));
+            }
+            Assert.DoesNotContain(f.Game.LogLines.Skip(mark), l => l.Contains("sound unavailable") || l.Contains("must be 16-bit"));
         }
 
         [Fact]

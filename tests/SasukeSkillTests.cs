@@ -18,7 +18,7 @@ namespace EvriNia.Tests
             var p = Sk.Spawn(f);
             Sk.Target(f, 1.5f);
             var steps = new System.Collections.Generic.List<int>();
-            System.Action<EntityStateMachine, EntityStates.EntityState> onState = (m, s) => { if (s.GetType().Name == "LionCombo") steps.Add(Sk.Get<int>(s, "step")); };
+            System.Action<EntityStateMachine, EntityStates.EntityState> onState = (m, s) => { if (s.GetType().Name == "LionCombo") steps.Add(R6.Get<int>(s, "step")); };
             EntityStateMachine.onStateEnteredGlobal += onState;
             try { f.Play("hold:primary:1.3"); } finally { EntityStateMachine.onStateEnteredGlobal -= onState; }
             Assert.Equal(new[] { 0, 1, 2 }, steps.Take(3));
@@ -115,13 +115,13 @@ namespace EvriNia.Tests
             Assert.True(p.HasBuff(curse));
             Assert.Equal(12f * 1.35f, p.damage, 3);
             Assert.Equal(7f * 1.3f, p.moveSpeed, 3);
-            Assert.True(Sk.Get<bool>(visual, "EyesActive"));
-            var eyes = Sk.Get<System.Collections.IList>(visual, "eyeMaterials").Cast<Material>().ToList();
+            Assert.True(R6.Get<bool>(visual, "EyesActive"));
+            var eyes = R6.Get<System.Collections.IList>(visual, "eyeMaterials").Cast<Material>().ToList();
             Assert.NotEmpty(eyes);
-            Assert.All(eyes, m => Assert.Same(Sk.Get(visual, "sharingan"), m.mainTexture));
-            var skin = visual.GetComponent(Sk.Type(f, "SasukeCurseSkin"));
-            Assert.True(Sk.Get<bool>(skin, "Active"));
-            var maps = Sk.Get<System.Collections.IDictionary>(Sk.Type(f, "SasukeCurseSkin"), "maps");
+            Assert.All(eyes, m => Assert.Same(R6.Get(visual, "sharingan"), m.mainTexture));
+            var skin = visual.GetComponent(R6.Type(f, "SasukeCurseSkin"));
+            Assert.True(R6.Get<bool>(skin, "Active"));
+            var maps = R6.Get<System.Collections.IDictionary>(R6.Type(f, "SasukeCurseSkin"), "maps");
             var neck = visual.GetComponentsInChildren<SkinnedMeshRenderer>().Single(r => r.name.StartsWith("CurseSkin_"));
             Assert.Same(maps["CurseSkin-Original.png"], neck.sharedMaterial.mainTexture);
             Assert.Contains("Play_YS04_sharingan_local", f.Game.Sounds);
@@ -133,7 +133,7 @@ namespace EvriNia.Tests
             f.Step(30f);                                                             // 30 s later it wears off
             Assert.False(p.HasBuff(curse));
             Assert.Equal(12f, p.damage, 3);
-            Assert.False(Sk.Get<bool>(visual, "EyesActive"));
+            Assert.False(R6.Get<bool>(visual, "EyesActive"));
             Assert.Same(maps["CurseSkin-Plain.png"], neck.sharedMaterial.mainTexture);
         }
     }

@@ -1,9 +1,8 @@
-// The Young Sasuke tests' helpers: spawn past the spawn state with no crits, sturdy targets, damage lists, the visual,
-// and the mod's members by name (the mod is loaded at run time, as the host loads it).
+// The Young Sasuke tests' helpers: spawn past the spawn state with no crits, sturdy targets, damage lists, the visual
+// (the mod's members by name through R6's helpers).
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using RoR2;
 using UnityEngine;
 
@@ -12,7 +11,6 @@ namespace EvriNia.Tests
     static class Sk
     {
         public const string Body = "YoungSasukeBody";
-        const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
         // Spawns Young Sasuke with everything unlocked; inputs given before the spawn state ends are ignored, so wait
         // that out. Crits are turned off so that every hit is its plain coefficient.
@@ -46,31 +44,16 @@ namespace EvriNia.Tests
         public static List<string> States(GameFixture f, string machine) =>
             f.Game.States.Where(s => s.body == Body && s.machine == machine).Select(s => s.state).ToList();
 
-        public static Type Type(GameFixture f, string name) => f.Game.Plugin.GetType().Assembly.GetTypes().Single(t => t.Name == name);
-
-        public static Component Comp(GameFixture f, Component body, string name) => body.GetComponent(Type(f, name));
-
         // The SasukeVisual of a body (on the "ApprovedSasuke" root under the model).
-        public static Component Visual(GameFixture f, CharacterBody body) => (Component)Call(Type(f, "SasukeVisual"), "Find", body);
+        public static Component Visual(GameFixture f, CharacterBody body) => (Component)R6.Call(R6.Type(f, "SasukeVisual"), "Find", body);
 
         // The names of the costume roots that are switched on.
         public static string[] Costumes(Component visual) =>
             Enumerable.Range(0, visual.transform.childCount).Select(i => visual.transform.GetChild(i).gameObject)
                 .Where(g => g.activeSelf && g.name.EndsWith("Costume")).Select(g => g.name).ToArray();
 
-        // A field or property of an object, or a static one of a type.
-        public static object Get(object o, string member) => R6.Get(o, member);
-
-        public static T Get<T>(object o, string member) => R6.Get<T>(o, member);
-
-        public static object Call(object o, string method, params object[] args)
-        {
-            var (t, target) = o is Type ty ? (ty, null) : (o.GetType(), o);
-            return t.GetMethods(All).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
-        }
-
         // A config entry's value, e.g. Tune<float>(f, "SasukeTuning", "Punch").
-        public static T Tune<T>(GameFixture f, string cls, string name) => (T)Get(Get(Type(f, cls), name), "Value");
+        public static T Tune<T>(GameFixture f, string cls, string name) => (T)R6.Get(R6.Get(R6.Type(f, cls), name), "Value");
 
         public static BuffDef Buff(string name) => BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex(name));
 

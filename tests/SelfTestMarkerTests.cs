@@ -64,11 +64,11 @@ namespace EvriNia.Tests
             return run;
         }
 
-        static void Passed(SelfTestRun run, string prefix, int atLeast, params string[] knownGaps)
+        static void Passed(SelfTestRun run, string prefix, int atLeast)
         {
             var checks = run.Lines(prefix + " ");
             Assert.True(checks.Length >= atLeast, $"{checks.Length} {prefix} lines, expected at least {atLeast}\n{run.Output}");
-            var failed = checks.Where(l => l.Contains(" FAIL") && !knownGaps.Any(g => l.Contains(" " + g + " "))).ToArray();
+            var failed = checks.Where(l => l.Contains(" FAIL")).ToArray();
             Assert.True(failed.Length == 0, string.Join("\n", failed));
         }
 
@@ -133,8 +133,8 @@ namespace EvriNia.Tests
         }
 
         // Keywords in RUN_POLISH_TEST select the fixture: none = SasukePolishTest's own pass; CML2_TEST = CML2Test's
-        // default fixture (CML2.2.cs), with REV02_CAPTURE or EDGE one of the fixtures it dispatches to, with REV02 the
-        // second revision fixture (CML2Revision02Test; its eggs half is checked here); ANIM02 =
+        // default fixture (CML2.2.cs), with REV02_CAPTURE or REV02_CLOSURE one of the fixtures it dispatches to, with REV02
+        // the second revision fixture (CML2Revision02Test), with FOLLOWUP the first revision's follow-up; ANIM02 =
         // SasukeAnimation02Test; FIRE_POLISH = SasukeFirePolishTest (its CONTINUE file placed beforehand);
         // FIRE_POLISH FIRE_CURSE = SasukeFireCurseTest.
         [Theory]
@@ -142,7 +142,8 @@ namespace EvriNia.Tests
         [InlineData("CML2_TEST")]
         [InlineData("CML2_TEST REV02_CAPTURE")]
         [InlineData("CML2_TEST REV02")]
-        [InlineData("CML2_TEST EDGE")]
+        [InlineData("CML2_TEST REV02_CLOSURE")]
+        [InlineData("CML2_TEST FOLLOWUP")]
         [InlineData("ANIM02")]
         [InlineData("FIRE_POLISH")]
         [InlineData("FIRE_POLISH FIRE_CURSE")]
@@ -167,23 +168,24 @@ namespace EvriNia.Tests
                     Assert.Contains("--- Application.Quit requested ---", run.Output);
                     Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Assets, "CML2Evidence")));
                     break;
-                case "CML2_TEST EDGE":
-                    // The peer master's saved skin and special come back on its spawn and respawn. Known gaps:
-                    // BossChidori_1/-1: the carry passes the Vagrant template's small hurt box (a 0.5 m capsule, the
-                    // game's is far larger); BaseRecharge80: the special's stock returns after 35 s, not 80.
-                    Passed(run, "CML2_CHECK", 12, "BossChidori_1", "BossChidori_-1", "BaseRecharge80");
-                    Assert.Single(run.Lines("CML2_EDGE_END"));
-                    Assert.Matches(new Regex(@"CML2_BOSS_READY pos=\([-0-9.]+, [1-9][0-9]\."), run.Output);   // the Vagrant floats where it was summoned
-                    break;
                 case "CML2_TEST REV02_CAPTURE":
                     Passed(run, "R02_CHECK", 15);
                     Assert.Single(run.Lines("R02_CAPTURE_END"));
                     Assert.Contains("--- Application.Quit requested ---", run.Output);
                     Assert.True(run.Has("R02Evidence/Verified-Outfit1-GameOutput.wav"));
                     break;
+                case "CML2_TEST REV02_CLOSURE":
+                    Passed(run, "R02_CHECK", 36);                      // the awakened models' hold clip included
+                    Assert.Single(run.Lines("R02_CLOSURE_END"));
+                    Assert.Contains("--- Application.Quit requested ---", run.Output);
+                    break;
+                case "CML2_TEST FOLLOWUP":
+                    // its menu phase, on the select screen that hosting brings up: each loadout saved reads back from XML
+                    Assert.Equal(4, run.Lines("REV01_CHECK SavedLoadoutXML_").Count(l => l.Contains(" PASS")));
+                    Assert.Single(run.Lines("REV01_FOLLOWUP_PHASES_END"));
+                    break;
                 case "CML2_TEST REV02":
-                    foreach (var check in new[] { "EggNormalMelee", "EggCML2Melee0", "EggCML2Melee1", "EggCML2Melee2", "EggCML2Melee3" })
-                        Assert.Single(run.Lines($"R02_CHECK {check} PASS"));
+                    Passed(run, "R02_CHECK", 39);
                     Assert.Single(run.Lines("R02_FIXTURE_END"));
                     Assert.Contains("--- Application.Quit requested ---", run.Output);
                     break;

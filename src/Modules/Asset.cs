@@ -14,10 +14,7 @@ namespace EvriNia.Modules
         {
             get
             {
-                string location = HenryPlugin.instance != null && HenryPlugin.instance.Info != null
-                    ? HenryPlugin.instance.Info.Location
-                    : null;
-                return Path.GetDirectoryName(location);
+                return Path.GetDirectoryName(HenryPlugin.instance.Info.Location);
             }
         }
 

@@ -28,12 +28,19 @@ namespace Host
                 log.WriteLine($"--- VR: {hands.Count} hand(s) on {BodyCatalog.GetBodyName(body.bodyIndex)} ({MotionControls.handPrefabs.Count} registered) ---");
                 string shown = null;
                 foreach (var hand in hands) hand.SetActive(true);
-                EngineLoop.onLateUpdate += () =>
+                System.Action watch = null;
+                watch = () =>
                 {
+                    if (!body)
+                    {
+                        EngineLoop.onLateUpdate -= watch;                   // the body is gone: its watcher too
+                        return;
+                    }
                     var now = string.Join(", ", hands.Where(h => h).Select(h => h.name.Replace("(Clone)", "") + ": " +
                         string.Join("+", h.GetComponent<VRMod.Hand>().rendererInfos.Where(i => i.renderer && i.renderer.gameObject.activeInHierarchy).Select(i => i.renderer.name))));
                     if (now != shown) log.WriteLine($"--- VR hands show {shown = now} ---");
                 };
+                EngineLoop.onLateUpdate += watch;
             };
         }
     }

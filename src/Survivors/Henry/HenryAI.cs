@@ -30,11 +30,6 @@ namespace EvriNia.Survivors.Henry
         public static void InitSummon(GameObject bodyPrefab, string masterName)
         {
             summonMasterPrefab = Prefabs.CloneDopplegangerMaster(bodyPrefab, SummonMasterName(masterName), "Merc");
-            if (!summonMasterPrefab)
-            {
-                return;
-            }
-
             CharacterMaster master = summonMasterPrefab.GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Player;
         }

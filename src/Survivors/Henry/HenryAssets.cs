@@ -53,10 +53,6 @@ namespace EvriNia.Survivors.Henry
         private static void CreateBombExplosionEffect()
         {
             bombExplosionEffect = LoadEffect("HenryBombExplosion", "Prefabs/Effects/OmniEffect/OmniExplosionVFXCommandoGrenade", false);
-            if (!bombExplosionEffect)
-            {
-                return;
-            }
 
             EffectComponent effect = bombExplosionEffect.GetComponent<EffectComponent>();
             effect.applyScale = true;
@@ -132,38 +128,24 @@ namespace EvriNia.Survivors.Henry
         private static void CreateStoneProjectile()
         {
             stoneProjectilePrefab = Asset.CloneProjectilePrefab("CommandoGrenadeProjectile", "R6StoneProjectile");
-            if (!stoneProjectilePrefab)
-            {
-                return;
-            }
 
             // Falls under gravity; the speed comes from the shot (GearGun passes it as the speed override).
-            Rigidbody rigidbody = stoneProjectilePrefab.GetComponent<Rigidbody>();
-            if (rigidbody)
-            {
-                rigidbody.useGravity = true;
-            }
+            stoneProjectilePrefab.GetComponent<Rigidbody>().useGravity = true;
             ProjectileSimple simple = stoneProjectilePrefab.GetComponent<ProjectileSimple>();
-            if (simple)
-            {
-                simple.desiredForwardSpeed = 35f;
-                simple.updateAfterFiring = false;
-                simple.lifetime = 6f;
-            }
+            simple.desiredForwardSpeed = 35f;
+            simple.updateAfterFiring = false;
+            simple.lifetime = 6f;
 
             // A stone, not a grenade: a small hit where it lands, on an enemy or the ground.
             ProjectileImpactExplosion impact = stoneProjectilePrefab.GetComponent<ProjectileImpactExplosion>();
-            if (impact)
-            {
-                impact.blastRadius = 1.5f;
-                impact.blastDamageCoefficient = 1f;
-                impact.blastProcCoefficient = 1f;
-                impact.destroyOnEnemy = true;
-                impact.destroyOnWorld = true;
-                impact.lifetime = 6f;
-                impact.timerAfterImpact = false;
-                impact.impactEffect = fistHitImpactEffect;
-            }
+            impact.blastRadius = 1.5f;
+            impact.blastDamageCoefficient = 1f;
+            impact.blastProcCoefficient = 1f;
+            impact.destroyOnEnemy = true;
+            impact.destroyOnWorld = true;
+            impact.lifetime = 6f;
+            impact.timerAfterImpact = false;
+            impact.impactEffect = fistHitImpactEffect;
         }
         #endregion projectiles
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
+using BepInEx.Bootstrap;
 using EntityStates;
 using RoR2;
 using RoR2.Skills;
@@ -130,8 +131,10 @@ namespace EvriNia.Survivors.Henry
             R6Progress.Init();
             R6FirstPerson.InitConfig();
             R6VRHand.InitConfig();
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.DrBibop.VRAPI"))
+            if (Chainloader.PluginInfos.ContainsKey("com.DrBibop.VRAPI"))
+            {
                 R6VRCompat.Init();
+            }
             HenryStates.Init();
             HenryTokens.Init();
 

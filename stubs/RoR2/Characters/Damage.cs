@@ -198,14 +198,4 @@ namespace RoR2
             }
         }
     }
-
-    public struct PhysForceInfo
-    {
-        public Vector3 force;
-        public bool ignoreGroundStick;
-        public bool disableAirControlUntilCollision;
-        public bool massIsOne;
-
-        public static PhysForceInfo Create() => new PhysForceInfo();
-    }
 }

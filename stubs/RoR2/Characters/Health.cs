@@ -24,7 +24,6 @@ namespace RoR2
         bool deathHandled;
         float shieldRechargeTimer;
 
-        public static event Action<HealthComponent, float, ProcChainMask> onCharacterHealServer;
         public static readonly List<HealthComponent> instancesList = new List<HealthComponent>();
 
         public float Networkhealth { get => health; set => health = value; }
@@ -168,18 +167,6 @@ namespace RoR2
             Die(report);
         }
 
-        public float Heal(float amount, ProcChainMask procChainMask, bool nonRegen = true)
-        {
-            if (!alive || amount <= 0f) return 0f;
-            float before = health;
-            health = Mathf.Min(fullHealth, health + amount);
-            float healed = health - before;
-            if (nonRegen && healed > 0f) onCharacterHealServer?.Invoke(this, healed, procChainMask);
-            return healed;
-        }
-
-        public float HealFraction(float fraction, ProcChainMask procChainMask) => Heal(fraction * fullHealth, procChainMask, true);
-
         // Health to restore after a respawn or a revive: brings the body back to full.
         internal void FillFromStats()
         {
@@ -220,17 +207,6 @@ namespace RoR2
             }
             var rb = GetComponent<Rigidbody>();
             if (rb) rb.AddForce(force, ForceMode.Impulse);
-        }
-
-        public void TakeDamageForce(PhysForceInfo forceInfo)
-        {
-            var motor = body ? body.characterMotor : GetComponent<CharacterMotor>();
-            if (motor)
-            {
-                motor.ApplyForceImpulse(in forceInfo);
-                return;
-            }
-            TakeDamageForce(forceInfo.force, true, forceInfo.disableAirControlUntilCollision);
         }
     }
 

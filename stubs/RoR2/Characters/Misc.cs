@@ -1,4 +1,4 @@
-// Stand-in for the host game's character helpers: CharacterDeathBehavior (puts the body in its death state), SetStateOnHurt (stuns, freezes, shocks), EntityLocator, VehicleSeat and TeleportHelper.
+// Stand-in for the host game's character helpers: CharacterDeathBehavior (puts the body in its death state), SetStateOnHurt (stuns, freezes, shocks), EntityLocator and VehicleSeat.
 using System;
 using EntityStates;
 using UnityEngine;
@@ -135,32 +135,6 @@ namespace RoR2
                 b.currentVehicleObject = null;
                 onPassengerExit?.Invoke(b.gameObject);
             }
-        }
-    }
-}
-
-namespace RoR2
-{
-    // Stand-in for the host game's TeleportHelper: moves a body (foot position) through its motor.
-    public static class TeleportHelper
-    {
-        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition) => TeleportBody(body, targetFootPosition, false);
-
-        public static void TeleportBody(CharacterBody body, Vector3 targetFootPosition, bool forceOutOfVehicle)
-        {
-            if (!body) return;
-            Vector3 position = targetFootPosition + Vector3.up * body.FootOffset();
-            var motor = body.characterMotor;
-            if (motor && motor.Motor) motor.Motor.SetPosition(position);
-            else body.transform.position = position;
-            if (motor) motor.velocity = Vector3.zero;
-        }
-
-        public static Vector3? FindSafeTeleportDestination(Vector3 characterFootPosition, CharacterBody characterBodyOrPrefabComponent, Xoroshiro128Plus rng)
-        {
-            Vector3 p = characterFootPosition;
-            if (Physics.groundEnabled && p.y < Physics.groundHeight) p.y = Physics.groundHeight;
-            return p;
         }
     }
 }

@@ -481,14 +481,6 @@ namespace RoR2
             if (disableAirControlUntilCollision) this.disableAirControlUntilCollision = true;
         }
 
-        public void ApplyForceImpulse(in PhysForceInfo forceInfo)
-        {
-            Vector3 dv = forceInfo.massIsOne ? forceInfo.force : (mass > 0f ? forceInfo.force / mass : Vector3.zero);
-            if ((forceInfo.ignoreGroundStick || dv.y > 0f) && Motor && isGrounded) Motor.ForceUnground(0.1f);
-            velocity += dv;
-            if (forceInfo.disableAirControlUntilCollision) disableAirControlUntilCollision = true;
-        }
-
         public void Jump(float horizontalMultiplier, float verticalMultiplier, bool vault = false)
         {
             var b = body;

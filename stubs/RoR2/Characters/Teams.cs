@@ -1,7 +1,6 @@
 // Stand-in for the host game's teams (TeamIndex, TeamComponent, TeamFilter, TeamManager, FriendlyFireManager) and hurt boxes.
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using UnityEngine;
 
 namespace RoR2
@@ -20,8 +19,6 @@ namespace RoR2
     public class TeamComponent : MonoBehaviour
     {
         static readonly List<TeamComponent>[] members = NewMemberLists();
-        static readonly ReadOnlyCollection<TeamComponent>[] readOnlyMembers = NewReadOnly();
-        static readonly ReadOnlyCollection<TeamComponent> empty = new ReadOnlyCollection<TeamComponent>(new List<TeamComponent>());
 
         public bool hideAllyCardDisplay;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
@@ -36,13 +33,6 @@ namespace RoR2
         {
             var a = new List<TeamComponent>[(int)TeamIndex.Count];
             for (int i = 0; i < a.Length; i++) a[i] = new List<TeamComponent>();
-            return a;
-        }
-
-        static ReadOnlyCollection<TeamComponent>[] NewReadOnly()
-        {
-            var a = new ReadOnlyCollection<TeamComponent>[(int)TeamIndex.Count];
-            for (int i = 0; i < a.Length; i++) a[i] = new ReadOnlyCollection<TeamComponent>(members[i]);
             return a;
         }
 
@@ -98,9 +88,6 @@ namespace RoR2
             }
             registeredTeam = TeamIndex.None;
         }
-
-        public static ReadOnlyCollection<TeamComponent> GetTeamMembers(TeamIndex teamIndex) =>
-            teamIndex >= 0 && teamIndex < TeamIndex.Count ? readOnlyMembers[(int)teamIndex] : empty;
 
         public static TeamIndex GetObjectTeam(GameObject gameObject)
         {

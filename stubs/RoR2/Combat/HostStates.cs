@@ -131,7 +131,6 @@ namespace EntityStates.Merc
     // Only the namespace is reached (the mod's `using EntityStates.Merc;`); this type stays so that it exists.
     public class EvisDash : BaseState
     {
-        public static float dashDuration = 0.5f;
     }
 }
 

@@ -22,8 +22,6 @@ namespace RoR2.Audio
     // Only the namespace is reached (the mod's `using RoR2.Audio;`); this type stays so that it exists.
     public class LoopSoundDef : ScriptableObject
     {
-        public string startSoundName = "";
-        public string stopSoundName = "";
     }
 }
 

@@ -388,12 +388,6 @@ namespace RoR2
 
         public static EffectDef GetEffectDef(EffectIndex effectIndex) =>
             (int)effectIndex >= 0 && (int)effectIndex < defs.Length ? defs[(int)effectIndex] : null;
-        public static EffectIndex FindEffectIndexFromPrefab(GameObject effectPrefab)
-        {
-            if (!effectPrefab) return EffectIndex.Invalid;
-            for (int i = 0; i < defs.Length; i++) if (defs[i].prefab == effectPrefab) return (EffectIndex)i;
-            return EffectIndex.Invalid;
-        }
     }
 
     public static class ProjectileCatalog

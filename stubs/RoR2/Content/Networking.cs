@@ -27,6 +27,5 @@ namespace HG
 {
     public static class ListUtils
     {
-        public static T GetSafe<T>(IList<T> list, int index) => list != null && index >= 0 && index < list.Count ? list[index] : default;
     }
 }

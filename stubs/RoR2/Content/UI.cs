@@ -258,8 +258,6 @@ namespace RoR2.HudOverlay
 {
     public struct OverlayCreationParams
     {
-        public GameObject prefab;
-        public string childLocatorEntry;
     }
 }
 

@@ -135,11 +135,32 @@ namespace UnityEngine
         public static implicit operator bool(AnimationState state) => state != null;
     }
 
+    // The live instances of an animation component type, stepped once a frame from the engine loop.
+    internal static class Stepped<T> where T : Behaviour
+    {
+        private static readonly List<T> all = new List<T>();
+        private static Action<T> step;
+
+        internal static void Add(T item, Action<T> stepper)
+        {
+            if (step == null) EngineLoop.onUpdate += StepAll;
+            step = stepper;
+            all.Add(item);
+        }
+
+        private static void StepAll()
+        {
+            all.RemoveAll(a => Object.IsNull(a));
+            foreach (var a in all.ToArray())
+            {
+                if (a.isActiveAndEnabled && a.gameObject.Live) step(a);
+            }
+        }
+    }
+
     public sealed class Animation : Behaviour, IEnumerable<AnimationState>
     {
         internal List<AnimationState> states = new List<AnimationState>();
-        private static readonly List<Animation> all = new List<Animation>();
-        private static bool hooked;
         private readonly Dictionary<AnimationClip, Binding[]> bindings = new Dictionary<AnimationClip, Binding[]>();
 
         // One transform property (localPosition, localRotation or localScale) and the clip's curves for its components.
@@ -150,34 +171,21 @@ namespace UnityEngine
             public AnimationCurve[] curves;
         }
 
-        public Animation()
-        {
-            all.Add(this);
-            if (!hooked)
-            {
-                hooked = true;
-                EngineLoop.onUpdate += UpdateAll;
-            }
-        }
+        public Animation() => Stepped<Animation>.Add(this, a => a.Step());
 
         // Each frame the playing states advance by their speed and pose the bound transforms; a Once (or Default) state
         // stops at its end and rewinds, as the engine's.
-        private static void UpdateAll()
+        private void Step()
         {
-            all.RemoveAll(a => IsNull(a));
-            foreach (var a in all.ToArray())
+            foreach (var s in states.Where(s => s.enabled).ToArray())
             {
-                if (!a.isActiveAndEnabled || !a.gameObject.Live) continue;
-                foreach (var s in a.states.Where(s => s.enabled).ToArray())
-                {
-                    s.time += s.speed * Time.deltaTime;
-                    if (a.Mode(s) != WrapMode.Once || s.time < s.length) continue;
-                    Pose(a.Bound(s.clip), s.length, s.weight);
-                    s.enabled = false;
-                    s.time = 0f;
-                }
-                a.Sample();
+                s.time += s.speed * Time.deltaTime;
+                if (Mode(s) != WrapMode.Once || s.time < s.length) continue;
+                Pose(Bound(s.clip), s.length, s.weight);
+                s.enabled = false;
+                s.time = 0f;
             }
+            Sample();
         }
 
         private WrapMode Mode(AnimationState s) => s.wrapMode != WrapMode.Default ? s.wrapMode : wrapMode != WrapMode.Default ? wrapMode : WrapMode.Once;
@@ -303,9 +311,6 @@ namespace UnityEngine
             public float weight;
         }
 
-        private static readonly List<Animator> all = new List<Animator>();
-        private static bool hooked;
-
         // Until given a controller, an Animator has the host's usual layer set (host templates and bundle placeholders carry none).
         internal static readonly RuntimeAnimatorController hostLayers = new RuntimeAnimatorController
         {
@@ -319,24 +324,10 @@ namespace UnityEngine
         internal HashSet<int> triggers = new HashSet<int>();
         private Dictionary<int, LayerState> layers = new Dictionary<int, LayerState>();
 
-        public Animator()
+        public Animator() => Stepped<Animator>.Add(this, a =>
         {
-            all.Add(this);
-            if (!hooked)
-            {
-                hooked = true;
-                EngineLoop.onUpdate += UpdateAll;
-            }
-        }
-
-        private static void UpdateAll()
-        {
-            all.RemoveAll(a => IsNull(a));
-            foreach (var a in all.ToArray())
-            {
-                if (a.isActiveAndEnabled && a.gameObject.Live && a.controller != null) a.Advance(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
-            }
-        }
+            if (a.controller != null) a.Advance(a.updateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
+        });
 
         public static int StringToHash(string name)
         {
@@ -350,16 +341,7 @@ namespace UnityEngine
             return (int)(c ^ 0xFFFFFFFFu);
         }
 
-        public RuntimeAnimatorController runtimeAnimatorController
-        {
-            get => controller;
-            set
-            {
-                controller = value;
-                layers = new Dictionary<int, LayerState>();
-                Rebind();
-            }
-        }
+        public RuntimeAnimatorController runtimeAnimatorController => controller;
         public float speed { get; set; } = 1f;
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
@@ -393,27 +375,6 @@ namespace UnityEngine
                     if (c != null && c.name == n) return Math.Max(1e-3f, c.length);
             }
             return 1f;
-        }
-
-        public void Rebind()
-        {
-            if (controller == null) return;
-            foreach (var p in controller.parameterList)
-            {
-                switch (p.type)
-                {
-                    case AnimatorControllerParameterType.Float: if (!floats.ContainsKey(p.nameHash)) floats[p.nameHash] = p.defaultFloat; break;
-                    case AnimatorControllerParameterType.Int: if (!ints.ContainsKey(p.nameHash)) ints[p.nameHash] = p.defaultInt; break;
-                    case AnimatorControllerParameterType.Bool: if (!bools.ContainsKey(p.nameHash)) bools[p.nameHash] = p.defaultBool; break;
-                }
-            }
-            for (int i = 0; i < controller.layerNames.Length; i++)
-            {
-                var l = Layer(i);
-                bool idle = l.state == 0 || (shortNames.TryGetValue(l.state, out var cur) && cur == EmptyState);
-                if (idle && controller.statesByLayer.TryGetValue(controller.layerNames[i], out var states) && states.Length > 0 && !states.Contains(EmptyState))
-                    l.state = Remember(i, states[0]);
-            }
         }
 
         public void Update(float deltaTime) => Advance(deltaTime);

@@ -1,4 +1,4 @@
-// Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUIContent, GUISkin, GUIUtility): state holders; controls answer defaults and draw nothing.
+// Stand-in for Unity's immediate-mode GUI (GUI, GUIStyle, GUISkin, GUIUtility): state holders; controls answer defaults and draw nothing.
 using System;
 using System.Collections.Generic;
 
@@ -137,64 +137,6 @@ namespace UnityEngine
         public static implicit operator GUIStyle(string str) => GUI.skin.GetStyle(str);
 
         public override string ToString() => "GUIStyle '" + name + "'";
-    }
-
-    [Serializable]
-    public class GUIContent
-    {
-        public static GUIContent none => new GUIContent("");
-
-        public string text { get; set; } = "";
-
-        public Texture image { get; set; }
-
-        public string tooltip { get; set; } = "";
-
-        public GUIContent()
-        {
-        }
-
-        public GUIContent(string text)
-        {
-            this.text = text ?? "";
-        }
-
-        public GUIContent(Texture image)
-        {
-            this.image = image;
-        }
-
-        public GUIContent(string text, Texture image)
-        {
-            this.text = text ?? "";
-            this.image = image;
-        }
-
-        public GUIContent(string text, string tooltip)
-        {
-            this.text = text ?? "";
-            this.tooltip = tooltip ?? "";
-        }
-
-        public GUIContent(Texture image, string tooltip)
-        {
-            this.image = image;
-            this.tooltip = tooltip ?? "";
-        }
-
-        public GUIContent(string text, Texture image, string tooltip)
-        {
-            this.text = text ?? "";
-            this.image = image;
-            this.tooltip = tooltip ?? "";
-        }
-
-        public GUIContent(GUIContent src)
-        {
-            text = src.text;
-            image = src.image;
-            tooltip = src.tooltip;
-        }
     }
 
     [Serializable]
@@ -346,7 +288,7 @@ namespace UnityEngine
 
         public static string tooltip { get; set; } = "";
 
-        // Every Label/Box/Button text drawn, for tests that check what an OnGUI would show; cleared by ClearDrawn.
+        // Every Label/Button text drawn, for tests that check what an OnGUI would show; cleared by ClearDrawn.
         public static readonly List<string> drawnText = new List<string>();
 
         public static int drawTextureCount { get; private set; }
@@ -357,19 +299,7 @@ namespace UnityEngine
             drawnText.Add(text ?? "");
         }
 
-        internal static void Record(GUIContent content) => Record(content?.text);
-
         public static void Label(Rect position, string text, GUIStyle style) => Record(text);
-
-        public static void Box(Rect position, string text) => Record(text);
-
-        public static void Box(Rect position, Texture image) => Record("");
-
-        public static void Box(Rect position, GUIContent content) => Record(content);
-
-        public static void Box(Rect position, string text, GUIStyle style) => Record(text);
-
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(content);
 
         public static void DrawTexture(Rect position, Texture image) => drawTextureCount++;
 

@@ -188,21 +188,6 @@ namespace TMPro
 
         public bool useMaxVisibleDescender { get; set; } = true;
 
-        public virtual float preferredWidth => GetPreferredValues().x;
-
-        public virtual float preferredHeight => GetPreferredValues().y;
-
-        public Bounds bounds => new Bounds(Vector3.zero, new Vector3(preferredWidth, preferredHeight, 0f));
-
-        public Vector2 GetPreferredValues() => GetPreferredValues(m_text, 0f, 0f);
-
-        public Vector2 GetPreferredValues(string text, float width, float height)
-        {
-            string[] lines = (text ?? "").Split('\n');
-            int longest = 0;
-            foreach (var l in lines) longest = Mathf.Max(longest, l.Length);
-            return new Vector2(longest * m_fontSize * 0.55f, lines.Length * m_fontSize * 1.2f);
-        }
     }
 
     public class TextMeshProUGUI : TMP_Text

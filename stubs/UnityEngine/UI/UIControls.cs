@@ -6,65 +6,6 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    [Serializable]
-    public struct Navigation : IEquatable<Navigation>
-    {
-        [Flags]
-        public enum Mode
-        {
-            None = 0,
-            Horizontal = 1,
-            Vertical = 2,
-            Automatic = 3,
-            Explicit = 4
-        }
-
-        public Mode mode { get; set; }
-
-        public Selectable selectOnUp { get; set; }
-
-        public Selectable selectOnDown { get; set; }
-
-        public Selectable selectOnLeft { get; set; }
-
-        public Selectable selectOnRight { get; set; }
-
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
-
-        public bool Equals(Navigation other) => mode == other.mode && selectOnUp == other.selectOnUp && selectOnDown == other.selectOnDown && selectOnLeft == other.selectOnLeft && selectOnRight == other.selectOnRight;
-    }
-
-    [Serializable]
-    public struct ColorBlock : IEquatable<ColorBlock>
-    {
-        public Color normalColor { get; set; }
-
-        public Color highlightedColor { get; set; }
-
-        public Color pressedColor { get; set; }
-
-        public Color selectedColor { get; set; }
-
-        public Color disabledColor { get; set; }
-
-        public float colorMultiplier { get; set; }
-
-        public float fadeDuration { get; set; }
-
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = new Color32(255, 255, 255, 255),
-            highlightedColor = new Color32(245, 245, 245, 255),
-            pressedColor = new Color32(200, 200, 200, 255),
-            selectedColor = new Color32(245, 245, 245, 255),
-            disabledColor = new Color32(200, 200, 200, 128),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f
-        };
-
-        public bool Equals(ColorBlock other) => normalColor == other.normalColor && highlightedColor == other.highlightedColor && pressedColor == other.pressedColor && selectedColor == other.selectedColor && disabledColor == other.disabledColor && colorMultiplier == other.colorMultiplier && fadeDuration == other.fadeDuration;
-    }
-
     [DisallowMultipleComponent]
     public class Selectable : UIBehaviour
     {
