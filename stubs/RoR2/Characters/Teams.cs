@@ -18,8 +18,6 @@ namespace RoR2
 
     public class TeamComponent : MonoBehaviour
     {
-        static readonly List<TeamComponent>[] members = NewMemberLists();
-
         public bool hideAllyCardDisplay;
         [SerializeField] TeamIndex _teamIndex = TeamIndex.None;
         TeamIndex registeredTeam = TeamIndex.None;
@@ -28,13 +26,6 @@ namespace RoR2
 
         public static event Action<TeamComponent> onJoinTeamGlobal;
         public static event Action<TeamComponent, TeamIndex> onLeaveTeamGlobal;
-
-        static List<TeamComponent>[] NewMemberLists()
-        {
-            var a = new List<TeamComponent>[(int)TeamIndex.Count];
-            for (int i = 0; i < a.Length; i++) a[i] = new List<TeamComponent>();
-            return a;
-        }
 
         public TeamIndex teamIndex
         {
@@ -71,7 +62,6 @@ namespace RoR2
             Unregister();
             if (_teamIndex >= 0 && _teamIndex < TeamIndex.Count)
             {
-                members[(int)_teamIndex].Add(this);
                 registeredTeam = _teamIndex;
                 onJoinTeamGlobal?.Invoke(this);
             }
@@ -81,7 +71,6 @@ namespace RoR2
         {
             if (registeredTeam >= 0 && registeredTeam < TeamIndex.Count)
             {
-                members[(int)registeredTeam].Remove(this);
                 var old = registeredTeam;
                 registeredTeam = TeamIndex.None;
                 onLeaveTeamGlobal?.Invoke(this, old);

@@ -104,8 +104,7 @@ namespace RoR2
             Log("\"" + concommandName + "\" is not a recognized ConCommand or ConVar.");
         }
 
-        // "host N": hosts a game: the local network user and the lobby with its character select screen (a child of the
-        // lobby's controller, so it goes when the run starts).
+        // "host N": hosts a game: the local network user and the lobby.
         private static void Host(ConCommandArgs args)
         {
             foreach (var user in LocalUserManager.readOnlyLocalUsersList)
@@ -117,7 +116,13 @@ namespace RoR2
                 }
             UnityEngine.Networking.NetworkServer.active = true;
             UnityEngine.Networking.NetworkClient.active = true;
-            if (PreGameController.instance || Run.instance) return;
+            if (!PreGameController.instance && !Run.instance) OpenLobby();
+        }
+
+        // The lobby: its controller and, under it (so it goes when the run starts), the character select screen with its
+        // loadout button.
+        private static void OpenLobby()
+        {
             var lobby = new GameObject("PreGameController").AddComponent<PreGameController>();
             var select = new GameObject("CharacterSelect").AddComponent<RoR2.UI.CharacterSelectController>();
             select.transform.SetParent(lobby.transform, false);
@@ -143,7 +148,7 @@ namespace RoR2
             if (name == "lobby")
             {
                 SceneCatalog.mostRecentSceneDef = def;
-                if (!PreGameController.instance) new GameObject("PreGameController").AddComponent<PreGameController>();
+                if (!PreGameController.instance) OpenLobby();
                 return;
             }
             if (Run.instance) Run.instance.AdvanceStage(def);

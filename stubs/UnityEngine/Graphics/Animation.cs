@@ -43,9 +43,6 @@ namespace UnityEngine
         public string name { get; set; } = "";
         public int nameHash => Animator.StringToHash(name);
         public AnimatorControllerParameterType type { get; set; } = AnimatorControllerParameterType.Float;
-        public float defaultFloat { get; set; }
-        public int defaultInt { get; set; }
-        public bool defaultBool { get; set; }
     }
 
     public class RuntimeAnimatorController : Object
@@ -143,8 +140,11 @@ namespace UnityEngine
 
         internal static void Add(T item, Action<T> stepper)
         {
-            if (step == null) EngineLoop.onUpdate += StepAll;
-            step = stepper;
+            if (step == null)
+            {
+                step = stepper;
+                EngineLoop.onUpdate += StepAll;
+            }
             all.Add(item);
         }
 
@@ -322,7 +322,7 @@ namespace UnityEngine
         internal Dictionary<int, int> ints = new Dictionary<int, int>();
         internal Dictionary<int, bool> bools = new Dictionary<int, bool>();
         internal HashSet<int> triggers = new HashSet<int>();
-        private Dictionary<int, LayerState> layers = new Dictionary<int, LayerState>();
+        private readonly Dictionary<int, LayerState> layers = new Dictionary<int, LayerState>();
 
         public Animator() => Stepped<Animator>.Add(this, a =>
         {
