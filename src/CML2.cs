@@ -194,10 +194,12 @@ namespace EvriNia
         }
         public override void OnExit()
         {
-            // An exit before 1.18s while still Opening means the state was cut short, so the
-            // opening is undone. Example: an exit at fixedAge 0.5 reverts, while the normal exit
-            // at 1.2 leaves the commit to the controller.
-            if (NetworkServer.active && controller && controller.Opening && fixedAge < 1.18f)
+            // On a server that is also the authority, an exit before 1.18s while still Opening
+            // means the state was cut short, so the opening is undone. Example: an exit at
+            // fixedAge 0.5 reverts, while the normal exit at 1.2 leaves the commit to the
+            // controller. A remote client's exit carries no reliable timing here; death and
+            // disable are still handled by the controller.
+            if (NetworkServer.active && isAuthority && controller && controller.Opening && fixedAge < 1.18f)
             {
                 controller.Revert("opening-interrupted");
             }
