@@ -291,7 +291,7 @@ public static class CML2LifecycleTest {
 		// Respawning creates a new body, so b is taken again from the master.
 		b = master.GetBody();
 		Check("RespawnCleanup", b && !CML2Controller.Active(b) && b.characterMotor.useGravity,
-			"stock=" + b.skillLocator.special.stock);
+			"stock=" + (b ? b.skillLocator.special.stock : -1));
 		// caster is updated so the damage hook keeps matching the new body.
 		caster = b; yield return Begin(b);
 		var previousRun = b;
