@@ -95,7 +95,7 @@ namespace EvriNia { public static class CML2Revision02Edges {
    weapon.SetNextState(new ChidoriCarry{charge=1});yield return new WaitForSeconds(2.5f);
    // Passes only on exactly one hit with positive loss; two hits from one dash fail.
    Check("SprintSweep_"+target+"_height"+height,hits==1 && loss>0,"hits="+hits+" loss="+loss+" flight="+ctl.ActiveFlight+" state="+weapon.state.GetType().Name);
-   input.move=Vector3.zero;weapon.SetNextStateToMain();UnityEngine.Object.Destroy(summon.gameObject);yield return new WaitForSeconds(.1f);
+   input.move=Vector3.zero;weapon.SetNextStateToMain();if(dummy)UnityEngine.Object.Destroy(dummy.gameObject);UnityEngine.Object.Destroy(summon.gameObject);yield return new WaitForSeconds(.1f);
   }
   }
   input.move=Vector3.zero;input.sprint=false;input.aim=Vector3.forward;input.jump=false;
