@@ -328,6 +328,7 @@ namespace EvriNia
             Physics.SyncTransforms();
             weapon.SetNextState(new ChidoriStrike{charge=1,hasPoint=true,point=center});yield return new WaitForSeconds(.2f);
             Check("WallExclusion",targets[0].hits==0,"");
+            On.RoR2.HealthComponent.TakeDamage-=hook;
             UnityEngine.Object.Destroy(wall);yield return new WaitForSeconds(1.3f);
             // Modes: 0 plain, 1 cursed for 30 s, 2 transformed and cursed for 10 s. Expected
             // radius is 13.5 at full and 6.75 at half in mode 2, 9 at full in mode 1, and 4.5
