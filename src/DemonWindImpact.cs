@@ -139,8 +139,9 @@ namespace EvriNia
                     if (!World(cast.collider) && !Valid(cast.collider))
                         continue;
                     // A hit replaces the best one only if it is no farther, so the nearest hit
-                    // across all capsules wins and ties go to the later one.
-                    if (cast.distance > best)
+                    // across all capsules wins and ties go to the later one. Hits at distance
+                    // zero overlap the start and are left to the overlap pass above.
+                    if (cast.distance > best || cast.distance <= 0f)
                         continue;
                     if (Valid(cast.collider) && Physics.Linecast(a, cast.point, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                         continue;
