@@ -136,7 +136,8 @@ namespace MelriTro.Runtime
                 if (transform.name == "head") head = transform;
                 if (transform.name == "pelvis") pelvis = transform;
             }
-            grip = GetComponent<DannySupportHandGrip>() ?? gameObject.AddComponent<DannySupportHandGrip>();
+            grip = GetComponent<DannySupportHandGrip>();
+            if (!grip) grip = gameObject.AddComponent<DannySupportHandGrip>();
             graph = PlayableGraph.Create("Danny gameplay animation");
             graph.SetTimeUpdateMode(DirectorUpdateMode.Manual);
             locomotion = AnimationMixerPlayable.Create(graph, 7);
@@ -170,10 +171,10 @@ namespace MelriTro.Runtime
             graph.Connect(diveIntro, 0, diveMixer, 0);
             graph.Connect(diveDown, 0, diveMixer, 1);
             graph.Connect(dive, 0, diveMixer, 2);
-            var startClip = clips.LastOrDefault(c => c.name == "slide_start");
-            var loopClip = clips.LastOrDefault(c => c.name == "slide_loop");
-            var getupClip = clips.LastOrDefault(c => c.name == "slide_getup");
-            var slideReloadClip = clips.LastOrDefault(c => c.name == "reload_slide");
+            var startClip = clips.LastOrDefault(c => c && c.name == "slide_start");
+            var loopClip = clips.LastOrDefault(c => c && c.name == "slide_loop");
+            var getupClip = clips.LastOrDefault(c => c && c.name == "slide_getup");
+            var slideReloadClip = clips.LastOrDefault(c => c && c.name == "reload_slide");
             slideStart = AnimationClipPlayable.Create(graph, startClip ? startClip : idleClip);
             slideLoop = AnimationClipPlayable.Create(graph, loopClip ? loopClip : idleClip);
             slideGetup = AnimationClipPlayable.Create(graph, getupClip ? getupClip : idleClip);
@@ -197,12 +198,12 @@ namespace MelriTro.Runtime
             graph.Connect(reloadMixer, 0, layers, 2);
             graph.Connect(dash, 0, layers, 3);
             graph.Connect(diveMixer, 0, layers, 4);
-            var salvoClip = clips.LastOrDefault(c => c.name == "ability_strix_salvo");
+            var salvoClip = clips.LastOrDefault(c => c && c.name == "ability_strix_salvo");
             salvo = AnimationClipPlayable.Create(graph, salvoClip ? salvoClip : idleClip);
             graph.Connect(salvo, 0, layers, 5);
-            var fuelIntroClip = clips.LastOrDefault(c => c.name == "shoot_flamethrower_intro");
-            var fuelLoopClip = clips.LastOrDefault(c => c.name == "shoot_flamethrower_loop");
-            var fuelEndClip = clips.LastOrDefault(c => c.name == "shoot_flamethrower_end_knockba");
+            var fuelIntroClip = clips.LastOrDefault(c => c && c.name == "shoot_flamethrower_intro");
+            var fuelLoopClip = clips.LastOrDefault(c => c && c.name == "shoot_flamethrower_loop");
+            var fuelEndClip = clips.LastOrDefault(c => c && c.name == "shoot_flamethrower_end_knockba");
             fuelIntro = AnimationClipPlayable.Create(graph, fuelIntroClip ? fuelIntroClip : idleClip);
             fuelLoop = AnimationClipPlayable.Create(graph, fuelLoopClip ? fuelLoopClip : idleClip);
             fuelEnd = AnimationClipPlayable.Create(graph, fuelEndClip ? fuelEndClip : idleClip);
