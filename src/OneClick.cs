@@ -318,7 +318,7 @@ namespace EvriNia
             Set(0, buf[0], n, true);
 
             // One or two forks, 85% of the time.
-            int forking = br.Length < 2 ? 0 : UnityEngine.Random.value < 0.85f ? UnityEngine.Random.Range(1, Mathf.Min(2, br.Length - 1) + 1) : 0;
+            int forking = forks < 1 ? 0 : UnityEngine.Random.value < 0.85f ? UnityEngine.Random.Range(1, Mathf.Min(2, forks) + 1) : 0;
             for (int i = 1; i < br.Length; i++)
             {
                 if (i > forking) { Set(i, null, 0, false); continue; }
