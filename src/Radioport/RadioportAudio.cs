@@ -177,6 +177,7 @@ namespace EvriNia.Radioport
             // Calling this while already running does nothing. Shutdown only clears the flag; the
             // output loop then exits, closes the device and disposes every deck.
             if (running) return;
+            if (thread != null) thread.Join();
             running = true;
             thread = new Thread(Output) { IsBackground = true, Name = "Radioport", Priority = ThreadPriority.AboveNormal };
             thread.Start();
@@ -223,7 +224,7 @@ namespace EvriNia.Radioport
                 // 0.927. Since tanh stays below 1, the magnitude never reaches the ceiling.
                 if (a > knee) s = Math.Sign(s) * (knee + (ceil - knee) * (float)Math.Tanh((a - knee) / (ceil - knee)));
                 mix[i] = s;
-                if (a > peak) peak = Math.Abs(s);
+                peak = Math.Max(peak, Math.Abs(s));
             }
             Peak = peak;
         }
