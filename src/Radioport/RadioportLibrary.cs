@@ -180,6 +180,7 @@ namespace EvriNia.Radioport {
             foreach (var station in list) {
                 if (station.frequency != null) continue;
                 string f;
+                var tried = new HashSet<string>();
                 do {
                     // One-decimal formatting with the invariant culture hides float drift from the
                     // repeated additions and keeps a dot, which the Parse in the final sort
@@ -190,7 +191,7 @@ namespace EvriNia.Radioport {
                     // After 107.9 the next candidate would be 108.1, past the limit, so counting
                     // restarts at 87.5, 87.7 and so on.
                     if (next > 107.9f) next = 87.5f;
-                } while (numbered.Contains(f));
+                } while (numbered.Contains(f) && tried.Add(f));
                 numbered.Add(f);
                 station.frequency = f;
             }
@@ -238,8 +239,8 @@ namespace EvriNia.Radioport {
                         station = m != null && !string.IsNullOrEmpty(m.station) ? m.station.Trim() : (folderStation ?? DefaultStation),
                     };
 
-                    // A station is created with its first track, so every station in byName holds
-                    // at least one track.
+                    // A station is created with its first track or its logo; Scan drops any left
+                    // without tracks.
                     if (!byName.TryGetValue(track.station, out var station)) byName[track.station] = station = new RadioStation { name = track.station };
                     station.tracks.Add(track);
                     found++;
@@ -250,11 +251,13 @@ namespace EvriNia.Radioport {
             // The folder a station's songs live in may carry its logo.
             if (folderStation != null)
                 foreach (string logo in new[] { "logo.png", "logo.jpg", "logo.jpeg" }) {
-                    // The logo goes to the folder's station only if that station already has a
-                    // track and no logo yet. Among png, jpg and jpeg the first match wins, and a
+                    // The logo goes to the folder's station only if that station has no logo
+                    // yet. Among png, jpg and jpeg the first match wins, and a
                     // logo set earlier, including from a parent folder, is kept.
                     string path = Path.Combine(dir, logo);
-                    if (File.Exists(path) && byName.TryGetValue(folderStation, out var station) && station.logoPath == null) { station.logoPath = path; break; }
+                    if (!File.Exists(path)) continue;
+                    if (!byName.TryGetValue(folderStation, out var station)) byName[folderStation] = station = new RadioStation { name = folderStation };
+                    if (station.logoPath == null) { station.logoPath = path; break; }
                 }
 
             string[] subfolders;
