@@ -83,12 +83,12 @@ namespace EvriNia {
                     () => v.Bone("hand.L").position + Vector3.up * .06f, f * .65f - r * .28f + Vector3.up * .15f);
                 // pops must still be 1 after the held clips, so any second turn-on of the flash
                 // while the curse stays fails this check.
-                Check(name + "SustainedNoPopupReplay", probe.pops == 1 && !probe.flash.activeSelf);
+                Check(name + "SustainedNoPopupReplay", probe.pops == 1 && probe.flash && !probe.flash.activeSelf);
                 b.ClearTimedBuffs(SasukeKit.curse);
                 b.AddTimedBuff(SasukeKit.curse, .2f);
                 yield return new WaitForSeconds(.35f);
                 Check(name + "Expiry", !v.GetComponent<SasukeCurseSkin>().Active && !v.EyesActive
-                    && !probe.flash.activeSelf && probe.pops == 1);
+                    && (!probe.flash || !probe.flash.activeSelf) && probe.pops == 1);
                 yield return SasukeFirePolishTest.Clip(name + "After", .4f,
                     () => b.footPosition + Vector3.up * .85f, f * 2.5f - r * 1.4f + Vector3.up * .35f);
             }
