@@ -76,7 +76,7 @@ namespace EvriNia {
 				// Empties the stock and sets partial recharge before Begin. The check then shows
 				// the transformation swapping in awakenedFire without granting a charge.
 				shuriken.SetBaseSkill(DemonWindShuriken.normal); shuriken.stock=0; shuriken.rechargeStopwatch=1f; var held=shuriken.rechargeStopwatch/shuriken.finalRechargeInterval; ctl.Begin(); yield return Record("Skin"+skin+"-Transform",1.35f,b,"portrait"); Check("CML2ShurikenOverride"+skin, shuriken.skillDef==DemonWindShuriken.awakenedFire && shuriken.stock==0, "stock="+shuriken.stock+" progress="+(shuriken.rechargeStopwatch/shuriken.finalRechargeInterval)); ScreenCapture.CaptureScreenshot(Path.Combine(Dir,"Skin"+skin+"-CML2HUD.png"));
-				shuriken.stock=1; shuriken.ExecuteIfReady(); yield return Record("Skin"+skin+"-GreatFire",3.3f,b,"blast"); yield return new WaitForSeconds(3); Check("CML2FireBurn"+skin, targetBody.healthComponent.health<before, "health="+targetBody.healthComponent.health);
+				shuriken.stock=1; var greatBefore=targetBody.healthComponent.health; shuriken.ExecuteIfReady(); yield return Record("Skin"+skin+"-GreatFire",3.3f,b,"blast"); yield return new WaitForSeconds(3); Check("CML2FireBurn"+skin, targetBody.healthComponent.health<greatBefore, "health="+targetBody.healthComponent.health);
 				// Recharge progress is taken before Revert and must survive within 0.01. For
 				// example, a stopwatch of 2 on a 4s interval must still read 0.5 on the restored
 				// normal shuriken.
