@@ -45,7 +45,7 @@ namespace EvriNia.Survivors.Danny
             if (horizontal.sqrMagnitude < .001f) horizontal = Vector3.ProjectOnPlane(fallback, Vector3.up);
             if (horizontal.sqrMagnitude < .001f) horizontal = Vector3.forward;
             float strength = Mathf.Max(speed?.Value ?? 36f, Vector3.ProjectOnPlane(incoming, Vector3.up).magnitude * .95f);
-            float upward = Mathf.Clamp(Mathf.Max(lift?.Value ?? 18f, Mathf.Max(0f, aim.y) * strength), 8f, 35f);
+            float upward = Mathf.Clamp(Mathf.Max(lift?.Value ?? 18f, Mathf.Max(0f, aim.y) * strength), 8f, Mathf.Max(35f, lift?.Value ?? 18f));
             return horizontal.normalized * strength + Vector3.up * upward;
         }
 
