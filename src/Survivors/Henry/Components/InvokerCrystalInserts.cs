@@ -112,11 +112,11 @@ namespace EvriNia.Survivors.Henry.Components {
                     if(!inserts)inserts=child.gameObject.AddComponent<SkinnedMeshRenderer>();
                     inserts.quality=SkinQuality.Bones4;inserts.updateWhenOffscreen=true;inserts.shadowCastingMode=ShadowCastingMode.On;
                 }
-                // The mesh is rebound only when the skin's mesh or root bone changes; if the bone
+                // The mesh is rebound only when the skin's mesh, root bone or selected geometry changes; if the bone
                 // count does not match the bind poses, the inserts are hidden.
                 int geometry=palette==3?1:0;
                 if(!Meshes[geometry])Meshes[geometry]=InvokerCrystalGeometry.Read(Read(geometry==1?"Oracle":"Classic"),"Invoker crystals "+geometry.ToString());
-                if(selectedSource!=skin.sharedMesh||boundRoot!=skin.rootBone) {
+                if(selectedSource!=skin.sharedMesh||boundRoot!=skin.rootBone||inserts.sharedMesh!=Meshes[geometry]) {
                     var bones=skin.bones;
                     if(bones.Length!=Meshes[geometry].bindposes.Length) {inserts.enabled=false;return;}
                     inserts.sharedMesh=Meshes[geometry];inserts.bones=bones;inserts.rootBone=skin.rootBone;
