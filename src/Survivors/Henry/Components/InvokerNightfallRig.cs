@@ -31,14 +31,14 @@ namespace EvriNia.Survivors.Henry.Components {
             return Configure(renderer,driver.transform,mesh,json);
         }
         /// <summary>
-        /// Reuses an existing rig on the renderer and records the bones the renderer has now, so
-        /// they can be put back when another mesh is worn.
+        /// Reuses an existing rig on the renderer and records the bones the renderer has now, unless
+        /// the rig's own bones are in use, so they can be put back when another mesh is worn.
         /// </summary>
         public static InvokerNightfallRig Configure(SkinnedMeshRenderer renderer,Transform space,Mesh mesh,TextAsset json){
             var rig=renderer.GetComponent<InvokerNightfallRig>();
             if(!rig)rig=renderer.gameObject.AddComponent<InvokerNightfallRig>();
             rig.skin=renderer;rig.modelSpace=space;rig.nightMesh=mesh;rig.calibration=json;
-            rig.defaultBones=renderer.bones;rig.defaultRootBone=renderer.rootBone;
+            if(!rig.selected){rig.defaultBones=renderer.bones;rig.defaultRootBone=renderer.rootBone;}
             return rig;
         }
         private void LateUpdate(){ApplyPose();}
