@@ -193,8 +193,8 @@ namespace EvriNia.Survivors.Henry.Components
 		{
 			on = true;
 			endTimer = -1f; fade = 1f;
-			// A root left over from an earlier cycle is destroyed first.
-			if (root) { Destroy(root); }
+			// Objects left over from an earlier cycle are destroyed first.
+			Cleanup();
 			// If Find fails, on stays true, so End still runs when the buff drops.
 			if (!Find()) { return; }
 
