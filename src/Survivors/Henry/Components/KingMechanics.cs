@@ -122,7 +122,7 @@ namespace EvriNia.Survivors.Henry.Components
 			foreach (MeshRenderer mr in modelRoot.GetComponentsInChildren<MeshRenderer>())
 			{
 				MeshFilter mf = mr.GetComponent<MeshFilter>();
-				if (!mf || !mf.sharedMesh || !mr.gameObject.activeInHierarchy) continue;
+				if (!mf || !mf.sharedMesh || !mr.enabled || !mr.gameObject.activeInHierarchy) continue;
 				// Parts added by this mod are named with the King prefix and are skipped.
 				if (mr.name.StartsWith("King")) continue;
 				a.AddPart(mf.sharedMesh, mr.transform, color);
