@@ -280,7 +280,12 @@ namespace EvriNia.Survivors.Henry.Components
         static void Run(float duration, float peak, AnimationCurve curve, params PostProcessEffectSettings[] settings)
         {
             // Nothing to render into before the post-processing manager exists.
-            if (PostProcessManager.instance == null) return;
+            if (PostProcessManager.instance == null)
+            {
+                foreach (var s in settings)
+                    if (s) Destroy(s);
+                return;
+            }
             Sweep.Hook();
             var go = new GameObject("KingScreenFX");
             var fx = go.AddComponent<KingScreenFX>();
