@@ -216,11 +216,13 @@ namespace EvriNia.Survivors.Henry.Components
 
         private void SetGear(int index)
         {
-            // With guard on the secondary, or no secondary, only the index changes; the skill and
-            // stock stay untouched.
+            // With guard on the secondary, or no secondary, only the index and shown model change;
+            // the skill and stock stay untouched.
             if (guardEquipped || !skillLocator || !skillLocator.secondary)
             {
                 gearIndex = index;
+                if (shown)
+                    ShowGear(gearIndex, true);
                 return;
             }
 
