@@ -54,6 +54,19 @@ namespace EvriNia.Tests
             Assert.Contains("DALVANIX_HENRY_rapidPunchUnlockable", f.Game.Unlocks);
         }
 
+        [Fact]
+        public void R15_FistDamageCountsJabsButNotChargedPunches()
+        {
+            var p = R6.SpawnAs(f, R6.Body);
+            f.SpawnTarget(distance: 1.5f);
+            f.Play("wait:5.1", "press:primary", "wait:0.5");              // a jab past the 5 s interval writes what is pending
+            float before = (float)R6.Counter(f, "fistDamage");
+            f.Play("wait:5.1", "hold:primary:1.3", "wait:0.8");           // a charged punch is counted apart
+            f.SpawnTarget(distance: 1.5f);
+            f.Play("press:primary", "wait:0.5");
+            Assert.Equal(before + 2.4f * p.damage, (float)R6.Counter(f, "fistDamage"), 2);
+        }
+
         static void EndRun(bool win, DifficultyIndex difficulty, GameFixture f)
         {
             R6.SpawnAs(f, R6.Body, "difficulty:" + difficulty);

@@ -207,7 +207,7 @@ namespace EvriNia.Survivors.Henry.Components
 
                 float now = Time.time;
                 // 주먹을 막 휘두른 중 + 총/기어 신호에 밀리지 않았을 때만
-                if (now - lastPunchTime > AttributionWindow) return;
+                if (now - lastPunchTime > AttributionWindow || lastPunchCharged) return;
                 // A gun signal inside the window that is newer than or equal to the punch takes
                 // the credit, so the hit is not counted as fist damage.
                 if (now - lastGunTime <= AttributionWindow && lastGunTime >= lastPunchTime) return;
