@@ -269,7 +269,7 @@ public sealed class SummonAnimationRetargeter : MonoBehaviour {
 		foreach (var foot in footIndices) {
 			var bone = System.Array.IndexOf(contactSkin.bones, targets[foot]); var rigid = new System.Collections.Generic.List<Vector3>();
 			for (int i = 0; i < verts.Length; i++) if (weights[i].boneIndex0 == bone && weights[i].weight0 > 0.99f) rigid.Add(poses[bone].MultiplyPoint3x4(verts[i]));
-			if (rigid.Count == 0) throw new System.InvalidOperationException("Alternate summon skin has no rigid boot contacts");
+			if (rigid.Count == 0) { soleOffsets = primarySoleOffsets; soleBones = primarySoleBones; contactMesh = mesh; return; }
 			var extremes = new System.Collections.Generic.HashSet<int>();
 			for (int x = -1; x <= 1; x++) for (int y = -1; y <= 1; y++) for (int z = -1; z <= 1; z++) {
 				if (x == 0 && y == 0 && z == 0) continue;
