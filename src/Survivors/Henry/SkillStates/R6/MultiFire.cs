@@ -31,11 +31,11 @@ namespace EvriNia.Survivors.Henry.SkillStates.R6
             if (!gear) return;
             var aimRay = GetAimRay();
             int firedCount = 0;
-            // Each gun in the pair fires even if TryConsumeAmmoOf fails, so an empty gun still
-            // shoots.
+            // Each gun in the pair fires only if TryConsumeAmmoOf succeeds, so an empty gun is
+            // skipped.
             foreach (int index in gear.Pair)
             {
-                gear.TryConsumeAmmoOf(index);
+                if (!gear.TryConsumeAmmoOf(index)) continue;
                 firedCount++;
                 // Each later shot sits 2.5 degrees further out: 0, 2.5, 5, each with a 1 degree
                 // band.
