@@ -101,6 +101,12 @@ namespace EvriNia.Tests
             Assert.Equal(1, utility.stock);                              // a hit grants a chained use for 1.5 s
             f.Step(1.6f);
             Assert.Equal(0, utility.stock);                              // unused: the window takes it back
+            utility = R6.Spawn(f, "loadout:utility=2").skillLocator.utility;
+            f.SpawnTarget(distance: 15f);
+            f.Play("press:utility", "wait:0.1");
+            utility.stock = utility.maxStock;                            // recharged in flight: the hit finds the slot full
+            f.Play("wait:2.3");
+            Assert.Equal(utility.maxStock, utility.stock);               // and the window takes back none it did not grant
         }
 
         [Fact]

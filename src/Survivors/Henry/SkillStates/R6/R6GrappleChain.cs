@@ -10,6 +10,7 @@ namespace EvriNia.Survivors.Henry.SkillStates.R6
     {
         private GenericSkill slot;
         private bool granted;
+        private bool stockAdded;
         private float windowEnd;
         private int chainCount;
 
@@ -40,9 +41,10 @@ namespace EvriNia.Survivors.Henry.SkillStates.R6
                 return;
             }
             slot = s;
-            // The stock is not raised when the slot is already full, but the take-back in Update
-            // still removes one, whatever the slot holds.
-            if (slot.stock < slot.maxStock) slot.stock += 1;
+            // The stock is not raised when the slot is already full, and the take-back in Update
+            // removes one only when it was raised here.
+            stockAdded = slot.stock < slot.maxStock;
+            if (stockAdded) slot.stock += 1;
             chainCount++;
             granted = true;
             windowEnd = Time.time + R6Grapple.chainWindow;
@@ -64,7 +66,7 @@ namespace EvriNia.Survivors.Henry.SkillStates.R6
         {
             if (!granted || Time.time <= windowEnd) return;
             // 쓰지 않고 지나감 — 지급한 스톡을 되돌리고 연타 끊김
-            if (slot && slot.stock > 0) slot.stock -= 1;
+            if (stockAdded && slot && slot.stock > 0) slot.stock -= 1;
             ResetChain();
         }
     }
