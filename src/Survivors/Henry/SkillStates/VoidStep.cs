@@ -104,7 +104,8 @@ namespace EvriNia.Survivors.Henry.SkillStates
         private void PlayBlinkFlash(Vector3 position)
         {
             if (!HenryAssets.voidStepEffect) return;
-            EffectManager.SimpleEffect(InvokerSkinEffects.ForBody(HenryAssets.voidStepEffect, characterBody), position + Vector3.up, Quaternion.identity, true);
+            // Every peer runs OnEnter and plays its own flash, so none transmits it.
+            EffectManager.SimpleEffect(InvokerSkinEffects.ForBody(HenryAssets.voidStepEffect, characterBody), position + Vector3.up, Quaternion.identity, false);
         }
 
         /// <summary>
