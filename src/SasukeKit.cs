@@ -94,7 +94,7 @@ namespace EvriNia {
             var p = Asset.CloneProjectilePrefab("CommandoGrenadeProjectile", empowered ? "SasukeCurseFireball" : "SasukeFireball");
             var spin = p.GetComponent<ApplyTorqueOnStart>(); if (spin) UnityEngine.Object.DestroyImmediate(spin);
             p.GetComponent<Rigidbody>().useGravity = false;
-            var move = p.GetComponent<ProjectileSimple>() ?? p.AddComponent<ProjectileSimple>();
+            var move = p.GetComponent<ProjectileSimple>(); if (!move) move = p.AddComponent<ProjectileSimple>();
             move.desiredForwardSpeed = SasukeTuning.FireSpeed.Value; move.lifetime = SasukeTuning.FireLifetime.Value;
             var impact = p.GetComponent<ProjectileImpactExplosion>();
             impact.impactEffect = null;

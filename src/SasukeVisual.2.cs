@@ -323,7 +323,7 @@ namespace EvriNia
             // Without a CharacterModel, the renderer list is still used for the skins but is not
             // set on the model.
             if (characterModel) characterModel.baseRendererInfos = rendererInfos.ToArray();
-            var skinController = model.GetComponent<ModelSkinController>() ?? model.AddComponent<ModelSkinController>();
+            var skinController = model.GetComponent<ModelSkinController>(); if (!skinController) skinController = model.AddComponent<ModelSkinController>();
             var skins = new SkinDef[2];
             // Skin 0 activates only costume 0 and skin 1 only costume 1. Costumes 2 and 3 are
             // listed with shouldActivate false in both skins.
