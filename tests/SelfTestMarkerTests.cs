@@ -133,7 +133,7 @@ namespace EvriNia.Tests
         }
 
         // Keywords in RUN_POLISH_TEST select the fixture: none = SasukePolishTest's own pass; CML2_TEST = CML2Test's
-        // default fixture (CML2.2.cs), with REV02_CAPTURE or REV02_CLOSURE one of the fixtures it dispatches to, with REV02
+        // default fixture (CML2Test.cs), with REV02_CAPTURE or REV02_CLOSURE one of the fixtures it dispatches to, with REV02
         // the second revision fixture (CML2Revision02Test), with FOLLOWUP the first revision's follow-up; ANIM02 =
         // SasukeAnimation02Test; FIRE_POLISH = SasukeFirePolishTest (its CONTINUE file placed beforehand);
         // FIRE_POLISH FIRE_CURSE = SasukeFireCurseTest.
