@@ -125,6 +125,21 @@ namespace EvriNia.Tests
             Assert.Equal(1, orbit.childCount);                            // one pickup model circling the body
             var slot = orbit.GetChild(0).position - p.corePosition;
             Assert.Equal(3f, new Vector2(slot.x, slot.z).magnitude, 1);
+
+            // The sword taken away and picked up again while cloaked (the orbit hidden) is sized and centred as before.
+            var model = orbit.GetChild(0).GetChild(0).GetChild(0);
+            var (scale, offset) = (model.localScale, model.localPosition);
+            var sword = ItemCatalog.FindItemIndex("R6ClassicSword");
+            p.inventory.RemoveItem(sword);
+            p.AddBuff(RoR2Content.Buffs.Cloak);
+            f.Step();
+            p.inventory.GiveItem(sword);
+            f.Step();
+            p.RemoveBuff(RoR2Content.Buffs.Cloak);
+            f.Step();
+            model = orbit.GetChild(orbit.childCount - 1).GetChild(0).GetChild(0);
+            Assert.Equal(scale, model.localScale);
+            Assert.Equal(offset, model.localPosition);
         }
     }
 }

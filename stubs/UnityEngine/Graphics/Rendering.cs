@@ -33,7 +33,7 @@ namespace UnityEngine
             get
             {
                 if (hasBounds) return boundsValue;
-                if (transform == null) return new Bounds();
+                if (transform == null || !gameObject.activeInHierarchy) return new Bounds();   // Unity gives an inactive renderer empty bounds
                 Bounds? local = LocalBoundsForWorld(out Transform space);
                 return local.HasValue ? TransformBounds(local.Value, space.localToWorldMatrix) : new Bounds(transform.position, Vector3.zero);
             }

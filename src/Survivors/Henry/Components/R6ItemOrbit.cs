@@ -154,11 +154,13 @@ namespace EvriNia.Survivors.Henry.Components
         Transform MakeSlot(GameObject prefab)
         {
             // slot은 고리 위 자리, spin은 그 자리에서 도는 아이템.
+            // The slot joins the root only after the model is sized: the root is inactive while
+            // the owner is hidden, and renderers under it report empty bounds.
             var slot = new GameObject("slot").transform;
-            slot.SetParent(root, false);
             var spin = new GameObject("spin").transform;
             spin.SetParent(slot, false);
             R6PickupModels.Spawn(prefab, spin, ItemSize);
+            slot.SetParent(root, false);
             return slot;
         }
 
